@@ -1,0 +1,10 @@
+using Microsoft.Xna.Framework;
+
+namespace PhysicsManagement
+{
+    public interface ILayoutEntityTransformer
+    {
+        Matrix GetTransformation(ILayoutEntity p_layoutEntity);
+    }
+
+}

@@ -1,0 +1,9 @@
+namespace XnaSM
+{
+    public enum Label3DAlignment
+    {
+        CenteredXY,
+        CenteredXBottomY,
+        LeftXBottomY
+    }
+}

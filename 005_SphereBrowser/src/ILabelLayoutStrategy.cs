@@ -1,0 +1,18 @@
+using XnaUtils;
+using SphereBrowser.EntityTasks;
+
+namespace SphereBrowser
+{
+    interface ILabelLayoutStrategy
+    {
+        void UpdateAllEntityLabels(Entity[] p_entities, DirEntity p_significantSphereEntity,
+            CameraData p_cameraData, Entity p_highLightEntity);
+
+        /// <summary>
+        /// Remove the refernece to p_entity from the layout manager's data structure.
+        /// Used in DirEntity.RefreshChildern()
+        /// </summary>
+        /// <param name="p_entity"></param>
+        void RemoveLabel(Entity p_entity);
+    }
+}

@@ -1,0 +1,7 @@
+namespace SphereBrowser
+{
+    interface ISortingStrategy
+    {
+        void SetChildrenSortingRanks(DirEntity p_dirEntity);
+    }
+}

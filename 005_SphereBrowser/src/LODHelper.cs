@@ -1,0 +1,17 @@
+using PhysicsManagement;
+
+namespace SphereBrowser
+{
+    static class LODHelper
+    {
+        public static bool IsInVisible(LOD p_lod)
+        {
+            return p_lod == LOD.Invisible  || p_lod == LOD.InvisiblyLarge;
+        }
+
+        public static bool IsVisible(LOD p_lod)
+        {
+            return p_lod != LOD.Invisible && p_lod != LOD.InvisiblyLarge;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace SphereBrowser
+{
+    enum RotAnimType
+    {
+        None = 0,
+        RotAnim = 1,
+    }
+}

@@ -1,0 +1,9 @@
+namespace SphereBrowser
+{
+    class TimerStateEffect
+    {
+       public System.Threading.Timer tmr = null;
+       public int tag = 0;
+       public TimerStateEffect() {}
+    }
+}

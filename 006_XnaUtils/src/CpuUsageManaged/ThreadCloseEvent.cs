@@ -1,0 +1,4 @@
+namespace CpuUsageManaged
+{
+	public delegate void ThreadCloseEvent(ThreadInfo TempProcess);
+}

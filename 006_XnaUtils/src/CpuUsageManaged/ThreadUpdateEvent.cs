@@ -1,0 +1,4 @@
+namespace CpuUsageManaged
+{
+	public delegate void ThreadUpdateEvent(ThreadInfo TempProcess);
+}

@@ -1,0 +1,7 @@
+namespace XnaUtils
+{
+    internal struct CachedEffectKey 
+    {
+        public string Source;
+    }
+}

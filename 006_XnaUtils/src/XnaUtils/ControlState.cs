@@ -1,0 +1,13 @@
+namespace XnaUtils
+{
+    public enum ControlState
+    {
+        Normal,
+        Disabled,
+        Hidden,
+        Focus,
+        MouseOver,
+        Pressed,
+        LastState
+    };
+}

@@ -1,0 +1,17 @@
+namespace XnaUtils
+{
+	public enum ControlType
+	{
+		StaticText,
+		Button,
+		CheckBox,
+		RadioButton,
+		ComboBox,
+		Slider,
+		ListBox,
+		EditBox,
+		Scrollbar,
+		GroupBox,
+        IconButton
+	}
+}

@@ -1,0 +1,14 @@
+namespace XnaUtils
+{
+	public enum DialogScreenDepths
+	{
+		DSD_CONTEXTMENU,
+		DSD_MESSAGEBOX,
+		DSD_MESSAGEBOXFRAME,
+		DSD_PREFERENCES,
+		DSD_DIALOGHIGH,
+		DSD_DIALOGFRAMEHIGH,
+		DSD_NORMAL,
+		DSD_OTHERFRAME
+	};
+}

@@ -1,0 +1,10 @@
+namespace XnaUtils
+{
+	public enum DrawTextStyle
+	{
+		NoShadow,
+		Shadow,
+		ShadowYellow,
+		SemiTransparentShadow
+	};
+}

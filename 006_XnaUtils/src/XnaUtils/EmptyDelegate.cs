@@ -1,0 +1,4 @@
+namespace XnaUtils
+{
+    public delegate void EmptyDelegate();
+}

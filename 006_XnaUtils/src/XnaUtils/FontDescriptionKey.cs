@@ -1,0 +1,7 @@
+namespace XnaUtils
+{
+    internal struct FontDescriptionKey 
+    {
+        public string Name;
+    }
+}

@@ -1,0 +1,8 @@
+namespace XnaUtils
+{
+    public enum ListBoxStyle
+    {
+        SingleSelection,
+        Multiselection,
+    };
+}

@@ -1,0 +1,4 @@
+namespace XnaUtils
+{
+    public delegate void OneParamDelegate<T>(T p_t);
+}
