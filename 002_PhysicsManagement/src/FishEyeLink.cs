@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using IOUtils;
 using Microsoft.Xna.Framework;
 
 namespace PhysicsManagement
