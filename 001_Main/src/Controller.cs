@@ -239,7 +239,7 @@ namespace Main
     {
       bool handled = p_dialog.MessageProc(p_message.HWnd, (NativeMethods.WindowMessage) p_message.Msg, p_message.WParam, p_message.LParam);
       p_onDlg = false;
-      if (NativeMethods.WindowMessage.WM_MOUSEFIRST <= (NativeMethods.WindowMessage) p_message.Msg && (NativeMethods.WindowMessage) p_message.Msg <= NativeMethods.WindowMessage.WM_MOUSELAST) {
+      if (NativeMethods.WindowMessage.MouseFirst <= (NativeMethods.WindowMessage) p_message.Msg && (NativeMethods.WindowMessage) p_message.Msg <= NativeMethods.WindowMessage.MouseLast) {
         // correcting very little mistake from Microsoft base class
         if (p_dialog.Location.X <= p_x && p_x <= p_dialog.Location.X + p_dialog.Width)
           if (p_dialog.Location.Y <= p_y && p_y <= p_dialog.Location.Y + p_dialog.Height) p_onDlg = true;
@@ -260,7 +260,7 @@ namespace Main
     public bool WndProc(ref System.Windows.Forms.Message p_message)
     {
       if (WWCursor.g_wwCursor != null) WWCursor.g_wwCursor.RefreshCursor();
-      if (p_message.Msg == (int)NativeMethods.WindowMessage.WM_SYSCOMMAND)
+      if (p_message.Msg == (int)NativeMethods.WindowMessage.SystemCommand)
       {
         if (p_message.WParam.ToInt32() == (int)NativeMethods.WindowMessage.SC_MINIMIZE)
           OnBeforeMinimizeForm();
@@ -270,8 +270,8 @@ namespace Main
 
       bool wasHandled = false;
 
-      bool isLButtonUpMessage = (p_message.Msg == (int)NativeMethods.WindowMessage.WM_LBUTTONUP ? true : false);
-      if (p_message.Msg == (int)NativeMethods.WindowMessage.WM_LBUTTONDBLCLK) wasHandled = false;
+      bool isLButtonUpMessage = (p_message.Msg == (int)NativeMethods.WindowMessage.LeftButtonUp ? true : false);
+      if (p_message.Msg == (int)NativeMethods.WindowMessage.LeftButtonDoubleClick) wasHandled = false;
 
       bool canHaveContextMenu = false;
 
@@ -288,7 +288,7 @@ namespace Main
           if (dialog == null) continue;
           if (!dialog.Priority || dialog.IsMinimized) continue;
           wasHandled = DialogWndProcCaller(dialog, x, y, ref p_message, ref onDlg);
-          if (NativeMethods.WindowMessage.WM_MOUSEFIRST <= (NativeMethods.WindowMessage) p_message.Msg && (NativeMethods.WindowMessage) p_message.Msg <= NativeMethods.WindowMessage.WM_MOUSELAST && !wasHandled)
+          if (NativeMethods.WindowMessage.MouseFirst <= (NativeMethods.WindowMessage) p_message.Msg && (NativeMethods.WindowMessage) p_message.Msg <= NativeMethods.WindowMessage.MouseLast && !wasHandled)
           {
             wasHandled = dialog.IsModal;
             if (!wasHandled) wasHandled = onDlg;
@@ -307,7 +307,7 @@ namespace Main
             if (dialog == null) continue;
             if (dialog.Priority || dialog.IsMinimized) continue;
             wasHandled = DialogWndProcCaller(dialog, x, y, ref p_message, ref onDlg);
-            if ((NativeMethods.WindowMessage.WM_MOUSEFIRST <= (NativeMethods.WindowMessage) p_message.Msg && (NativeMethods.WindowMessage) p_message.Msg <= NativeMethods.WindowMessage.WM_MOUSELAST) && !wasHandled)
+            if ((NativeMethods.WindowMessage.MouseFirst <= (NativeMethods.WindowMessage) p_message.Msg && (NativeMethods.WindowMessage) p_message.Msg <= NativeMethods.WindowMessage.MouseLast) && !wasHandled)
             {
               wasHandled = dialog.IsModal;
             }
@@ -322,12 +322,12 @@ namespace Main
         // lock the Camera View if PreferencesDlg is visible
         if (!wasHandled && m_renderingView.IsVisiblePreferencesDlg)
         {
-          if (NativeMethods.WindowMessage.WM_MOUSEFIRST <= (NativeMethods.WindowMessage) p_message.Msg && (NativeMethods.WindowMessage) p_message.Msg <= NativeMethods.WindowMessage.WM_MOUSELAST) wasHandled = true;
+          if (NativeMethods.WindowMessage.MouseFirst <= (NativeMethods.WindowMessage) p_message.Msg && (NativeMethods.WindowMessage) p_message.Msg <= NativeMethods.WindowMessage.MouseLast) wasHandled = true;
           else switch ((NativeMethods.WindowMessage)p_message.Msg)
           {
-              case NativeMethods.WindowMessage.WM_KEYDOWN:
-              case NativeMethods.WindowMessage.WM_KEYUP:
-                case NativeMethods.WindowMessage.WM_CHAR:
+              case NativeMethods.WindowMessage.KeyDown:
+              case NativeMethods.WindowMessage.KeyUp:
+                case NativeMethods.WindowMessage.Character:
                   wasHandled = true;
                 break;
           }
@@ -335,7 +335,7 @@ namespace Main
       }
 
       // context menu
-      if ((p_message.Msg == (int)NativeMethods.WindowMessage.WM_RBUTTONUP) && (!wasHandled || canHaveContextMenu))
+      if ((p_message.Msg == (int)NativeMethods.WindowMessage.RightButtonUp) && (!wasHandled || canHaveContextMenu))
       {
          short x = NativeMethods.LoWord((uint)p_message.LParam);
          short y = NativeMethods.HiWord((uint)p_message.LParam);
@@ -352,7 +352,7 @@ namespace Main
       }
 
       // change the camera view parameters
-      if (!wasHandled && m_renderingView != null && p_message.Msg != (int)NativeMethods.WindowMessage.WM_ACTIVATE)
+      if (!wasHandled && m_renderingView != null && p_message.Msg != (int)NativeMethods.WindowMessage.Activate)
       {
         Camera cameraT = m_renderingView.ThreadUnsafeCamera;
         if (cameraT.IsUsedWindowMessage((NativeMethods.WindowMessage) p_message.Msg))
@@ -365,7 +365,7 @@ namespace Main
       }
 
       // ----- mouse -----------------
-      if (p_message.Msg == (int)NativeMethods.WindowMessage.WM_LBUTTONUP)
+      if (p_message.Msg == (int)NativeMethods.WindowMessage.LeftButtonUp)
       {
         // if context menu is visible than hide it
         if (m_contextMenu != null && m_contextMenu.IsVisible && !wasHandled) m_contextMenu.HideMenu();

@@ -1,0 +1,60 @@
+using System;
+using System.Windows.Forms;
+
+namespace Main
+{
+    /// <summary>
+    /// The program's window: the controller renders into its client area and gets its messages,
+    /// keys, size changes and closing.
+    /// </summary>
+    public class MainForm : Form
+    {
+        public MainForm()
+        {
+            Controller.g_controller = new Controller();
+            Controller.g_mainForm = this;
+            Controller.g_controller.InitBeforeMainFormInitialized();
+
+            this.Text = "SphereBrowser";
+            this.StartPosition = FormStartPosition.Manual;
+            this.KeyPreview = true;
+            // the scene is drawn over the whole client area: no background painting
+            this.SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.Opaque, true);
+
+            this.KeyDown += new KeyEventHandler(Controller.g_controller.MainFormKeyDown);
+            this.Resize += new EventHandler(MainForm_Resize);
+            this.FormClosing += new FormClosingEventHandler(MainForm_FormClosing);
+            this.FormClosed += new FormClosedEventHandler(MainForm_FormClosed);
+        }
+
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            Controller.g_controller.InitAfterMainFormInitialized(false);
+
+            if (Main.Properties.Settings.Default.IsAutoUpdate)
+                AutoUpdate.Start(true, Controller.g_controller.GetFirstWidgetName());
+        }
+
+        protected override void WndProc(ref Message m)
+        {
+            if (Controller.g_controller == null || !Controller.g_controller.WndProc(ref m))
+                base.WndProc(ref m);
+        }
+
+        void MainForm_Resize(object sender, EventArgs e)
+        {
+            Controller.g_controller.MainFormResized();
+        }
+
+        void MainForm_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            Controller.g_controller.ExitBeforeMainFormExit();
+        }
+
+        void MainForm_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            Controller.g_controller.ExitAfterMainFormExit();
+        }
+    }
+}
