@@ -436,7 +436,7 @@ namespace Main
 
 			try
 			{
-                String urladdress = "http://www.vendor.example/versions.dat";
+                String urladdress = Main.Properties.Settings.Default.VersionsUrl;
 
 				WebClient dlClient;
 				System.IO.Stream stream;

@@ -637,7 +637,7 @@ namespace Main
     private void InitUserInterface()
     {
       CreatePrefsDlg();
-      Advertisement advertisement = new Advertisement("http://www.banner-host.example/Advertisement");
+      Advertisement advertisement = new Advertisement(Main.Properties.Settings.Default.AdvertisementUrl);
       m_bannersHeight = Advertisement.g_advertisement.Director(m_renderingView);
           
       m_contextMenu = new ContextMenu(m_renderingView);

@@ -317,6 +317,29 @@ namespace SphereBrowser
 		
 		public override void Execute()
 		{
+			string login = XnaSphereBrowser.Properties.Settings.Default.DeliciousLogin;
+			string password = XnaSphereBrowser.Properties.Settings.Default.DeliciousPassword;
+			if( string.IsNullOrEmpty(login.Trim()) )
+				return;
+			string message;
+			HTMLUtils.UseAsynchronous = m_useAsynchronous;
+			HTMLUtils.DeliciousLinksUpdater(login, password, 10000, m_force, out message);
+			if( message.Length > 0 )
+				Trace.WriteLine(message);
+
+			System.Collections.Generic.List<DeliciousLink> links = new System.Collections.Generic.List<DeliciousLink>();
+			System.Collections.Generic.List<string> tags = new System.Collections.Generic.List<string>();
+			if( !HTMLUtils.DeliciousLinkLoader(login, links, tags) )
+				return;
+			string path = System.IO.Path.Combine( System.IO.Path.GetTempPath(), "delicious_"+login );
+			Directory.CreateDirectory(path);
+			HTMLUtils.SaveDeliciosLinks(path, links);
+
+			DeliciousEntity delEntity = m_entity as DeliciousEntity;
+			delEntity.Tags = tags;
+			delEntity.Links = links;
+			m_entity.EntityManager.TaskManagerPool.AddTask(new DeliciousRefreshTask( delEntity, new System.Collections.Generic.List<string>(), 
+				XnaSphereBrowser.Properties.Settings.Default.TagsLogicalAnd ));
 		}
 		private static bool m_useAsynchronous = false;
 		private bool m_force;

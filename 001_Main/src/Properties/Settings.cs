@@ -99,5 +99,23 @@ namespace Main.Properties {
                 this["GraphicsQuality"] = value;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://www.vendor.example/versions.dat")]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        public string VersionsUrl {
+            get {
+                return ((string)(this["VersionsUrl"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://www.banner-host.example/Advertisement")]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        public string AdvertisementUrl {
+            get {
+                return ((string)(this["AdvertisementUrl"]));
+            }
+        }
     }
 }

@@ -20,6 +20,9 @@ namespace XnaUtils
     {
         private static bool m_useAsynchronous = false;
         private static string m_asyncResultString;
+        // where the del.icio.us API v1 and its badge feed are: the program's .config may name other hosts
+        private static string m_deliciousApiUrl = System.Configuration.ConfigurationManager.AppSettings["DeliciousApiUrl"] ?? "https://api.del.icio.us/v1/";
+        private static string m_deliciousBadgeUrl = System.Configuration.ConfigurationManager.AppSettings["DeliciousBadgeUrl"] ?? "http://badges.del.icio.us/feeds/json/url/blogbadge?hash=";
 
         public static bool UseAsynchronous
         {
@@ -481,7 +484,7 @@ namespace XnaUtils
             IniFile iniFile = new IniFile(p_url);
             string actualURL = iniFile.IniReadValue("InternetShortcut", "URL");
 
-            string address = "https://api.del.icio.us/v1/posts/delete?";
+            string address = m_deliciousApiUrl + "posts/delete?";
 
             address += "&url=" + Uri.EscapeDataString(actualURL ?? "");
 
@@ -547,7 +550,7 @@ namespace XnaUtils
             IniFile iniFile = new IniFile(p_url);
             string actualURL = iniFile.IniReadValue("InternetShortcut", "URL");
 
-            string address = "https://api.del.icio.us/v1/posts/add?";
+            string address = m_deliciousApiUrl + "posts/add?";
 
             address += "&url=" + Uri.EscapeDataString(actualURL ?? "");
             if (p_description.Length < 1)
@@ -872,7 +875,7 @@ namespace XnaUtils
             {
                 if (!HTMLUtils.SaveAuthXml(
                              p_id, p_pw, updatePath,
-                             "https://api.del.icio.us/v1/posts/update",
+                             m_deliciousApiUrl + "posts/update",
                              p_timeout))
                 {
                     p_message = "Couldn't connect to del.icio.us";
@@ -881,7 +884,7 @@ namespace XnaUtils
             else
             {
                 if (HTMLUtils.SaveAuthXml(p_id, p_pw, outputPath,
-                        "https://api.del.icio.us/v1/posts/update",
+                        m_deliciousApiUrl + "posts/update",
                          p_timeout))
                 {
                     // check if update has occured
@@ -905,10 +908,10 @@ namespace XnaUtils
             if (updateNeeded)
             {
                 HTMLUtils.SaveAuthXml(p_id, p_pw, outputLinksPath,
-                                "https://api.del.icio.us/v1/posts/all?",
+                                m_deliciousApiUrl + "posts/all?",
                                 p_timeout);
                 HTMLUtils.SaveAuthXml(p_id, p_pw, outputTagsPath,
-                                "https://api.del.icio.us/v1/tags/get",
+                                m_deliciousApiUrl + "tags/get",
                                 p_timeout);
             }
         }
@@ -1026,7 +1029,7 @@ namespace XnaUtils
 
         public static bool PopularTagsForUrl(string p_url, List<string> p_tags, List<int> p_numbers)
         {
-            string header = "http://badges.del.icio.us/feeds/json/url/blogbadge?hash=";
+            string header = m_deliciousBadgeUrl;
             string hash = CalculateMD5Hash(p_url).ToLower();
             string jsonString = DownloadUrlAsString(header + hash);
 
