@@ -22,6 +22,7 @@ namespace StubServer
         HttpListener m_listener = new HttpListener();
         string m_folder;
         Delicious m_delicious;
+        public TextWriter Log; // where each request is reported, if anywhere
 
         public Server(int p_port, string p_folder, Dictionary<string, string> p_accounts)
         {
@@ -79,10 +80,10 @@ namespace StubServer
             }
             catch (Exception e)
             {
-                Console.Error.WriteLine(path + ": " + e.Message);
                 try { Reply(response, 500, "text/plain", e.Message); } catch (Exception) { }
             }
-            Console.WriteLine(request.HttpMethod + " " + request.Url.PathAndQuery + " " + response.StatusCode);
+            if (Log != null)
+                Log.WriteLine(request.HttpMethod + " " + request.Url.PathAndQuery + " " + response.StatusCode);
         }
 
         void ServeFile(HttpListenerRequest p_request, HttpListenerResponse p_response, string p_path)
@@ -137,6 +138,7 @@ namespace StubServer
                 }
 
             Server server = new Server(int.Parse(args[0]), folder, accounts);
+            server.Log = Console.Out;
             server.Start();
             Console.WriteLine("Serving http://127.0.0.1:" + args[0] + "/ from " + folder);
             Thread.Sleep(Timeout.Infinite);
