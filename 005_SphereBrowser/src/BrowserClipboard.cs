@@ -177,7 +177,7 @@ namespace SphereBrowser
                     if (e is IOException)
                     {
                         XnaUtils.Button dummyButton = null;
-                        XnaUtils.Button cancelButton = MessageBoxDialog.Show(destination, "Would you like to replace the existing file?", MessageBoxDialog.IconType.Warning, ref dummyButton);
+                        XnaUtils.Button cancelButton = MessageBoxDialog.Show(destination, "Would you like to replace the existing file?", MessageBoxDialog.IconType.Exclamation, out dummyButton);
                         cancelButton.Click += new EventHandler(delegate(object param0, EventArgs param1)
                         {
                             try
@@ -192,14 +192,14 @@ namespace SphereBrowser
                             }
                             catch (IOException ex)
                             {
-                                MessageBoxDialog.Show("File operation failed", "Failed to perform the specified operation:\n\n" + ex.Message, MessageBoxDialog.IconType.Error);
+                                MessageBoxDialog.Show("File operation failed", "Failed to perform the specified operation:\n\n" + ex.Message, MessageBoxDialog.IconType.Exclamation);
                                 bResult = false;
                             }
                         });
                     }
                     else
                     {
-                        MessageBoxDialog.Show("File operation failed", "Failed to perform the specified operation:\n\n" + e.Message, MessageBoxDialog.IconType.Error);
+                        MessageBoxDialog.Show("File operation failed", "Failed to perform the specified operation:\n\n" + e.Message, MessageBoxDialog.IconType.Exclamation);
                         bResult = false;
                     }
                 }

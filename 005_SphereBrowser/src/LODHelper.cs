@@ -6,12 +6,12 @@ namespace SphereBrowser
     {
         public static bool IsInVisible(LOD p_lod)
         {
-            return p_lod == LOD.Invisible  || p_lod == LOD.InvisiblyLarge;
+            return p_lod == LOD.InvisiblySmall  || p_lod == LOD.InvisiblyLarge;
         }
 
         public static bool IsVisible(LOD p_lod)
         {
-            return p_lod != LOD.Invisible && p_lod != LOD.InvisiblyLarge;
+            return p_lod != LOD.InvisiblySmall && p_lod != LOD.InvisiblyLarge;
         }
     }
 }

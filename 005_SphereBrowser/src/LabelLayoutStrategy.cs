@@ -273,8 +273,8 @@ namespace SphereBrowser
 
         private void UpdateSceneManager(Entity[] p_entities, bool[] labelOldVisibilities)
         {
-            XnaUtils.CameraData cameraData = Main.g_sphereBrowserWidget.GetFilledCameraData();
-            bool i_isRotatingInPlace = Main.g_sphereBrowserWidget.BRotateInPlaceStarted;
+            XnaUtils.CameraData cameraData = SphereBrowser.g_sphereBrowserWidget.GetFilledCameraData();
+            bool i_isRotatingInPlace = SphereBrowser.g_sphereBrowserWidget.BRotateInPlaceStarted;
 
             for (int id = 0; id < p_entities.Length; id++)
             {
@@ -292,12 +292,12 @@ namespace SphereBrowser
                     {
                         // calculate where the box is on screen
                         Vector3 i_entityPos;
-                        GeometryUtil.SpaceToScreen(i_parent.Pos, cameraData, Main.g_sphereBrowserWidget.Device, out i_entityPos);
+                        GeometryUtil.SpaceToScreen(i_parent.Pos, cameraData, SphereBrowser.g_sphereBrowserWidget.Device, out i_entityPos);
                         Vector3 i_labelPos;
-                        GeometryUtil.SpaceToScreen(i_entity.LabelPosition, cameraData, Main.g_sphereBrowserWidget.Device, out i_labelPos);
+                        GeometryUtil.SpaceToScreen(i_entity.LabelPosition, cameraData, SphereBrowser.g_sphereBrowserWidget.Device, out i_labelPos);
 
                         // calculate the size of the rectangle
-                        int i_boxSize = Main.g_sphereBrowserWidget.CalcEntitySize(i_parent, cameraData);
+                        int i_boxSize = SphereBrowser.g_sphereBrowserWidget.CalcEntitySize(i_parent, cameraData);
                         float i_limit = 0.4f * i_boxSize;   // the label is above the box 
 
                         // is the label far outside of the rectangle ?

@@ -239,9 +239,9 @@ namespace SphereBrowser
             }
 
             Vector3 eyePos;
-            using (XnaUtils.Main.Controller.g_renderingManager.GetView(0).ThreadUnsafeCamera.ReaderLock)
+            using (Main.Controller.g_renderingManager.GetView(0).ThreadUnsafeCamera.ReaderLock)
             {
-                eyePos = XnaUtils.Main.Controller.g_renderingManager.GetView(0).ThreadUnsafeCamera.EyeLocation;
+                eyePos = Main.Controller.g_renderingManager.GetView(0).ThreadUnsafeCamera.EyeLocation;
             }
 
             Vector3 axis;
@@ -307,9 +307,9 @@ namespace SphereBrowser
             DynamicSpiralLayout dynSpiLayout = dirEntity.LayoutStrategy as DynamicSpiralLayout;
 
             Vector3 eyePos;
-            using (XnaUtils.Main.Controller.g_renderingManager.GetView(0).ThreadUnsafeCamera.ReaderLock)
+            using (Main.Controller.g_renderingManager.GetView(0).ThreadUnsafeCamera.ReaderLock)
             {
-                eyePos = XnaUtils.Main.Controller.g_renderingManager.GetView(0).ThreadUnsafeCamera.EyeLocation;
+                eyePos = Main.Controller.g_renderingManager.GetView(0).ThreadUnsafeCamera.EyeLocation;
             }
             Vector3 axis;
             // The start shift and start rotation are set together to measure the angle as it was

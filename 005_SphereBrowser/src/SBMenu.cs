@@ -115,22 +115,22 @@ namespace SphereBrowser
 
             if (SphereBrowser.g_sphereBrowserWidget.TagListMyFiles.IsCursorOnMe())
             {
-                Main.Controller.g_controller.CreateSpecialContextMenu(p_x, p_y, TAGLIST_TYPES.MY_FILES);
+                Main.Controller.g_controller.CreateSpecialContextMenu(p_x, p_y, (int)ContextMenuType.CMT_ONMYFILETAGLIST);
                 return false;
             }
             if (SphereBrowser.g_sphereBrowserWidget.TagListMyDelicious.IsCursorOnMe())
             {
-                Main.Controller.g_controller.CreateSpecialContextMenu(p_x, p_y, TAGLIST_TYPES.MY_DELICIOUS);
+                Main.Controller.g_controller.CreateSpecialContextMenu(p_x, p_y, (int)ContextMenuType.CMT_ONMYDELICIOUSTAGLIST);
                 return false;
             }
             if (SphereBrowser.g_sphereBrowserWidget.TagListCommonDelicious.IsCursorOnMe())
             {
-                Main.Controller.g_controller.CreateSpecialContextMenu(p_x, p_y, TAGLIST_TYPES.COMMON_DELICIOUS);
+                Main.Controller.g_controller.CreateSpecialContextMenu(p_x, p_y, (int)ContextMenuType.CMT_ONCOMMONDELICIOUSTAGLIST);
                 return false;
             }
             if (SphereBrowser.g_sphereBrowserWidget.FileNameList.IsCursorOnMe())
             {
-                Main.Controller.g_controller.CreateSpecialContextMenu(p_x, p_y, TAGLIST_TYPES.FILE_NAME_LIST);
+                Main.Controller.g_controller.CreateSpecialContextMenu(p_x, p_y, (int)ContextMenuType.CMT_ONFILENAMELIST);
                 return false;
             }
 
@@ -313,12 +313,12 @@ namespace SphereBrowser
                     }
                     else
                     {
-                        Main.MessageBoxDialog.Show(p_folder, "Folder already exists!", Main.MessageBoxDialog.IconType.ERROR);
+                        Main.MessageBoxDialog.Show(p_folder, "Folder already exists!", Main.MessageBoxDialog.IconType.Exclamation);
                     }
                 }
                 catch
                 {
-                    Main.MessageBoxDialog.Show(p_folder, "Unsuccessful folder creation!", Main.MessageBoxDialog.IconType.ERROR);
+                    Main.MessageBoxDialog.Show(p_folder, "Unsuccessful folder creation!", Main.MessageBoxDialog.IconType.Exclamation);
                 }
             }
         }
@@ -500,7 +500,7 @@ namespace SphereBrowser
 
             XnaUtils.Button dialogWidget = Main.MessageBoxDialog.Show(
                 top,
-                bottom, Main.MessageBoxDialog.IconType.QUEST, ref button);
+                bottom, Main.MessageBoxDialog.IconType.Question, out button);
 
             dialogWidget.Click += delegate(object param0, EventArgs param1)
                 {

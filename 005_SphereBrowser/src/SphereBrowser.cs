@@ -80,10 +80,10 @@ namespace SphereBrowser
 			EntityTaskManager graphicsThreadUnsafeTaskManager = new EntityTaskManager(m_EntityFactory, 100, 20, threadUnsafeTaskManager, true);
 			EntityTaskManager entityThreadSafeTaskManager = new EntityTaskManager(m_EntityFactory, 100, 20, threadUnsafeTaskManager, true);
 
-			taskManagerPool.SetEntityTaskManager((int)TaskManagerPool.TaskMngrs.THREAD_UNSAFE, threadUnsafeTaskManager);
-			taskManagerPool.SetEntityTaskManager((int)TaskManagerPool.TaskMngrs.PARTIALLY_SAFE_MAIN, mainThreadUnsafeTaskManager);
-			taskManagerPool.SetEntityTaskManager((int)TaskManagerPool.TaskMngrs.PARTIALLY_SAFE_GRAPHICS, graphicsThreadUnsafeTaskManager);
-			taskManagerPool.SetEntityTaskManager((int)TaskManagerPool.TaskMngrs.SAFE_ENTITY, entityThreadSafeTaskManager);
+			taskManagerPool.SetEntityTaskManager((int)TaskSpeedCategory.Instant, threadUnsafeTaskManager);
+			taskManagerPool.SetEntityTaskManager((int)TaskSpeedCategory.Medium, mainThreadUnsafeTaskManager);
+			taskManagerPool.SetEntityTaskManager((int)TaskSpeedCategory.Slow, graphicsThreadUnsafeTaskManager);
+			taskManagerPool.SetEntityTaskManager((int)TaskSpeedCategory.SlowAndCanHang, entityThreadSafeTaskManager);
 
 			m_EntityManager = new EntityManager(taskManagerPool, m_sceneManager, m_EntityFactory, m_activeFolderContainer);
 

@@ -101,7 +101,7 @@ namespace SphereBrowser
 
                 m_tagsDlg.IsModal = false;
 				m_tagsDlg.Priority = false;
-                Button l_button = Main.MessageBoxDialog.Show("SphereBrowser", "Unsuccessful del.icio.us update", Main.MessageBoxDialog.IconType.IconError);
+                Button l_button = Main.MessageBoxDialog.Show("SphereBrowser", "Unsuccessful del.icio.us update", Main.MessageBoxDialog.IconType.Exclamation);
                 l_button.Click += delegate(object param0, EventArgs param1) { m_tagsDlg.IsModal = true;
 				m_tagsDlg.Priority = true;
 				};
