@@ -15,15 +15,7 @@ namespace SphereBrowser
             m_PhysMan = p_PhysMan;
             m_camera = p_camera;
             m_camdata = p_camdata;
-            Matrix virtualC2W = p_camera.ViewMatrix;
-            virtualC2W.M43 = virtualC2W.M42 = virtualC2W.M41 = 0.0f;
-
-            m_camdata.m_CameraViewNoShiftInverse = Matrix.Invert(virtualC2W);
-            m_camdata.m_CamWorld = p_camera.ViewMatrix;
-            m_camdata.m_EyePos = p_camera.EyeLocation;
-            m_camdata.m_TargetPos = p_camera.LookAtPoint;
-
-
+            Execute();
         }
 
         public override string Description
@@ -36,8 +28,16 @@ namespace SphereBrowser
             get { return TaskSpeedCategory.Instant; }
         }
 
+        // Copies the camera's current view into the force-field data the links read
         override public void Execute()
         {
+            Matrix virtualC2W = m_camera.ViewMatrix;
+            virtualC2W.M43 = virtualC2W.M42 = virtualC2W.M41 = 0.0f;
+
+            m_camdata.m_CameraViewNoShiftInverse = Matrix.Invert(virtualC2W);
+            m_camdata.m_CamWorld = m_camera.ViewMatrix;
+            m_camdata.m_EyePos = m_camera.EyeLocation;
+            m_camdata.m_TargetPos = m_camera.LookAtPoint;
         }
 
         override public float Priority(ref Microsoft.Xna.Framework.Vector3 p_pos)

@@ -101,7 +101,7 @@ namespace SphereBrowser
 
 			m_EntityManager.LoadMyFileTags();
 
-			CameraPosChangedTask cameraPosChangedTask = new CameraPosChangedTask(null, Main.Controller.g_PhysicsManager, m_renderingView.ThreadUnsafeCamera, m_EntityManager.CameraForceFieldData);
+			m_cameraPosChangedTask = new CameraPosChangedTask(null, Main.Controller.g_PhysicsManager, m_renderingView.ThreadUnsafeCamera, m_EntityManager.CameraForceFieldData);
 
 			m_myCompScale.Scale = 1000f;
 			ScaleLink tr = new ScaleLink(null, m_myCompScale);
@@ -1690,6 +1690,9 @@ namespace SphereBrowser
 
 		private void CallbackOnBeforeRenderScreen()
 		{
+			// the camera has just been moved (the host's FrameMove runs before this, under the camera lock)
+			m_cameraPosChangedTask.Execute();
+
 			if (Animations.IsActive())
 			{
 
@@ -2191,6 +2194,7 @@ namespace SphereBrowser
 		private string m_deliciousPassword;
 
 		private ScaleContainer m_myCompScale = new ScaleContainer();
+		private CameraPosChangedTask m_cameraPosChangedTask = null;
 
 		private Entity m_flattenedEntity = null;
 		private Entity[] m_flattenedEntities = null;
