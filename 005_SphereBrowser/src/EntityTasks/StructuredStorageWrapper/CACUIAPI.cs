@@ -82,7 +82,7 @@ namespace SphereBrowser.EntityTasks.StructuredStorageWrapper
         /// If this method succeeds, it returns S_OK. Otherwise, it returns an HRESULT error code. 
         /// Note that HRESULT values that represent read-write conflicts can be caused by STGM_DIRECT_SWMR (for example: STG_E_SHAREVIOLATION, STG_E_LOCKVIOLATION, STG_E_ACCESSDENIED, and HRESULT STG_E_INVALIDFLAG).
         /// </returns>
-        uint Create([In, MarshalAs(UnmanagedType.Struct)]ref System.Guid rfmtid, [In]IntPtr pclsid, [In]int grfFlags, [In]int grfMode, ref IPropertyStorage propertyStorage);
+        uint Create([In, MarshalAs(UnmanagedType.Struct)]ref System.Guid rfmtid, [In]IntPtr pclsid, [In]uint grfFlags, [In]uint grfMode, ref IPropertyStorage propertyStorage);
 
         /// <summary>
         /// 
@@ -128,7 +128,7 @@ namespace SphereBrowser.EntityTasks.StructuredStorageWrapper
         /// If this method succeeds, it returns S_OK. Otherwise, it returns an HRESULT error code. Note that HRESULT  values that represent read-write conflicts can be caused by STGM_SHARE_EXCLUSIVE or STGM_DIRECT_SWMR (for example: STG_E_SHAREVIOLATION, STG_E_LOCKVIOLATION, STG_E_ACCESSDENIED, and HRESULT STG_E_INVALIDFLAG).
         /// </returns>
         [PreserveSig]
-        int Open([In, MarshalAs(UnmanagedType.Struct)]ref System.Guid rfmtid, [In]int grfMode, out IPropertyStorage propertyStorage);
+        int Open([In, MarshalAs(UnmanagedType.Struct)]ref System.Guid rfmtid, [In]uint grfMode, out IPropertyStorage propertyStorage);
     }
 
 
@@ -248,7 +248,7 @@ namespace SphereBrowser.EntityTasks.StructuredStorageWrapper
     public struct PropSpec    
     {
         [FieldOffset(0)]
-        public int ulKind;      //ulKind value is one of the PRSPEC address Structure
+        public uint ulKind;      //ulKind value is one of the PRSPEC address Structure
         [FieldOffset(4)]
         public System.IntPtr Name_Or_ID; //name or ID of property
     }

@@ -71,7 +71,7 @@ namespace SphereBrowser.EntityTasks.StructuredStorageWrapper
                 Guid guid = new Guid("0000013A-0000-0000-C000-000000000046"); // IPropertySetStorage
                 // If the open fails, propSetStg stays null and the next call throws; the catch
                 // turns that into a true return with empty outputs.
-                uint h = ole32.StgOpenStorageEx(p_path, (uint)(STGM.STGM_READ | STGM.STGM_SHARE_DENY_WRITE | STGM.STGM_FAILIFTHERE), (uint)STGFMT.STGFMT_ANY, 0, IntPtr.Zero, IntPtr.Zero, ref guid, ref propSetStg);
+                uint h = ole32.StgOpenStorageEx(p_path, (uint)(STGM.STGM_READ | STGM.STGM_SHARE_DENY_WRITE | STGM.STGM_FAILIFTHERE), (uint)STGFMT.ANY, 0, IntPtr.Zero, IntPtr.Zero, ref guid, ref propSetStg);
 
                 Guid guidSummary = new Guid("F29F85E0-4FF9-1068-AB91-08002B27B3D9");
                 int hr = propSetStg.Open(ref guidSummary, (uint)(STGM.STGM_READ | STGM.STGM_SHARE_EXCLUSIVE), out propStg);
@@ -129,13 +129,13 @@ namespace SphereBrowser.EntityTasks.StructuredStorageWrapper
             try
             {
                 Guid guid = new Guid("0000013A-0000-0000-C000-000000000046"); // IPropertySetStorage
-                uint h = ole32.StgOpenStorageEx(p_path, (uint)(STGM.STGM_READ | STGM.STGM_SHARE_DENY_WRITE | STGM.STGM_FAILIFTHERE), (uint)STGFMT.STGFMT_ANY, 0, IntPtr.Zero, IntPtr.Zero, ref guid, ref propSetStg);
+                uint h = ole32.StgOpenStorageEx(p_path, (uint)(STGM.STGM_READ | STGM.STGM_SHARE_DENY_WRITE | STGM.STGM_FAILIFTHERE), (uint)STGFMT.ANY, 0, IntPtr.Zero, IntPtr.Zero, ref guid, ref propSetStg);
 
                 Guid guidSummary = new Guid("F29F85E0-4FF9-1068-AB91-08002B27B3D9");
                 // The storage is opened with read flags, while the property set is created with
                 // STGM_CREATE and read-write access, which replaces any existing set with the same
                 // id.
-                h = propSetStg.Create(ref guidSummary, IntPtr.Zero, (uint)PROPSETFLAG.PROPSETFLAG_DEFAULT, (uint)(STGM.STGM_CREATE | STGM.STGM_READWRITE | STGM.STGM_SHARE_EXCLUSIVE), ref propStg);
+                h = propSetStg.Create(ref guidSummary, IntPtr.Zero, (uint)PROPSETFLAG.DEFAULT, (uint)(STGM.STGM_CREATE | STGM.STGM_READWRITE | STGM.STGM_SHARE_EXCLUSIVE), ref propStg);
 
                 if (propStg != null)
                 {
@@ -151,7 +151,7 @@ namespace SphereBrowser.EntityTasks.StructuredStorageWrapper
                         // The last argument is the lowest id for properties named by string; both
                         // properties here are given by id.
                         int hr = propStg.WriteMultiple(1, ref propName, ref val, (uint)PID_FIRST.PID_FIRST_USABLE);
-                        h = propStg.Commit((uint)STGC.STGC_DEFAULT);
+                        h = propStg.Commit((uint)STGC.DEFAULT);
                     }
                     // write tags
                     propName.Name_Or_ID = new IntPtr((uint)(PID_SUMMARY_INFORMATION.PIDSI_KEYWORDS));
@@ -160,7 +160,7 @@ namespace SphereBrowser.EntityTasks.StructuredStorageWrapper
                     val.FromObject(p_tags);
                     {
                         int hr = propStg.WriteMultiple(1, ref propName, ref val, (uint)PID_FIRST.PID_FIRST_USABLE);
-                        h = propStg.Commit((uint)STGC.STGC_DEFAULT);
+                        h = propStg.Commit((uint)STGC.DEFAULT);
                     }
 
                 
