@@ -247,7 +247,7 @@ namespace SphereBrowser
                 foreach(string parent in m_cutParentFolders)
                 {
                     DirectoryInfo di = new DirectoryInfo(parent);
-                    if (di != null && di.Exists)
+                    if (di != null && di.Exists && di.GetFiles("*", SearchOption.AllDirectories).Length == 0)
                         di.Delete(true);
                 }
             }

@@ -80,7 +80,7 @@ namespace SphereBrowser
 
         void FSWrenamed(object sender, RenamedEventArgs e)
         {
-            string oldPath = Path.Combine(Path.GetDirectoryName(e.FullPath), e.OldName);
+            string oldPath = e.OldFullPath;
             m_EntityManager.FilePathChanged(oldPath, e.FullPath);
             NotifyBrowser(e.FullPath);
         }

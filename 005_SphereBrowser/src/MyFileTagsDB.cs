@@ -188,7 +188,7 @@ namespace SphereBrowser
             p_tags = p_tags.Replace(',', ' ');
             p_tags = p_tags.Replace(';', ' ');
 
-            List<string> taggyList = Base.StringDivider(p_tags, ' ');
+            List<string> taggyList = Base.StringDivider(p_tags, ' ') ?? new List<string>();
             taggyList.Sort();
 
             string news = "";

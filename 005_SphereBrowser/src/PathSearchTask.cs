@@ -139,7 +139,7 @@ namespace SphereBrowser
                 if (!m_searchStr.Contains("?") && !m_searchStr.Contains("*") && !finfo.Name.ToLower().Contains(m_searchStr))
                     continue;
 
-                String path = Path.Combine(p_path, finfo.Name);
+                String path = finfo.FullName;
                 if (m_list == null || m_list.Count == 0)
                 {
                     if (!ExtensionCache.IsUserFile(finfo.Name))
