@@ -109,7 +109,7 @@ namespace SphereBrowser
             m_listbox.HideScrollbar = true;
             m_listbox.SetScrollbarWidth(0);
             m_listbox.Transparent = true;
-            m_listbox.DrawTextStyle = XnaUtils.DrawTextStyle.Stretch;
+            m_listbox.DrawTextStyle = XnaUtils.DrawTextStyle.Shadow;
             m_listbox.BPushable = m_bPushable;
             m_listbox.CanHaveContextMenu = true;
 
@@ -155,7 +155,7 @@ namespace SphereBrowser
 
         public void SetToSemitransparent(bool p_set)
         {
-            m_listbox.DrawTextStyle = p_set ? XnaUtils.DrawTextStyle.StretchTransparent : XnaUtils.DrawTextStyle.Stretch;
+            m_listbox.DrawTextStyle = p_set ? XnaUtils.DrawTextStyle.SemiTransparentShadow : XnaUtils.DrawTextStyle.Shadow;
         }
 
         public bool SetHighlightedItem(string p_name)
