@@ -82,8 +82,8 @@ namespace SphereBrowser {
 			m_previewDlg.CanHaveContextMenu = true;
 
 			m_frameDlg.SwallowMouseEvent = true;
-			m_frameDlg.ScreenDepth = 5.0f;     // this is for the frame color - it MUST be on top because of .9 alpha
-			m_previewDlg.ScreenDepth = 4.0f;    // this is for the preview plane on the top with alphas
+			m_frameDlg.ScreenDepth = 5;     // this is for the frame color - it MUST be on top because of .9 alpha
+			m_previewDlg.ScreenDepth = 4;    // this is for the preview plane on the top with alphas
 			p_renderingView.AddDialog(m_frameDlg);
 			p_renderingView.AddDialog(m_previewDlg);
 			m_previewDlg.DebugName = "PreviewDialog";
