@@ -103,7 +103,7 @@ namespace XnaUtils
         /// <summary>
         /// Appends, in item order, each text's measured width plus 5 pixels of padding.
         /// </summary>
-        private void CalculateTextLenths( XnaUtils.XNAExtras.BitmapFont p_font )
+        private void CalculateTextLenths( XNAExtras.BitmapFont p_font )
         {
             for( int k = 0; k < itemList.Count; k++ )
             {
