@@ -38,11 +38,11 @@ namespace Main
 
             Microsoft.Xna.Framework.Color selColor =
                 new Microsoft.Xna.Framework.Color(0, 0, 255, 255);
-            Element elem1 = m_menuDlg.GetDefaultElement(ControlType.ListBoxSelection, 0);
+            Element elem1 = m_menuDlg.GetDefaultElement(ControlType.ListBox, 1);
             elem1.FontColor.Initialize(selColor, 
                 elem1.FontColor.States[(int)ControlState.MouseOver],
                 new Microsoft.Xna.Framework.Color(0,0,0,0));
-            m_menuDlg.SetDefaultElement(ControlType.ListBoxSelection, 0, elem1);
+            m_menuDlg.SetDefaultElement(ControlType.ListBox, 1, elem1);
 
             m_listbox = m_menuDlg.AddListBox(1, 0, 1, 150, 200);
             m_listbox.Selection += new EventHandler(listbox_Selection);
@@ -217,8 +217,8 @@ namespace Main
 		//--------------------------------------------
 		int GetLength(string p_text, out int p_height)
 		{
-			Element elem = m_menuDlg.GetDefaultElement(ControlType.ListBoxSelection, 0);
-			int fontIndex = elem.FontIndex;
+			Element elem = m_menuDlg.GetDefaultElement(ControlType.ListBox, 1);
+			uint fontIndex = elem.FontIndex;
 			XNAExtras.BitmapFont font = m_menuDlg.GetFont(fontIndex).Font;
 			p_height = font.LineHeight;
 			int length = font.MeasureString(p_text);

@@ -175,7 +175,7 @@ namespace Main
         string imagePath = Base.FindMediaFile(imageName);
         IconButton aib = m_messBoxDlg.AddIconButton(11, "", m_gap, m_gap, m_iconSize, m_iconSize);
         m_messBoxDlg.SetTexture(1, imagePath);
-        Element elem = m_messBoxDlg.GetDefaultElement(ControlType.ST_CONT_ICON_BUTTON, 0);
+        Element elem = m_messBoxDlg.GetDefaultElement(ControlType.IconButton, 0);
         elem.SetTexture(1, Rectangle.FromLTRB(0, 0, XnaUtils.IconButton.GetSpecialSize(m_iconSize),
                                                     XnaUtils.IconButton.GetSpecialSize(m_iconSize)));
         aib.SetElem(elem);
@@ -267,7 +267,7 @@ namespace Main
 
     int GetLength(string p_text, out int p_height)
     {
-      Element defaultElement = m_messBoxDlg.GetDefaultElement(ControlType.ST_CONT_BUTTON_TEXT, 0);
+      Element defaultElement = m_messBoxDlg.GetDefaultElement(ControlType.Button, 0);
       BitmapFont font = m_messBoxDlg.GetFont(defaultElement.FontIndex).Font;
       p_height = font.LineHeight;
       return font.MeasureString(p_text);

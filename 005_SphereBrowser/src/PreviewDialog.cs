@@ -82,8 +82,8 @@ namespace SphereBrowser {
 			m_previewDlg.CanHaveContextMenu = true;
 
 			m_frameDlg.SwallowMouseEvent = true;
-			m_frameDlg.ScreenDepth = 5.0f;     // this is for the frame color - it MUST be on top because of .9 alpha
-			m_previewDlg.ScreenDepth = 4.0f;    // this is for the preview plane on the top with alphas
+			m_frameDlg.ScreenDepth = 5;     // this is for the frame color - it MUST be on top because of .9 alpha
+			m_previewDlg.ScreenDepth = 4;    // this is for the preview plane on the top with alphas
 			p_renderingView.AddDialog(m_frameDlg);
 			p_renderingView.AddDialog(m_previewDlg);
 			m_previewDlg.DebugName = "PreviewDialog";
@@ -103,9 +103,9 @@ namespace SphereBrowser {
 			Color col1, col2;
 			int commonY = m_iconHeight+10;
 			int commonY3 = commonY + 31;
-			Element elem3 = m_previewDlg.GetDefaultElement(ControlType.STATIC, (uint)1);
-			elem3.TextureColor.States[(int)ControlState.NORMAL] = new Color(135,135,135, 222);
-			m_previewDlg.SetDefaultElement(ControlType.STATIC, (uint)0, elem3);
+			Element elem3 = m_previewDlg.GetDefaultElement(ControlType.StaticText, (uint)1);
+			elem3.TextureColor.States[(int)ControlState.Normal] = new Color(135,135,135, 222);
+			m_previewDlg.SetDefaultElement(ControlType.StaticText, (uint)0, elem3);
 			string buttonDescr = m_useTagsDialog ? "Edit tags" : "Common " + specialCharDescription;
 			m_listButton = m_previewDlg.AddButton(26, buttonDescr, votiveWidth-surCharHeight-1*2, commonY+32, surCharHeight, 20);
 			m_listButton.IsVisible = false;
@@ -117,12 +117,12 @@ namespace SphereBrowser {
 				m_tagsListboxWidth, m_tagsListboxHeight);
 			m_tagsListbox.IsVisible = false;
 			m_tagsListbox.HideScrollbar = false;
-			m_tagsListbox.Style = ListBoxStyle.SINGLE_SELECTION;
+			m_tagsListbox.Style = ListBoxStyle.SingleSelection;
 			m_tagsListbox.IsEnabled  = true;
 			m_tagsListbox.Selection += new EventHandler(TagsListboxSelection);
 			col1 = new Color(204, 204, 255, 230);
 			col2 = new Color(204, 204, 204, 255);
-			elem2 = m_previewDlg.GetDefaultElement(ControlType.BUTTON, (uint)0);
+			elem2 = m_previewDlg.GetDefaultElement(ControlType.Button, (uint)0);
 			elem2.FontIndex = 0;
 			elem2.stringFormat = DrawStringFormat.AlignCenterTop;
 			elem2.FontColor.Initialize(col1);
@@ -251,7 +251,7 @@ namespace SphereBrowser {
 		void CreateIcon() {
 			string resPath = @"Thumb_default.dds";
 			m_previewDlg.SetTexture(1, resPath);
-			Element elem = m_previewDlg.GetDefaultElement(ControlType.ICONBUTTON, (uint)0);
+			Element elem = m_previewDlg.GetDefaultElement(ControlType.IconButton, (uint)0);
 			elem.SetTexture(1,new Rectangle(0,0,256,256));
 			elem.TextureColor.States[0] = new Color(255,255,255,255);
 			m_myIcon = m_previewDlg.AddIconButton(1, "", 0, 0, 128, 128);
@@ -283,7 +283,7 @@ namespace SphereBrowser {
 			if(path_ok) {	
 				Image img = Image.FromFile(p_path);
 				m_previewDlg.SetTexture(1, p_path);
-				Element elem = m_previewDlg.GetDefaultElement(ControlType.ICONBUTTON, (uint)0);
+				Element elem = m_previewDlg.GetDefaultElement(ControlType.IconButton, (uint)0);
 				elem.SetTexture(1,new Rectangle(0,0,IconButton.GetSpecialSize(img.Width),IconButton.GetSpecialSize(img.Height)));
 				m_myIcon.SetElem(elem);
 				m_iconCurrentHeight = Math.Min(img.Height*m_iconWidth/img.Width, m_iconCurrentHeight);

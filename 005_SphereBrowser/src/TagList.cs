@@ -109,7 +109,7 @@ namespace SphereBrowser
             m_listbox.HideScrollbar = true;
             m_listbox.SetScrollbarWidth(0);
             m_listbox.Transparent = true;
-            m_listbox.DrawTextStyle = XnaUtils.DrawTextStyle.Stretch;
+            m_listbox.DrawTextStyle = XnaUtils.DrawTextStyle.Shadow;
             m_listbox.BPushable = m_bPushable;
             m_listbox.CanHaveContextMenu = true;
 
@@ -126,14 +126,14 @@ namespace SphereBrowser
             m_downButton.Offset = 1;
             m_downButton.Click += new EventHandler(OnDownIconClick);
 
-            XnaUtils.Element element = m_tagListDialog.GetDefaultElement(XnaUtils.ControlType.Static, 0);
+            XnaUtils.Element element = m_tagListDialog.GetDefaultElement(XnaUtils.ControlType.IconButton, 0);
             m_tagListDialog.SetTexture(5, "listtitle.png");
             element.SetTexture(5, Rectangle.FromLTRB(0, 0, 128, 32));
-            element.TextureColor.States[(int)XnaUtils.Control.ControlState.Disabled] = new Color(255, 255, 255, 192);
-            element.FontColor.States[(int)XnaUtils.Control.ControlState.Disabled] = Color.Yellow;
+            element.TextureColor.States[(int)XnaUtils.ControlState.Disabled] = new Color(255, 255, 255, 192);
+            element.FontColor.States[(int)XnaUtils.ControlState.Disabled] = Color.Yellow;
             if (m_bigFont)
                 element.SetFont(2, Color.Yellow, XnaUtils.DrawStringFormat.Center);
-            m_tagListDialog.SetDefaultElement(XnaUtils.ControlType.Static, 0, element);
+            m_tagListDialog.SetDefaultElement(XnaUtils.ControlType.IconButton, 0, element);
             m_titleIcon = m_tagListDialog.AddIconButton(3, p_title, m_buttonLeft + m_buttonWidth, 1, m_titleWidth, m_buttonHeight);
             m_titleIcon.IsVisible = p_title.Length > 0;
             m_titleIcon.IsEnabled = false;
@@ -155,7 +155,7 @@ namespace SphereBrowser
 
         public void SetToSemitransparent(bool p_set)
         {
-            m_listbox.DrawTextStyle = p_set ? XnaUtils.DrawTextStyle.StretchTransparent : XnaUtils.DrawTextStyle.Stretch;
+            m_listbox.DrawTextStyle = p_set ? XnaUtils.DrawTextStyle.SemiTransparentShadow : XnaUtils.DrawTextStyle.Shadow;
         }
 
         public bool SetHighlightedItem(string p_name)
@@ -416,8 +416,8 @@ namespace SphereBrowser
             Vector3 p1 = new Vector3(pk, 0, -pd);
             Vector3 p2 = new Vector3(-pk, 0, -pd);
 
-            XnaUtils.GeometryUtil.SpaceToScreen(p1, camData, m_sphereBrowser.Device, ref center);
-            XnaUtils.GeometryUtil.SpaceToScreen(p2, camData, m_sphereBrowser.Device, ref circleB);
+            XnaUtils.GeometryUtil.SpaceToScreen(p1, camData, m_sphereBrowser.Device, out center);
+            XnaUtils.GeometryUtil.SpaceToScreen(p2, camData, m_sphereBrowser.Device, out circleB);
             p_center = new Point(Average(center.X, circleB.X), Average(center.Y, circleB.Y));
             Vector3 r = circleB - center;
             r.Z = 0;

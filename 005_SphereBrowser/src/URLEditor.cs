@@ -209,9 +209,9 @@ namespace SphereBrowser
             }
 
             // changing the stringformat
-            Element dialogElement = m_pathDialog.GetDefaultElement(ControlType.Static, (uint)0);
+            Element dialogElement = m_pathDialog.GetDefaultElement(ControlType.StaticText, (uint)0);
             dialogElement.stringFormat = DrawStringFormat.LeftJustified;
-            m_pathDialog.SetDefaultElement(ControlType.Static, (uint)0, dialogElement);
+            m_pathDialog.SetDefaultElement(ControlType.StaticText, (uint)0, dialogElement);
             if (m_orbitFolderSliderTextTitle == null)
             {
                 m_orbitFolderSliderTextTitle = m_pathDialog.AddStatic((int)MyControls.Static_Text, "Folder Offset:", 180, 300, 108, 25);
@@ -230,9 +230,9 @@ namespace SphereBrowser
             }
 
             // changing the stringformat
-            dialogElement = m_pathDialog.GetDefaultElement(ControlType.Static, (uint)0);
+            dialogElement = m_pathDialog.GetDefaultElement(ControlType.StaticText, (uint)0);
             dialogElement.stringFormat = DrawStringFormat.Centered;
-            m_pathDialog.SetDefaultElement(ControlType.Static, (uint)0, dialogElement);
+            m_pathDialog.SetDefaultElement(ControlType.StaticText, (uint)0, dialogElement);
             if (m_orbitFolderSliderTextValue == null)
             {
                 m_orbitFolderSliderTextValue = m_pathDialog.AddStatic((int)MyControls.Static_Text + 4, "50", 300, 285, 200, 25);
