@@ -306,7 +306,7 @@ namespace XnaUtils
                 default:
                     return false;
             }
-            if (!NativeMethods.IsKeyDown(Keys.ShiftKey))
+            if ((System.Windows.Forms.Control.ModifierKeys & Keys.Shift) == 0)
                 m_selectStart = m_caret;
             ResetCaretBlink();
             return true;
@@ -388,7 +388,7 @@ namespace XnaUtils
             if (hasFocus)
             {
                 if (m_blinkTime < 0)
-                    m_blinkTime = NativeMethods.GetCaretBlinkTime();
+                    m_blinkTime = SystemInformation.CaretBlinkTime;
                 if (Environment.TickCount - m_lastBlink >= m_blinkTime)
                 {
                     m_caretOn = !m_caretOn;
