@@ -23,7 +23,7 @@ namespace XnaUtils
 {
     public class Dialog
     {
-        public static Color WhiteColorValue = Color.White;
+        public static readonly Color WhiteColorValue = Color.White;
         static Control controlFocus = null;
 
         DialogFrameWork m_framework;
