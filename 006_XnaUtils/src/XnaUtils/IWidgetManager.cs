@@ -1,8 +1,8 @@
+/*
+ * What the host hands to a widget's Init: the widget manager that loaded it.
+ */
 namespace XnaUtils
 {
-    /// <summary>
-    /// The host that loads the widgets, handed to each one at Init.
-    /// </summary>
     public interface IWidgetManager
     {
     }
