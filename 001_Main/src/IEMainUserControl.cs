@@ -41,8 +41,11 @@ namespace Main
 
         protected override void WndProc(ref Message m)
         {
-            if (Controller.g_controller == null || !Controller.g_controller.WndProc(ref m))
-                base.WndProc(ref m);
+            // The controller's "handled" keeps a message from its later handlers only: the form
+            // still gets every message, so its key events come while the preferences are open.
+            if (Controller.g_controller != null)
+                Controller.g_controller.WndProc(ref m);
+            base.WndProc(ref m);
         }
 
         void IEMainUserControl_Resize(object sender, EventArgs e)
