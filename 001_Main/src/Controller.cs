@@ -13,8 +13,6 @@ using Point = System.Drawing.Point;
 using Rectangle = System.Drawing.Rectangle;
 
 using XnaUtils;
-using XnaRM = XnaRenderingManager;
-using XnaSM = XnaSceneManager;
 using PhysicsManagement;
 using Main;
 

@@ -15,6 +15,18 @@ namespace PhysicsManagement
         Rotation,
         DontInvoke,
         Reset,
-	NoHyperBolic
+	NoHyperBolic,
+        Full,
+        FULLSIZE,
+        NoTransformation,
+        QuickReturnWithoutProcessing,
+        SRT,
+        SRTCmp,
+        Scale,
+        Translation,
+        PickingOnly,
+        TR_STABILIZE_ORIENTATION,
+        TR_STANDARD,
+        TR_INCLUDE_WARP_SURFACE
     } // TransformationRequestType
 } // PhysicsManagement

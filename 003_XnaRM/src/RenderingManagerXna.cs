@@ -6,6 +6,7 @@ using System.Threading;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using System.Windows.Forms;
+using Control = System.Windows.Forms.Control;
 using Device = Microsoft.Xna.Framework.Graphics.GraphicsDevice;
 
 using GraphicsAdapter = Microsoft.Xna.Framework.Graphics.GraphicsAdapter;

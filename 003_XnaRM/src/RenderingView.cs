@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using Control = System.Windows.Forms.Control;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Windows.Forms;
+using Control = System.Windows.Forms.Control;
 using System.Timers;
 using System.Threading;
 using System.Drawing;

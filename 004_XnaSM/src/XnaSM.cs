@@ -84,14 +84,14 @@ namespace XnaSM
 			int nPasses = m_effect.CurrentTechnique.Passes.Count;
 
 			WWEffectParam[] paraArray = null;
-			Base.m_wwLock.RwLock.AcquireReaderLock(-1);
+			base.m_wwLock.RwLock.AcquireReaderLock(-1);
 			try
 			{
 				paraArray = m_effectParams.ToArray();
 			}
 			finally
 			{
-				Base.m_wwLock.RwLock.ReleaseReaderLock();
+				base.m_wwLock.RwLock.ReleaseReaderLock();
 			}
 
 			foreach (WWEffectParam param in paraArray)
@@ -107,7 +107,7 @@ namespace XnaSM
 
 		internal void AddMesh(EffectMesh p_effectMesh)
 		{
-			Base.m_wwLock.RwLock.AcquireWriterLock(-1);
+			base.m_wwLock.RwLock.AcquireWriterLock(-1);
 			try
 			{
 				if (!m_effectParams.Contains(p_effectMesh.EffectParam))
@@ -117,14 +117,14 @@ namespace XnaSM
 			}
 			finally
 			{
-				Base.m_wwLock.RwLock.ReleaseWriterLock();
+				base.m_wwLock.RwLock.ReleaseWriterLock();
 			}
 		}
 
 		internal bool RemoveMesh(EffectMesh p_effectMesh)
 		{
 			WWEffectParam findParam = null;
-			Base.m_wwLock.RwLock.AcquireWriterLock(-1);
+			base.m_wwLock.RwLock.AcquireWriterLock(-1);
 			try
 			{
 				foreach (WWEffectParam param in m_effectParams)
@@ -145,7 +145,7 @@ namespace XnaSM
 			}
 			finally
 			{
-				Base.m_wwLock.RwLock.ReleaseWriterLock();
+				base.m_wwLock.RwLock.ReleaseWriterLock();
 			}
 
 			return (findParam != null);
@@ -155,7 +155,7 @@ namespace XnaSM
 		{
 			EffectMesh newEffectMesh = null;
 
-			Base.m_wwLock.RwLock.AcquireWriterLock(-1);
+			base.m_wwLock.RwLock.AcquireWriterLock(-1);
 			try
 			{
 				WWEffectParam findParam = null;
@@ -183,7 +183,7 @@ namespace XnaSM
 			finally
 			{
 				System.Threading.Thread.MemoryBarrier();
-				Base.m_wwLock.RwLock.ReleaseWriterLock();
+				base.m_wwLock.RwLock.ReleaseWriterLock();
 			}
 
 			return newEffectMesh;
@@ -192,7 +192,7 @@ namespace XnaSM
 
 		internal void MultiplyWorldMatricesTS(Matrix p_matrix)
 		{
-			Base.m_wwLock.RwLock.AcquireWriterLock(-1);
+			base.m_wwLock.RwLock.AcquireWriterLock(-1);
 			try
 			{
 				foreach (WWEffectParam param in m_effectParams)
@@ -203,20 +203,20 @@ namespace XnaSM
 			finally
 			{
 				System.Threading.Thread.MemoryBarrier();
-				Base.m_wwLock.RwLock.ReleaseWriterLock();
+				base.m_wwLock.RwLock.ReleaseWriterLock();
 			}
 		}
 
 		internal bool SetWorldMatrix(EffectMesh p_effectMesh, Matrix p_matrix)
 		{
-			Base.m_wwLock.RwLock.AcquireWriterLock(-1);
+			base.m_wwLock.RwLock.AcquireWriterLock(-1);
 			try
 			{
 				return p_effectMesh.EffectParam.UnionMesh.SetWorldMatrix(p_effectMesh, p_matrix);
 			}
 			finally
 			{
-				Base.m_wwLock.RwLock.ReleaseWriterLock();
+				base.m_wwLock.RwLock.ReleaseWriterLock();
 			}
 		}
 
@@ -274,7 +274,7 @@ namespace XnaSM
 
 		public NormalMapEffectParam GetEffectParam(Color p_diffuseColor, float p_opacity)
 		{
-			Base.m_wwLock.RwLock.AcquireReaderLock(-1);
+			base.m_wwLock.RwLock.AcquireReaderLock(-1);
 			try
 			{
 				for (int i = 0; i < m_effectParams.Count; ++i)
@@ -286,7 +286,7 @@ namespace XnaSM
 			}
 			finally
 			{
-				Base.m_wwLock.RwLock.ReleaseReaderLock();
+				base.m_wwLock.RwLock.ReleaseReaderLock();
 			}
 
 			NormalMapEffectParam newParam = new NormalMapEffectParam(m_sceneManager, this, p_diffuseColor, p_opacity);
@@ -406,7 +406,7 @@ namespace XnaSM
 
 		public SpecularEffectParam GetEffectParam(string p_diffuseMapFullPath, Color p_diffuseColor, float p_opacity)
 		{
-			Base.m_wwLock.RwLock.AcquireReaderLock(-1);
+			base.m_wwLock.RwLock.AcquireReaderLock(-1);
 			try
 			{
 				for (int i = 0; i < m_effectParams.Count; ++i)
@@ -418,7 +418,7 @@ namespace XnaSM
 			}
 			finally
 			{
-				Base.m_wwLock.RwLock.ReleaseReaderLock();
+				base.m_wwLock.RwLock.ReleaseReaderLock();
 			}
 
 			SpecularEffectParam newParam = new SpecularEffectParam(m_sceneManager, this, p_diffuseMapFullPath, p_diffuseColor, p_opacity);

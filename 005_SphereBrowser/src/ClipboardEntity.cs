@@ -3,7 +3,6 @@ using System.Drawing;
 using PhysicsManagement;
 using Microsoft.Xna.Framework;
 using XnaUtils;
-using XnaSM = XnaSceneManager;
 using Color = Microsoft.Xna.Framework.Color;
 using Rectangle = System.Drawing.Rectangle;
 

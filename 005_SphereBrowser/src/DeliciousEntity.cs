@@ -1,7 +1,6 @@
 using System;
 using Microsoft.Xna.Framework;
 using XnaUtils;
-using XnaSM = XnaSceneManager;
 using System.Windows.Forms;
 using System.Collections.Generic;
 

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Microsoft.Xna.Framework;
 using XnaUtils;
-using XnaSM = XnaSceneManager;
 using PhysicsManagement;
 
 namespace SphereBrowser

@@ -4,7 +4,6 @@ using System.IO;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
-using XnaSM = SimpleSceneManagement;
 
 using System.Threading;
 using PhysicsManagement;

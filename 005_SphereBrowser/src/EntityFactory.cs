@@ -1,7 +1,7 @@
 namespace SphereBrowser
 {
-   using XnaRM=XnaRenderingManager;
-   using XnaSM=XnaSceneManager;
+   using XnaRM=XnaRM;
+   using XnaSM=XnaSM;
    using XnaUtils;
    using Microsoft.Xna.Framework;
    using Microsoft.Xna.Framework.Graphics;

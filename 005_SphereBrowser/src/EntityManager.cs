@@ -5,8 +5,8 @@ using System.Threading;
 
 namespace SphereBrowser
 {
-   using XnaSM=XnaSceneManager;
-   using XnaRM=XnaRenderingManager;
+   using XnaSM=XnaSM;
+   using XnaRM=XnaRM;
    using XnaUtils;
    using PhysicsManagement;
    using Microsoft.Xna.Framework;

@@ -12,7 +12,6 @@ using System.IO;
 using System.Threading;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
-using XnaSM = XnaSceneManagement;
 using XnaUtils;
 
 namespace SphereBrowser

@@ -14,7 +14,6 @@ using PhysicsManagement;
 using System.Windows.Forms;
 using XNAExtras;
 
-using XnaSM = XNASceneManager;
 
 
 namespace SphereBrowser
@@ -138,18 +137,18 @@ namespace SphereBrowser
 
                                 i_entity.LabelPosition = i_entity.Pos - i_entity.EstimatedSize * 1.5f * i_left;
 
-                                m_sceneManager.SetLabelAlignment(i_entity.URL, XnaSM.Label3DAlignment.Right);
+                                m_sceneManager.SetLabelAlignment(i_entity.URL, XnaSM.Label3DAlignment.LeftXBottomY);
                             }
                             else if (b_isInStack)
                             {
                                 Vector3 i_direction = Vector3.Normalize(new Vector3(0f, -1f, 0f) + new Vector3(1f, 0f, 0f));
                                 i_entity.LabelPosition = i_entity.Pos + i_entity.EstimatedSize * i_direction;
-                                m_sceneManager.SetLabelAlignment(i_entity.URL, XnaSM.Label3DAlignment.Center);
+                                m_sceneManager.SetLabelAlignment(i_entity.URL, XnaSM.Label3DAlignment.CenteredXY);
                             }
                             else
                             {
                                 i_entity.LabelPosition = i_entity.Pos;
-                                m_sceneManager.SetLabelAlignment(i_entity.URL, XnaSM.Label3DAlignment.Right);
+                                m_sceneManager.SetLabelAlignment(i_entity.URL, XnaSM.Label3DAlignment.LeftXBottomY);
                             }
                         }
 
@@ -315,7 +314,7 @@ namespace SphereBrowser
                     // if the label is visible, but it was not previously visible
                     if (labelOldVisibilities[id] == false && i_entity.IsLabelVisible == true)
                     {
-                        XnaSM.Label3DAlignment i_alignment = (i_entity is DirEntity) ? XnaSM.Label3DAlignment.Center : XnaSM.Label3DAlignment.Right;
+                        XnaSM.Label3DAlignment i_alignment = (i_entity is DirEntity) ? XnaSM.Label3DAlignment.CenteredXY : XnaSM.Label3DAlignment.LeftXBottomY;
                         m_sceneManager.AddLabel(i_entity.URL, i_entity.LabelText, i_entity.LabelPosition, i_entity.LabelFont, i_entity.LabelColor, i_alignment);
                     }
                     else

@@ -9,7 +9,6 @@
 
 using System.IO;
 using Microsoft.Xna.Framework;
-using XnaSM = XnaSceneManagement;
 using PhysicsManagement;
 
 namespace SphereBrowser

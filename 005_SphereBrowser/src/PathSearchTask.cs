@@ -6,7 +6,7 @@ using Microsoft.Xna.Framework;
 using XnaUtils;
 using Main;
 using PhysicsManagement;
-using RenderingManagement;
+using XnaRM;
 using System.Windows.Forms;
 
 namespace SphereBrowser

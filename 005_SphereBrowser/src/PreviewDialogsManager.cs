@@ -6,12 +6,11 @@ using System.Windows.Forms;
 using System.Xml.Serialization;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
-using  XnaPhysics;
+using  PhysicsManagement;
 using Microsoft.Xna.Framework.GamerServices;
 using XnaUtils;
 using Main;
 using Controller;
-using XnaRM = XnaRenderingManager;
 
 namespace SphereBrowser {
 	class PreviewDialogsManager : IPreviewDlg {

@@ -5,7 +5,7 @@ using System.Threading;
 using XnaUtils;
 using System.Diagnostics;
 using SphereBrowser.Widgets;
-using XnaPhysicsManager;
+using PhysicsManagement;
 
 namespace SphereBrowser
 {

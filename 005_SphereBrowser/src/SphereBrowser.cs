@@ -9,8 +9,6 @@ using SysDraw = System.Drawing;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using XnaUtils;
-using XnaRM = XnaRenderingManager;
-using XnaSM = XnaSceneManager;
 using PhysicsManagement;
 
 namespace SphereBrowser
@@ -2073,28 +2071,28 @@ namespace SphereBrowser
 
 		internal void MagnificationPowerChanged(int value)
 		{
-			TransformationLink.PreviewPlacementOffset = (float)value;
+			TransformationLink.PreviewPlacementOffset = value;
 			EntityTask moveTask = new RecursiveTransformationUpdateTask(g_sphereBrowserWidget.MyComputerEntity, true);
 			m_EntityManager.TaskManagerPool.AddTask(moveTask, true);
 		}
 
 		internal void EntitySizeChanged(int value)
 		{
-			TransformationLink.PreviewPlacementSize = (float)value;
+			TransformationLink.PreviewPlacementSize = value;
 			EntityTask moveTask = new RecursiveTransformationUpdateTask(g_sphereBrowserWidget.MyComputerEntity, true);
 			m_EntityManager.TaskManagerPool.AddTask(moveTask, true);
 		}
 
 		internal void OrbitFolderOffsetChanged(int value)
 		{
-			TransformationLink.OrbitDirOffset = (float)value;
+			TransformationLink.OrbitDirOffset = value;
 			EntityTask moveTask = new RecursiveTransformationUpdateTask(g_sphereBrowserWidget.MyComputerEntity, true);
 			m_EntityManager.TaskManagerPool.AddTask(moveTask, true);
 		}
 
 		internal void OrbitFileOffsetChanged(int value)
 		{
-			TransformationLink.OrbitFileOffset = (float)value;
+			TransformationLink.OrbitFileOffset = value;
 			EntityTask moveTask = new RecursiveTransformationUpdateTask(g_sphereBrowserWidget.MyComputerEntity, true);
 			m_EntityManager.TaskManagerPool.AddTask(moveTask, true);
 		}

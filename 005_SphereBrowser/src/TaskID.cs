@@ -1,6 +1,6 @@
 namespace SphereBrowser
 {
-   using XM=XnaSceneManager;
+   using XM=XnaSM;
    using Microsoft.Xna.Framework;
    using Microsoft.Xna.Framework.Graphics;
 
