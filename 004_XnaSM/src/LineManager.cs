@@ -16,6 +16,7 @@ namespace XnaSM {
 		private GraphicsDevice  m_device;
 		private BasicEffect     m_effect;
 		private VertexBuffer    m_vertexBuffer;
+		private IndexBuffer     m_indexBuffer;
 
 		/// <summary>
 		/// The content manager is not needed: the strip is built here and drawn with a BasicEffect.
@@ -24,14 +25,16 @@ namespace XnaSM {
 			m_device = p_device;
 			m_effect = new BasicEffect(p_device);
 
-			VertexPositionColor[] t_vertices = new VertexPositionColor[] {
-				new VertexPositionColor(new Vector3(0f, -1f, 0f), Color.White),
-				new VertexPositionColor(new Vector3(0f,  1f, 0f), Color.White),
-				new VertexPositionColor(new Vector3(1f, -1f, 0f), Color.White),
-				new VertexPositionColor(new Vector3(1f,  1f, 0f), Color.White)
+			Vector3[] t_vertices = new Vector3[] {
+				new Vector3(0f, -1f, 0f), new Vector3(0f, 1f, 0f), new Vector3(1f, -1f, 0f), new Vector3(1f, 1f, 0f)
 			};
-			m_vertexBuffer = new VertexBuffer(p_device, typeof(VertexPositionColor), t_vertices.Length, BufferUsage.WriteOnly);
+			VertexDeclaration t_declaration = new VertexDeclaration(new VertexElement(0, VertexElementFormat.Vector3, VertexElementUsage.Position, 0));
+			m_vertexBuffer = new VertexBuffer(p_device, t_declaration, t_vertices.Length, BufferUsage.WriteOnly);
 			m_vertexBuffer.SetData(t_vertices);
+
+			short[] t_indices = new short[] { 0, 1, 2, 2, 1, 3 };
+			m_indexBuffer = new IndexBuffer(p_device, IndexElementSize.SixteenBits, t_indices.Length, BufferUsage.WriteOnly);
+			m_indexBuffer.SetData(t_indices);
 		}
 
 		/// <summary>
@@ -45,6 +48,7 @@ namespace XnaSM {
 			m_effect.View       = p_cameraData.ViewMx;
 			m_effect.Projection = p_cameraData.ProjectionMx;
 			m_device.SetVertexBuffer(m_vertexBuffer);
+			m_device.Indices    = m_indexBuffer;
 
 			foreach (Line3D t_line in p_lines) {
 				// A line with an end point not in front of the eye's z has no place on the plane.
@@ -57,9 +61,9 @@ namespace XnaSM {
 				m_effect.World        = Matrix.CreateScale(t_line.Rho, t_radius, 1f) * t_line.WorldMatrix();
 				m_effect.DiffuseColor = t_color.ToVector3();
 				m_effect.Alpha        = t_color.A / 255f;
-				foreach (EffectPass t_pass in m_effect.CurrentTechnique.Passes) {
-					t_pass.Apply();
-					m_device.DrawPrimitives(PrimitiveType.TriangleStrip, 0, 2);
+				for (int t_pass = 0; t_pass < m_effect.CurrentTechnique.Passes.Count; t_pass++) {
+					m_effect.CurrentTechnique.Passes[t_pass].Apply();
+					m_device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, 4, 0, 2);
 				}
 			}
 		}

@@ -331,7 +331,7 @@ namespace Microsoft.Xna.Framework.Graphics
     }
 
     /// <summary>One named effect parameter; it keeps the last value set.</summary>
-    public sealed class EffectParameter
+    public sealed partial class EffectParameter
     {
         object m_value;
 
@@ -471,9 +471,9 @@ namespace Microsoft.Xna.Framework.Graphics
         }
     }
 
-    public class BasicEffect : Effect
+    public partial class BasicEffect : Effect
     {
-        internal BasicEffect(GraphicsDevice graphicsDevice)
+        public BasicEffect(GraphicsDevice graphicsDevice)
             : base(graphicsDevice)
         {
         }
