@@ -98,7 +98,7 @@ namespace XnaUtils
             {
                 // w and h are part of the key, so loads of one file at different sizes are cached
                 // as separate entries.
-                TextureImporter.LoadTextureFromFile(device, filename, w, h, out result);
+                TextureImporter.LoadTextureFromFile(device, filename, w, h, ref result);
                 m_textureCache[key] = result;
 
                 int bytesPerPixel = 4;
@@ -182,7 +182,7 @@ namespace XnaUtils
                 return retFromDict as TextureCube;
             else
             {
-                TextureImporter.LoadTextureFromFile(device, filename, out result);
+                TextureImporter.LoadTextureFromFile(device, filename, ref result);
                 m_textureCache[key] = result;
 
                 int bytesPerPixel = 4;
