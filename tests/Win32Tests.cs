@@ -8,7 +8,14 @@ using Xunit;
 
 namespace Tests
 {
+    // Presses keys on the X display, so nothing else runs meanwhile.
+    [CollectionDefinition("X input", DisableParallelization = true)]
+    public class XInputCollection
+    {
+    }
+
     // The Windows API stand-in of stubs/win32, reached through NativeMethods' P/Invokes.
+    [Collection("X input")]
     public class Win32Tests
     {
         static void Xdotool(string args)
