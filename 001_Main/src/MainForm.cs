@@ -9,6 +9,9 @@ namespace Main
     /// </summary>
     public class MainForm : Form
     {
+        // true when the window only holds the control of a web page, which runs the controller
+        private bool m_holdsControl = false;
+
         public MainForm()
         {
             Controller.g_controller = new Controller();
@@ -27,9 +30,24 @@ namespace Main
             this.FormClosed += new FormClosedEventHandler(MainForm_FormClosed);
         }
 
+        /// <summary>
+        /// Does the web page's part for IEMainUserControl outside a browser: a window that holds
+        /// the control, and that the controller keeps on top, sizes and places.
+        /// </summary>
+        public MainForm(IEMainUserControl p_control)
+        {
+            m_holdsControl = true;
+            Controller.g_mainForm = this;
+            this.Text = "SphereBrowser";
+            this.StartPosition = FormStartPosition.Manual;
+            p_control.Dock = DockStyle.Fill;
+            this.Controls.Add(p_control);
+        }
+
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
+            if (m_holdsControl) return;
             Controller.g_controller.InitAfterMainFormInitialized(false);
 
             if (Main.Properties.Settings.Default.IsAutoUpdate)
@@ -40,7 +58,7 @@ namespace Main
         {
             // The controller's "handled" keeps a message from its later handlers only: the form
             // still gets every message, so its key events come while the preferences are open.
-            if (Controller.g_controller != null)
+            if (Controller.g_controller != null && !m_holdsControl)
                 Controller.g_controller.WndProc(ref m);
             base.WndProc(ref m);
         }

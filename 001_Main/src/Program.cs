@@ -5,12 +5,17 @@ namespace Main
 {
     static class Program
     {
+        // -control: runs the program as the control a web page holds (IEMainUserControl), in a
+        // window that does the page's part
         [STAThread]
-        static void Main()
+        static void Main(string[] args)
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new MainForm());
+            if (args.Length > 0 && args[0] == "-control")
+                Application.Run(new MainForm(new IEMainUserControl()));
+            else
+                Application.Run(new MainForm());
         }
     }
 }

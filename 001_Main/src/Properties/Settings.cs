@@ -9,12 +9,16 @@ namespace Main.Properties {
         private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
         
         public Settings() {
+            this.SettingsSaving += this.SettingsSavingEventHandler;
         }
 
         private void SettingChangingEventHandler(object sender, global::System.Configuration.SettingChangingEventArgs e) {
         }
 
         private void SettingsSavingEventHandler(object sender, global::System.ComponentModel.CancelEventArgs e) {
+            // Mono saves a value that was never set as empty, so each one is set before saving.
+            foreach (global::System.Configuration.SettingsPropertyValue value in this.PropertyValues)
+                value.PropertyValue = value.PropertyValue;
         }
 
         public static Settings Default
