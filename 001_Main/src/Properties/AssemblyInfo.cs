@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 [assembly: AssemblyTitle("SphereBrowser")]
@@ -9,3 +10,6 @@ using System.Runtime.InteropServices;
 [assembly: AssemblyVersion("1.0.0.0")]
 // AutoUpdate compares this four-part version with the one on the update server.
 [assembly: AssemblyFileVersion("1.0.0.0")]
+
+// the tests drive the controller as the form does (MainFormKeyDown, Win32.SendMessage)
+[assembly: InternalsVisibleTo("Tests")]
