@@ -252,6 +252,28 @@ namespace Tests
         }
 
         [Fact]
+        public void ResizingTheWindowResizesTheViewAndCentresThePreferences()
+        {
+            Size before = On(() => m_program.Form.ClientSize);
+            try
+            {
+                On(() =>
+                {
+                    m_program.Form.ClientSize = new Size(900, 600);
+                    var device = ((XnaRM.RenderingManagerXna)Controller.g_renderingManager).Device;
+                    Assert.Equal(new Size(900, 600), new Size(device.Viewport.Width, device.Viewport.Height));
+                    Dialog prefs = Named("PreferencesDlg");
+                    Assert.Equal(m_program.Form.Size, Controller.g_controller.PreferencesDlg.GetSize());
+                    Assert.Equal(new Point((m_program.Form.Width - prefs.Width) / 2, (m_program.Form.Height - prefs.Height) / 2), prefs.Location);
+                });
+            }
+            finally
+            {
+                On(() => m_program.Form.ClientSize = before);
+            }
+        }
+
+        [Fact]
         public void AltEnterAndTheViewMenuToggleFullScreenWhereF4IsIgnored()
         {
             Size windowed = On(() => m_program.Form.ClientSize);
