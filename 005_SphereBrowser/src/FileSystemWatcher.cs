@@ -1,5 +1,5 @@
 /*
- * Watches every fixed drive recursively and turns file creations, deletions and renames into
+ * Watches the folder shown and turns file creations, deletions and renames into
  * delayed directory refreshes. Deletions and renames first update the entity manager's paths. Each
  * event then schedules a refresh of the containing directory on a one-second timer. A new event
  * for a related directory replaces the pending timer, so a burst of changes ends in one refresh
@@ -43,27 +43,27 @@ namespace SphereBrowser
 
         void CreateAllWatchers()
         {
-            // Watch all fixed drives
-            DriveInfo[] drives = DriveInfo.GetDrives();
-            // Only fixed drives get a watcher. Changed events are not subscribed, so edits to an
-            // existing file do not trigger a refresh.
-            for (int i = 0; i < drives.Length; i++)
+            // A recursive watch of a whole drive fails under inotify (unreadable folders, watch
+            // limits), so one watcher follows the folder shown (WatchFolder). Changed events are not
+            // subscribed, so edits to an existing file do not trigger a refresh.
+            FileSystemWatcher fsw = new FileSystemWatcher();
+
+            fsw.Created += new FileSystemEventHandler(FSWcreated);
+            fsw.Deleted += new FileSystemEventHandler(FSWdeleted);
+            fsw.Renamed += new RenamedEventHandler(FSWrenamed);
+
+            m_fsWatchers.Add(fsw);
+        }
+
+        internal void WatchFolder(string p_path)
+        {
+            FileSystemWatcher fsw = m_fsWatchers[0];
+            fsw.EnableRaisingEvents = false;
+            if (Directory.Exists(p_path))
             {
-                if (drives[i].DriveType == DriveType.Fixed)
-                {
-                    FileSystemWatcher fsw = new FileSystemWatcher();
-                    fsw.Path = drives[i].Name;
-                    fsw.IncludeSubdirectories = true;
-                    fsw.EnableRaisingEvents = true;
-
-                    fsw.Created += new FileSystemEventHandler(FSWcreated);
-                    fsw.Deleted += new FileSystemEventHandler(FSWdeleted);
-                    fsw.Renamed += new RenamedEventHandler(FSWrenamed);
-
-                    m_fsWatchers.Add(fsw);
-                }
+                fsw.Path = p_path;
+                fsw.EnableRaisingEvents = true;
             }
- 
         }
 
         void FSWcreated(object sender, FileSystemEventArgs e)

@@ -1,4 +1,3 @@
-using contentpipeline;
 using Microsoft.Xna.Framework;
 using PhysicsManagement;
 

@@ -100,7 +100,7 @@ namespace SphereBrowser
             meEntity.SortingStrategy = SortingStrategyHolder.AlpabeticalSortingStrategy;
             meEntity.SortingStrategy.SetChildrenSortingRanks(meEntity);
 
-            desktopPath = Environment.GetFolderPath(System.Environment.SpecialFolder.Favorites);
+            desktopPath = Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Favorites");
             desktopEntity = new SpecialFolderEntity(m_entity, desktopPath);
             desktopEntity.SortingRank = sortrank++;
 

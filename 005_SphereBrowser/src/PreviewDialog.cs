@@ -11,7 +11,6 @@ using  PhysicsManagement;
 using Microsoft.Xna.Framework.GamerServices;
 using XnaUtils;
 using Main;
-using Controller;
 using Color = Microsoft.Xna.Framework.Color;
 using Rectangle = System.Drawing.Rectangle;
 using Point = System.Drawing.Point;

@@ -10,7 +10,6 @@ using  PhysicsManagement;
 using Microsoft.Xna.Framework.GamerServices;
 using XnaUtils;
 using Main;
-using Controller;
 
 namespace SphereBrowser {
 	class PreviewDialogsManager : IPreviewDlg {

@@ -1,4 +1,3 @@
-using contentpipeline;
 using System;
 using Microsoft.Xna.Framework;
 using PhysicsManagement;

@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework;
 using System.Threading;
 using XnaUtils;
 using System.Diagnostics;
-using SphereBrowser.Widgets;
 using PhysicsManagement;
 
 namespace SphereBrowser

@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 
 using XnaUtils;
-using contentpipeline;
 
 using Microsoft.Xna.Framework;
 

@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using contentpipeline;
 
 using Microsoft.Xna.Framework;
 

@@ -127,7 +127,7 @@ namespace SphereBrowser
 			m_urlEditor = new URLEditor(this, m_renderingView, 0, 28);
 			m_tooltip = new XnaSM.TooltipDlg();
 			m_dragAndDrop = new DragAndDrop(this, m_clipboardEntity);
-			new FileSystemWatch(m_EntityManager);
+			m_fileSystemWatch = new FileSystemWatch(m_EntityManager);
 			m_previewDialogsManager = new PreviewDialogsManager(m_renderingView);
 
 			m_tagListMyDelicious = new TagList(this, m_renderingView, TagList.ListType.LT_MyDeliciousTags, true, true, true, "My Tags");
@@ -1682,7 +1682,10 @@ namespace SphereBrowser
 
 			DirEntity entityAsDir = newActiveEntity as DirEntity;
 			if (m_urlEditor != null && entityAsDir != null)
+			{
 				m_urlEditor.SetCurrentPath(entityAsDir.URL);
+				m_fileSystemWatch.WatchFolder(entityAsDir.CleanURL);
+			}
 
 		}
 
@@ -2117,6 +2120,7 @@ namespace SphereBrowser
 		private XnaSM.ISceneManager m_sceneManager;
 		private XnaRM.RenderingView m_renderingView;
 		private URLEditor m_urlEditor;
+		private FileSystemWatch m_fileSystemWatch;
 		private double m_lastEntityURLDisplaySearchTime;
 
 		private EntityManager m_EntityManager = null;

@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework.Content;
 
 using Microsoft.Xna.Framework.Graphics;
 using XnaUtils;
-using SortingHelperLib;
 using PhysicsManagement;
 
 namespace SphereBrowser
