@@ -628,6 +628,8 @@ namespace Tests
 
             public string Setting(string p_name)
             {
+                for (int i = 0; i < 100 && !Directory.Exists(m_settingsDir); i++)
+                    Thread.Sleep(100);
                 string file = Directory.GetFiles(m_settingsDir, "user.config", SearchOption.AllDirectories).Single();
                 return Regex.Match(File.ReadAllText(file), "name=\"" + p_name + "\"[^>]*>\\s*<value>([^<]*)</value>").Groups[1].Value;
             }
@@ -639,7 +641,8 @@ namespace Tests
                     Process.Kill();
                     Process.WaitForExit();
                 }
-                Directory.Delete(m_settingsDir, true);
+                if (Directory.Exists(m_settingsDir))
+                    Directory.Delete(m_settingsDir, true);
             }
         }
 
