@@ -44,8 +44,8 @@ namespace SphereBrowser
         void CreateAllWatchers()
         {
             // A recursive watch of a whole drive fails under inotify (unreadable folders, watch
-            // limits), so one watcher follows the folder shown (WatchFolder). Changed events are not
-            // subscribed, so edits to an existing file do not trigger a refresh.
+            // limits), so one watcher follows the folder shown and its subfolders (WatchFolder).
+            // Changed events are not subscribed, so edits to an existing file do not trigger a refresh.
             FileSystemWatcher fsw = new FileSystemWatcher();
 
             fsw.Created += new FileSystemEventHandler(FSWcreated);
@@ -59,9 +59,18 @@ namespace SphereBrowser
         {
             FileSystemWatcher fsw = m_fsWatchers[0];
             fsw.EnableRaisingEvents = false;
-            if (Directory.Exists(p_path))
+            if (!Directory.Exists(p_path))
+                return;
+            fsw.Path = p_path;
+            fsw.IncludeSubdirectories = true;
+            try
             {
-                fsw.Path = p_path;
+                fsw.EnableRaisingEvents = true;
+            }
+            catch (InvalidOperationException)
+            {
+                // a tree with folders that cannot be read (the root with /proc) is watched at its top only
+                fsw.IncludeSubdirectories = false;
                 fsw.EnableRaisingEvents = true;
             }
         }
