@@ -16,13 +16,13 @@ namespace Tests
     {
         internal static string Files = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "files");
 
-        internal static Server Start(Dictionary<string, string> p_accounts, out string p_base)
+        internal static Server Start(Dictionary<string, string> p_accounts, out string p_base, string p_folder = null)
         {
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            Server server = new Server(port, Files, p_accounts);
+            Server server = new Server(port, p_folder ?? Files, p_accounts);
             server.Start();
             p_base = "http://127.0.0.1:" + port + "/";
             return server;

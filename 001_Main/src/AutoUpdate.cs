@@ -73,6 +73,7 @@ namespace Main
 
 			if(m_myThread == null && m_timerOn == false)
 			{
+				m_isThreadRunning = true;
 				m_myThread = new System.Threading.Thread(new System.Threading.ThreadStart(StartThread));
 				m_myThread.Name = "Update Thread";
 				m_myThread.Start();
@@ -211,7 +212,6 @@ namespace Main
 
             String UpdaterNameOnly = "Uninstall.bat";
             String UpdaterPath = CopyUpdater(ExePath);
-            Quoting(ref UpdaterPath);
 
             String UninstallPath = Path.Combine(ExePath, UpdaterNameOnly);
             Quoting(ref UninstallPath);
@@ -507,7 +507,7 @@ namespace Main
 				psi.RedirectStandardOutput = false;
 				psi.UseShellExecute = true;
 				psi.WindowStyle = ProcessWindowStyle.Normal;
-				Process.Start(psi);
+				FileUtils.ShellStart(psi);
 			}
 			catch (Exception e)
 			{

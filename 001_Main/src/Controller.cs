@@ -571,7 +571,7 @@ namespace Main
       }
       try
       {
-        Process.Start(new ProcessStartInfo(p_url) { RedirectStandardOutput = false, UseShellExecute = true, WindowStyle = ProcessWindowStyle.Normal });
+        FileUtils.ShellStart(new ProcessStartInfo(p_url) { RedirectStandardOutput = false, UseShellExecute = true, WindowStyle = ProcessWindowStyle.Normal });
       }
       catch
       { }

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 
@@ -25,6 +26,19 @@ namespace Main
             client.DownloadFileCompleted += p_completed;
             client.DownloadFileAsync(uri, target);
             return false;
+        }
+
+        /// <summary>
+        /// Process.Start of p_info, which asks the shell to open its file (UseShellExecute). Mono on
+        /// Linux finds the desktop's opener for a URL or a document but never runs it, so there a
+        /// file that is no program is handed to xdg-open itself.
+        /// </summary>
+        public static void ShellStart(ProcessStartInfo p_info)
+        {
+            if (p_info.UseShellExecute && Environment.OSVersion.Platform == PlatformID.Unix &&
+                !p_info.FileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+                p_info = new ProcessStartInfo("xdg-open", "\"" + p_info.FileName + "\"") { UseShellExecute = false };
+            Process.Start(p_info);
         }
     }
 }
