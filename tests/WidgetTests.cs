@@ -22,17 +22,18 @@ namespace Tests
         public class Inside : MarshalByRefObject
         {
             Thread m_ui;
+            Exception m_error;
 
             public void Start()
             {
                 var settings = (System.Configuration.SettingsBase)typeof(Controller).Assembly.GetType("Main.Properties.Settings").GetProperty("Default").GetValue(null);
                 settings["IsBackgroundMusicOn"] = false;
                 settings["IsAutoUpdate"] = false;
-                m_ui = new Thread(delegate () { Application.Run(new MainForm()); });
+                m_ui = new Thread(delegate () { try { Application.Run(new MainForm()); } catch (Exception e) { m_error = e; } });
                 m_ui.SetApartmentState(ApartmentState.STA);
                 m_ui.Start();
-                SB.Wait(delegate { return SB.Widget != null && SB.Widget.MyComputerEntity != null && SB.Widget.MyComputerEntity.ChildrenCountTS > 0; }, 60);
-                SB.Ui(delegate { Controller.g_mainForm.Location = new System.Drawing.Point(0, 0); Controller.g_mainForm.ClientSize = new System.Drawing.Size(1000, 760); });
+                try { SB.Wait(delegate { return SB.Widget != null && SB.Widget.MyComputerEntity != null && SB.Widget.MyComputerEntity.ChildrenCountTS > 0; }, 60); }
+                catch (TimeoutException) { throw new Exception("DBG form " + (Controller.g_mainForm != null) + " widget " + (SB.Widget != null) + " mc " + (SB.Widget != null && SB.Widget.MyComputerEntity != null) + " err " + m_error + " asm " + string.Join(",", AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetName().Name == "XnaSphereBrowser" || a.GetName().Name == "Main").Select(a => a.Location))); }
             }
 
             public void Run(Action p_body)
@@ -52,21 +53,74 @@ namespace Tests
 
         AppDomain m_domain;
         public Inside Program;
+        readonly string m_settingsDir = Path.Combine(Path.GetTempPath(), "widget-tests-" + Guid.NewGuid().ToString("N"));
+        readonly string m_oldDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        readonly string m_oldPath = Environment.GetEnvironmentVariable("PATH");
+        readonly List<string> m_copied = new List<string>();
 
         public SphereBrowserProgram()
         {
+            // the settings in a folder of their own; the desktop's opener a script that records its argument
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", m_settingsDir);
+            string opener = Path.Combine(m_settingsDir, "opener");
+            Directory.CreateDirectory(opener);
+            File.WriteAllText(Path.Combine(opener, "xdg-open"), "#!/bin/sh\necho \"$@\" >> \"" + Path.Combine(opener, "opened") + "\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(opener, "xdg-open")).WaitForExit();
+            Environment.SetEnvironmentVariable("SB_OPENER", opener);
+            Environment.SetEnvironmentVariable("PATH", opener + ":" + m_oldPath);
+            // The tests' assembly beside the program, so that it binds to the program's Main.exe and to
+            // the widget that WidgetManager loads from Widgets/.
+            string program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Program");
+            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
+                if (Path.GetFileName(file) == "Tests.dll" || Path.GetFileName(file).StartsWith("xunit."))
+                {
+                    m_copied.Add(Path.Combine(program, Path.GetFileName(file)));
+                    File.Copy(file, m_copied[m_copied.Count - 1], true);
+                }
             AppDomainSetup setup = new AppDomainSetup();
-            setup.ApplicationBase = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Program");
+            setup.ApplicationBase = program;
             setup.PrivateBinPath = "Widgets";
             m_domain = AppDomain.CreateDomain("SphereBrowser widget", null, setup);
-            Program = (Inside)m_domain.CreateInstanceFromAndUnwrap(typeof(Inside).Assembly.Location, typeof(Inside).FullName);
+            Program = (Inside)m_domain.CreateInstanceAndUnwrap(typeof(Inside).Assembly.FullName, typeof(Inside).FullName);
             Program.Start();
         }
 
         public void Dispose()
         {
             try { Program.Exit(); }
-            finally { AppDomain.Unload(m_domain); }
+            finally
+            {
+                AppDomain.Unload(m_domain);
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", m_oldDataHome);
+                Environment.SetEnvironmentVariable("PATH", m_oldPath);
+                foreach (string file in m_copied)
+                    File.Delete(file);
+                if (Directory.Exists(m_settingsDir))
+                    Directory.Delete(m_settingsDir, true);
+            }
+        }
+    }
+
+    // The widget's menu items as the host's menus get them.
+    class Menu : IWidgetMenu
+    {
+        public Dictionary<string, EmptyDelegate> Commands = new Dictionary<string, EmptyDelegate>();
+        public Dictionary<string, BoolDelegate> Marks = new Dictionary<string, BoolDelegate>();
+
+        public void Append(string p_text, int p_column, EmptyDelegate p_commandFunc, BoolDelegate p_isEnabledFunc, BoolDelegate p_isMarkedFunc)
+        {
+            Commands[p_text] = p_commandFunc;
+            Marks[p_text] = p_isMarkedFunc;
+        }
+
+        public void Choose(string p_text)
+        {
+            SB.Ui(delegate { Commands[p_text](); });
+        }
+
+        public bool Marked(string p_text)
+        {
+            return SB.Ui(() => Marks[p_text]());
         }
     }
 
@@ -173,10 +227,13 @@ namespace Tests
         // The wheel magnifies the spheres of the folder shown until this one is drawn.
         public static Entity Show(Entity p_entity)
         {
-            for (int i = 0; i < 20 && !p_entity.IsVisible(); i++)
+            // two steps more than needed, away from the size where it would be left out again
+            for (int i = 0, more = 2; i < 20 && more > 0; i++)
             {
                 Send(WM_MOUSEWHEEL, 120 << 16, 500, 380);
                 Thread.Sleep(300);
+                if (p_entity.IsVisible())
+                    more--;
             }
             Assert.True(p_entity.IsVisible(), p_entity.URL + " is not drawn");
             return p_entity;
@@ -186,10 +243,11 @@ namespace Tests
         // once the fly-in has ended.
         public static void Open(string p_folder)
         {
-            Wait(() => Entity(p_folder) != null && Entity(p_folder).IsVisible(), 10);
+            Wait(() => Entity(p_folder) != null && Entity(p_folder).IsVisible(), 10, "DBG " + p_folder + " " + (Entity(p_folder) == null ? "null" : Entity(p_folder).CurrentLOD + " parent " + Entity(p_folder).Parent.URL + " " + Entity(p_folder).EstimatedSize + " " + Entity(p_folder).Pos + " active " + Active));
             Ui(delegate { Widget.ChangeFolder(p_folder, true); });
-            Wait(() => Active == p_folder && !Ui(() => Animations.IsActive()), 30);
-            Wait(() => ((DirEntity)Entity(p_folder)).ParsingFinished, 10);
+            try { Wait(() => Active == p_folder && !Ui(() => Animations.IsActive()), 30, "fly to " + p_folder); }
+            catch (TimeoutException) { throw new Exception("DBG active " + Active + " parent " + Entity(p_folder).Parent.URL + " anim " + Ui(() => Animations.IsActive()) + " docs " + SB.Widget.MyComputerEntity.ChildrenCopyTS.Select(c => c.URL + "/" + c.CurrentLOD).Aggregate((x, y) => x + "," + y)); }
+            Wait(() => ((DirEntity)Entity(p_folder)).ParsingFinished, 10, "parse " + p_folder);
         }
 
         // Where the entity's centre is drawn in the window.
@@ -215,6 +273,36 @@ namespace Tests
             System.Drawing.Point p = Ui(() => ScreenPos(p_entity));
             Send(WM_LBUTTONDOWN, 1, p.X, p.Y);
             Send(WM_LBUTTONUP, 0, p.X, p.Y);
+        }
+
+        public static Menu MainMenu()
+        {
+            Menu menu = new Menu();
+            Ui(delegate { Widget.AppendMainMenu(menu); });
+            return menu;
+        }
+
+        // The menu of a right click at this point (the host's context menu).
+        public static Menu ContextMenu(System.Drawing.Point p_point)
+        {
+            Menu menu = new Menu();
+            Ui(delegate { Widget.AppendContextMenu(p_point.X, p_point.Y, 0, menu); });
+            return menu;
+        }
+
+        // What the desktop's opener was asked to open (SphereBrowserProgram puts it first on PATH).
+        public static string[] Opened()
+        {
+            string file = Path.Combine(Environment.GetEnvironmentVariable("SB_OPENER"), "opened");
+            return File.Exists(file) ? File.ReadAllLines(file) : new string[0];
+        }
+
+        // A key held down on the X display while p_action runs, as GetAsyncKeyState sees it.
+        public static void Holding(string p_key, Action p_action)
+        {
+            System.Diagnostics.Process.Start("xdotool", "keydown " + p_key).WaitForExit();
+            try { p_action(); }
+            finally { System.Diagnostics.Process.Start("xdotool", "keyup " + p_key).WaitForExit(); }
         }
 
         // A key as the form's KeyDown gets it.
@@ -306,6 +394,72 @@ namespace Tests
                 power = shown.Power;
                 SB.Send(SB.WM_KEYDOWN, 40, 0, 0);
                 Assert.True(shown.Power < power);
+                SB.Clean();
+            });
+        }
+
+        [Fact]
+        public void ShiftClickSelectsSeveralDeselectAllClearsADoubleClickOpensAFile()
+        {
+            m_program.Program.Run(delegate
+            {
+                string[] made = SB.Make("one.txt", "two.txt");
+                Entity one = SB.Entity(made[0]), two = SB.Entity(made[1]);
+                SB.Click(one);
+                SB.Holding("shift", () => SB.Click(two));
+                Assert.True(one.IsSelected && two.IsSelected);
+                SB.Holding("shift", () => SB.Click(one));
+                Assert.False(one.IsSelected);
+                Assert.True(two.IsSelected);
+
+                SB.ContextMenu(SB.Ui(() => SB.ScreenPos(two))).Choose("Deselect All");
+                Assert.Empty(SB.Widget.MyEntityManager.GetSelectedEntities());
+
+                System.Drawing.Point p = SB.Ui(() => SB.ScreenPos(one));
+                SB.Send(SB.WM_LBUTTONDOWN, 1, p.X, p.Y);
+                SB.Send(SB.WM_LBUTTONUP, 0, p.X, p.Y);
+                SB.Send(SB.WM_LBUTTONDBLCLK, 1, p.X, p.Y);
+                SB.Send(SB.WM_LBUTTONUP, 0, p.X, p.Y);
+                SB.Wait(() => SB.Opened().Contains(made[0]), 10);
+                SB.Clean();
+            });
+        }
+
+        [Fact]
+        public void TheEightSortsOrderTheFolderShown()
+        {
+            m_program.Program.Run(delegate
+            {
+                if (SB.Active != SB.Base)
+                    SB.Open(SB.Base);
+                string s = Path.Combine(SB.Base, "s");
+                Directory.CreateDirectory(Path.Combine(s, "d"));
+                string[] names = { "a.txt", "b.jpg", "c.pdf" };
+                int[] sizes = { 300, 100, 200 };
+                int[] years = { 2001, 2003, 2002 };
+                for (int i = 0; i < 3; i++)
+                {
+                    File.WriteAllText(Path.Combine(s, names[i]), new string('x', sizes[i]));
+                    File.SetLastWriteTime(Path.Combine(s, names[i]), new DateTime(years[i], 1, 1));
+                }
+                SB.Make("s/");
+                SB.Open(s);
+                DirEntity folder = (DirEntity)SB.Entity(s);
+                Menu menu = SB.MainMenu();
+                var expected = new Dictionary<string, string>
+                {
+                    { "Name \u01FD", "d a.txt b.jpg c.pdf" }, { "Name \u01FE", "c.pdf b.jpg a.txt d" },
+                    { "Size \u01FD", "d b.jpg c.pdf a.txt" }, { "Size \u01FE", "a.txt c.pdf b.jpg d" },
+                    { "Type \u01FD", "d b.jpg c.pdf a.txt" }, { "Type \u01FE", "d a.txt c.pdf b.jpg" },
+                    { "Date \u01FD", "d a.txt c.pdf b.jpg" }, { "Date \u01FE", "b.jpg c.pdf a.txt d" },
+                };
+                foreach (var sort in expected)
+                {
+                    string item = "Sort by file " + sort.Key;
+                    menu.Choose(item);
+                    Func<string> order = () => string.Join(" ", folder.ChildrenCopyTS.OrderBy(c => c.SortingRank).Select(c => Path.GetFileName(c.URL)));
+                    SB.Wait(() => menu.Marked(item) && order() == sort.Value, 10, item);
+                }
                 SB.Clean();
             });
         }

@@ -6,7 +6,7 @@ using System.Net;
 
 namespace Main
 {
-    static class FileUtils
+    public static class FileUtils
     {
         /// <summary>
         /// Starts downloading p_url into p_targetFolder under the file name of the URL, and returns

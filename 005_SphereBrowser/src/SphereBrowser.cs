@@ -1615,7 +1615,7 @@ namespace SphereBrowser
 				process.StartInfo.RedirectStandardOutput = false;
 				process.StartInfo.UseShellExecute = true;
 				process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
-				bool b = process.Start();
+				Main.FileUtils.ShellStart(process.StartInfo);
 				return true;
 			}
 			catch
