@@ -32,8 +32,7 @@ namespace Tests
                 m_ui = new Thread(delegate () { try { Application.Run(new MainForm()); } catch (Exception e) { m_error = e; } });
                 m_ui.SetApartmentState(ApartmentState.STA);
                 m_ui.Start();
-                try { SB.Wait(delegate { return SB.Widget != null && SB.Widget.MyComputerEntity != null && SB.Widget.MyComputerEntity.ChildrenCountTS > 0; }, 60); }
-                catch (TimeoutException) { throw new Exception("DBG form " + (Controller.g_mainForm != null) + " widget " + (SB.Widget != null) + " mc " + (SB.Widget != null && SB.Widget.MyComputerEntity != null) + " err " + m_error + " asm " + string.Join(",", AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetName().Name == "XnaSphereBrowser" || a.GetName().Name == "Main").Select(a => a.Location))); }
+                SB.Wait(() => m_error == null && SB.Widget != null && SB.Widget.MyComputerEntity != null && SB.Widget.MyComputerEntity.ChildrenCountTS > 0, 60, "the widget's My Computer");
             }
 
             public void Run(Action p_body)
@@ -243,10 +242,9 @@ namespace Tests
         // once the fly-in has ended.
         public static void Open(string p_folder)
         {
-            Wait(() => Entity(p_folder) != null && Entity(p_folder).IsVisible(), 10, "DBG " + p_folder + " " + (Entity(p_folder) == null ? "null" : Entity(p_folder).CurrentLOD + " parent " + Entity(p_folder).Parent.URL + " " + Entity(p_folder).EstimatedSize + " " + Entity(p_folder).Pos + " active " + Active));
+            Wait(() => Entity(p_folder) != null && Entity(p_folder).IsVisible(), 10, p_folder + " drawn");
             Ui(delegate { Widget.ChangeFolder(p_folder, true); });
-            try { Wait(() => Active == p_folder && !Ui(() => Animations.IsActive()), 30, "fly to " + p_folder); }
-            catch (TimeoutException) { throw new Exception("DBG active " + Active + " parent " + Entity(p_folder).Parent.URL + " anim " + Ui(() => Animations.IsActive()) + " docs " + SB.Widget.MyComputerEntity.ChildrenCopyTS.Select(c => c.URL + "/" + c.CurrentLOD).Aggregate((x, y) => x + "," + y)); }
+            Wait(() => Active == p_folder && !Ui(() => Animations.IsActive()), 30, "fly to " + p_folder);
             Wait(() => ((DirEntity)Entity(p_folder)).ParsingFinished, 10, "parse " + p_folder);
         }
 
@@ -303,6 +301,49 @@ namespace Tests
             System.Diagnostics.Process.Start("xdotool", "keydown " + p_key).WaitForExit();
             try { p_action(); }
             finally { System.Diagnostics.Process.Start("xdotool", "keyup " + p_key).WaitForExit(); }
+        }
+
+        // A click, unless it is selected already (a second click would fly to it).
+        public static void Select(Entity p_entity)
+        {
+            if (!p_entity.IsSelected)
+                Click(p_entity);
+            Assert.True(p_entity.IsSelected);
+        }
+
+        // A button of an in-scene dialog clicked (its Click raised as a click of the user raises it).
+        public static void ClickButton(XnaUtils.Button p_button)
+        {
+            Ui(delegate { typeof(XnaUtils.Button).GetMethod("RaiseClickEvent", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(p_button, new object[] { p_button, true }); });
+        }
+
+        public static void Type(string p_text)
+        {
+            foreach (char c in p_text)
+                Send(0x102, c, 0, 0);
+        }
+
+        public static object Field(object p_object, string p_name)
+        {
+            return p_object.GetType().GetField(p_name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(p_object);
+        }
+
+        // The files and the drop effect on the system clipboard.
+        public static string[] ClipboardFiles(out int p_effect)
+        {
+            int effect = -1;
+            string[] files = Ui(delegate
+            {
+                IDataObject data = Clipboard.GetDataObject();
+                if (data == null || !data.GetDataPresent(DataFormats.FileDrop))
+                    return new string[0];
+                MemoryStream stream = data.GetData("Preferred DropEffect") as MemoryStream;
+                if (stream != null)
+                    effect = stream.ToArray()[0];
+                return (string[])data.GetData(DataFormats.FileDrop);
+            });
+            p_effect = effect;
+            return files;
         }
 
         // A key as the form's KeyDown gets it.
@@ -460,6 +501,79 @@ namespace Tests
                     Func<string> order = () => string.Join(" ", folder.ChildrenCopyTS.OrderBy(c => c.SortingRank).Select(c => Path.GetFileName(c.URL)));
                     SB.Wait(() => menu.Marked(item) && order() == sort.Value, 10, item);
                 }
+                SB.Clean();
+            });
+        }
+
+        [Fact]
+        public void CutCopyAndPasteGoThroughTheSystemClipboardAndTheClipboardSphere()
+        {
+            m_program.Program.Run(delegate
+            {
+                string[] made = SB.Make("c1.txt", "dst/");
+                Entity file = SB.Entity(made[0]), dst = SB.Entity(made[1]);
+                string pasted = Path.Combine(made[1], "c1.txt");
+                int effect;
+
+                SB.Select(file);
+                SB.Key(Keys.Control | Keys.C);
+                Assert.Equal(new[] { made[0] }, SB.ClipboardFiles(out effect));
+                Assert.Equal(5, effect);
+                SB.Wait(() => SB.Widget.ClipboardEntity.ChildrenCopyTS.Any(c => c.CleanURL == made[0]), 10, "clipboard sphere");
+                SB.Select(dst);
+                SB.Key(Keys.Control | Keys.V);
+                SB.Wait(() => File.Exists(pasted), 10, "paste of the copy");
+                Assert.True(File.Exists(made[0]));
+
+                File.Delete(pasted);
+                SB.Select(file);
+                SB.Key(Keys.Control | Keys.X);
+                SB.ClipboardFiles(out effect);
+                Assert.Equal(2, effect);
+                SB.Select(dst);
+                SB.Key(Keys.Control | Keys.V);
+                SB.Wait(() => File.Exists(pasted) && !File.Exists(made[0]), 10, "paste of the cut");
+                SB.Wait(() => SB.Widget.ClipboardEntity.ChildrenCountTS == 0, 10, "emptied after the cut");
+
+                SB.Key(Keys.Control | Keys.C);
+                SB.Wait(() => SB.Widget.ClipboardEntity.ChildrenCountTS > 0, 10, "copy of the folder");
+                SB.ContextMenu(SB.Ui(() => SB.ScreenPos(SB.Widget.ClipboardEntity))).Choose("Clear clipboard");
+                SB.Wait(() => SB.Widget.ClipboardEntity.ChildrenCountTS == 0, 10, "cleared");
+                Assert.Empty(SB.ClipboardFiles(out effect));
+                SB.Clean();
+            });
+        }
+
+        [Fact]
+        public void NewFolderMakesTheTypedOneAndRefusesAnEmptyNameDeleteAsksFirst()
+        {
+            m_program.Program.Run(delegate
+            {
+                string[] made = SB.Make("nf/", "del.txt");
+                Entity folder = SB.Entity(made[0]);
+                object dialog = SB.Field(SB.Field(SB.Widget, "m_sbMenu"), "m_getStringDialog");
+                XnaUtils.Dialog getString = (XnaUtils.Dialog)SB.Field(dialog, "m_getStringDlg");
+
+                SB.Select(folder);
+                SB.ContextMenu(SB.Ui(() => SB.ScreenPos(folder))).Choose("New Folder");
+                SB.Type("made by hand");
+                SB.ClickButton(SB.Ui(() => (XnaUtils.Button)((List<XnaUtils.Control>)SB.Field(getString, "controlList")).Single(c => c.ID == 3)));
+                SB.Wait(() => Directory.Exists(Path.Combine(made[0], "made by hand")), 10);
+
+                SB.ContextMenu(SB.Ui(() => SB.ScreenPos(folder))).Choose("New Folder");
+                SB.ClickButton(SB.Ui(() => (XnaUtils.Button)((List<XnaUtils.Control>)SB.Field(getString, "controlList")).Single(c => c.ID == 3)));
+                Thread.Sleep(500);
+                Assert.Single(Directory.GetDirectories(made[0]));
+
+                SB.Select(SB.Entity(made[1]));
+                SB.Key(Keys.Delete);
+                Assert.True(File.Exists(made[1]));
+                SB.ClickButton((XnaUtils.Button)SB.Field(MessageBoxDialog.g_messageBox, "m_okButton"));
+                SB.Wait(() => !File.Exists(made[1]), 10);
+                SB.Select(folder);
+                SB.Key(Keys.Delete);
+                SB.ClickButton((XnaUtils.Button)SB.Field(MessageBoxDialog.g_messageBox, "m_okButton"));
+                SB.Wait(() => !Directory.Exists(made[0]), 10);
                 SB.Clean();
             });
         }

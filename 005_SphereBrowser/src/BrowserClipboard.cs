@@ -210,8 +210,8 @@ namespace SphereBrowser
 
         public bool PasteFunc()
         {
-            IDataObject iData = Clipboard.GetDataObject();
-            if (!iData.GetDataPresent(DataFormats.FileDrop) || m_dirEntity == null)
+            IDataObject iData = Clipboard.GetDataObject(); // null on Mono while the clipboard is empty
+            if (iData == null || !iData.GetDataPresent(DataFormats.FileDrop) || m_dirEntity == null)
                 return false;
 
             string[] paths = (string[])iData.GetData(DataFormats.FileDrop);
@@ -219,7 +219,7 @@ namespace SphereBrowser
             if (stream == null)
                 return false;
 
-            int dropEffect = stream.ReadByte();
+            int dropEffect = stream.ToArray()[0]; // Mono hands out the one stream the copy wrote: its position is no help
             if (dropEffect != (int)DragDropEffects.Move && dropEffect != (int)(DragDropEffects.Copy | DragDropEffects.Link))
                 return false;
 
@@ -257,8 +257,8 @@ namespace SphereBrowser
         
         public bool IsEnablePaste()
         {
-            IDataObject iData = Clipboard.GetDataObject();
-            if (!iData.GetDataPresent(DataFormats.FileDrop) || m_dirEntity == null)
+            IDataObject iData = Clipboard.GetDataObject(); // null on Mono while the clipboard is empty
+            if (iData == null || !iData.GetDataPresent(DataFormats.FileDrop) || m_dirEntity == null)
                 return false;
 
             string[] paths = (string[])iData.GetData(DataFormats.FileDrop);
@@ -266,7 +266,7 @@ namespace SphereBrowser
             if (stream == null)
                 return false;
 
-            int dropEffect = stream.ReadByte();
+            int dropEffect = stream.ToArray()[0]; // Mono hands out the one stream the copy wrote: its position is no help
             if (dropEffect != (int)DragDropEffects.Move && dropEffect != (int)(DragDropEffects.Copy | DragDropEffects.Link))
                 return false;
 
@@ -315,8 +315,8 @@ namespace SphereBrowser
         internal bool ClipboardSphereFilling()
         {
             List<string> pathList = new List<string>();
-            IDataObject iData = Clipboard.GetDataObject();
-            if (!iData.GetDataPresent(DataFormats.FileDrop))
+            IDataObject iData = Clipboard.GetDataObject(); // null on Mono while the clipboard is empty
+            if (iData == null || !iData.GetDataPresent(DataFormats.FileDrop))
                 return false;
 
             string[] paths = (string[])iData.GetData(DataFormats.FileDrop);
@@ -324,7 +324,7 @@ namespace SphereBrowser
             if (stream == null)
                 return false;
 
-            int dropEffect = stream.ReadByte();
+            int dropEffect = stream.ToArray()[0]; // Mono hands out the one stream the copy wrote: its position is no help
             if (dropEffect != (int)DragDropEffects.Move && dropEffect != (int)(DragDropEffects.Copy | DragDropEffects.Link))
                 return false;
 

@@ -347,7 +347,7 @@ namespace SphereBrowser
             if (dropEffect == null)
                 return;
 
-            int DragDropEffect = dropEffect.ReadByte();
+            int DragDropEffect = dropEffect.ToArray()[0];
             if (DragDropEffect != 2 && DragDropEffect != 5)
                 return;
             
