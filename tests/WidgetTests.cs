@@ -577,5 +577,66 @@ namespace Tests
                 SB.Clean();
             });
         }
+
+        [Fact]
+        public void ThePathBoxAndItsUpButtonNavigateTheSearchBoxSearchesLive()
+        {
+            m_program.Program.Run(delegate
+            {
+                string folder = SB.Make("q/", "q/needle1.txt", "q/other.txt", "q/sub/", "q/sub/needle2.txt")[0];
+                object urlEditor = SB.Field(SB.Widget, "m_urlEditor");
+                EditBox path = (EditBox)SB.Field(urlEditor, "m_editbox"), search = (EditBox)SB.Field(urlEditor, "m_SearchEditbox");
+                MethodInfo enter = urlEditor.GetType().GetMethod("OnEnterHit", BindingFlags.NonPublic | BindingFlags.Instance);
+
+                SB.Ui(delegate { path.Text = folder; enter.Invoke(urlEditor, new object[] { path, EventArgs.Empty }); });
+                SB.Wait(() => SB.Active == folder && !SB.Ui(() => Animations.IsActive()), 20, "Enter");
+                SB.Wait(() => SB.ChildNames(folder).Length == 3, 10, "parsed");
+
+                SB.Ui(delegate { search.Text = ""; Dialog.RequestFocus(search); });
+                SB.Type("needle");
+                SB.Wait(() => SB.ChildNames(folder).SequenceEqual(new[] { "needle1.txt", "needle2.txt" }), 10, "search");
+                SB.Type("\b\b\b\b\b\b");
+                SB.Wait(() => SB.ChildNames(folder).SequenceEqual(new[] { "needle1.txt", "other.txt", "sub" }), 10, "search ended");
+
+                SB.ClickButton((XnaUtils.Button)SB.Field(urlEditor, "m_upButton"));
+                SB.Wait(() => SB.Active == SB.Base && !SB.Ui(() => Animations.IsActive()), 20, "up");
+                Assert.Equal(SB.Base, SB.Ui(() => path.Text));
+                SB.Clean();
+            });
+        }
+
+        [Fact]
+        public void HelpAboutGraphicsQualityAndTheWidgetsPreferences()
+        {
+            m_program.Program.Run(delegate
+            {
+                Menu menu = SB.MainMenu();
+                menu.Choose("Help Contents");
+                menu.Choose("About Spherebrowser");
+                SB.Wait(() => SB.Opened().Length >= 2 && SB.Opened().Any(o => o.EndsWith("HELPindex.html")) && SB.Opened().Any(o => o.EndsWith("SBAbout.htm")), 10);
+
+                DisplayQualitySettings quality = SB.Widget.MyEntityManager.DisplayQualitySettings;
+                SB.Ui(() => SB.Widget.SetGraphicsQuality("Low"));
+                Assert.Equal(64, quality.Current.MaxPreviewResolution);
+                SB.Ui(() => SB.Widget.SetGraphicsQuality("High"));
+                Assert.Equal(1024, quality.Current.MaxPreviewResolution);
+
+                var settings = XnaSphereBrowser.Properties.Settings.Default;
+                Action<PrefsDlg.ControlIds, int> command = (id, on) => SB.Ui(() => SB.Widget.UserMessageHandler(Controller.WM_WWUSER_COMMAND, (uint)id, on, ""));
+                command(PrefsDlg.ControlIds.TAILLOGICRET1, 1);
+                Assert.True(settings.TagsLogicalAnd);
+                command(PrefsDlg.ControlIds.TAILLOGICRET2, 1);
+                Assert.False(settings.TagsLogicalAnd);
+                command(PrefsDlg.ControlIds.SOUNDEFFECTS, 0);
+                Assert.False(settings.SoundEffect);
+                command(PrefsDlg.ControlIds.SOUNDEFFECTS, 1);
+                Assert.True(settings.SoundEffect);
+
+                string temp = Path.Combine(Path.GetTempPath(), "delicious_links_" + settings.DeliciousLogin + ".xml");
+                File.WriteAllText(temp, "<posts />");
+                command(PrefsDlg.ControlIds.DELICIOUS_DELTMP, 1);
+                Assert.False(File.Exists(temp));
+            });
+        }
     }
 }
