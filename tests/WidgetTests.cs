@@ -171,7 +171,7 @@ namespace Tests
                 string path = Path.Combine(Base, entry.TrimEnd('/'));
                 if (entry.EndsWith("/"))
                     Directory.CreateDirectory(path);
-                else
+                else if (!File.Exists(path))
                     File.WriteAllText(path, entry);
                 if (entry.TrimEnd('/').IndexOf('/') < 0)
                     top.Add(path);
@@ -266,9 +266,25 @@ namespace Tests
             });
         }
 
+        // A point of the window where a click picks the entity: its centre, or near it where a
+        // neighbour is in front.
+        public static System.Drawing.Point PointOn(Entity p_entity)
+        {
+            return Ui(delegate
+            {
+                System.Drawing.Point c = ScreenPos(p_entity);
+                for (int r = 0; r < 12; r += 2)
+                    for (int dx = -r; dx <= r; dx += 2)
+                        for (int dy = -r; dy <= r; dy += 2)
+                            if (Widget.GetPickedEntity(c.X + dx, c.Y + dy) == p_entity)
+                                return new System.Drawing.Point(c.X + dx, c.Y + dy);
+                return c;
+            });
+        }
+
         public static void Click(Entity p_entity)
         {
-            System.Drawing.Point p = Ui(() => ScreenPos(p_entity));
+            System.Drawing.Point p = PointOn(p_entity);
             Send(WM_LBUTTONDOWN, 1, p.X, p.Y);
             Send(WM_LBUTTONUP, 0, p.X, p.Y);
         }
@@ -378,6 +394,11 @@ namespace Tests
                 string folder = SB.Make("f/", "f/a.txt", "f/b.jpg", "f/sub/")[0];
                 SB.Open(folder);
                 Assert.Equal(new[] { "a.txt", "b.jpg", "sub" }, SB.ChildNames(folder));
+
+                // the file watcher reads the folder shown again when it changes
+                File.WriteAllText(Path.Combine(folder, "c.txt"), "c");
+                File.Delete(Path.Combine(folder, "a.txt"));
+                SB.Wait(() => SB.ChildNames(folder).SequenceEqual(new[] { "b.jpg", "c.txt", "sub" }), 10, "watcher");
                 SB.Clean();
             });
         }
@@ -419,7 +440,7 @@ namespace Tests
                 Matrix rotation = entity.RotationMatrix.Tr;
                 float shift = ((DynamicSpiralLayout)entity.LayoutStrategy).SpiralShift;
 
-                System.Drawing.Point p = SB.Ui(() => SB.ScreenPos(entity));
+                System.Drawing.Point p = SB.PointOn(entity);
                 SB.Send(SB.WM_LBUTTONDOWN, 1, p.X, p.Y);
                 SB.Send(SB.WM_MOUSEMOVE, 1, p.X + 30, p.Y + 20);
                 SB.Send(SB.WM_LBUTTONUP, 0, p.X + 30, p.Y + 20);
@@ -453,10 +474,10 @@ namespace Tests
                 Assert.False(one.IsSelected);
                 Assert.True(two.IsSelected);
 
-                SB.ContextMenu(SB.Ui(() => SB.ScreenPos(two))).Choose("Deselect All");
+                SB.ContextMenu(SB.PointOn(two)).Choose("Deselect All");
                 Assert.Empty(SB.Widget.MyEntityManager.GetSelectedEntities());
 
-                System.Drawing.Point p = SB.Ui(() => SB.ScreenPos(one));
+                System.Drawing.Point p = SB.PointOn(one);
                 SB.Send(SB.WM_LBUTTONDOWN, 1, p.X, p.Y);
                 SB.Send(SB.WM_LBUTTONUP, 0, p.X, p.Y);
                 SB.Send(SB.WM_LBUTTONDBLCLK, 1, p.X, p.Y);
@@ -537,7 +558,7 @@ namespace Tests
 
                 SB.Key(Keys.Control | Keys.C);
                 SB.Wait(() => SB.Widget.ClipboardEntity.ChildrenCountTS > 0, 10, "copy of the folder");
-                SB.ContextMenu(SB.Ui(() => SB.ScreenPos(SB.Widget.ClipboardEntity))).Choose("Clear clipboard");
+                SB.ContextMenu(SB.PointOn(SB.Widget.ClipboardEntity)).Choose("Clear clipboard");
                 SB.Wait(() => SB.Widget.ClipboardEntity.ChildrenCountTS == 0, 10, "cleared");
                 Assert.Empty(SB.ClipboardFiles(out effect));
                 SB.Clean();
@@ -555,12 +576,12 @@ namespace Tests
                 XnaUtils.Dialog getString = (XnaUtils.Dialog)SB.Field(dialog, "m_getStringDlg");
 
                 SB.Select(folder);
-                SB.ContextMenu(SB.Ui(() => SB.ScreenPos(folder))).Choose("New Folder");
+                SB.ContextMenu(SB.PointOn(folder)).Choose("New Folder");
                 SB.Type("made by hand");
                 SB.ClickButton(SB.Ui(() => (XnaUtils.Button)((List<XnaUtils.Control>)SB.Field(getString, "controlList")).Single(c => c.ID == 3)));
                 SB.Wait(() => Directory.Exists(Path.Combine(made[0], "made by hand")), 10);
 
-                SB.ContextMenu(SB.Ui(() => SB.ScreenPos(folder))).Choose("New Folder");
+                SB.ContextMenu(SB.PointOn(folder)).Choose("New Folder");
                 SB.ClickButton(SB.Ui(() => (XnaUtils.Button)((List<XnaUtils.Control>)SB.Field(getString, "controlList")).Single(c => c.ID == 3)));
                 Thread.Sleep(500);
                 Assert.Single(Directory.GetDirectories(made[0]));
@@ -636,6 +657,30 @@ namespace Tests
                 File.WriteAllText(temp, "<posts />");
                 command(PrefsDlg.ControlIds.DELICIOUS_DELTMP, 1);
                 Assert.False(File.Exists(temp));
+            });
+        }
+
+        [Fact]
+        public void APictureGetsThumbnailsOfItsShape()
+        {
+            m_program.Program.Run(delegate
+            {
+                if (SB.Active != SB.Base)
+                    SB.Open(SB.Base);
+                string name = "pic" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".png", picture = Path.Combine(SB.Base, name);
+                using (var bitmap = new System.Drawing.Bitmap(200, 100))
+                    bitmap.Save(picture, System.Drawing.Imaging.ImageFormat.Png);
+                SB.Make(name);
+
+                PreviewManager previews = SB.Widget.MyEntityManager.PreviewManager;
+                string thumb = previews.GenerateThumbPath(picture, 64, false);
+                SB.Wait(() => File.Exists(thumb), 20, "thumbnail");
+                Thread.Sleep(500);
+                using (var image = System.Drawing.Image.FromFile(thumb))
+                    Assert.Equal(2.0, (double)image.Width / image.Height, 1);
+                SB.Clean();
+                foreach (string file in Directory.GetFiles(Path.GetDirectoryName(thumb), Path.GetFileName(previews.GenerateThumbPath(picture, 0, false)).Replace("_0.png", "_*")))
+                    File.Delete(file);
             });
         }
     }

@@ -152,8 +152,10 @@ namespace SphereBrowser
         }
         public bool DownSample(System.Drawing.Image p_img, string p_Target, int p_newWidth, int p_newHeight)
         {
-            int width = Math.Min(p_img.Width, p_newWidth);
-            int height = Math.Min(p_img.Height, p_newHeight);
+            // the picture keeps its shape inside the box
+            float scale = Math.Min(1f, Math.Min((float)p_newWidth / p_img.Width, (float)p_newHeight / p_img.Height));
+            int width = Math.Max(1, (int)(p_img.Width * scale));
+            int height = Math.Max(1, (int)(p_img.Height * scale));
             try
             {
                 System.Drawing.Image im = new Bitmap(width, height, p_img.PixelFormat);
