@@ -246,7 +246,7 @@ namespace XnaUtils
         {
             if (controlFocus != null && controlFocus.Parent == this)
                 ClearFocus();
-            controlList.Clear();
+            controlList = new List<Control>(); // a new list: the rendering thread may be drawing the old one
             controlMouseOver = null;
         }
 
@@ -625,9 +625,10 @@ namespace XnaUtils
                 DrawString(captionText, captionElement, rect, DrawTextStyle.Shadow);
             }
 
-            // A control's render event may change the controls, so the list is read by index.
-            for (int i = 0; i < controlList.Count; i++)
-                controlList[i].Render(m_framework.Device, elapsedTime);
+            // A control's render event may add controls, so the list is read by index.
+            List<Control> controls = controlList;
+            for (int i = 0; i < controls.Count; i++)
+                controls[i].Render(m_framework.Device, elapsedTime);
 
             manager.Sprite.End();
         }
