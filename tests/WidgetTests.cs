@@ -57,7 +57,8 @@ namespace Tests
         readonly string m_oldPath = Environment.GetEnvironmentVariable("PATH");
         readonly List<string> m_copied = new List<string>();
 
-        public SphereBrowserProgram()
+        public SphereBrowserProgram() : this(null) { }
+        protected SphereBrowserProgram(string p_config) // p_config: the program's .config, if any
         {
             // the settings in a folder of their own; the desktop's opener a script that records its argument
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", m_settingsDir);
@@ -79,6 +80,7 @@ namespace Tests
             AppDomainSetup setup = new AppDomainSetup();
             setup.ApplicationBase = program;
             setup.PrivateBinPath = "Widgets";
+            setup.ConfigurationFile = p_config;
             m_domain = AppDomain.CreateDomain("SphereBrowser widget", null, setup);
             Program = (Inside)m_domain.CreateInstanceAndUnwrap(typeof(Inside).Assembly.FullName, typeof(Inside).FullName);
             Program.Start();
