@@ -92,7 +92,7 @@ namespace Tests
             WebClient web = new WebClient();
             web.Credentials = new NetworkCredential(p_login, p_password);
             Assert.Contains("done", web.DownloadString(Host + "v1/posts/add?url=" + Uri.EscapeDataString(p_url) + "&description="
-                + Uri.EscapeDataString(p_description) + "&tags=" + Uri.EscapeDataString(p_tags)));
+                + Uri.EscapeDataString(p_description) + "&tags=" + Uri.EscapeDataString(p_tags) + "&replace=yes"));
         }
 
         public static string[] Posts(string p_login, string p_password)
@@ -132,8 +132,25 @@ namespace Tests
         public static Menu RightClickMenu()
         {
             SB.Home();
-            SB.Wait(() => !SB.Ui(() => Animations.IsActive()) && SB.Ui(() => SB.Widget.GetPickedEntity(SB.PointOn(Sphere).X, SB.PointOn(Sphere).Y)) == Sphere, 20, "sphere shown");
-            return SB.ContextMenu(SB.PointOn(Sphere));
+            System.Drawing.Point at = System.Drawing.Point.Empty;
+            SB.Wait(delegate
+            {
+                System.Drawing.Point was = at;
+                at = SB.PointOn(Sphere);
+                Thread.Sleep(200);
+                return at == was && !SB.Ui(() => Animations.IsActive()) && SB.Ui(() => SB.Widget.GetPickedEntity(at.X, at.Y)) == Sphere;
+            }, 20, "the sphere at rest");
+            return SB.ContextMenu(at);
+        }
+
+        // the link once the sphere's tasks are done and its description is loaded
+        public static FileEntity Link(string p_name)
+        {
+            SB.Wait(() => !new[] { "DeliciousLoadTask", "DeliciousRefreshTask", "DirParseTask" }.Any(t => SB.Widget.MyEntityManager.TaskManagerPool.IsTaskInQueue(t)), 20, "tasks");
+            Thread.Sleep(500);
+            FileEntity link = (FileEntity)Sphere.ChildrenCopyTS.Single(c => Path.GetFileNameWithoutExtension(c.URL) == p_name);
+            SB.Wait(() => link.UrlReady, 10, "description"); // the preview and Delete show it: they want it loaded
+            return link;
         }
 
         public static string[] Items(TagList p_list)
@@ -222,6 +239,66 @@ namespace Tests
                 Assert.False(Del.Pushed(mine, "tech"));
                 Del.Push(common, "news");
                 Del.WaitLinks("Page A Page B Page C", "no tag");
+            });
+        }
+
+        [Fact]
+        public void PasteOntoTheSphereAddsALinkDeleteRemovesOneEditTagsChangesItsTags()
+        {
+            m_program.Program.Run(delegate
+            {
+                Del.Login(Del.Ann, "secret");
+                Del.Post(Del.Ann, "secret", "http://e.example/", "Page E", "old");
+                Del.RightClickMenu().Choose("Refresh Del.icio.us");
+                SB.Wait(() => Del.Links().Contains("Page E"), 20, "loaded");
+
+                // a shortcut copied in My Documents, pasted onto the sphere
+                string name = "x" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".url";
+                if (SB.Active != SB.Base)
+                    SB.Open(SB.Base);
+                HTMLUtils.CreateURLFile(Path.Combine(SB.Base, name), "http://f.example/");
+                SB.Select(SB.Entity(SB.Make(name)[0]));
+                SB.Key(Keys.Control | Keys.C);
+                Del.RightClickMenu().Choose("Paste");
+                SB.Wait(() => Del.Posts(Del.Ann, "secret").Contains("http://f.example/|system:unfiled"), 10, "pasted");
+                SB.Wait(() => Del.Links().Contains(name), 20, "shown: " + Del.Links()); // named after the shortcut's path
+                SB.Clean();
+
+                // Edit tags of the preview: Add, then Delete
+                Del.Enter();
+                FileEntity link = Del.Link("Page E");
+                SB.Select(link);
+                object preview = SB.Field(SB.Field(SB.Widget, "m_previewDialogsManager"), "m_previewDialog");
+                XnaUtils.Button edit = (XnaUtils.Button)SB.Field(preview, "m_listButton");
+                SB.Wait(delegate
+                {
+                    System.Drawing.Point p = SB.PointOn(link);
+                    SB.Send(SB.WM_MOUSEMOVE, 0, p.X, p.Y);
+                    Thread.Sleep(200);
+                    return SB.Field(preview, "m_lastEntity") == link && edit.IsVisible;
+                }, 10, "preview");
+                SB.ClickButton(edit);
+                object tags = SB.Field(preview, "m_tagsDialog");
+                EditBox box = (EditBox)SB.Field(tags, "m_tagsEditbox");
+                SB.Ui(() => Dialog.RequestFocus(box));
+                SB.Type("new");
+                SB.ClickButton((XnaUtils.Button)SB.Field(tags, "m_addButton"));
+                Assert.Contains("http://e.example/|new old", Del.Posts(Del.Ann, "secret"));
+                SB.Ui(() => box.SetText("old", true));
+                SB.ClickButton((XnaUtils.Button)SB.Field(tags, "m_deleteButton"));
+                Assert.Contains("http://e.example/|new", Del.Posts(Del.Ann, "secret"));
+                SB.ClickButton((XnaUtils.Button)SB.Field(tags, "m_closeButton"));
+                Assert.Equal("new", link.UrlKeywords);
+
+                // Delete, once confirmed
+                Del.RightClickMenu().Choose("Refresh Del.icio.us");
+                Del.Enter();
+                link = Del.Link("Page E");
+                SB.Select(link);
+                SB.Key(Keys.Delete);
+                SB.ClickButton((XnaUtils.Button)SB.Field(MessageBoxDialog.g_messageBox, "m_okButton"));
+                SB.Wait(() => !Del.Posts(Del.Ann, "secret").Any(p => p.StartsWith("http://e.example/")), 10, "deleted on the server");
+                SB.Wait(() => !Del.Links().Contains("Page E"), 20, "deleted: " + Del.Links());
             });
         }
 

@@ -228,7 +228,7 @@ namespace SphereBrowser
                 {
                     string account = XnaSphereBrowser.Properties.Settings.Default.DeliciousLogin;
                     string password = XnaSphereBrowser.Properties.Settings.Default.DeliciousPassword;
-                    onlineSuccess = HTMLUtils.AddDeliciousLink(account, password, url, "", p_tags, 5000);
+                    onlineSuccess = HTMLUtils.AddDeliciousLink(account, password, url, p_fileEntity.UrlDescription ?? "", p_tags, 5000); // the post is replaced whole: an empty description would become its URL
                 }
             }
 
