@@ -153,6 +153,17 @@ namespace Tests
             return link;
         }
 
+        // the text of the in-scene message box, or null while it is hidden
+        public static string Message()
+        {
+            return SB.Ui(delegate
+            {
+                Dialog dialog = (Dialog)SB.Field(MessageBoxDialog.g_messageBox, "m_messBoxDlg");
+                return dialog.IsMinimized ? null : string.Join("\n", ((List<XnaUtils.Control>)typeof(Dialog).GetField("controlList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).Where(c => c.GetType() == typeof(StaticText))
+                    .Select(c => ((StaticText)c).GetTextCopy()).Where(t => t.Length > 0));
+            });
+        }
+
         public static string[] Items(TagList p_list)
         {
             return SB.Ui(() => ((XnaUtils.ListBox)SB.Field(p_list, "m_listbox")).ItemTextsToList().ToArray());
@@ -239,6 +250,21 @@ namespace Tests
                 Assert.False(Del.Pushed(mine, "tech"));
                 Del.Push(common, "news");
                 Del.WaitLinks("Page A Page B Page C", "no tag");
+            });
+        }
+
+        [Fact]
+        public void AWrongPasswordIsRefusedTheMessageIsShownAndNoLinks()
+        {
+            m_program.Program.Run(delegate
+            {
+                Del.Post(Del.Bob, "right", "http://b.example/", "Bob's", "x");
+                Del.Login(Del.Bob, "wrong");
+                SB.Wait(() => Del.Message() != null, 20, "message");
+                Assert.Equal("Couldn't connect to del.icio.us", Del.Message());
+                SB.ClickButton((XnaUtils.Button)SB.Field(MessageBoxDialog.g_messageBox, "m_okButton"));
+                SB.Wait(() => Del.Sphere.URL == Del.Folder(Del.Bob), 20, "emptied");
+                Assert.Equal("", Del.Links());
             });
         }
 

@@ -324,13 +324,12 @@ namespace SphereBrowser
 			string message;
 			HTMLUtils.UseAsynchronous = m_useAsynchronous;
 			HTMLUtils.DeliciousLinksUpdater(login, password, 10000, m_force, out message);
-			if( message.Length > 0 )
-				Trace.WriteLine(message);
+			if( message.Length > 0 && m_force ) // a load the user asked for tells why it failed; the one on display stays quiet
+				Main.MessageBoxDialog.Show("SphereBrowser", message, Main.MessageBoxDialog.IconType.Exclamation);
 
 			System.Collections.Generic.List<DeliciousLink> links = new System.Collections.Generic.List<DeliciousLink>();
 			System.Collections.Generic.List<string> tags = new System.Collections.Generic.List<string>();
-			if( !HTMLUtils.DeliciousLinkLoader(login, links, tags) )
-				return;
+			HTMLUtils.DeliciousLinkLoader(login, links, tags); // none loaded: the sphere is emptied
 			string path = System.IO.Path.Combine( System.IO.Path.GetTempPath(), "delicious_"+login );
 			Directory.CreateDirectory(path);
 			HTMLUtils.SaveDeliciosLinks(path, links);
