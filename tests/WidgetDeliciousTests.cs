@@ -269,14 +269,14 @@ namespace Tests
         }
 
         [Fact]
-        public void PasteOntoTheSphereAddsALinkDeleteRemovesOneEditTagsChangesItsTags()
+        public void RefreshBringsLinksAddedOnTheServerPasteAddsOneEditTagsChangesItsTagsDeleteRemovesIt()
         {
             m_program.Program.Run(delegate
             {
                 Del.Login(Del.Ann, "secret");
                 Del.Post(Del.Ann, "secret", "http://e.example/", "Page E", "old");
                 Del.RightClickMenu().Choose("Refresh Del.icio.us");
-                SB.Wait(() => Del.Links().Contains("Page E"), 20, "loaded");
+                SB.Wait(() => Del.Links().Contains("Page E"), 20, "refreshed");
 
                 // a shortcut copied in My Documents, pasted onto the sphere
                 string name = "x" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".url";
@@ -287,7 +287,7 @@ namespace Tests
                 SB.Key(Keys.Control | Keys.C);
                 Del.RightClickMenu().Choose("Paste");
                 SB.Wait(() => Del.Posts(Del.Ann, "secret").Contains("http://f.example/|system:unfiled"), 10, "pasted");
-                SB.Wait(() => Del.Links().Contains(name), 20, "shown: " + Del.Links()); // named after the shortcut's path
+                SB.Wait(() => Del.Links().Contains(name), 20, "shown"); // named after the shortcut's path
                 SB.Clean();
 
                 // Edit tags of the preview: Add, then Delete
@@ -316,7 +316,7 @@ namespace Tests
                 SB.ClickButton((XnaUtils.Button)SB.Field(tags, "m_closeButton"));
                 Assert.Equal("new", link.UrlKeywords);
 
-                // Delete, once confirmed
+                // Delete, once confirmed, of the link reloaded under its title
                 Del.RightClickMenu().Choose("Refresh Del.icio.us");
                 Del.Enter();
                 link = Del.Link("Page E");
@@ -324,19 +324,7 @@ namespace Tests
                 SB.Key(Keys.Delete);
                 SB.ClickButton((XnaUtils.Button)SB.Field(MessageBoxDialog.g_messageBox, "m_okButton"));
                 SB.Wait(() => !Del.Posts(Del.Ann, "secret").Any(p => p.StartsWith("http://e.example/")), 10, "deleted on the server");
-                SB.Wait(() => !Del.Links().Contains("Page E"), 20, "deleted: " + Del.Links());
-            });
-        }
-
-        [Fact]
-        public void RefreshBringsLinksAddedOnTheServer()
-        {
-            m_program.Program.Run(delegate
-            {
-                Del.Login(Del.Ann, "secret");
-                Del.Post(Del.Ann, "secret", "http://d.example/", "Page D", "news");
-                Del.RightClickMenu().Choose("Refresh Del.icio.us");
-                SB.Wait(() => Del.Links().Contains("Page D"), 20, "refreshed");
+                SB.Wait(() => !Del.Links().Contains("Page E"), 20, "deleted");
             });
         }
     }
