@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Main;
+using SphereBrowser;
+using XnaUtils;
+using Xunit;
+
+namespace Tests
+{
+    // Helpers for the widget's tag and file-name lists and its preview panel (run in the program's domain).
+    static class Tags
+    {
+        public static object Get(object p_object, string p_name)
+        {
+            for (Type t = p_object.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(p_name, BindingFlags.NonPublic | BindingFlags.Instance);
+                if (f != null) return f.GetValue(p_object);
+            }
+            return null;
+        }
+
+        public static XnaUtils.ListBox List(TagList p_list) { return (XnaUtils.ListBox)Get(p_list, "m_listbox"); }
+
+        public static string[] Items(TagList p_list)
+        {
+            return SB.Ui(() => List(p_list).ItemTextsToList().ToArray());
+        }
+
+        // A point of the window where the dialog hands its control a point that p_hit accepts.
+        public static System.Drawing.Point PointIn(Dialog p_dialog, Func<System.Drawing.Point, bool> p_hit)
+        {
+            return SB.Ui(delegate
+            {
+                int caption = (int)typeof(Dialog).GetProperty("CaptionOffset", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(p_dialog);
+                System.Drawing.Size size = Controller.g_mainForm.ClientSize;
+                for (int y = 0; y < size.Height; y += 2)
+                    for (int x = 0; x < size.Width; x += 2)
+                        if (p_hit(new System.Drawing.Point(x - p_dialog.Location.X, y - p_dialog.Location.Y - caption)))
+                            return new System.Drawing.Point(x, y);
+                throw new Exception("no point");
+            });
+        }
+
+        // Where the list draws the item.
+        public static System.Drawing.Point PointOnItem(TagList p_list, string p_text)
+        {
+            XnaUtils.ListBox box = List(p_list);
+            MethodInfo index = typeof(XnaUtils.ListBox).GetMethod("IndexFromPoint", BindingFlags.NonPublic | BindingFlags.Instance);
+            int wanted = SB.Ui(() => box.TextToIndex(p_text));
+            return PointIn((Dialog)Get(p_list, "m_tagListDialog"), p => box.ContainsPoint(p) && (int)index.Invoke(box, new object[] { p }) == wanted);
+        }
+
+        public static void ClickItem(TagList p_list, string p_text)
+        {
+            System.Drawing.Point p = PointOnItem(p_list, p_text);
+            SB.Send(SB.WM_MOUSEMOVE, 0, p.X, p.Y);
+            SB.Send(SB.WM_LBUTTONDOWN, 1, p.X, p.Y);
+            SB.Send(SB.WM_LBUTTONUP, 0, p.X, p.Y);
+        }
+
+        public static object Preview { get { return Get(Get(SB.Widget, "m_previewDialogsManager"), "m_previewDialog"); } }
+
+        // Tags typed into the preview panel's "Tags" box after a click into it, ended by Enter.
+        public static void TypeTags(string p_tags)
+        {
+            EditBox box = (EditBox)Get(Preview, "m_tagsEditbox");
+            SB.Wait(() => SB.Ui(() => box.IsVisible), 10, "tags box");
+            System.Drawing.Point p = PointIn((Dialog)Get(Preview, "m_previewDlg"), pt => box.ContainsPoint(pt));
+            SB.Send(SB.WM_LBUTTONDOWN, 1, p.X, p.Y);
+            SB.Send(SB.WM_LBUTTONUP, 0, p.X, p.Y);
+            SB.Ui(() => box.Text = "");
+            SB.Type(p_tags + "\r");
+        }
+
+        public static string[] Children(string p_folder)
+        {
+            return SB.Entity(p_folder).ChildrenCopyTS.Select(c => Path.GetFileName(c.CleanURL)).OrderBy(n => n).ToArray();
+        }
+
+        public static string TagsOf(string p_path)
+        {
+            string desc, tags;
+            SB.Widget.MyEntityManager.GetDescriptionAndTags(p_path, out desc, out tags);
+            return tags;
+        }
+    }
+
+    [Collection("X input")]
+    public class WidgetTagsTests : IClassFixture<SphereBrowserProgram>
+    {
+        SphereBrowserProgram m_program;
+
+        public WidgetTagsTests(SphereBrowserProgram p_program)
+        {
+            m_program = p_program;
+        }
+
+        [Fact]
+        public void TagsTypedInThePreviewFilterTheFolderThroughMyTags()
+        {
+            m_program.Program.Run(delegate
+            {
+                string[] made = SB.Make("ta.txt", "tb.txt", "tc.txt");
+                string a = made[0], b = made[1], folder = SB.Base;
+                string[] all = Tags.Children(folder);
+                foreach (var tagged in new[] { Tuple.Create(a, "zeta, alpha;zeta", "alpha zeta"), Tuple.Create(b, "beta", "beta") })
+                {
+                    FileEntity file = (FileEntity)SB.Entity(tagged.Item1);
+                    // the preview loads the thumbnail: once it is written (a half-written one fails to load)
+                    SB.Wait(() => File.Exists(SB.Widget.MyEntityManager.PreviewManager.GenerateThumbPath(file.URL, 64, false)), 20, "thumbnails");
+                    Thread.Sleep(500);
+                    SB.Select(file);
+                    System.Drawing.Point p = SB.PointOn(file);
+                    SB.Send(SB.WM_MOUSEMOVE, 0, p.X, p.Y);
+                    SB.Wait(() => Tags.Get(Tags.Preview, "m_lastEntity") == file, 10, "preview");
+                    Tags.TypeTags(tagged.Item2);
+                    Assert.Equal(tagged.Item3, SB.Ui(() => ((EditBox)Tags.Get(Tags.Preview, "m_tagsEditbox")).Text));
+                    Assert.Equal(tagged.Item3, file.UrlKeywords);
+                    Assert.Equal(tagged.Item3, Tags.TagsOf(tagged.Item1));
+                }
+
+                SB.Home();
+                SB.Open(folder);
+                TagList myTags = SB.Widget.TagListMyFiles;
+                Assert.Subset(new HashSet<string>(Tags.Items(myTags)), new HashSet<string> { "alpha", "beta", "zeta" });
+
+                Tags.ClickItem(myTags, "alpha");
+                SB.Wait(() => Tags.Children(folder).SequenceEqual(new[] { "ta.txt" }), 10, "alpha");
+                Tags.ClickItem(myTags, "beta");
+                SB.Wait(() => Tags.Children(folder).SequenceEqual(new[] { "ta.txt", "tb.txt" }), 10, "alpha or beta");
+                Tags.ClickItem(myTags, "alpha");
+                Tags.ClickItem(myTags, "beta");
+                SB.Wait(() => Tags.Children(folder).SequenceEqual(all), 10, "none pushed");
+                SB.Clean();
+            });
+        }
+    }
+}
