@@ -46,13 +46,36 @@ namespace Tests
             });
         }
 
-        // Where the list draws the item.
+        // Where the list box draws the item.
+        public static System.Drawing.Point PointOnItem(Dialog p_dialog, XnaUtils.ListBox p_box, string p_text)
+        {
+            MethodInfo index = typeof(XnaUtils.ListBox).GetMethod("IndexFromPoint", BindingFlags.NonPublic | BindingFlags.Instance);
+            int wanted = SB.Ui(() => p_box.TextToIndex(p_text));
+            return PointIn(p_dialog, p => p_box.ContainsPoint(p) && (int)index.Invoke(p_box, new object[] { p }) == wanted);
+        }
+
         public static System.Drawing.Point PointOnItem(TagList p_list, string p_text)
         {
-            XnaUtils.ListBox box = List(p_list);
-            MethodInfo index = typeof(XnaUtils.ListBox).GetMethod("IndexFromPoint", BindingFlags.NonPublic | BindingFlags.Instance);
-            int wanted = SB.Ui(() => box.TextToIndex(p_text));
-            return PointIn((Dialog)Get(p_list, "m_tagListDialog"), p => box.ContainsPoint(p) && (int)index.Invoke(box, new object[] { p }) == wanted);
+            return PointOnItem((Dialog)Get(p_list, "m_tagListDialog"), List(p_list), p_text);
+        }
+
+        // A right click over the item, with the pointer there (as the lists find it); the items of the host's menu.
+        public static string[] RightClick(TagList p_list, string p_text)
+        {
+            System.Drawing.Point p = PointOnItem(p_list, p_text);
+            System.Drawing.Point screen = SB.Ui(() => Controller.g_controller.MainControl.PointToScreen(p));
+            System.Diagnostics.Process.Start("xdotool", "mousemove " + screen.X + " " + screen.Y).WaitForExit();
+            SB.Wait(() => System.Windows.Forms.Cursor.Position == screen, 5, "pointer");
+            SB.Send(0x205, 0, p.X, p.Y);
+            return SB.Ui(() => ((XnaUtils.ListBox)Get(Get(Controller.g_controller, "m_contextMenu"), "m_listbox")).ItemTextsToList().ToArray());
+        }
+
+        // An item of the host's context menu clicked.
+        public static void Choose(string p_text)
+        {
+            object menu = Get(Controller.g_controller, "m_contextMenu");
+            System.Drawing.Point p = PointOnItem((Dialog)Get(menu, "m_menuDlg"), (XnaUtils.ListBox)Get(menu, "m_listbox"), p_text);
+            SB.Send(SB.WM_LBUTTONDOWN, 1, p.X, p.Y);
         }
 
         public static void ClickItem(TagList p_list, string p_text)
@@ -105,6 +128,10 @@ namespace Tests
         {
             m_program.Program.Run(delegate
             {
+                // the window on the screen whole, so that the pointer can be over its lists
+                SB.Ui(delegate { Controller.g_mainForm.Location = new System.Drawing.Point(0, 0); Controller.g_mainForm.Size = Controller.g_mainForm.MinimumSize; });
+                Thread.Sleep(1000);
+                SB.Home();
                 string[] made = SB.Make("ta.txt", "tb.txt", "tc.txt");
                 string a = made[0], b = made[1], folder = SB.Base;
                 string[] all = Tags.Children(folder);
@@ -136,6 +163,21 @@ namespace Tests
                 Tags.ClickItem(myTags, "alpha");
                 Tags.ClickItem(myTags, "beta");
                 SB.Wait(() => Tags.Children(folder).SequenceEqual(all), 10, "none pushed");
+
+                // the list's menu: Select All pushes every tag, Deselect All none; the folder filter
+                // stays "any pushed tag" whatever the And/Or preference (the code passes it on only
+                // to the del.icio.us filter)
+                Assert.Equal(new[] { "Page Up", "Page Down", "Select All", "Deselect All" }, Tags.RightClick(myTags, "alpha"));
+                Tags.Choose("Select All");
+                SB.Wait(() => Tags.Children(folder).SequenceEqual(new[] { "ta.txt", "tb.txt" }), 10, "select all");
+                Action<PrefsDlg.ControlIds> command = id => SB.Ui(() => SB.Widget.UserMessageHandler(Controller.WM_WWUSER_COMMAND, (uint)id, 1, ""));
+                command(PrefsDlg.ControlIds.TAILLOGICRET1);
+                Thread.Sleep(1000);
+                Assert.Equal(new[] { "ta.txt", "tb.txt" }, Tags.Children(folder));
+                command(PrefsDlg.ControlIds.TAILLOGICRET2);
+                Tags.RightClick(myTags, "alpha");
+                Tags.Choose("Deselect All");
+                SB.Wait(() => Tags.Children(folder).SequenceEqual(all), 10, "deselect all");
                 SB.Clean();
             });
         }

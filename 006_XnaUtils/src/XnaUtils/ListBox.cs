@@ -242,6 +242,11 @@ namespace XnaUtils
             ListBoxItem item = this[p_index];
             item.IsPushed = !item.IsPushed;
             itemList[p_index] = item;
+            RaiseSelectionChanged();
+        }
+
+        void RaiseSelectionChanged()
+        {
             if (SelectionChanged != null)
             {
                 List<string> pushed = new List<string>();
@@ -253,8 +258,8 @@ namespace XnaUtils
         }
 
         /// <summary>
-        /// Pushes or releases every item without raising SelectionChanged, and tells whether any
-        /// item changed.
+        /// Pushes or releases every item, raising SelectionChanged if any item changed, and tells
+        /// whether any did.
         /// </summary>
         public bool ToggleAllItemPushed(bool p_push)
         {
@@ -268,6 +273,8 @@ namespace XnaUtils
                 itemList[i] = item;
                 changed = true;
             }
+            if (changed)
+                RaiseSelectionChanged();
             return changed;
         }
 
