@@ -59,13 +59,19 @@ namespace Tests
             return PointOnItem((Dialog)Get(p_list, "m_tagListDialog"), List(p_list), p_text);
         }
 
+        // The pointer of the display moved to this point of the window.
+        public static System.Drawing.Point Pointer(System.Drawing.Point p_point)
+        {
+            System.Drawing.Point screen = SB.Ui(() => Controller.g_controller.MainControl.PointToScreen(p_point));
+            System.Diagnostics.Process.Start("xdotool", "mousemove " + screen.X + " " + screen.Y).WaitForExit();
+            SB.Wait(() => System.Windows.Forms.Cursor.Position == screen, 5, "pointer");
+            return p_point;
+        }
+
         // A right click over the item, with the pointer there (as the lists find it); the items of the host's menu.
         public static string[] RightClick(TagList p_list, string p_text)
         {
-            System.Drawing.Point p = PointOnItem(p_list, p_text);
-            System.Drawing.Point screen = SB.Ui(() => Controller.g_controller.MainControl.PointToScreen(p));
-            System.Diagnostics.Process.Start("xdotool", "mousemove " + screen.X + " " + screen.Y).WaitForExit();
-            SB.Wait(() => System.Windows.Forms.Cursor.Position == screen, 5, "pointer");
+            System.Drawing.Point p = Pointer(PointOnItem(p_list, p_text));
             SB.Send(0x205, 0, p.X, p.Y);
             return SB.Ui(() => ((XnaUtils.ListBox)Get(Get(Controller.g_controller, "m_contextMenu"), "m_listbox")).ItemTextsToList().ToArray());
         }
@@ -86,11 +92,27 @@ namespace Tests
             SB.Send(SB.WM_LBUTTONUP, 0, p.X, p.Y);
         }
 
+        // The window on the screen whole, so that the pointer can be over its lists (its resize zooms).
+        public static void FitTheScreen()
+        {
+            SB.Ui(delegate { Controller.g_mainForm.Location = new System.Drawing.Point(0, 0); Controller.g_mainForm.Size = Controller.g_mainForm.MinimumSize; });
+            Thread.Sleep(1000);
+            SB.Home();
+        }
+
         public static object Preview { get { return Get(Get(SB.Widget, "m_previewDialogsManager"), "m_previewDialog"); } }
 
         // Tags typed into the preview panel's "Tags" box after a click into it, ended by Enter.
-        public static void TypeTags(string p_tags)
+        public static void TypeTags(FileEntity p_file, string p_tags)
         {
+            // the preview loads the thumbnail: once it is written (a half-written one fails to load)
+            SB.Wait(() => File.Exists(SB.Widget.MyEntityManager.PreviewManager.GenerateThumbPath(p_file.URL, 64, false)), 20, "thumbnails");
+            Thread.Sleep(500);
+            SB.Select(p_file);
+            System.Drawing.Point at = SB.PointOn(p_file);
+            SB.Send(SB.WM_MOUSEMOVE, 0, at.X, at.Y);
+            SB.Wait(() => Get(Preview, "m_lastEntity") == p_file, 10, "preview");
+
             EditBox box = (EditBox)Get(Preview, "m_tagsEditbox");
             SB.Wait(() => SB.Ui(() => box.IsVisible), 10, "tags box");
             System.Drawing.Point p = PointIn((Dialog)Get(Preview, "m_previewDlg"), pt => box.ContainsPoint(pt));
@@ -128,24 +150,14 @@ namespace Tests
         {
             m_program.Program.Run(delegate
             {
-                // the window on the screen whole, so that the pointer can be over its lists
-                SB.Ui(delegate { Controller.g_mainForm.Location = new System.Drawing.Point(0, 0); Controller.g_mainForm.Size = Controller.g_mainForm.MinimumSize; });
-                Thread.Sleep(1000);
-                SB.Home();
+                Tags.FitTheScreen();
                 string[] made = SB.Make("ta.txt", "tb.txt", "tc.txt");
                 string a = made[0], b = made[1], folder = SB.Base;
                 string[] all = Tags.Children(folder);
                 foreach (var tagged in new[] { Tuple.Create(a, "zeta, alpha;zeta", "alpha zeta"), Tuple.Create(b, "beta", "beta") })
                 {
                     FileEntity file = (FileEntity)SB.Entity(tagged.Item1);
-                    // the preview loads the thumbnail: once it is written (a half-written one fails to load)
-                    SB.Wait(() => File.Exists(SB.Widget.MyEntityManager.PreviewManager.GenerateThumbPath(file.URL, 64, false)), 20, "thumbnails");
-                    Thread.Sleep(500);
-                    SB.Select(file);
-                    System.Drawing.Point p = SB.PointOn(file);
-                    SB.Send(SB.WM_MOUSEMOVE, 0, p.X, p.Y);
-                    SB.Wait(() => Tags.Get(Tags.Preview, "m_lastEntity") == file, 10, "preview");
-                    Tags.TypeTags(tagged.Item2);
+                    Tags.TypeTags(file, tagged.Item2);
                     Assert.Equal(tagged.Item3, SB.Ui(() => ((EditBox)Tags.Get(Tags.Preview, "m_tagsEditbox")).Text));
                     Assert.Equal(tagged.Item3, file.UrlKeywords);
                     Assert.Equal(tagged.Item3, Tags.TagsOf(tagged.Item1));
@@ -178,6 +190,82 @@ namespace Tests
                 Tags.RightClick(myTags, "alpha");
                 Tags.Choose("Deselect All");
                 SB.Wait(() => Tags.Children(folder).SequenceEqual(all), 10, "deselect all");
+                SB.Clean();
+            });
+        }
+    
+        [Fact]
+        public void TheFileNameListHighlightsGoesToAndLaunchesItsMenuPages()
+        {
+            m_program.Program.Run(delegate
+            {
+                Tags.FitTheScreen();
+                if (SB.Active != SB.Base)
+                    SB.Open(SB.Base);
+                string folder = Path.Combine(SB.Base, "pg");
+                Directory.CreateDirectory(Path.Combine(folder, "sub"));
+                for (int i = 0; i < 60; i++)
+                    File.WriteAllText(Path.Combine(folder, "f" + i.ToString("00") + ".txt"), "f");
+                SB.Make("pg/");
+                SB.Open(folder);
+                TagList names = SB.Widget.FileNameList;
+                SB.Wait(() => Tags.Items(names).Length == 61, 10, "names");
+                Assert.Equal("\u01FFsub", Tags.Items(names)[0]);
+                XnaUtils.ListBox box = Tags.List(names);
+
+                Assert.Equal(new[] { "Page Up", "Page Down" }, Tags.RightClick(names, "f01.txt"));
+                Tags.Choose("Page Down");
+                Assert.True(SB.Ui(() => box.IsPageUpEnable()));
+                Tags.RightClick(names, Tags.Items(names)[SB.Ui(() => ((ScrollBar)Tags.Get(box, "scrollbarControl")).TrackPosition)]);
+                Tags.Choose("Page Up");
+                Assert.False(SB.Ui(() => box.IsPageUpEnable()));
+
+                string f02 = Path.Combine(folder, "f02.txt");
+                System.Drawing.Point p = Tags.Pointer(Tags.PointOnItem(names, "f02.txt"));
+                SB.Send(SB.WM_MOUSEMOVE, 0, p.X, p.Y);
+                Thread.Sleep(300);
+                Assert.True(SB.Entity(f02) == Tags.Get(SB.Widget, "m_haloEntity"), "halo");
+                SB.Send(SB.WM_LBUTTONDOWN, 1, p.X, p.Y);
+                SB.Send(SB.WM_LBUTTONUP, 0, p.X, p.Y);
+                p = Tags.PointOnItem(names, "f02.txt");
+                SB.Send(SB.WM_LBUTTONDBLCLK, 1, p.X, p.Y);
+                SB.Send(SB.WM_LBUTTONUP, 0, p.X, p.Y);
+                SB.Wait(() => SB.Opened().Contains(f02), 10, "opened");
+
+                SB.Wait(() => !SB.Ui(() => Animations.IsActive()), 20);
+                Tags.ClickItem(names, "\u01FFsub");
+                SB.Wait(() => SB.Active == Path.Combine(folder, "sub") && !SB.Ui(() => Animations.IsActive()), 20, "to sub");
+                foreach (string up in new[] { folder, SB.Base })
+                {
+                    SB.Key(System.Windows.Forms.Keys.Back);
+                    SB.Wait(() => SB.Active == up && !SB.Ui(() => Animations.IsActive()), 20, "up");
+                }
+                SB.Clean();
+            });
+        }
+
+        [Fact]
+        public void TagsFollowARenameAndADeleteAndTheLastOneCanBeRemoved()
+        {
+            m_program.Program.Run(delegate
+            {
+                string[] made = SB.Make("wr.txt", "wd.txt");
+                Tags.TypeTags((FileEntity)SB.Entity(made[0]), "moved");
+                Tags.TypeTags((FileEntity)SB.Entity(made[1]), "gone");
+                string renamed = Path.Combine(SB.Base, "wr2.txt");
+                // a rename as the desktop makes it (Mono's File.Move links and unlinks: a create and a delete)
+                System.Diagnostics.Process.Start("mv", made[0] + " " + renamed).WaitForExit();
+                File.Delete(made[1]);
+                SB.Made.Add(renamed);
+                SB.Wait(() => SB.Entity(renamed) != null, 10, "renamed");
+                Assert.Equal("moved", Tags.TagsOf(renamed));
+                Assert.Null(Tags.TagsOf(made[0]));
+                Assert.Null(Tags.TagsOf(made[1]));
+
+                FileEntity file = (FileEntity)SB.Show(SB.Entity(renamed));
+                Tags.TypeTags(file, "");
+                Assert.Equal("", Tags.TagsOf(renamed));
+                Assert.Equal("", file.UrlKeywords);
                 SB.Clean();
             });
         }

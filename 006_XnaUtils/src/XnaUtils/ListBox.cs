@@ -1,6 +1,7 @@
 /*
  * A list of text items, one line each, under a border and beside an optional scroll bar. In
- * single selection the item under the mouse becomes the selected one (HighLight is raised), and a
+ * single selection the item under the mouse becomes the selected one (HighLight is raised; a move
+ * over an item stops at the list), and a
  * click selects it and raises Selection, or DoubleClick for a double click; with BPushable the
  * Selection comes when the press is released on the same item, and ToggleItemPushed turns items
  * on and off, raising SelectionChanged with the texts of the pushed ones. In multiselection a
@@ -479,7 +480,7 @@ namespace XnaUtils
                         selectedIndex = index;
                         RaiseEvent(HighLight);
                     }
-                    return false;
+                    return index >= 0;
                 case NativeMethods.WindowMessage.MouseWheel:
                     if (!ContainsPoint(pt))
                         return false;
