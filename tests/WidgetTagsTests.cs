@@ -269,5 +269,58 @@ namespace Tests
                 SB.Clean();
             });
         }
+    
+        // The program in a process of its own, with a temporary folder (the tag DB's) and a home of
+        // its own, ended by Shift+Esc: the DB it loads at start is what it saves on exit, less the
+        // tags of files that are gone.
+        [Fact]
+        public void TheTagDbIsLoadedAtStartAndSavedOnExit()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "tags-db-" + Guid.NewGuid().ToString("N")), home = Path.Combine(dir, "home");
+            Directory.CreateDirectory(home);
+            string kept = Path.Combine(home, "Kept.txt"), db = Path.Combine(dir, "SphereBrowser_MyFileTagsDB.xml");
+            File.WriteAllText(kept, "k");
+            File.WriteAllText(db, "<SphereBrowser_Tag_Lists Version=\"1.1\"><MyFileTags>" +
+                "<Pair><URL>" + kept.ToUpper() + "</URL><TAGS>red green</TAGS></Pair>" +
+                "<Pair><URL>" + Path.Combine(home, "GONE.TXT").ToUpper() + "</URL><TAGS>blue</TAGS></Pair>" +
+                "</MyFileTags><CommonDeliciousTags /></SphereBrowser_Tag_Lists>");
+            var info = new System.Diagnostics.ProcessStartInfo("mono", "Main.exe") { UseShellExecute = false, WorkingDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Program") };
+            info.EnvironmentVariables["TMPDIR"] = dir;
+            info.EnvironmentVariables["HOME"] = home;
+            info.EnvironmentVariables["XDG_DATA_HOME"] = dir;
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            Func<string[]> windows = delegate
+            {
+                var search = new System.Diagnostics.ProcessStartInfo("xdotool", "search --onlyvisible --name ^SphereBrowser$") { UseShellExecute = false, RedirectStandardOutput = true };
+                using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(search))
+                    return p.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            };
+            string[] before = windows();
+            using (System.Diagnostics.Process program = System.Diagnostics.Process.Start(info))
+            {
+                try
+                {
+                    string window = null;
+                    for (int i = 0; i < 600 && window == null; i++)
+                    {
+                        Thread.Sleep(100);
+                        window = windows().Except(before).FirstOrDefault();
+                    }
+                    Thread.Sleep(5000);
+                    System.Diagnostics.Process.Start("xdotool", "windowfocus --sync " + window + " key shift+Escape").WaitForExit();
+                    Assert.True(program.WaitForExit(30000), "exit");
+                    string saved = File.ReadAllText(db);
+                    Assert.Contains("<URL>" + kept.ToUpper() + "</URL>", saved);
+                    Assert.Contains("<TAGS>red green</TAGS>", saved);
+                    Assert.DoesNotContain("GONE", saved);
+                }
+                finally
+                {
+                    if (!program.HasExited)
+                        program.Kill();
+                    Directory.Delete(dir, true);
+                }
+            }
+        }
     }
 }

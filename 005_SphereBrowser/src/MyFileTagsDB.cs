@@ -486,7 +486,7 @@ namespace SphereBrowser
                 {
                     KeyValuePair<string, string> kv = enumerator.Current;
                     //We delete the keys from the list that do not point to an existing file
-                    if (!File.Exists(kv.Key)) myFileTags.Add(kv.Key.ToUpper(), kv.Value);
+                    if (!FileExists(kv.Key)) myFileTags.Add(kv.Key.ToUpper(), kv.Value);
                 }
             }
 
@@ -502,6 +502,20 @@ namespace SphereBrowser
             }
 
             m_resetWas = true;
+        }
+
+        // The keys are upper case: where the file system tells case apart, each name of the path
+        // is looked for in its folder without regard to case.
+        private static bool FileExists(string p_key)
+        {
+            string path = Path.GetPathRoot(p_key);
+            try
+            {
+                foreach (string name in p_key.Substring(path.Length).Split(Path.DirectorySeparatorChar))
+                    path = Directory.Exists(path) ? Array.Find(Directory.GetFileSystemEntries(path), e => string.Equals(Path.GetFileName(e), name, StringComparison.OrdinalIgnoreCase)) : null;
+            }
+            catch (UnauthorizedAccessException) { return false; }
+            return File.Exists(path);
         }
 
         public void FileRenamed(string p_old, string p_new)
