@@ -193,7 +193,7 @@ namespace Tests
                 SB.Clean();
             });
         }
-    
+
         [Fact]
         public void TheFileNameListHighlightsGoesToAndLaunchesItsMenuPages()
         {
@@ -269,7 +269,7 @@ namespace Tests
                 SB.Clean();
             });
         }
-    
+
         // The program in a process of its own, with a temporary folder (the tag DB's) and a home of
         // its own, ended by Shift+Esc: the DB it loads at start is what it saves on exit, less the
         // tags of files that are gone.
