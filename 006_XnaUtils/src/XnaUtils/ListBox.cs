@@ -1,6 +1,7 @@
 /*
  * A list of text items, one line each, under a border and beside an optional scroll bar. In
- * single selection the item under the mouse becomes the selected one (HighLight is raised), and a
+ * single selection the item under the mouse becomes the selected one (HighLight is raised; a move
+ * over an item stops at the list), and a
  * click selects it and raises Selection, or DoubleClick for a double click; with BPushable the
  * Selection comes when the press is released on the same item, and ToggleItemPushed turns items
  * on and off, raising SelectionChanged with the texts of the pushed ones. In multiselection a
@@ -242,6 +243,11 @@ namespace XnaUtils
             ListBoxItem item = this[p_index];
             item.IsPushed = !item.IsPushed;
             itemList[p_index] = item;
+            RaiseSelectionChanged();
+        }
+
+        void RaiseSelectionChanged()
+        {
             if (SelectionChanged != null)
             {
                 List<string> pushed = new List<string>();
@@ -253,8 +259,8 @@ namespace XnaUtils
         }
 
         /// <summary>
-        /// Pushes or releases every item without raising SelectionChanged, and tells whether any
-        /// item changed.
+        /// Pushes or releases every item, raising SelectionChanged if any item changed, and tells
+        /// whether any did.
         /// </summary>
         public bool ToggleAllItemPushed(bool p_push)
         {
@@ -268,6 +274,8 @@ namespace XnaUtils
                 itemList[i] = item;
                 changed = true;
             }
+            if (changed)
+                RaiseSelectionChanged();
             return changed;
         }
 
@@ -472,7 +480,7 @@ namespace XnaUtils
                         selectedIndex = index;
                         RaiseEvent(HighLight);
                     }
-                    return false;
+                    return index >= 0;
                 case NativeMethods.WindowMessage.MouseWheel:
                     if (!ContainsPoint(pt))
                         return false;
