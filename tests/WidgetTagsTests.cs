@@ -184,8 +184,7 @@ namespace Tests
                 SB.Wait(() => Tags.Children(folder).SequenceEqual(new[] { "ta.txt", "tb.txt" }), 10, "select all");
                 Action<PrefsDlg.ControlIds> command = id => SB.Ui(() => SB.Widget.UserMessageHandler(Controller.WM_WWUSER_COMMAND, (uint)id, 1, ""));
                 command(PrefsDlg.ControlIds.TAILLOGICRET1);
-                Thread.Sleep(1000);
-                Assert.Equal(new[] { "ta.txt", "tb.txt" }, Tags.Children(folder));
+                SB.Wait(() => Tags.Children(folder).SequenceEqual(new[] { "ta.txt", "tb.txt" }), 10, "and");
                 command(PrefsDlg.ControlIds.TAILLOGICRET2);
                 Tags.RightClick(myTags, "alpha");
                 Tags.Choose("Deselect All");

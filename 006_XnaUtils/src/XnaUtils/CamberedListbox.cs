@@ -446,6 +446,8 @@ namespace XnaUtils
             }
         }
 
+        protected override System.IDisposable ItemsLock { get { return m_lock.WriterLock; } }
+
         /// <summary>
         /// Hit-tests only the drawn row rectangles, not the whole box, so the empty area beside the
         /// curved rows doesn't count.

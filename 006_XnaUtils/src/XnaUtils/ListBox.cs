@@ -117,21 +117,30 @@ namespace XnaUtils
             ListBoxItem item = new ListBoxItem();
             item.ItemText = p_text;
             item.ItemData = p_data;
-            itemList.Add(item);
+            using (ItemsLock)
+                itemList.Add(item);
             scrollbarControl.SetTrackRange(0, itemList.Count);
         }
 
         public void RemoveAt(int p_index)
         {
-            itemList.RemoveAt(p_index);
+            using (ItemsLock)
+                itemList.RemoveAt(p_index);
             if (selectedIndex >= itemList.Count)
                 selectedIndex = itemList.Count - 1;
             scrollbarControl.SetTrackRange(0, itemList.Count);
         }
 
+        /// <summary>
+        /// Held while items are added or removed, as the items may be changed on another thread
+        /// than the one drawing them; none here.
+        /// </summary>
+        protected virtual IDisposable ItemsLock { get { return null; } }
+
         public void Clear()
         {
-            itemList.Clear();
+            using (ItemsLock)
+                itemList.Clear();
             selectedIndex = -1;
             scrollbarControl.SetTrackRange(0, 0);
         }
