@@ -14,6 +14,7 @@ namespace SphereBrowser
         private bool m_cut;
         private bool m_toClipboard;
         private bool m_rightButtonStarted;
+        private bool m_dragging;
         private Control m_mainControl;
         SphereBrowser m_sphereBrowser = null;
         Entity m_dad_entity = null;
@@ -103,6 +104,8 @@ private void SetAllowDrop(Control control, bool value)
         {
             if (m_dad_entity == null)
                 return false;
+            if (m_dragging)     // Mono's drag loop hands on a mouse move before the drop
+                return true;
 
             m_sphereBrowser.ConstrainPreviewToSmall(true);
 
@@ -113,12 +116,16 @@ private void SetAllowDrop(Control control, bool value)
                 {
                     if (!m_dad_entity.IsSelected)
                         m_sphereBrowser.MyEntityManager.SelectAppendEntity(m_dad_entity);
+                    m_dragging = true;
                     dde = m_mainControl.DoDragDrop(m_dad_entity, DragDropEffects.Copy | DragDropEffects.Move);
+                    m_dragging = false;
                 }
             }
             else
             {
+                m_dragging = true;
                 dde = m_mainControl.DoDragDrop(m_dad_entity, m_cut?DragDropEffects.Move:DragDropEffects.Copy);
+                m_dragging = false;
                 m_sphereBrowser.DragFromClipboard = false;
             }
 
@@ -140,10 +147,10 @@ private void SetAllowDrop(Control control, bool value)
                     cursorPos = Controller.g_controller.MainControl.PointToClient(cursorPos);
                     if (m_clipboardEntity == m_sphereBrowser.GetPickedEntity(cursorPos.X, cursorPos.Y))
                     {
-                        if ((e.KeyState & 4) == 4 && (e.AllowedEffect & DragDropEffects.Move) == DragDropEffects.Move)
+                        if (NativeMethods.IsKeyDown(Keys.ShiftKey) && (e.AllowedEffect & DragDropEffects.Move) == DragDropEffects.Move)
                             e.Effect = DragDropEffects.Move;
                         else
-                            if ((e.KeyState & 8) == 8 && (e.AllowedEffect & DragDropEffects.Copy) == DragDropEffects.Copy)
+                            if (NativeMethods.IsKeyDown(Keys.ControlKey) && (e.AllowedEffect & DragDropEffects.Copy) == DragDropEffects.Copy)
                             e.Effect = DragDropEffects.Copy;
                         else
                             if (NativeMethods.GetAsyncKeyState((int)System.Windows.Forms.Keys.RButton) != 0 && (e.AllowedEffect & DragDropEffects.Copy) == DragDropEffects.Copy)
@@ -218,10 +225,10 @@ private void SetAllowDrop(Control control, bool value)
                         }
                     }
 
-                    m_dad_entity = null;
                     m_sphereBrowser.MyEntityManager.DeselectEntities();
-                    m_sphereBrowser.ConstrainPreviewToSmall(false);
                 }
+                m_dad_entity = null;
+                m_sphereBrowser.ConstrainPreviewToSmall(false);
             }
             else
             {

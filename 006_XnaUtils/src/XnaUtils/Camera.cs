@@ -49,6 +49,7 @@ namespace XnaUtils
 
         bool m_oppositeMoveLR;
         bool m_oppositeMoveUD;
+        const NativeMethods.WindowMessage CaptureChanged = (NativeMethods.WindowMessage)0x0215;
 
         protected Camera()
         {
@@ -168,6 +169,7 @@ namespace XnaUtils
             {
                 case NativeMethods.WindowMessage.KeyDown:
                 case NativeMethods.WindowMessage.KeyUp:
+                case CaptureChanged:
                     return true;
             }
             return NativeMethods.WindowMessage.MouseMove <= p_msg && p_msg <= NativeMethods.WindowMessage.MouseWheel;
@@ -222,6 +224,13 @@ namespace XnaUtils
                         mouseDelta.Y += m_oppositeMoveUD ? -dy : dy;
                     }
                     lastMousePosition = pos;
+                    break;
+
+                case CaptureChanged:
+                    // The capture went elsewhere (a drag and drop, a release taken by another
+                    // handler): the buttons it held come up without an up message here.
+                    if (p_lParam != p_hWnd)
+                        currentButtonMask = 0;
                     break;
 
                 case NativeMethods.WindowMessage.MouseWheel:

@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Main;
+using SphereBrowser;
+using XnaUtils;
+using Xunit;
+using Point = System.Drawing.Point;
+using ListBox = XnaUtils.ListBox;
+
+namespace Tests
+{
+    // The program of SphereBrowserProgram with its window inside the display (1024x768 in the
+    // tests' Xvfb), so that the display's pointer reaches every sphere.
+    public class FittedSphereBrowserProgram : SphereBrowserProgram
+    {
+        public FittedSphereBrowserProgram()
+        {
+            Program.Run(Drag.Fit);
+        }
+    }
+
+    // Helpers that run in the program's domain: the display's pointer driven by xdotool, as the
+    // user drags (Mono's drag and drop follows the pointer and buttons of the X server).
+    static class Drag
+    {
+        public static void Fit()
+        {
+            SB.Ui(delegate { Controller.g_mainForm.Location = new Point(0, 0); Controller.g_mainForm.ClientSize = new System.Drawing.Size(1000, 760); });
+            // the resize nudges the zoom, which can start a fly from My Computer
+            Thread.Sleep(1000);
+            SB.Wait(() => !SB.Ui(() => Animations.IsActive()), 30, "fitted");
+            SB.Home();
+        }
+
+        public static void Xdotool(string p_args)
+        {
+            Process.Start(new ProcessStartInfo("xdotool", p_args) { UseShellExecute = false }).WaitForExit();
+        }
+
+        // The pointer moved to this point of the window.
+        public static void To(Point p_point)
+        {
+            Xdotool("mousemove --window " + SB.Ui(() => Controller.g_mainForm.Handle.ToInt64()) + " " + p_point.X + " " + p_point.Y);
+            Thread.Sleep(300);
+        }
+
+        // Button 1 (left) or 3 (right) pressed on p_from, moved in steps to p_to and released there.
+        public static void Do(int p_button, Point p_from, Point p_to)
+        {
+            To(p_from);
+            Xdotool("mousedown " + p_button);
+            Thread.Sleep(300);
+            To(new Point(p_from.X + 10, p_from.Y + 10));
+            To(new Point((p_from.X + p_to.X) / 2, (p_from.Y + p_to.Y) / 2));
+            To(new Point(p_to.X - 5, p_to.Y));
+            To(p_to);
+            Xdotool("mouseup " + p_button);
+            Thread.Sleep(500);
+        }
+
+        // A point of the window where the entity itself is picked, not a child drawn over it.
+        public static Point Bare(Entity p_entity)
+        {
+            return SB.Ui(delegate
+            {
+                Point c = SB.ScreenPos(p_entity);
+                for (int r = 0; r < 60; r += 3)
+                    for (int dx = -r; dx <= r; dx += 3)
+                        for (int dy = -r; dy <= r; dy += 3)
+                            if (SB.Widget.GetPickedEntity(c.X + dx, c.Y + dy) == p_entity)
+                                return new Point(c.X + dx, c.Y + dy);
+                return c;
+            });
+        }
+
+        // The item of the host's open context menu clicked (its row: below the list's border of 6,
+        // one line each).
+        public static void Choose(string p_item)
+        {
+            Point row = SB.Ui(delegate
+            {
+                object menu = Controller.g_controller.TheContextMenu;
+                Dialog dialog = (Dialog)SB.Field(menu, "m_menuDlg");
+                ListBox list = (ListBox)SB.Field(menu, "m_listbox");
+                int index = Enumerable.Range(0, list.NumberItems).Single(i => list.GetItem(i).ItemText == p_item);
+                int line = dialog.GetFont(dialog.GetDefaultElement(ControlType.ListBox, 0).FontIndex).Font.LineHeight;
+                Point at = list.GetLocation();
+                return new Point(dialog.Location.X + at.X + list.Width / 2, dialog.Location.Y + at.Y + 6 + index * line + line / 2);
+            });
+            SB.Send(SB.WM_LBUTTONDOWN, 1, row.X, row.Y);
+            SB.Send(SB.WM_LBUTTONUP, 0, row.X, row.Y);
+        }
+
+        public static string[] MenuItems()
+        {
+            return SB.Ui(delegate
+            {
+                ListBox list = (ListBox)SB.Field(Controller.g_controller.TheContextMenu, "m_listbox");
+                return Controller.g_controller.TheContextMenu.IsVisible ? Enumerable.Range(0, list.NumberItems).Select(i => list.GetItem(i).ItemText).ToArray() : new string[0];
+            });
+        }
+    }
+
+    [Collection("X input")]
+    public class WidgetDragTests : IClassFixture<FittedSphereBrowserProgram>
+    {
+        FittedSphereBrowserProgram m_program;
+
+        public WidgetDragTests(FittedSphereBrowserProgram p_program)
+        {
+            m_program = p_program;
+        }
+
+        [Fact]
+        public void ARightDragOntoTheClipboardSphereAsksCutOrCopyACtrlDragCopies()
+        {
+            m_program.Program.Run(delegate
+            {
+                string[] made = SB.Make("r1.txt", "r2.txt");
+                Entity one = SB.Entity(made[0]), two = SB.Entity(made[1]);
+                int effect;
+
+                SB.Select(one);
+                Drag.Do(3, SB.PointOn(one), SB.PointOn(SB.Widget.ClipboardEntity));
+                Assert.Equal(new[] { "Cut", "Copy", "Cancel" }, Drag.MenuItems());
+                Drag.Choose("Cut");
+                Assert.Equal(new[] { made[0] }, SB.ClipboardFiles(out effect));
+                Assert.Equal(2, effect);
+                SB.Wait(() => SB.Widget.ClipboardEntity.ChildrenCopyTS.Any(c => c.CleanURL == made[0] && c.IsVisible()), 10, "clipboard sphere");
+
+                SB.Holding("ctrl", () => Drag.Do(1, SB.PointOn(two), Drag.Bare(SB.Widget.ClipboardEntity)));
+                Assert.Empty(Drag.MenuItems());
+                Assert.Equal(new[] { made[1] }, SB.ClipboardFiles(out effect));
+                Assert.Equal(5, effect);
+                Assert.False(two.IsSelected);
+                SB.Clean();
+            });
+        }
+
+        [Fact]
+        public void AClipboardChildDraggedOntoAFolderIsPastedThere()
+        {
+            m_program.Program.Run(delegate
+            {
+                string[] made = SB.Make("o1.txt", "odst/");
+                SB.Select(SB.Entity(made[0]));
+                SB.Key(Keys.Control | Keys.C);
+                SB.Wait(() => SB.Widget.ClipboardEntity.ChildrenCopyTS.Any(c => c.CleanURL == made[0] && c.IsVisible()), 10, "clipboard sphere");
+                Entity child = SB.Widget.ClipboardEntity.ChildrenCopyTS.Single();
+
+                SB.Holding("ctrl", () => Drag.Do(1, SB.PointOn(child), SB.PointOn(SB.Entity(made[1]))));
+                SB.Wait(() => File.Exists(Path.Combine(made[1], "o1.txt")), 10, "pasted");
+                Assert.True(File.Exists(made[0]));
+                SB.Clean();
+            });
+        }
+    }
+}
