@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Main;
+using PhysicsManagement;
 using SphereBrowser;
 using XnaUtils;
 using Xunit;
@@ -76,6 +77,19 @@ namespace Tests
                                 return new Point(c.X + dx, c.Y + dy);
                 return c;
             });
+        }
+
+        // The entities' places once they have stopped changing (after a fly or a layout).
+        public static Microsoft.Xna.Framework.Matrix[] Settled(Entity[] p_entities)
+        {
+            Microsoft.Xna.Framework.Matrix[] now = p_entities.Select(e => e.Tr).ToArray(), before;
+            do
+            {
+                before = now;
+                Thread.Sleep(500);
+                now = p_entities.Select(e => e.Tr).ToArray();
+            } while (!now.SequenceEqual(before));
+            return now;
         }
 
         // The item of the host's open context menu clicked (its row: below the list's border of 6,
@@ -156,6 +170,46 @@ namespace Tests
                 SB.Holding("ctrl", () => Drag.Do(1, SB.PointOn(child), SB.PointOn(SB.Entity(made[1]))));
                 SB.Wait(() => File.Exists(Path.Combine(made[1], "o1.txt")), 10, "pasted");
                 Assert.True(File.Exists(made[0]));
+                SB.Clean();
+            });
+        }
+
+        [Fact]
+        public void TheDistanceSlidersShownByTheirCommandSetTheLayoutsOffsetsAndLayOutAgain()
+        {
+            m_program.Program.Run(delegate
+            {
+                string folder = SB.Make("sl/", "sl/a.txt", "sl/b/")[0];
+                SB.Open(folder);
+                Entity[] children = SB.Entity(folder).ChildrenCopyTS;
+                object editor = SB.Field(SB.Widget, "m_urlEditor");
+                Dialog dialog = (Dialog)SB.Field(editor, "m_pathDialog");
+                Action<int> command = on => SB.Ui(() => CommandManager.Execute((CommandManager.UserCommand)(uint)PrefsDlg.ControlIds.DIST_SLIDER, on, ""));
+                command(1);
+                var sliders = new Dictionary<string, Func<int>>
+                {
+                    { "m_orbitOffsetFolderSlider", () => TransformationLink.OrbitDirOffset }, { "m_orbitOffsetFileSlider", () => TransformationLink.OrbitFileOffset },
+                    { "m_magnificationPower", () => TransformationLink.PreviewPlacementOffset }, { "m_sizeSlider", () => TransformationLink.PreviewPlacementSize },
+                };
+                foreach (var slider in sliders)
+                {
+                    Slider control = (Slider)SB.Field(editor, slider.Key);
+                    Assert.True(control.IsVisible);
+                    Point at = SB.Ui(() => new Point(dialog.Location.X + control.GetLocation().X + control.Width / 2, dialog.Location.Y + control.GetLocation().Y + control.Height / 2));
+                    Microsoft.Xna.Framework.Matrix[] before = Drag.Settled(children);
+                    // its button dragged 40 px right of the middle (50 of 0..100 over 200 px), and back
+                    SB.Send(SB.WM_LBUTTONDOWN, 1, at.X, at.Y);
+                    SB.Send(SB.WM_MOUSEMOVE, 1, at.X + 40, at.Y);
+                    SB.Send(SB.WM_LBUTTONUP, 0, at.X + 40, at.Y);
+                    Assert.Equal(70, slider.Value());
+                    SB.Wait(() => children.Where((c, i) => c.Tr != before[i]).Any(), 10, slider.Key + " lays out");
+                    SB.Send(SB.WM_LBUTTONDOWN, 1, at.X + 40, at.Y);
+                    SB.Send(SB.WM_MOUSEMOVE, 1, at.X, at.Y);
+                    SB.Send(SB.WM_LBUTTONUP, 0, at.X, at.Y);
+                    Assert.Equal(50, slider.Value());
+                }
+                command(0);
+                Assert.False(((Slider)SB.Field(editor, "m_sizeSlider")).IsVisible);
                 SB.Clean();
             });
         }
