@@ -213,5 +213,55 @@ namespace Tests
                 SB.Clean();
             });
         }
+
+        [Fact]
+        public void AHoveredPictureOpensTheLargePreviewASelectedOneTheSmallOneASelectedFolderItsInformation()
+        {
+            m_program.Program.Run(delegate
+            {
+                if (SB.Active != SB.Base)
+                    SB.Open(SB.Base);
+                string name = "pv" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".png", picture = Path.Combine(SB.Base, name);
+                using (var bitmap = new System.Drawing.Bitmap(120, 160))
+                    bitmap.Save(picture, System.Drawing.Imaging.ImageFormat.Png);
+                string folder = SB.Make(name, "pf/", "pf/a.txt", "pf/bb.txt")[1];
+                FileEntity file = (FileEntity)SB.Entity(picture);
+                PreviewManager previews = SB.Widget.MyEntityManager.PreviewManager;
+                SB.Wait(() => File.Exists(previews.GenerateThumbPath(picture, 512, false)) && file.UrlReady, 20, "thumbnail");
+                object manager = SB.Field(SB.Widget, "m_previewDialogsManager");
+                object large = SB.Field(manager, "m_previewLargeDialog"), small = SB.Field(manager, "m_previewDialog");
+                Func<object, string, bool> shown = (dialog, control) => SB.Ui(() => ((XnaUtils.Control)SB.Field(dialog, control)).IsVisible);
+
+                // hovered, it is smaller than the large panel: the large one grows in, with its thumbnail
+                Point p = SB.PointOn(file);
+                SB.Send(SB.WM_MOUSEMOVE, 0, p.X, p.Y);
+                SB.Wait(() => SB.Ui(() => ((PreviewLarge)large).IsVisible()) && shown(large, "m_myIcon") && (int)SB.Field(manager, "m_currentSize") == 384, 10, "large preview");
+                SB.Key(Keys.Escape);
+
+                // selected: the small panel, its thumbnail, description and tags
+                SB.Click(file);
+                SB.Send(SB.WM_MOUSEMOVE, 0, p.X, p.Y);
+                SB.Wait(() => !SB.Ui(() => ((PreviewLarge)large).IsVisible()), 10, "small preview");
+                SB.Send(SB.WM_MOUSEMOVE, 0, p.X, p.Y);
+                Assert.True(shown(small, "m_myIcon"));
+                Assert.True(shown(small, "m_stTitle1") && shown(small, "m_tagsEditbox"));
+
+                // a selected folder: its direct files and their size
+                SB.Click(SB.Entity(folder));
+                SB.Send(SB.WM_MOUSEMOVE, 0, 5, 700);
+                Assert.True(shown(small, "m_stTitle3"), "folder information");
+                Assert.Equal("Contains 2 file(s)", SB.Ui(() => ((StaticText)SB.Field(small, "m_stText3")).GetTextCopy()));
+                Assert.Equal("Total direct size: 17 Byte(s)", SB.Ui(() => ((StaticText)SB.Field(small, "m_stText4")).GetTextCopy()));
+
+                // Ctrl+H: the high resolution thumbnails
+                Assert.Equal(128, previews.ResolutionForAngle(12));
+                SB.Holding("ctrl", () => SB.Send(SB.WM_KEYDOWN, 72, 0, 0));
+                Assert.Equal(256, previews.ResolutionForAngle(12));
+                SB.Holding("ctrl", () => SB.Send(SB.WM_KEYDOWN, 72, 0, 0));
+                SB.Clean();
+                foreach (string thumb in Directory.GetFiles(Path.GetDirectoryName(previews.GenerateThumbPath(picture, 0, false)), Path.GetFileName(previews.GenerateThumbPath(picture, 0, false)).Replace("_0.png", "_*")))
+                    File.Delete(thumb);
+            });
+        }
     }
 }

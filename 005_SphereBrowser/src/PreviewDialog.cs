@@ -296,7 +296,7 @@ namespace SphereBrowser {
 			string str = "";
 			if(null!=p_dirEntity) {
 				if(p_dirEntity==m_lastDirEntity ||
-					p_dirEntity.CleanURL[1] != ':')	  // if it is not a drive letter, like the "Recent" faked dir would be
+					!Path.IsPathRooted(p_dirEntity.CleanURL))	  // if it is not a rooted path, like the "Recent" faked dir would be
 					return; 
 				str = "Path: " + p_dirEntity.CleanURL;
 				XNAExtras.BitmapFont font = m_previewDlg.GetFont(1).Font;
