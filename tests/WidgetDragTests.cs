@@ -232,26 +232,25 @@ namespace Tests
                 object large = SB.Field(manager, "m_previewLargeDialog"), small = SB.Field(manager, "m_previewDialog");
                 Func<object, string, bool> shown = (dialog, control) => SB.Ui(() => ((XnaUtils.Control)SB.Field(dialog, control)).IsVisible);
 
-                // hovered, it is smaller than the large panel: the large one grows in, with its thumbnail
-                Point p = SB.PointOn(file);
-                SB.Send(SB.WM_MOUSEMOVE, 0, p.X, p.Y);
-                SB.Wait(() => SB.Ui(() => ((PreviewLarge)large).IsVisible()) && shown(large, "m_myIcon") && (int)SB.Field(manager, "m_currentSize") == 384, 10, "large preview");
-                SB.Key(Keys.Escape);
-
-                // selected: the small panel, its thumbnail, description and tags
-                SB.Click(file);
-                SB.Send(SB.WM_MOUSEMOVE, 0, p.X, p.Y);
-                SB.Wait(() => !SB.Ui(() => ((PreviewLarge)large).IsVisible()), 10, "small preview");
-                SB.Send(SB.WM_MOUSEMOVE, 0, p.X, p.Y);
-                Assert.True(shown(small, "m_myIcon"));
-                Assert.True(shown(small, "m_stTitle1") && shown(small, "m_tagsEditbox"));
-
                 // a selected folder: its direct files and their size
                 SB.Click(SB.Entity(folder));
                 SB.Send(SB.WM_MOUSEMOVE, 0, 5, 700);
                 Assert.True(shown(small, "m_stTitle3"), "folder information");
                 Assert.Equal("Contains 2 file(s)", SB.Ui(() => ((StaticText)SB.Field(small, "m_stText3")).GetTextCopy()));
                 Assert.Equal("Total direct size: 17 Byte(s)", SB.Ui(() => ((StaticText)SB.Field(small, "m_stText4")).GetTextCopy()));
+
+                // selected: the small panel, its thumbnail, description and tags
+                Point p = SB.PointOn(file);
+                SB.Click(file);
+                SB.Send(SB.WM_MOUSEMOVE, 0, p.X, p.Y);
+                Assert.True(shown(small, "m_myIcon"));
+                Assert.True(shown(small, "m_stTitle1") && shown(small, "m_tagsEditbox"));
+                SB.Key(Keys.Escape);
+
+                // hovered and not selected, it is smaller than the large panel: the large one grows in, with its thumbnail
+                SB.ContextMenu(p).Choose("Deselect All");
+                SB.Send(SB.WM_MOUSEMOVE, 0, p.X, p.Y);
+                SB.Wait(() => SB.Ui(() => ((PreviewLarge)large).IsVisible()) && shown(large, "m_myIcon") && (int)SB.Field(manager, "m_currentSize") == 384, 10, "large preview");
 
                 // Ctrl+H: the high resolution thumbnails
                 Assert.Equal(128, previews.ResolutionForAngle(12));
