@@ -173,6 +173,8 @@ namespace Tests
         public static void Push(TagList p_list, string p_tag)
         {
             XnaUtils.ListBox box = (XnaUtils.ListBox)SB.Field(p_list, "m_listbox");
+            // the end of an animation rebuilds the lists: the push comes after it, as a user's would
+            SB.Wait(() => !SB.Ui(() => Animations.IsActive()) && SB.Ui(() => box.TextToIndex(p_tag)) >= 0, 10, p_tag);
             SB.Ui(delegate { box.SelectItem(box.TextToIndex(p_tag), true); });
         }
 

@@ -141,6 +141,7 @@ namespace Tests
 
                 SB.Select(one);
                 Drag.Do(3, SB.PointOn(one), SB.PointOn(SB.Widget.ClipboardEntity));
+                SB.Wait(() => Drag.MenuItems().Length > 0, 5, "drop menu");
                 Assert.Equal(new[] { "Cut", "Copy", "Cancel" }, Drag.MenuItems());
                 Drag.Choose("Cut");
                 Assert.Equal(new[] { made[0] }, SB.ClipboardFiles(out effect));
