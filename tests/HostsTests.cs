@@ -323,15 +323,9 @@ namespace Tests
             }
         }
 
-        public static void Xdotool(string p_args)
-        {
-            using (Process p = Process.Start(new ProcessStartInfo("xdotool", p_args) { UseShellExecute = false }))
-                p.WaitForExit();
-        }
-
         public void Click(Point p_screen)
         {
-            Xdotool("mousemove " + p_screen.X + " " + p_screen.Y + " sleep 0.3 click 1");
+            Display.Xdotool("mousemove " + p_screen.X + " " + p_screen.Y + " sleep 0.3 click 1");
         }
 
         // what the shell was asked to open, one line each

@@ -589,16 +589,11 @@ namespace Tests
     {
         static string Xdotool(string p_args)
         {
-            var info = new ProcessStartInfo("xdotool", p_args) { UseShellExecute = false, RedirectStandardOutput = true };
-            using (Process p = Process.Start(info))
-            {
-                string output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                return output.Trim();
-            }
+            return Display.Xdotool(p_args);
         }
 
-        static string[] Windows()
+        // the program's windows on the display
+        internal static string[] Windows()
         {
             return Xdotool("search --onlyvisible --name ^SphereBrowser$").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
         }
@@ -639,7 +634,7 @@ namespace Tests
                 if (!Process.HasExited)
                 {
                     Process.Kill();
-                    Process.WaitForExit();
+                    Process.WaitForExit(10000);
                 }
                 if (Directory.Exists(m_settingsDir))
                     Directory.Delete(m_settingsDir, true);

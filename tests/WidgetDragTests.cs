@@ -38,15 +38,10 @@ namespace Tests
             SB.Home();
         }
 
-        public static void Xdotool(string p_args)
-        {
-            Process.Start(new ProcessStartInfo("xdotool", p_args) { UseShellExecute = false }).WaitForExit();
-        }
-
         // The pointer moved to this point of the window.
         public static void To(Point p_point)
         {
-            Xdotool("mousemove --window " + SB.Ui(() => Controller.g_mainForm.Handle.ToInt64()) + " " + p_point.X + " " + p_point.Y);
+            Display.Xdotool("mousemove --window " + SB.Ui(() => Controller.g_mainForm.Handle.ToInt64()) + " " + p_point.X + " " + p_point.Y);
             Thread.Sleep(300);
         }
 
@@ -54,13 +49,13 @@ namespace Tests
         public static void Do(int p_button, Point p_from, Point p_to)
         {
             To(p_from);
-            Xdotool("mousedown " + p_button);
+            Display.Xdotool("mousedown " + p_button);
             Thread.Sleep(300);
             To(new Point(p_from.X + 10, p_from.Y + 10));
             To(new Point((p_from.X + p_to.X) / 2, (p_from.Y + p_to.Y) / 2));
             To(new Point(p_to.X - 5, p_to.Y));
             To(p_to);
-            Xdotool("mouseup " + p_button);
+            Display.Xdotool("mouseup " + p_button);
             Thread.Sleep(500);
         }
 

@@ -63,7 +63,7 @@ namespace Tests
         public static System.Drawing.Point Pointer(System.Drawing.Point p_point)
         {
             System.Drawing.Point screen = SB.Ui(() => Controller.g_controller.MainControl.PointToScreen(p_point));
-            System.Diagnostics.Process.Start("xdotool", "mousemove " + screen.X + " " + screen.Y).WaitForExit();
+            Display.Xdotool("mousemove " + screen.X + " " + screen.Y);
             SB.Wait(() => System.Windows.Forms.Cursor.Position == screen, 5, "pointer");
             return p_point;
         }
@@ -288,13 +288,7 @@ namespace Tests
             info.EnvironmentVariables["HOME"] = home;
             info.EnvironmentVariables["XDG_DATA_HOME"] = dir;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            Func<string[]> windows = delegate
-            {
-                var search = new System.Diagnostics.ProcessStartInfo("xdotool", "search --onlyvisible --name ^SphereBrowser$") { UseShellExecute = false, RedirectStandardOutput = true };
-                using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(search))
-                    return p.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            };
-            string[] before = windows();
+            string[] before = MainProcessTests.Windows();
             using (System.Diagnostics.Process program = System.Diagnostics.Process.Start(info))
             {
                 try
@@ -303,10 +297,10 @@ namespace Tests
                     for (int i = 0; i < 600 && window == null; i++)
                     {
                         Thread.Sleep(100);
-                        window = windows().Except(before).FirstOrDefault();
+                        window = MainProcessTests.Windows().Except(before).FirstOrDefault();
                     }
                     Thread.Sleep(5000);
-                    System.Diagnostics.Process.Start("xdotool", "windowfocus --sync " + window + " key shift+Escape").WaitForExit();
+                    Display.Xdotool("windowfocus --sync " + window + " key shift+Escape");
                     Assert.True(program.WaitForExit(30000), "exit");
                     string saved = File.ReadAllText(db);
                     Assert.Contains("<URL>" + kept.ToUpper() + "</URL>", saved);

@@ -316,9 +316,9 @@ namespace Tests
         // A key held down on the X display while p_action runs, as GetAsyncKeyState sees it.
         public static void Holding(string p_key, Action p_action)
         {
-            System.Diagnostics.Process.Start("xdotool", "keydown " + p_key).WaitForExit();
+            Display.Xdotool("keydown " + p_key);
             try { p_action(); }
-            finally { System.Diagnostics.Process.Start("xdotool", "keyup " + p_key).WaitForExit(); }
+            finally { Display.Xdotool("keyup " + p_key); }
         }
 
         // A click, unless it is selected already (a second click would fly to it).

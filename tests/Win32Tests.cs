@@ -8,6 +8,24 @@ using Xunit;
 
 namespace Tests
 {
+    // The X display, for the tests that drive the program as a user does (no type of Server.exe here:
+    // the program's own domain loads this assembly too).
+    public static class Display
+    {
+        // xdotool on the display, and what it printed; one still running after 30 s (a --sync whose
+        // state never comes) is ended, so that the test goes on rather than the run waiting for ever
+        public static string Xdotool(string p_args)
+        {
+            using (Process p = Process.Start(new ProcessStartInfo("xdotool", p_args) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                var output = p.StandardOutput.ReadToEndAsync();
+                if (!p.WaitForExit(30000))
+                    p.Kill();
+                return output.Result.Trim();
+            }
+        }
+    }
+
     // Presses keys on the X display, so nothing else runs meanwhile.
     [CollectionDefinition("X input", DisableParallelization = true)]
     public class XInputCollection
@@ -18,12 +36,6 @@ namespace Tests
     [Collection("X input")]
     public class Win32Tests
     {
-        static void Xdotool(string args)
-        {
-            using (Process p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false }))
-                p.WaitForExit();
-        }
-
         [Fact]
         public void TotalMemoryIsTheMachinesMemory()
         {
@@ -49,7 +61,7 @@ namespace Tests
         public void KeyAndMouseButtonStateComeFromTheXServer()
         {
             Assert.False(NativeMethods.IsKeyDown(Keys.ControlKey));
-            Xdotool("keydown ctrl keydown F9 mousedown 3");
+            Display.Xdotool("keydown ctrl keydown F9 mousedown 3");
             try
             {
                 Assert.True(NativeMethods.IsKeyDown(Keys.ControlKey));
@@ -60,7 +72,7 @@ namespace Tests
             }
             finally
             {
-                Xdotool("mouseup 3 keyup F9 keyup ctrl");
+                Display.Xdotool("mouseup 3 keyup F9 keyup ctrl");
             }
             Assert.False(NativeMethods.IsKeyDown(Keys.ControlKey));
             Assert.Equal(0, NativeMethods.GetAsyncKeyState(2));

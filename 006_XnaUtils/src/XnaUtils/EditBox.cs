@@ -360,30 +360,34 @@ namespace XnaUtils
             parentDialog.DrawSprite(e, boundingBox);
 
             // Scroll so that the caret is inside the text rectangle, then cut the text to it.
+            // The text and its positions are read once: the window's thread may change them while this
+            // thread renders.
             BitmapFont font = Font;
-            if (m_caret < m_firstVisible)
-                m_firstVisible = m_caret;
-            while (font.MeasureString(m_text.Substring(m_firstVisible, m_caret - m_firstVisible)) > m_textRect.Width)
-                m_firstVisible++;
-            int shown = m_text.Length - m_firstVisible;
-            while (shown > 0 && font.MeasureString(m_text.Substring(m_firstVisible, shown)) > m_textRect.Width)
+            string text = m_text;
+            int caret = Math.Min(m_caret, text.Length), selectStart = Math.Min(m_selectStart, text.Length);
+            int firstVisible = Math.Min(m_firstVisible, caret);
+            while (font.MeasureString(text.Substring(firstVisible, caret - firstVisible)) > m_textRect.Width)
+                firstVisible++;
+            m_firstVisible = firstVisible;
+            int shown = text.Length - firstVisible;
+            while (shown > 0 && font.MeasureString(text.Substring(firstVisible, shown)) > m_textRect.Width)
                 shown--;
 
             int captionOffset = parentDialog.CaptionOffset;
-            if (hasFocus && m_caret != m_selectStart)
+            if (hasFocus && caret != selectStart)
             {
-                int first = Math.Max(Math.Min(m_caret, m_selectStart), m_firstVisible);
-                int last = Math.Min(Math.Max(m_caret, m_selectStart), m_firstVisible + shown);
+                int first = Math.Max(Math.Min(caret, selectStart), firstVisible);
+                int last = Math.Min(Math.Max(caret, selectStart), firstVisible + shown);
                 if (first < last)
                 {
-                    int x = m_textRect.X + font.MeasureString(m_text.Substring(m_firstVisible, first - m_firstVisible));
-                    int w = font.MeasureString(m_text.Substring(first, last - first));
+                    int x = m_textRect.X + font.MeasureString(text.Substring(firstVisible, first - firstVisible));
+                    int w = font.MeasureString(text.Substring(first, last - first));
                     parentDialog.DrawSolidRectangle(new Rectangle(x, m_textRect.Y + captionOffset, w, m_textRect.Height), m_selectedBackColor, true);
                 }
             }
 
             e.FontColor.Current = IsEnabled ? m_textColor : e.FontColor.States[(int)ControlState.Disabled];
-            parentDialog.DrawString(m_text.Substring(m_firstVisible, shown), e, m_textRect);
+            parentDialog.DrawString(text.Substring(firstVisible, shown), e, m_textRect);
 
             if (hasFocus)
             {
@@ -396,7 +400,7 @@ namespace XnaUtils
                 }
                 if (m_caretOn)
                 {
-                    int x = m_textRect.X + font.MeasureString(m_text.Substring(m_firstVisible, m_caret - m_firstVisible));
+                    int x = m_textRect.X + font.MeasureString(text.Substring(firstVisible, caret - firstVisible));
                     parentDialog.DrawSolidRectangle(new Rectangle(x, m_textRect.Y + captionOffset, 2, m_textRect.Height), m_caretColor, true);
                 }
             }
