@@ -101,6 +101,7 @@ namespace Tests
                 Point at = list.GetLocation();
                 return new Point(dialog.Location.X + at.X + list.Width / 2, dialog.Location.Y + at.Y + 6 + index * line + line / 2);
             });
+            To(row); // the menu takes a click only while the pointer is on it
             SB.Send(SB.WM_LBUTTONDOWN, 1, row.X, row.Y);
             SB.Send(SB.WM_LBUTTONUP, 0, row.X, row.Y);
         }
@@ -135,7 +136,7 @@ namespace Tests
                 int effect;
 
                 SB.Select(one);
-                Drag.Do(3, SB.PointOn(one), SB.PointOn(SB.Widget.ClipboardEntity));
+                Drag.Do(3, SB.PointOn(one), Drag.Bare(SB.Widget.ClipboardEntity));
                 SB.Wait(() => Drag.MenuItems().Length > 0, 5, "drop menu");
                 Assert.Equal(new[] { "Cut", "Copy", "Cancel" }, Drag.MenuItems());
                 Drag.Choose("Cut");
