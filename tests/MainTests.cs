@@ -587,17 +587,6 @@ namespace Tests
     [Collection("X input")]
     public class MainProcessTests
     {
-        static string Xdotool(string p_args)
-        {
-            return Display.Xdotool(p_args);
-        }
-
-        // the program's windows on the display
-        internal static string[] Windows()
-        {
-            return Xdotool("search --onlyvisible --name ^SphereBrowser$").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-        }
-
         sealed class Program : IDisposable
         {
             public readonly Process Process;
@@ -608,7 +597,7 @@ namespace Tests
             {
                 string exe = typeof(Controller).Assembly.Location;
                 Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(exe), "Widgets"));
-                string[] before = Windows();
+                string[] before = Display.Windows();
                 var info = new ProcessStartInfo("mono", "Main.exe " + p_args) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) };
                 info.EnvironmentVariables["XDG_DATA_HOME"] = m_settingsDir;
                 info.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -616,7 +605,7 @@ namespace Tests
                 for (int i = 0; i < 600 && Window == null; i++)
                 {
                     Thread.Sleep(100);
-                    Window = Windows().Except(before).FirstOrDefault();
+                    Window = Display.Windows().Except(before).FirstOrDefault();
                 }
                 Assert.NotNull(Window);
             }
@@ -648,14 +637,14 @@ namespace Tests
             {
                 using (var program = new Program(""))
                 {
-                    Xdotool("windowsize --sync " + program.Window + " 640 480");
-                    Xdotool("windowmove --sync " + program.Window + " 30 40");
-                    Xdotool("windowfocus --sync " + program.Window);
+                    Display.Xdotool("windowsize --sync " + program.Window + " 640 480");
+                    Display.Xdotool("windowmove --sync " + program.Window + " 30 40");
+                    Display.Xdotool("windowfocus --sync " + program.Window);
                     if (way == "menu")
                         // the File header, then its second row (Exit) under the menu bar
-                        Xdotool("mousemove --window " + program.Window + " 10 10 click 1 sleep 0.5 mousemove --window " + program.Window + " 20 50 click 1");
+                        Display.Xdotool("mousemove --window " + program.Window + " 10 10 click 1 sleep 0.5 mousemove --window " + program.Window + " 20 50 click 1");
                     else
-                        Xdotool(way);
+                        Display.Xdotool(way);
                     Assert.True(program.Process.WaitForExit(30000), way);
                     Assert.Equal(-133 & 0xFF, program.Process.ExitCode);
                     Assert.Equal("640, 480", program.Setting("MainFormClientSize"));
@@ -669,15 +658,15 @@ namespace Tests
         {
             using (var program = new Program("-control"))
             {
-                Xdotool("windowfocus --sync " + program.Window);
+                Display.Xdotool("windowfocus --sync " + program.Window);
                 Thread.Sleep(1000);
                 string music = program.Setting("IsBackgroundMusicOn");
-                Xdotool("key ctrl+m");
+                Display.Xdotool("key ctrl+m");
                 for (int i = 0; i < 50 && program.Setting("IsBackgroundMusicOn") == music; i++)
                     Thread.Sleep(100);
                 Assert.NotEqual(music, program.Setting("IsBackgroundMusicOn"));
 
-                Xdotool("key shift+Escape");
+                Display.Xdotool("key shift+Escape");
                 Assert.False(program.Process.WaitForExit(2000));
             }
         }

@@ -288,7 +288,7 @@ namespace Tests
             info.EnvironmentVariables["HOME"] = home;
             info.EnvironmentVariables["XDG_DATA_HOME"] = dir;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            string[] before = MainProcessTests.Windows();
+            string[] before = Display.Windows();
             using (System.Diagnostics.Process program = System.Diagnostics.Process.Start(info))
             {
                 try
@@ -297,7 +297,7 @@ namespace Tests
                     for (int i = 0; i < 600 && window == null; i++)
                     {
                         Thread.Sleep(100);
-                        window = MainProcessTests.Windows().Except(before).FirstOrDefault();
+                        window = Display.Windows().Except(before).FirstOrDefault();
                     }
                     Thread.Sleep(5000);
                     Display.Xdotool("windowfocus --sync " + window + " key shift+Escape");

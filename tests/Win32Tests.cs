@@ -24,6 +24,12 @@ namespace Tests
                 return output.Result.Trim();
             }
         }
+
+        // the program's windows on the display
+        public static string[] Windows()
+        {
+            return Xdotool("search --onlyvisible --name ^SphereBrowser$").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        }
     }
 
     // Presses keys on the X display, so nothing else runs meanwhile.
