@@ -241,13 +241,19 @@ namespace Tests
         }
 
         // The URL editor's Enter on a folder whose sphere is shown: the folder becomes the one shown
-        // once the fly-in has ended.
+        // once the fly-in has ended and it has been read.
         public static void Open(string p_folder)
         {
+            // a folder that the file watcher did not follow, this one or the one shown before, is
+            // read again a second after it is entered
+            object watch = Field(Widget, "m_fileSystemWatch");
+            Action read = () => Wait(() => ((System.Collections.ICollection)Field(watch, "m_timerStates")).Count == 0 && !Widget.MyEntityManager.TaskManagerPool.IsTaskInQueue("DirParseTask"), 10, "read " + p_folder);
+            read();
             Wait(() => Entity(p_folder) != null && Entity(p_folder).IsVisible(), 10, p_folder + " drawn");
             Ui(delegate { Widget.ChangeFolder(p_folder, true); });
             Wait(() => Active == p_folder && !Ui(() => Animations.IsActive()), 30, "fly to " + p_folder);
             Wait(() => ((DirEntity)Entity(p_folder)).ParsingFinished, 10, "parse " + p_folder);
+            read();
         }
 
         // Where the entity's centre is drawn in the window.
@@ -401,6 +407,13 @@ namespace Tests
                 File.WriteAllText(Path.Combine(folder, "c.txt"), "c");
                 File.Delete(Path.Combine(folder, "a.txt"));
                 SB.Wait(() => SB.ChildNames(folder).SequenceEqual(new[] { "b.jpg", "c.txt", "sub" }), 10, "watcher");
+
+                // and a folder that becomes the one shown again, whatever changed in it meanwhile
+                SB.Home();
+                File.WriteAllText(Path.Combine(folder, "d.txt"), "d");
+                File.Delete(Path.Combine(folder, "b.jpg"));
+                SB.Open(SB.Base);
+                SB.Wait(() => SB.ChildNames(folder).SequenceEqual(new[] { "c.txt", "d.txt", "sub" }), 10, "entered again");
                 SB.Clean();
             });
         }

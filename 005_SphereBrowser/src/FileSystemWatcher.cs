@@ -1,6 +1,7 @@
 /*
  * Watches the folder shown and turns file creations, deletions and renames into
- * delayed directory refreshes. Deletions and renames first update the entity manager's paths. Each
+ * delayed directory refreshes; a folder that becomes the one shown is refreshed the same way.
+ * Deletions and renames first update the entity manager's paths. Each
  * event then schedules a refresh of the containing directory on a one-second timer. A new event
  * for a related directory replaces the pending timer, so a burst of changes ends in one refresh
  * after the last event. Timer states are removed under the inherited writer lock.
@@ -58,9 +59,18 @@ namespace SphereBrowser
         internal void WatchFolder(string p_path)
         {
             FileSystemWatcher fsw = m_fsWatchers[0];
+            string sep = Path.DirectorySeparatorChar.ToString();
+            bool followed = fsw.EnableRaisingEvents && (fsw.Path == p_path ||
+                fsw.IncludeSubdirectories && (p_path + sep).StartsWith(fsw.Path.TrimEnd(sep[0]) + sep));
+            if (fsw.EnableRaisingEvents && fsw.Path == p_path)
+                return;
             fsw.EnableRaisingEvents = false;
             if (!Directory.Exists(p_path))
                 return;
+            // a folder outside the tree followed until now is read again, as after a change event:
+            // what changed in it meanwhile was not seen
+            if (!followed)
+                StartThreadingTimer(p_path);
             fsw.Path = p_path;
             fsw.IncludeSubdirectories = true;
             try
