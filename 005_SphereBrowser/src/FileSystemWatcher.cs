@@ -59,17 +59,16 @@ namespace SphereBrowser
         internal void WatchFolder(string p_path)
         {
             FileSystemWatcher fsw = m_fsWatchers[0];
-            string sep = Path.DirectorySeparatorChar.ToString();
-            bool followed = fsw.EnableRaisingEvents && (fsw.Path == p_path ||
-                fsw.IncludeSubdirectories && (p_path + sep).StartsWith(fsw.Path.TrimEnd(sep[0]) + sep));
             if (fsw.EnableRaisingEvents && fsw.Path == p_path)
                 return;
+            string sep = Path.DirectorySeparatorChar.ToString();
+            bool followed = fsw.EnableRaisingEvents && fsw.IncludeSubdirectories && (p_path + sep).StartsWith(fsw.Path.TrimEnd(sep[0]) + sep);
             fsw.EnableRaisingEvents = false;
             if (!Directory.Exists(p_path))
                 return;
             // a folder outside the tree followed until now is read again, as after a change event:
-            // what changed in it meanwhile was not seen
-            if (!followed)
+            // what changed in it meanwhile was not seen (the del.icio.us sphere shows its links, not its folder)
+            if (!followed && !(m_EntityManager.UrlToEntity(p_path) is DeliciousEntity))
                 StartThreadingTimer(p_path);
             fsw.Path = p_path;
             fsw.IncludeSubdirectories = true;
