@@ -61,8 +61,8 @@ namespace SphereBrowser
             FileSystemWatcher fsw = m_fsWatchers[0];
             if (fsw.EnableRaisingEvents && fsw.Path == p_path)
                 return;
-            string sep = Path.DirectorySeparatorChar.ToString();
-            bool followed = fsw.EnableRaisingEvents && fsw.IncludeSubdirectories && (p_path + sep).StartsWith(fsw.Path.TrimEnd(sep[0]) + sep);
+            char sep = Path.DirectorySeparatorChar;
+            bool followed = fsw.EnableRaisingEvents && fsw.IncludeSubdirectories && (p_path + sep).StartsWith(fsw.Path.TrimEnd(sep) + sep);
             fsw.EnableRaisingEvents = false;
             if (!Directory.Exists(p_path))
                 return;
