@@ -469,7 +469,9 @@ namespace XnaUtils
         /// </summary>
         public void SetTexture(uint p_index, string p_fileName)
         {
-            m_textures[p_index] = DialogResourceManager.GetGlobalInstance().GetTextureNode(p_fileName);
+            TextureNode node = DialogResourceManager.GetGlobalInstance().GetTextureNode(p_fileName);
+            lock (m_textures) // the rendering thread reads the slots while a dialog is set up
+                m_textures[p_index] = node;
         }
 
         /// <summary>
@@ -478,7 +480,8 @@ namespace XnaUtils
         public TextureNode GetTexture(uint p_index)
         {
             TextureNode node;
-            m_textures.TryGetValue(p_index, out node);
+            lock (m_textures)
+                m_textures.TryGetValue(p_index, out node);
             return node;
         }
 
