@@ -208,6 +208,7 @@ namespace Tests
         // Home, once the tasks that it would not wait for are done.
         public static void Home()
         {
+            Read();
             Wait(() => !Widget.MyEntityManager.TaskManagerPool.IsTaskInQueue("RecursiveTransformationUpdateTask"), 10);
             Key(Keys.Home);
         }
@@ -244,16 +245,20 @@ namespace Tests
         // once the fly-in has ended and it has been read.
         public static void Open(string p_folder)
         {
-            // a folder that the file watcher did not follow, this one or the one shown before, is
-            // read again a second after it is entered
-            object watch = Field(Widget, "m_fileSystemWatch");
-            Action read = () => Wait(() => ((System.Collections.ICollection)Field(watch, "m_timerStates")).Count == 0 && !Widget.MyEntityManager.TaskManagerPool.IsTaskInQueue("DirParseTask"), 10, "read " + p_folder);
-            read();
+            Read();
             Wait(() => Entity(p_folder) != null && Entity(p_folder).IsVisible(), 10, p_folder + " drawn");
             Ui(delegate { Widget.ChangeFolder(p_folder, true); });
             Wait(() => Active == p_folder && !Ui(() => Animations.IsActive()), 30, "fly to " + p_folder);
             Wait(() => ((DirEntity)Entity(p_folder)).ParsingFinished, 10, "parse " + p_folder);
-            read();
+            Read();
+        }
+
+        // A folder that the file watcher did not follow, the one shown or the one shown before, is
+        // read again a second after it is entered: until it has been, its spheres are replaced.
+        public static void Read()
+        {
+            object watch = Field(Widget, "m_fileSystemWatch");
+            Wait(() => ((System.Collections.ICollection)Field(watch, "m_timerStates")).Count == 0 && !Widget.MyEntityManager.TaskManagerPool.IsTaskInQueue("DirParseTask"), 10, "read");
         }
 
         // Where the entity's centre is drawn in the window.
