@@ -81,5 +81,36 @@ namespace Tests
             var inverse = new InverseRotationLink(root, new SharedTransformation(Matrix.CreateTranslation(1, 2, 3)));
             Assert.Equal(new Vector3(0, 0, 0), Vector3.Transform(new Vector3(1, 2, 3), inverse.getTr(TransformationRequestType.Undefined)));
         }
+
+        [Fact]
+        public void FishEyeDoesNotShiftTheObjectOnThePickLineAndZoomsIt()
+        {
+            var pick = new PickData { pStart = new Vector3(0, 0, 10), vDir = new Vector3(0, 0, -1) };
+            var link = new FishEyeLink(new ScaleLink(null, new ScaleContainer { Scale = 1 }), 8, false, pick);
+            Assert.Equal(Matrix.CreateScale(3), link.getTr(TransformationRequestType.Undefined));
+        }
+
+        // The camera looks from (0, 0, -3000) at (-200, 0, 0), as the widget sets it: a mesh is shifted
+        // away from that view axis, so one on the axis stays and one just beside it moves sideways only.
+        [Fact]
+        public void HyperbolicShiftMovesAMeshAwayFromTheViewAxisOfACameraThatLooksBesideTheOrigin()
+        {
+            var camera = new CameraForceFieldData { m_EyePos = new Vector3(0, 0, -3000), m_TargetPos = new Vector3(-200, 0, 0) };
+            var folder = Sphere(null, 0, 0, 1000);
+            Vector3 onAxis = camera.m_EyePos + 0.9f * (camera.m_TargetPos - camera.m_EyePos);
+            foreach (float beside in new[] { 0f, 1f })
+            {
+                Vector3 position = onAxis + new Vector3(0, beside, 0);
+                var mesh = new SphereVolume(null, null, Matrix.CreateScale(10) * Matrix.CreateTranslation(position), 1);
+                var link = new HyperbolicShiftedLink(mesh, camera, folder, folder, 1, new HyperbolicParam(), new ActiveFolderContainer(folder), 60);
+                Vector3 shift = link.getTr(TransformationRequestType.Undefined).Translation - position;
+                Assert.Equal(0f, shift.X, 3);
+                Assert.Equal(0f, shift.Z, 3);
+                if (beside == 0)
+                    Assert.Equal(0f, shift.Y, 3);
+                else
+                    Assert.InRange(shift.Y, 0.01f, 1f);
+            }
+        }
     }
 }

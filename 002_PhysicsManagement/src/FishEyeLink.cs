@@ -73,7 +73,7 @@ namespace PhysicsManagement
 
             float perLen = perDir.Length();
 
-            perDir.Normalize();
+            if (perLen > 0) perDir.Normalize(); // an object on the pick line is not shifted
             dirOb2Old.Normalize();
 
             // Just a scalar. Indicates how strong the effect should be applied (f(perLen))

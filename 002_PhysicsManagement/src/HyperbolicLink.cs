@@ -168,7 +168,7 @@ namespace PhysicsManagement
 			m_meshToCenter.Normalize();
 			m_centerToMesh.Normalize();
 			m_mainPos = Vector3.Transform(new Vector3(0, 0, 0), m_mainSphere.getTr(TransformationRequestType.DontInvoke));
-			m_camDir = m_camData.m_EyePos;
+			m_camDir = m_camData.m_EyePos - m_camData.m_TargetPos;
 			m_camDir.Normalize();
 		}
 
@@ -240,7 +240,7 @@ namespace PhysicsManagement
 			Vector3 projm1 = m_camDir * cam1dist;
 			Vector3 proj = m1 - projm1;
 			float dist = proj.Length();
-			proj.Normalize();
+			if(dist > 0) proj.Normalize(); // a mesh on the view axis is not shifted
 			m1.Normalize();
 
 			m_tangent = Vector3.Cross(proj, m_meshToCenter);
