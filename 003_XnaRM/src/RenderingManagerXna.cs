@@ -94,6 +94,7 @@ namespace XnaRM
         
         override public void Exit()
         {
+            m_resetDeviceTimer.Stop();
             m_mainDevice.Dispose();
             m_mainDevice = null;
         }

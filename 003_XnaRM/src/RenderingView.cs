@@ -131,7 +131,7 @@ namespace XnaRM
         public bool IsRenderAllowed
         {
             get { return m_isRenderAllowed; }
-            set { m_isRenderAllowed = value; }
+            set { m_isRenderAllowed = value; System.Threading.Thread.MemoryBarrier(); }
         }
         
         // Camera must be created by the application for different types of renderers can be needed

@@ -167,6 +167,7 @@ namespace XnaRM
          {
             bool wasRenderAllowed = m_isRenderAllowed;
             if (wasRenderAllowed) m_isRenderAllowed = false;
+            Thread.MemoryBarrier();
 
             while (m_isRenderScreenInProgress)
             {
@@ -280,6 +281,9 @@ namespace XnaRM
             m_renderingManager.FullScreenRenderingView != this) return;
 
          m_isRenderScreenInProgress = true;
+         Thread.MemoryBarrier();
+         // a resize that stopped rendering meanwhile did not see this render in progress
+         if (!m_isRenderAllowed) { m_isRenderScreenInProgress = false; return; }
          bool isBackgroundImageExists = (m_backgroundImageUrl == null) ? false : true;
 
          if (!isBackgroundImageExists)

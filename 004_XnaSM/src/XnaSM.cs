@@ -103,6 +103,7 @@ namespace XnaSM
 
 				param.UnionMesh.Render(m_effect, nPasses);
 			}
+			vb.Dispose();
 		}
 
 		internal void AddMesh(EffectMesh p_effectMesh)
@@ -517,6 +518,7 @@ namespace XnaSM
 			m_text = p_text;
 			m_position = p_position;
 			m_color = p_color;
+			m_bitmapText = ResourceCache.GetGlobalInstance().CreateBitmapText(m_text, m_font, m_color, true);
 		}
 
 		public bool HighLight { get { return m_highLight; } set { m_highLight = value; }}
