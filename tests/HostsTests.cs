@@ -363,7 +363,8 @@ namespace Tests
     public class HostsTests
     {
         // The server's advertisers.xml names two advertisers, one animated, with banners of names
-        // of their own (downloads go to a shared temp folder), and one that is switched off.
+        // of their own (downloads go to a shared temp folder), one that is switched off, and one
+        // whose banner the host lacks.
         static string TwoAdvertisers(string p_files)
         {
             string tag = Guid.NewGuid().ToString("N");
@@ -375,6 +376,7 @@ namespace Tests
                 "<Advertiser Name=\"Still\" Priority=\"1\" BannerImage=\"" + tag + "_still.png\" Link=\"{server}/about.html\" FrameCount=\"1\" TimestepInSeconds=\"1\" />\n" +
                 "<Advertiser Name=\"Blink\" Priority=\"1\" BannerImage=\"" + tag + "_blink_000.png\" Link=\"{server}/changelog.html\" FrameCount=\"2\" TimestepInSeconds=\"0.2\" />\n" +
                 "<Advertiser Name=\"Off\" Priority=\"0\" BannerImage=\"" + tag + "_off.png\" Link=\"{server}/off.html\" FrameCount=\"1\" TimestepInSeconds=\"1\" />\n" +
+                "<Advertiser Name=\"Gone\" Priority=\"1\" BannerImage=\"" + tag + "_gone.png\" Link=\"{server}/gone.html\" FrameCount=\"1\" TimestepInSeconds=\"1\" />\n" +
                 "</Advertisers>\n");
             return tag;
         }
@@ -404,6 +406,7 @@ namespace Tests
                         Assert.True(File.Exists(Path.Combine(AdFolder, tag + file)));
                     }
                     Assert.DoesNotContain(run.Requests, r => r.Contains("_off.png"));
+                    Assert.Contains("GET /Advertisement/" + tag + "_gone.png 404", run.Requests);
 
                     // every tick two banners picked by priority take the place of the last two
                     HashSet<string> links = new HashSet<string>();

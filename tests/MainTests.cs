@@ -564,6 +564,12 @@ namespace Tests
             Assert.Equal(1, yesClicks);
             Assert.False(On(() => MessageBoxDialog.IsVisible()));
 
+            // a message wider than the box is broken into lines, the last one ending with its line break
+            string wide = string.Join(" ", Enumerable.Repeat("word", 30));
+            Button ok = On(() => MessageBoxDialog.Show("SphereBrowser", wide + "\nlast line\n", MessageBoxDialog.IconType.Information));
+            On(() => Assert.Subset(new HashSet<string>(Texts(Named("MessageBox"))), new HashSet<string> { wide + "\n", "last line\n" }));
+            Click(On(() => Center(Named("MessageBox"), ok, true)));
+
             // About: the update host can't be reached here, so a box says so; OK closes it
             Key(Keys.F9);
             Click(PrefsControl(10));
@@ -574,7 +580,7 @@ namespace Tests
                 Assert.Contains("Information not found!", Texts(Named("MessageBox")));
                 Assert.Null(Find(Named("MessageBox"), 12));
             });
-            Button ok = On(() => (Button)Find(Named("MessageBox"), 13));
+            ok = On(() => (Button)Find(Named("MessageBox"), 13));
             Click(On(() => Center(Named("MessageBox"), ok, true)));
             Assert.False(On(() => MessageBoxDialog.IsVisible()));
         }

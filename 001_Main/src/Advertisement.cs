@@ -482,7 +482,7 @@ namespace Main
 							if(FileUtils.FileDownloadAsync(downloadAdress,
 										m_bannerRoot, 
 										false,
-										new AsyncCompletedEventHandler(DownloadFileCallback)) == false)
+										new AsyncCompletedEventHandler(delegate(Object sender, AsyncCompletedEventArgs e) { DownloadFileCallback(data, e); })) == false)
 							m_needToDownload++;
 						}
 					}
@@ -492,7 +492,7 @@ namespace Main
 						if(FileUtils.FileDownloadAsync(downloadAdress,
 										m_bannerRoot, 
 										false,
-										new AsyncCompletedEventHandler(DownloadFileCallback)) == false)
+										new AsyncCompletedEventHandler(delegate(Object sender, AsyncCompletedEventArgs e) { DownloadFileCallback(data, e); })) == false)
 						m_needToDownload++;
 					}
 
@@ -507,7 +507,11 @@ namespace Main
 		void DownloadFileCallback(Object sender, AsyncCompletedEventArgs e)
 		{
 			if (e.Cancelled || e.Error != null)
-			{}
+			{
+				// the banner is not shown, and the others rotate without it
+				((BannersData)sender).m_priority = 0;
+				m_needToDownload--;
+			}
 			else
 			{
 				m_downloaded++;

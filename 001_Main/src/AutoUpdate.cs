@@ -192,7 +192,7 @@ namespace Main
 			String urlHtml = "";
 			String changelog = "";
 
-			if(ReadDataFromFarFile(ref version, ref urladdress, ref changelog, ref urlHtml))
+			if(ReadDataFromFarFile(ref version, ref urladdress, ref changelog, ref urlHtml) && IsWebPage(urlHtml))
 			{
 					Launch(urlHtml, "", "");
 			}
@@ -303,7 +303,20 @@ namespace Main
 		//////////////////////////////////////////////////////////////////
 		public static void ShowChangelog()
 		{
-			Launch(m_changelog, "", "");
+			if(IsWebPage(m_changelog))
+				Launch(m_changelog, "", "");
+		}
+
+		//////////////////////////////////////////////////////////////////
+		// private static Boolean IsWebPage(string p_url)               //
+		//////////////////////////////////////////////////////////////////
+		// the pages the update host names are opened only as web pages: the shell would start
+		// any other file or program they named
+		private static Boolean IsWebPage(string p_url)
+		{
+			Uri uri;
+			return Uri.TryCreate(p_url, UriKind.Absolute, out uri) &&
+				(uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
 		}
 
 		//////////////////////////////////////////////////////////////////

@@ -76,6 +76,7 @@ namespace Main
             m_widthSpec = IconButton.GetSpecialSize(m_width);
             m_heightSpec = IconButton.GetSpecialSize(m_height);
             p_top = m_bottomOffset + m_height;
+            iconImage.Dispose();
 
             m_dockingDlg = new DockingDialog(m_renderingView.DialogFramework);
             if (p_needFrame)

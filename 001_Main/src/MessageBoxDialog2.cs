@@ -131,7 +131,7 @@ namespace Main
           ast.SetLocation(m_gap, y0+row*maxHeight);
           ast.SetText(t);
           row++;
-          if (endIndex <= 0 || p_text.Length <= endIndex || row >= maxRows) {
+          if (endIndex <= 0 || p_text.Length <= endIndex + 1 || row >= maxRows) {
             break;
           }
         }
