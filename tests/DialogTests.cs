@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Windows.Forms;
 using XnaUtils;
 using Xunit;
@@ -138,6 +139,37 @@ namespace Tests
             Assert.False(Click(dialog, x + 300, rowY));
             Assert.True(list.ToggleAllItemPushed(false));
             Assert.Equal(-1, list.GetFirstPushedIndex());
+        }
+
+        // The rows' indents follow the arc beside the rows on the page: after new texts reset a
+        // scroll that went past the last full page, those of the first page.
+        [Fact]
+        public void CamberedListboxIndentsTheFirstPageWhenNewTextsResetTheScroll()
+        {
+            var dialog = new DockingDialog(Framework());
+            dialog.SetSize(800, 600);
+            CamberedListbox list = dialog.AddCamberedListbox(1, 0, 0, 150, 200);
+            for (int i = 0; i < 10; i++)
+                list.AddItem("item " + i, null);
+            list.HideScrollbar = true;
+            list.SetScrollbarWidth(0);
+            list.ItemsPerPage = 5;
+            int lineHeight = dialog.GetFont(0).Font.LineHeight;
+            list.SetSize(150, 3 * lineHeight + 12);   // room for three of the page's five rows
+            var centre = new Point(100, 2 * lineHeight);
+            Func<List<int>> indents = () => new List<int>((List<int>)typeof(CamberedListbox).GetField("m_indents", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(list));
+            list.CalculateIndentations(centre, 5 * lineHeight, 10, 2000, true);
+            List<int> firstPage = indents();
+
+            // the scroll bar pages by the rows there is room for, down to the last three
+            var bar = (XnaUtils.ScrollBar)typeof(ListBox).GetField("scrollbarControl", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(list);
+            for (int i = 0; i < 3; i++)
+                list.PageUpDown(true);
+            Assert.Equal(7, bar.TrackPosition);
+
+            list.CalculateIndentations(centre, 5 * lineHeight, 10, 2000, true);
+            Assert.Equal(0, bar.TrackPosition);
+            Assert.Equal(firstPage, indents());
         }
 
         [Fact]

@@ -65,6 +65,12 @@ namespace Tests
                 return text.Trim();
             }
 
+            // the requests of HTMLUtils' asynchronous mode
+            public void Asynchronous()
+            {
+                HTMLUtils.UseAsynchronous = true;
+            }
+
             public void Clean(string[] p_logins)
             {
                 foreach (string login in p_logins)
@@ -117,6 +123,15 @@ namespace Tests
             Assert.False(m_client.Delete(m_ann, "secret", "http://a.example/page"));
             Assert.Equal(new[] { "http://b.example/|Page B|tech", "http://c.example/|http://c.example/|", "tags: tech" },
                 m_client.Load(m_ann, "secret", out message));
+        }
+
+        [Fact]
+        public void AsynchronousRequestsAddALinkAndLoadItsTitleWhole()
+        {
+            m_client.Asynchronous();
+            string message;
+            Assert.True(m_client.Add(m_ann, "secret", "http://a.example/", "Caf\u00E9 f\u00FCr Zo\u00EB", "news"));
+            Assert.Equal(new[] { "http://a.example/|Caf\u00E9 f\u00FCr Zo\u00EB|news", "tags: news" }, m_client.Load(m_ann, "secret", out message));
         }
 
         [Fact]

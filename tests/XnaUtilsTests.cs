@@ -206,6 +206,26 @@ namespace Tests
             Effect effect = cache.CreateEffectFromFile(device, fx);
             Assert.NotNull(effect);
             Assert.Same(effect, cache.CreateEffectFromFile(device, fx));
+
+            // a file's icon keeps its colours: GDI+'s blue-green-red-alpha bytes become the texture's red-green-blue-alpha
+            string doc = Path.Combine(m_dir, "doc.icontest");
+            File.WriteAllText(doc, "x");
+            Texture2D icon = cache.GetFileIcon(doc, device);
+            uint[] texels = new uint[icon.Width * icon.Height];
+            icon.GetData(0, null, texels, 0, texels.Length);
+            using (System.Drawing.Bitmap bitmap = FileIconReader.GetFileIcon(doc, FileIconReader.EnumIconSize.Small, false).ToBitmap())
+                for (int i = 0; i < texels.Length; i++)
+                {
+                    System.Drawing.Color c = bitmap.GetPixel(i % bitmap.Width, i / bitmap.Width);
+                    Assert.Equal(new Color(c.R, c.G, c.B, c.A).PackedValue, texels[i]);
+                }
+        }
+
+        [Fact]
+        public void CharCountInStringCountsTheCharacterItIsGiven()
+        {
+            Assert.Equal(2, Base.CharCountInString("a,b,c", ','));
+            Assert.Equal(2, Base.CharCountInString("/a/b/", '/'));
         }
 
         [Fact]
@@ -235,6 +255,18 @@ namespace Tests
             List<string> links = HTMLUtils.GetHTMLLinks(page, ref stop);
 
             Assert.Equal(new[] { "http://example.org/a?x=1&y=2", new Uri(Path.Combine(m_dir, "sub/b.html")).AbsoluteUri }, links);
+        }
+
+        [Fact]
+        public void DownloadLinkKeepsAbsoluteLinksAndPutsTheBaseBeforeRelativeOnes()
+        {
+            string page = Path.Combine(m_dir, "list.html");
+            File.WriteAllText(page, "<a href=\"http://plain.example/a\">a</a><a href=\"https://secure.example/b\">b</a><a href=\"c.html\">c</a>\n");
+
+            var links = new List<string>();
+            HTMLUtils.DownloadLink(page, false, links);
+
+            Assert.Equal(new[] { "http://plain.example/a", "https://secure.example/b", m_dir + "/c.html" }, links);
         }
     }
 }

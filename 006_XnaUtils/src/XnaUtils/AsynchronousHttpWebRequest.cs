@@ -4,7 +4,8 @@
  * request when the timeout passes. ResponseCallback stores the response and its stream in a
  * RequestState. It then starts an asynchronous read and/or write, whose completion callbacks pass
  * the IAsyncResult to the caller's delegates. The shared ManualResetEvent is set by a read or
- * write completion, or by a failed response, and that releases the waiting caller. All failures go
+ * write completion, by a failed response, or by a response with neither delegate, and that
+ * releases the waiting caller. All failures go
  * to the error delegate, whose first argument is true only for a time-out.
  */
 #region Using Directives
@@ -47,8 +48,8 @@ namespace XnaUtils
         /// </summary>
         private const int BUFFER_SIZE = 1024;
         /// <summary>
-        /// Created unsignalled; only ResponseCallback's failure path and the read and write
-        /// completion callbacks set it.
+        /// Reset by each WebBeginGetResponse; ResponseCallback sets it when the request fails or no
+        /// read or write follows, and the read and write completion callbacks set it.
         /// </summary>
         private ManualResetEvent m_allDone = new ManualResetEvent(false); // tells main thread to wait until background one is done
 
@@ -120,6 +121,7 @@ namespace XnaUtils
                 _RequestState.m_request = _HttpWebRequest;
 
                 // start the asynchronous request
+                m_allDone.Reset();
                 IAsyncResult _Result = (IAsyncResult) _HttpWebRequest.BeginGetResponse(new AsyncCallback(ResponseCallback), _RequestState);
 
                 // The timeout is in milliseconds, with -1 meaning no limit; executeOnlyOnce true
@@ -186,6 +188,10 @@ namespace XnaUtils
                     // operation from the IAsyncResult, just as the read delegate does.
                     IAsyncResult ar = _Stream.BeginWrite(_RequestState.m_bufferRead, 0, BUFFER_SIZE, new AsyncCallback(MyWriteCallBack), _RequestState);
                 }
+
+                // with neither, the response itself is the outcome
+                if (m_readDelegate == null && m_writeDelegate == null)
+                    m_allDone.Set();
             }
             catch (WebException webEx)
             {
@@ -193,6 +199,13 @@ namespace XnaUtils
                 if (m_errorDelegate != null) m_errorDelegate(false, strMsg);
 
                 // signal the main application thread that the operation failed
+                m_allDone.Set();
+            }
+            catch (Exception ex)
+            {
+                // the stream failed, or refused the read or write
+                string strMsg = "ResponseCallback Exception raised!\nSource: " + ex.Source + "\nMessage: " + ex.Message;
+                if (m_errorDelegate != null) m_errorDelegate(false, strMsg);
                 m_allDone.Set();
             }
         }

@@ -65,7 +65,7 @@ namespace XnaUtils
             int count = 0;
             while (true)
             {
-                int index = text.IndexOfAny(new char[] { '/', '\\' });
+                int index = text.IndexOf(p_char);
                 if (index == -1)
                     return count;
                 else

@@ -176,7 +176,7 @@ namespace XnaUtils
                 
                 for( int k = 0; k < itemList.Count; k++ )
                 {
-                    if( k < scrollbarControl.TrackPosition || scrollbarControl.TrackPosition + m_itemsPerPage <= k )
+                    if( k < track || track + m_itemsPerPage <= k )
                     {
                         realOffsets.Add( p_radius );
                         continue;
@@ -350,7 +350,7 @@ namespace XnaUtils
                         }
 
                         // In narrow mode, unhighlighted rows get their text shortened to the
-                        // stored width, and the shortened text is written back into the item.
+                        // stored width in the row's copy (ListBoxItem is a struct), not in the list.
                         if( BNarrowWidth && !isSelection )
                         {
                             string normalized = parentDialog.TextNormalize( item.ItemText, m_narrowWidths[curY], this.parentDialog.GetFont( pElement.FontIndex ).Font );

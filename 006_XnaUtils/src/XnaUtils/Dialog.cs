@@ -228,7 +228,11 @@ namespace XnaUtils
         public void AddControl(Control p_control)
         {
             InitializeControl(p_control);
-            controlList.Add(p_control);
+            // into a copy: the rendering thread reads the list without a lock, and a list being
+            // added to can show it a slot not yet filled
+            List<Control> controls = new List<Control>(controlList);
+            controls.Add(p_control);
+            controlList = controls;
         }
 
         /// <summary>

@@ -20,8 +20,9 @@ namespace XnaUtils
                     effectCode = reader.ReadToEnd();
                 } // using
             }
-            catch (Exception )
+            catch (Exception e)
             {
+                System.Windows.Forms.MessageBox.Show(e.Message);
                 return null;
             } // catch
 
@@ -51,8 +52,9 @@ namespace XnaUtils
                 System.Windows.Forms.MessageBox.Show(e.Message);
                 return null;
             }
-            catch (Exception )
+            catch (Exception e)
             {
+                System.Windows.Forms.MessageBox.Show(e.Message);
                 return null;
             }
 

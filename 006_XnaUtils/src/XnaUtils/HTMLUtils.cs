@@ -90,7 +90,7 @@ namespace XnaUtils
                     for (int i = 1; i < LinkIndex.Length; i += 2)
                     {
                         string link = LinkIndex[i];
-                        if (link.StartsWith("http:"))
+                        if (link.StartsWith("http:") || link.StartsWith("https:"))
                             p_linkList.Add(link);
                         else
                             p_linkList.Add(blank + "/" + link);
@@ -105,7 +105,7 @@ namespace XnaUtils
                 if ((FrameIndex != null) && (FrameIndex.Length > 2))
                 {
                     string flink = FrameIndex[1];
-                    if (flink.StartsWith("http:"))
+                    if (flink.StartsWith("http:") || flink.StartsWith("https:"))
                         frameList.Add(flink);
                     else
                         frameList.Add(blank + "/" + flink);
@@ -499,9 +499,9 @@ namespace XnaUtils
                         new AsynchronousHttpWebRequest.ReadCallBackDelegate(ReadDelegateDeliciousLink),
                         null,
                         new AsynchronousHttpWebRequest.ErrorCallBackDelegate(ErrorDelegateDeliciousLink));
+                    m_asynchronousResult = false;
                     request.WebBeginGetResponse(address, p_timeout, p_userName, p_password);
 
-                    m_asynchronousResult = false;
                     while (m_asynchronousProject)
                         Thread.Sleep(200);
 
@@ -574,9 +574,9 @@ namespace XnaUtils
                         new AsynchronousHttpWebRequest.ReadCallBackDelegate(ReadDelegateDeliciousLink),
                         null,
                         new AsynchronousHttpWebRequest.ErrorCallBackDelegate(ErrorDelegateDeliciousLink));
+                    m_asynchronousResult = false;
                     request.WebBeginGetResponse(address, p_timeout, p_userName, p_password);
 
-                    m_asynchronousResult = false;
                     while (m_asynchronousProject)
                         Thread.Sleep(200);
 
@@ -640,8 +640,9 @@ namespace XnaUtils
                 if (read > 0)
                 {
                     // concat data read now to prior data
+                    // one char a byte (Latin-1), written back as the same bytes
                     myRequestState.m_requestData.Append(
-                        Encoding.ASCII.GetString(myRequestState.m_bufferRead, 0, read));
+                        Encoding.GetEncoding(28591).GetString(myRequestState.m_bufferRead, 0, read));
 
                     // read next chunck from stream.
                     IAsyncResult asynch_result = myResponseStream.BeginRead(
@@ -721,9 +722,9 @@ namespace XnaUtils
                         new AsynchronousHttpWebRequest.ReadCallBackDelegate(ReadDelegateForSaveAuthXml),
                         null,
                         new AsynchronousHttpWebRequest.ErrorCallBackDelegate(ErrorDelegateForSaveAuthXml));
+                    m_asynchronousResult = false;
                     request.WebBeginGetResponse(p_url, p_timeout, p_userName, p_password);
 
-                    m_asynchronousResult = false;
                     while (m_asynchronousProject)
                         Thread.Sleep(200);
 

@@ -158,20 +158,22 @@ namespace XnaUtils
                 if (p_point.X < 0 || p_point.Y < 0)
                     return false;
 
-                // A Bitmap is created from the texture's file on each call, and the point is
+                // A Bitmap is read from the texture's file on each call, and the point is
                 // scaled from button size to image size. On a 6-pixel-wide button with an 8-pixel
                 // image, x 5 maps to 5*8/6 = 6.
-                System.Drawing.Bitmap map = new System.Drawing.Bitmap(n.Filename);
-                int px = p_point.X * map.Size.Width / Width;
-                int py = p_point.Y * map.Size.Height / Height;
-
-                // if icon image is smaller than actual size
-                if (px < map.Size.Width && py < map.Size.Height)
+                using (System.Drawing.Bitmap map = new System.Drawing.Bitmap(n.Filename))
                 {
-                    // Only alpha decides the hit, and any nonzero alpha counts. Scaled points past
-                    // the image edge skip this test and count as hits.
-                    System.Drawing.Color color = map.GetPixel(px, py);
-                    return color.A > 0 ? true : false;
+                    int px = p_point.X * map.Size.Width / Width;
+                    int py = p_point.Y * map.Size.Height / Height;
+
+                    // if icon image is smaller than actual size
+                    if (px < map.Size.Width && py < map.Size.Height)
+                    {
+                        // Only alpha decides the hit, and any nonzero alpha counts. Scaled points past
+                        // the image edge skip this test and count as hits.
+                        System.Drawing.Color color = map.GetPixel(px, py);
+                        return color.A > 0 ? true : false;
+                    }
                 }
             }
 
@@ -273,9 +275,6 @@ namespace XnaUtils
                 iState = ControlState.Focus;
             }
             m_state = iState;
-
-            if (IsVisible)
-                iState = ControlState.Pressed;
 
             Element e = (Element)elementList[0];
             if (m_elem != null)

@@ -168,7 +168,7 @@ namespace XnaUtils
             XButtonUp = 0x020C,
             XButtonDoubleClick = 0x020D,
 
-            MouseFirst = 0x0201,
+            MouseFirst = 0x0200,
             MouseLast = 0x020D,
 
             EnterSizeMove = 0x0231,

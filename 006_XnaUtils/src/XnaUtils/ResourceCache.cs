@@ -299,11 +299,11 @@ namespace XnaUtils
             else
                 sysIco = FileIconReader.GetFileIcon(p_filePath, FileIconReader.EnumIconSize.Small, false);
 
-            // For a path with an extension, TryGetValue finds the stored null on the next call.
-            // That call returns null from the cache without asking the system again.
+            // TryGetValue finds the stored null on the next call for the same key. That call
+            // returns null from the cache without asking the system again.
             if (sysIco == null)
             {
-                m_fileIcons[ext] = null;
+                m_fileIcons[extOrEmpty] = null;
                 return null;
             }
 
@@ -320,6 +320,10 @@ namespace XnaUtils
             // The bits are unlocked as soon as they are copied. The int array no longer depends on
             // the bitmap after that.
             bmp.UnlockBits(bData);
+
+            // GDI+ keeps blue in the low byte, the texture red: the two are swapped
+            for (int i = 0; i < iconSize; i++)
+                pixelData[i] = (int)(((uint)pixelData[i] & 0xFF00FF00) | (((uint)pixelData[i] & 0xFF) << 16) | (((uint)pixelData[i] >> 16) & 0xFF));
 
 
             // Mip levels are off, so the single SetData call fills the whole texture.

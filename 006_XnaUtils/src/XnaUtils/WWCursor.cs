@@ -58,11 +58,14 @@ namespace XnaUtils
         public void RefreshCursor()
         {
             // On any other thread, or when nothing changed, this does nothing and m_refresh keeps
-            // its value.
-            if (m_refresh && Thread.CurrentThread.Name == m_threadName)
+            // its value. The lock keeps a change made meanwhile from being marked applied.
+            using (WriterLock)
             {
-                Cursor.Current = m_wwCursor;
-                m_refresh = false;
+                if (m_refresh && Thread.CurrentThread.Name == m_threadName)
+                {
+                    Cursor.Current = m_wwCursor;
+                    m_refresh = false;
+                }
             }
         }
     }
