@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Main;
@@ -220,13 +221,24 @@ namespace Tests
                 string name = "pv" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".png", picture = Path.Combine(SB.Base, name);
                 using (var bitmap = new System.Drawing.Bitmap(120, 160))
                     bitmap.Save(picture, System.Drawing.Imaging.ImageFormat.Png);
-                string folder = SB.Make(name, "pf/", "pf/a.txt", "pf/bb.txt")[1];
-                FileEntity file = (FileEntity)SB.Entity(picture);
+                string wide = Path.Combine(SB.Base, "w" + name);
+                using (var bitmap = new System.Drawing.Bitmap(200, 100))
+                    bitmap.Save(wide, System.Drawing.Imaging.ImageFormat.Png);
+                string folder = SB.Make(name, "pf/", "pf/a.txt", "pf/bb.txt", "w" + name)[1];
+                FileEntity file = (FileEntity)SB.Entity(picture), wideFile = (FileEntity)SB.Entity(wide);
                 PreviewManager previews = SB.Widget.MyEntityManager.PreviewManager;
                 SB.Wait(() => File.Exists(previews.GenerateThumbPath(picture, 512, false)) && file.UrlReady, 20, "thumbnail");
+                SB.Wait(() => File.Exists(previews.GenerateThumbPath(wide, 512, false)) && wideFile.UrlReady, 20, "wide thumbnail");
                 object manager = SB.Field(SB.Widget, "m_previewDialogsManager");
                 object large = SB.Field(manager, "m_previewLargeDialog"), small = SB.Field(manager, "m_previewDialog");
                 Func<object, string, bool> shown = (dialog, control) => SB.Ui(() => ((XnaUtils.Control)SB.Field(dialog, control)).IsVisible);
+                // the thumbnail's height in a panel, and what it is for a picture of this shape (at most the panel's)
+                Func<object, int> height = dialog => SB.Ui(() => (int)SB.Field(dialog, "m_iconCurrentHeight"));
+                Func<object, int, int, int> fitted = (dialog, w, h) =>
+                {
+                    Func<string, int> size = f => (int)dialog.GetType().GetField(f, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                    return Math.Min(h * size("m_iconWidth") / w, size("m_iconHeight"));
+                };
 
                 // a selected folder: its direct files and their size
                 SB.Click(SB.Entity(folder));
@@ -235,18 +247,26 @@ namespace Tests
                 Assert.Equal("Contains 2 file(s)", SB.Ui(() => ((StaticText)SB.Field(small, "m_stText3")).GetTextCopy()));
                 Assert.Equal("Total direct size: 17 Byte(s)", SB.Ui(() => ((StaticText)SB.Field(small, "m_stText4")).GetTextCopy()));
 
-                // selected: the small panel, its thumbnail, description and tags
+                // selected: the small panel, its thumbnail, description and tags; after a wide picture a tall one keeps its shape
+                Point pw = SB.PointOn(wideFile);
+                SB.Click(wideFile);
+                SB.Send(SB.WM_MOUSEMOVE, 0, pw.X, pw.Y);
+                Assert.Equal(fitted(small, 200, 100), height(small));
                 Point p = SB.PointOn(file);
                 SB.Click(file);
                 SB.Send(SB.WM_MOUSEMOVE, 0, p.X, p.Y);
                 Assert.True(shown(small, "m_myIcon"));
+                Assert.Equal(fitted(small, 120, 160), height(small));
                 Assert.True(shown(small, "m_stTitle1") && shown(small, "m_tagsEditbox"));
                 SB.Key(Keys.Escape);
 
                 // hovered and not selected, it is smaller than the large panel: the large one grows in, with its thumbnail
                 SB.ContextMenu(p).Choose("Deselect All");
+                SB.Send(SB.WM_MOUSEMOVE, 0, pw.X, pw.Y);
+                SB.Wait(() => SB.Field(large, "m_lastEntity") == wideFile, 10, "large preview of the wide one");
                 SB.Send(SB.WM_MOUSEMOVE, 0, p.X, p.Y);
                 SB.Wait(() => SB.Ui(() => ((PreviewLarge)large).IsVisible()) && shown(large, "m_myIcon") && (int)SB.Field(manager, "m_currentSize") == 384, 10, "large preview");
+                Assert.Equal(fitted(large, 120, 160), height(large));
 
                 // Ctrl+H: the high resolution thumbnails
                 Assert.Equal(128, previews.ResolutionForAngle(12));
@@ -254,8 +274,9 @@ namespace Tests
                 Assert.Equal(256, previews.ResolutionForAngle(12));
                 SB.Holding("ctrl", () => SB.Send(SB.WM_KEYDOWN, 72, 0, 0));
                 SB.Clean();
-                foreach (string thumb in Directory.GetFiles(Path.GetDirectoryName(previews.GenerateThumbPath(picture, 0, false)), Path.GetFileName(previews.GenerateThumbPath(picture, 0, false)).Replace("_0.png", "_*")))
-                    File.Delete(thumb);
+                foreach (string made in new[] { picture, wide })
+                    foreach (string thumb in Directory.GetFiles(Path.GetDirectoryName(previews.GenerateThumbPath(made, 0, false)), Path.GetFileName(previews.GenerateThumbPath(made, 0, false)).Replace("_0.png", "_*")))
+                        File.Delete(thumb);
             });
         }
     }

@@ -92,11 +92,13 @@ namespace Tests
             SB.Send(SB.WM_LBUTTONUP, 0, p.X, p.Y);
         }
 
-        // The window on the screen whole, so that the pointer can be over its lists (its resize zooms).
+        // The window on the screen whole, so that the pointer can be over its lists (its resize zooms,
+        // and may fly to a sphere: Home waits until that has ended).
         public static void FitTheScreen()
         {
             SB.Ui(delegate { Controller.g_mainForm.Location = new System.Drawing.Point(0, 0); Controller.g_mainForm.Size = Controller.g_mainForm.MinimumSize; });
             Thread.Sleep(1000);
+            SB.Wait(() => !SB.Ui(() => Animations.IsActive()), 20, "the resize's flight");
             SB.Home();
         }
 
@@ -224,6 +226,12 @@ namespace Tests
                 SB.Send(SB.WM_MOUSEMOVE, 0, p.X, p.Y);
                 Thread.Sleep(300);
                 Assert.True(SB.Entity(f02) == Tags.Get(SB.Widget, "m_haloEntity"), "halo");
+                // a folder's row highlights its label too
+                p = Tags.Pointer(Tags.PointOnItem(names, "\u01FFsub"));
+                SB.Send(SB.WM_MOUSEMOVE, 0, p.X, p.Y);
+                SB.Wait(() => SB.Entity(Path.Combine(folder, "sub")) == Tags.Get(SB.Widget, "m_highLightLabelEntity"), 10, "label highlight");
+                p = Tags.Pointer(Tags.PointOnItem(names, "f02.txt"));
+                SB.Send(SB.WM_MOUSEMOVE, 0, p.X, p.Y);
                 SB.Send(SB.WM_LBUTTONDOWN, 1, p.X, p.Y);
                 SB.Send(SB.WM_LBUTTONUP, 0, p.X, p.Y);
                 p = Tags.PointOnItem(names, "f02.txt");
@@ -270,8 +278,8 @@ namespace Tests
         }
 
         // The program in a process of its own, with a temporary folder (the tag DB's) and a home of
-        // its own, ended by Shift+Esc: the DB it loads at start is what it saves on exit, less the
-        // tags of files that are gone.
+        // its own, for a user who writes numbers with a decimal comma, ended by Shift+Esc: the DB it
+        // loads at start is what it saves on exit, less the tags of files that are gone.
         [Fact]
         public void TheTagDbIsLoadedAtStartAndSavedOnExit()
         {
@@ -288,6 +296,7 @@ namespace Tests
             info.EnvironmentVariables["HOME"] = home;
             info.EnvironmentVariables["XDG_DATA_HOME"] = dir;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["LANG"] = info.EnvironmentVariables["LC_ALL"] = "de_DE.UTF-8";
             string[] before = Display.Windows();
             using (System.Diagnostics.Process program = System.Diagnostics.Process.Start(info))
             {
@@ -303,6 +312,7 @@ namespace Tests
                     Display.Xdotool("windowfocus --sync " + window + " key shift+Escape");
                     Assert.True(program.WaitForExit(30000), "exit");
                     string saved = File.ReadAllText(db);
+                    Assert.Contains("Version=\"1.1\"", saved);
                     Assert.Contains("<URL>" + kept.ToUpper() + "</URL>", saved);
                     Assert.Contains("<TAGS>red green</TAGS>", saved);
                     Assert.DoesNotContain("GONE", saved);

@@ -404,21 +404,26 @@ namespace Tests
                 Entity[] children = SB.Widget.MyComputerEntity.ChildrenCopyTS;
                 Assert.All(drives, d => Assert.Contains(children, c => c.URL == d));
 
-                string folder = SB.Make("f/", "f/a.txt", "f/b.jpg", "f/sub/")[0];
+                string folder = SB.Make("f/", "f/a.txt", "f/b.jpg", "f/sub/", "f/sub2/")[0];
                 SB.Open(folder);
-                Assert.Equal(new[] { "a.txt", "b.jpg", "sub" }, SB.ChildNames(folder));
+                Assert.Equal(new[] { "a.txt", "b.jpg", "sub", "sub2" }, SB.ChildNames(folder));
 
                 // the file watcher reads the folder shown again when it changes
                 File.WriteAllText(Path.Combine(folder, "c.txt"), "c");
                 File.Delete(Path.Combine(folder, "a.txt"));
-                SB.Wait(() => SB.ChildNames(folder).SequenceEqual(new[] { "b.jpg", "c.txt", "sub" }), 10, "watcher");
+                SB.Wait(() => SB.ChildNames(folder).SequenceEqual(new[] { "b.jpg", "c.txt", "sub", "sub2" }), 10, "watcher");
+                // and each of two folders in it that change at once, whose names begin alike
+                File.WriteAllText(Path.Combine(folder, "sub", "in1.txt"), "1");
+                File.WriteAllText(Path.Combine(folder, "sub2", "in2.txt"), "2");
+                SB.Wait(() => SB.ChildNames(Path.Combine(folder, "sub")).SequenceEqual(new[] { "in1.txt" }) &&
+                              SB.ChildNames(Path.Combine(folder, "sub2")).SequenceEqual(new[] { "in2.txt" }), 10, "watcher in sub and sub2");
 
                 // and a folder that becomes the one shown again, whatever changed in it meanwhile
                 SB.Home();
                 File.WriteAllText(Path.Combine(folder, "d.txt"), "d");
                 File.Delete(Path.Combine(folder, "b.jpg"));
                 SB.Open(SB.Base);
-                SB.Wait(() => SB.ChildNames(folder).SequenceEqual(new[] { "c.txt", "d.txt", "sub" }), 10, "entered again");
+                SB.Wait(() => SB.ChildNames(folder).SequenceEqual(new[] { "c.txt", "d.txt", "sub", "sub2" }), 10, "entered again");
                 SB.Clean();
             });
         }
@@ -428,13 +433,17 @@ namespace Tests
         {
             m_program.Program.Run(delegate
             {
-                string folder = SB.Make("g/", "g/x.txt")[0];
+                string[] made = SB.Make("g/", "g/x.txt", "the volume of the volumes.txt");
+                string folder = made[0];
                 Entity entity = SB.Entity(folder);
+                // a long name's label abbreviates its dictionary words, not where they stand inside longer ones
+                SB.Wait(() => SB.Entity(made[1]).LabelText == "the vol of the volumes.txt", 10, "label");
 
                 SB.Click(entity);
                 Assert.True(entity.IsSelected);
                 SB.Click(entity);
                 SB.Wait(() => SB.Active == folder && !SB.Ui(() => Animations.IsActive()), 20);
+                Assert.Equal(Cursors.Arrow, SB.Ui(() => Controller.g_controller.MainControl.Cursor));   // the wait cursor of the flight is gone
 
                 SB.Key(Keys.Back);
                 SB.Wait(() => SB.Active == SB.Base && !SB.Ui(() => Animations.IsActive()), 20);
@@ -490,6 +499,7 @@ namespace Tests
                 SB.Click(one);
                 SB.Holding("shift", () => SB.Click(two));
                 Assert.True(one.IsSelected && two.IsSelected);
+                Assert.Same(two, SB.Widget.MyEntityManager.GetLastSelectedFileEntity());
                 SB.Holding("shift", () => SB.Click(one));
                 Assert.False(one.IsSelected);
                 Assert.True(two.IsSelected);
@@ -532,7 +542,7 @@ namespace Tests
                 {
                     { "Name \u01FD", "d a.txt b.jpg c.pdf" }, { "Name \u01FE", "c.pdf b.jpg a.txt d" },
                     { "Size \u01FD", "d b.jpg c.pdf a.txt" }, { "Size \u01FE", "a.txt c.pdf b.jpg d" },
-                    { "Type \u01FD", "d b.jpg c.pdf a.txt" }, { "Type \u01FE", "d a.txt c.pdf b.jpg" },
+                    { "Type \u01FD", "d b.jpg c.pdf a.txt" }, { "Type \u01FE", "a.txt c.pdf b.jpg d" },
                     { "Date \u01FD", "d a.txt c.pdf b.jpg" }, { "Date \u01FE", "b.jpg c.pdf a.txt d" },
                 };
                 foreach (var sort in expected)
@@ -578,6 +588,34 @@ namespace Tests
 
                 SB.Key(Keys.Control | Keys.C);
                 SB.Wait(() => SB.Widget.ClipboardEntity.ChildrenCountTS > 0, 10, "copy of the folder");
+
+                // a folder named as the one it lies in is pasted with its file inside it
+                string twin = Path.GetFileName(SB.Base);
+                Entity twinFolder = SB.Entity(SB.Make(twin + "/", twin + "/t.txt")[0]);
+                SB.Select(twinFolder);
+                SB.Key(Keys.Control | Keys.C);
+                SB.Select(SB.Entity(made[1]));   // the folder shown was read again: a sphere of its own
+                SB.Key(Keys.Control | Keys.V);
+                SB.Wait(() => File.Exists(Path.Combine(made[1], twin, "t.txt")), 10, "paste of " + twin);
+
+                // the files of a read-only folder that another program copied show in the clipboard sphere
+                string locked = SB.Make("ro/", "ro/r.txt")[0];
+                System.Diagnostics.Process.Start("chmod", "a-w " + locked).WaitForExit();
+                try
+                {
+                    SB.Ui(delegate
+                    {
+                        DataObject data = new DataObject(DataFormats.FileDrop, new[] { locked });
+                        data.SetData("Preferred DropEffect", new MemoryStream(new byte[] { 5, 0, 0, 0 }));
+                        Clipboard.SetDataObject(data);
+                        SB.Widget.UserMessageHandler(Controller.WM_WWUSER_CLIPBOARDCHANGEDOUTSIDE, 0, 0, "");
+                    });
+                    SB.Wait(() => SB.Widget.ClipboardEntity.ChildrenCopyTS.Any(c => c.CleanURL == Path.Combine(locked, "r.txt")), 10, "read-only folder on the clipboard");
+                }
+                finally
+                {
+                    System.Diagnostics.Process.Start("chmod", "u+w " + locked).WaitForExit();
+                }
                 SB.ContextMenu(SB.PointOn(SB.Widget.ClipboardEntity)).Choose("Clear clipboard");
                 SB.Wait(() => SB.Widget.ClipboardEntity.ChildrenCountTS == 0, 10, "cleared");
                 Assert.Empty(SB.ClipboardFiles(out effect));

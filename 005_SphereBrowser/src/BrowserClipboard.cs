@@ -117,7 +117,7 @@ namespace SphereBrowser
             string fileName = Path.GetFileName(p_source);
             if (p_level > 0 && m_mainPasteFolder.Length > 0)
             {
-                int count = p_source.IndexOf(m_mainPasteFolder);
+                int count = m_mainPasteFolder.Length - Path.GetFileName(m_mainPasteFolder).Length; // where the pasted folder's name begins
                 fileName = p_source.Substring(count);
             }
             string destination = Path.Combine(m_dirEntity.URL, fileName);
@@ -131,7 +131,7 @@ namespace SphereBrowser
             {
                 if (p_level == 0)
                 {
-                    m_mainPasteFolder = Path.GetFileName(p_source);
+                    m_mainPasteFolder = p_source;
                     if (p_cut)
                         m_cutParentFolders.Add(p_source);
                 }
@@ -190,7 +190,7 @@ namespace SphereBrowser
                                 else
                                     File.Copy(p_source, destination, true);
                             }
-                            catch (IOException ex)
+                            catch (SystemException ex)
                             {
                                 MessageBoxDialog.Show("File operation failed", "Failed to perform the specified operation:\n\n" + ex.Message, MessageBoxDialog.IconType.Exclamation);
                                 bResult = false;
@@ -291,7 +291,7 @@ namespace SphereBrowser
         private void ClipboardToList(List<string> p_list, string p_dir, int p_level)
         {
             FileInfo fi = new FileInfo(p_dir);
-            if (fi.Attributes == FileAttributes.Directory)
+            if (Directory.Exists(p_dir)) // whatever other attributes it has
             {
                 DirectoryInfo di = new DirectoryInfo(p_dir);
                 FileInfo[] files = di.GetFiles();

@@ -140,6 +140,9 @@ namespace SphereBrowser
             catch (Exception e)
             {
                 Trace.WriteLine(m_entity.URL + ":  di.GetFileSystemInfos() failed: cannot be parsed in DirParseTask.Execute");
+                // the folder is done with what it could show, as after a parse
+                (m_entity as DirEntity).ParsingFinished = true;
+                m_entity.EntityManager.ParsingFinished(m_entity as DirEntity);
             }
         }
     }

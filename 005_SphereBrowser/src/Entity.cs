@@ -716,7 +716,7 @@ namespace SphereBrowser
             }
             else
             {
-                foreach (Entity child in m_children)
+                foreach (Entity child in ChildrenCopyTS) // other threads may change the list meanwhile
                 {
                     m_EntityManager.Remove(child);
                 }
@@ -888,8 +888,8 @@ namespace SphereBrowser
                     catch
                     {
                     }
+                    m_bTimer = false;
                 }
-                m_bTimer = false;
             }
         }
 

@@ -406,7 +406,8 @@ namespace SphereBrowser
                }
             }
 				// Deselect whoever we have to deselect
-				DeselectSpecialEntities(!(p_entity.Parent is ClipboardEntity));
+				if (p_entity != null)
+					DeselectSpecialEntities(!(p_entity.Parent is ClipboardEntity));
          }
 
          /// <summary>
@@ -458,7 +459,7 @@ namespace SphereBrowser
                      if (!p_clipboard && !(entity.Parent is ClipboardEntity))
                         entity.IsSelected = false;
 
-                     if (m_lastSelectedFileEntity == entity as FileEntity) m_lastSelectedFileEntity = null;
+                     if (!entity.IsSelected && m_lastSelectedFileEntity == entity as FileEntity) m_lastSelectedFileEntity = null;
                   }
                }
             }

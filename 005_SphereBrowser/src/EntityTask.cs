@@ -38,10 +38,14 @@ namespace SphereBrowser
 					if( task.TaskFinished != null )
 						task.TaskFinished(task);
 				}
-				catch
+				catch( Exception e )
 				{
+					Trace.WriteLine( "EntityTaskExecuter: " + task.Description + " raised an exception" );
+					Trace.WriteLine( e.StackTrace );
+					Trace.Flush();
 				}
-				m_task = null;
+				// a task given meanwhile stays to be run
+				System.Threading.Interlocked.CompareExchange( ref m_task, null, task );
 			}
 		}
 

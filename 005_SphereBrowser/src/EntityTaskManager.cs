@@ -218,7 +218,8 @@ namespace SphereBrowser
             catch (Exception ex1)
             {
                 Trace.WriteLine("EntityTaskManager raised an exception");
-                Trace.WriteLine(m_currentTask.Description + " " + m_currentTask.SpeedCategory);
+                if (m_currentTask != null)
+                    Trace.WriteLine(m_currentTask.Description + " " + m_currentTask.SpeedCategory);
                 Trace.WriteLine(ex1.StackTrace);
                 Trace.Flush();
             }

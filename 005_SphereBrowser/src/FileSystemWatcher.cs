@@ -123,9 +123,10 @@ namespace SphereBrowser
         #region Timer
 
         /// <summary>
-        /// Finds the first pending timer whose path and p_path contain one another as strings, and
-        /// cancels it. If the new path contains the pending one, p_path becomes the pending path:
-        /// pending C:\a with new C:\a\b leaves C:\a, and pending C:\a\b with new C:\a keeps C:\a.
+        /// Finds the first pending timer whose path and p_path are the same folder or one lies
+        /// inside the other, and cancels it. If the new path lies in the pending one, p_path becomes
+        /// the pending path: pending C:\a with new C:\a\b leaves C:\a, and pending C:\a\b with new
+        /// C:\a keeps C:\a; C:\ab is no relative of C:\a.
         /// At most one timer is removed per call, and the loop breaks right after the removal.
         /// </summary>
         void CheckPathTimer(ref string p_path)
@@ -139,13 +140,14 @@ namespace SphereBrowser
                         bool bRem = false;
 
                         string tmrPath = tmrStCh.path;
-                        if (p_path.Contains(tmrPath))
+                        char sep = Path.DirectorySeparatorChar;
+                        if ((p_path + sep).StartsWith(tmrPath.TrimEnd(sep) + sep))
                         {
                             p_path = tmrPath;
                             bRem = true;
                         }
 
-                        if (tmrPath.Contains(p_path))
+                        if ((tmrPath + sep).StartsWith(p_path.TrimEnd(sep) + sep))
                         {
                             bRem = true;
                         }
@@ -200,7 +202,8 @@ namespace SphereBrowser
             TimerState tmrState = new TimerState();
             tmrState.tmr = new Timer(TimerCallback, tmrState, 1000, 1000);
             tmrState.path = realPath;
-            m_timerStates.Add(tmrState);
+            using (WriterLock)
+                m_timerStates.Add(tmrState);
 
             // According to MSDN you should use the GC.KeepAlive function to ensure that Timer objects are not prematurely reclaimed:
             GC.KeepAlive(tmrState.tmr);

@@ -253,7 +253,7 @@ namespace SphereBrowser
                         float i_dist = (m_cameraPos - i_entity.LabelPosition).LengthSquared();
                         float j_dist = (m_cameraPos - j_entity.LabelPosition).LengthSquared();
 
-                        if (j_dist < i_dist || p_highLightEntity == j_entity)
+                        if ((j_dist < i_dist && p_highLightEntity != i_entity) || p_highLightEntity == j_entity)
                         {
                             i_entity.IsLabelVisible = false;
                             break;
@@ -473,7 +473,7 @@ namespace SphereBrowser
                     if (Char.IsLetter(abbreviatedWords[i][0]))
                         if (Char.IsUpper(abbreviatedWords[i][0]))
                             abbreviatedWord = Char.ToUpper(abbreviatedWord[0]) + abbreviatedWord.Substring(1);
-                    abbreviatedText = abbreviatedText.Replace(abbreviatedWords[i], abbreviatedWord);
+                    abbreviatedText = ReplaceWord(abbreviatedText, abbreviatedWords[i], abbreviatedWord);
                 }
             }
 
@@ -498,9 +498,19 @@ namespace SphereBrowser
                     continue;
 
                 abbreviatedWord = abbreviatedWords[i].Substring(0, 3) + ".";
-                abbreviatedText = abbreviatedText.Replace(abbreviatedWords[i], abbreviatedWord);
+                abbreviatedText = ReplaceWord(abbreviatedText, abbreviatedWords[i], abbreviatedWord);
             }
             return abbreviatedText;
+        }
+
+        /// <summary>
+        /// Replaces p_word where it stands as a word of its own, between the separators the
+        /// abbreviations split at, and not inside a longer word.
+        /// </summary>
+        private static string ReplaceWord(string p_text, string p_word, string p_replacement)
+        {
+            return System.Text.RegularExpressions.Regex.Replace(p_text, @"(?<![^ .,;:\-_])" + System.Text.RegularExpressions.Regex.Escape(p_word) + @"(?![^ .,;:\-_])",
+                delegate(System.Text.RegularExpressions.Match p_match) { return p_replacement; });
         }
 
         private string EliminateUnnecessarySpaces(string p_text)
@@ -569,7 +579,7 @@ namespace SphereBrowser
                     return abbreviatedText;
 
 
-                string extension = System.IO.Path.GetExtension(abbreviatedText);
+                string extension = System.IO.Path.GetExtension(p_text); // the abbreviations may hold characters no path may
                 abbreviatedText = abbreviatedText.Substring(0, MaxLabelTextLength - extension.Length - 1) + ".." + extension;
                 abbreviatedText = EliminateUnnecessarySpaces(abbreviatedText);
             }

@@ -313,7 +313,7 @@ namespace SphereBrowser
             bool bResult = true;
 
             //Store the version number of the current db file
-            string sVersion = string.Format("{0:0.0}", m_version);
+            string sVersion = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0}", m_version);
 
             FileStream    fs = null;
             XmlTextReader tr = null;
@@ -420,7 +420,7 @@ namespace SphereBrowser
         public bool SaveMyFileTags()
         {
             //Store the version number of the current db file
-            string sVersion = string.Format("{0:0.0}", m_version);
+            string sVersion = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0}", m_version);
 
             //Now write out the data we need in our XML file and close
             FileStream fs = new FileStream(m_dbXmlFile, FileMode.Create, FileAccess.Write);

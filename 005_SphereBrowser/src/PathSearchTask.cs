@@ -99,7 +99,7 @@ namespace SphereBrowser
                 return;
 
             FileSystemInfo[] files;
-            string searchFor;
+            string searchFor = m_searchStr;
             try
             {
                 searchFor = m_searchStr;
@@ -109,7 +109,18 @@ namespace SphereBrowser
             }
             catch (Exception)
             {
-                return;
+                // a folder below that cannot be read fails the whole listing: this folder's own
+                // files are searched then, and each folder below it on its own
+                try
+                {
+                    files = dirInfo.GetFiles(searchFor, SearchOption.TopDirectoryOnly);
+                    foreach (DirectoryInfo subDir in dirInfo.GetDirectories())
+                        AllDirectories(subDir.FullName, ref p_bFinish, ref p_Counter);
+                }
+                catch (Exception)
+                {
+                    return;
+                }
             }
 
             string desc;

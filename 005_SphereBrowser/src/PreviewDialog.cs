@@ -243,6 +243,12 @@ namespace SphereBrowser {
 					m_listButton.IsVisible = m_lastEntity.Parent.Name.Contains("del.icio.us");
 					m_tagsListbox.IsVisible = false;
 				}
+				else {	// no description and tags yet: the last entity's are not shown for this one
+					m_stText1.IsVisible = false;
+					m_tagsEditbox.IsVisible = false;
+					m_listButton.IsVisible = false;
+					m_tagsListbox.IsVisible = false;
+				}
 			}
 		}
 
@@ -284,7 +290,8 @@ namespace SphereBrowser {
 				Element elem = m_previewDlg.GetDefaultElement(ControlType.IconButton, (uint)0);
 				elem.SetTexture(1,new Rectangle(0,0,IconButton.GetSpecialSize(img.Width),IconButton.GetSpecialSize(img.Height)));
 				m_myIcon.SetElem(elem);
-				m_iconCurrentHeight = Math.Min(img.Height*m_iconWidth/img.Width, m_iconCurrentHeight);
+				m_iconCurrentHeight = Math.Min(img.Height*m_iconWidth/img.Width, m_iconHeight);
+				img.Dispose();
 				m_myIcon.SetSize(m_iconWidth, m_iconCurrentHeight);
 				m_myIcon.IsVisible = true;
 			} else {

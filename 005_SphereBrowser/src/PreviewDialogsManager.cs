@@ -30,6 +30,7 @@ namespace SphereBrowser {
 			m_previewDialog = new PreviewDialog(p_renderingView);
 			m_previewLargeDialog = new PreviewLarge(p_renderingView, this);
 			m_timer = new System.Timers.Timer(20);
+			m_timer.SynchronizingObject = Main.Controller.g_controller.MainControl; // ticks on the window's thread, as ChangeDialog runs
 			m_timer.Elapsed += new System.Timers.ElapsedEventHandler(TimerElapsed);
 			m_currentLarge = true;
 			m_currentSize = m_minSize;

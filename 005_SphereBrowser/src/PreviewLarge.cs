@@ -138,7 +138,8 @@ namespace SphereBrowser
                 e.SetTexture(1, System.Drawing.Rectangle.FromLTRB(0, 0, IconButton.GetSpecialSize(img.Width), IconButton.GetSpecialSize(img.Height)));
 
                 m_myIcon.SetElem(e);
-                m_iconCurrentHeight = System.Math.Min(img.Height * PreviewLarge.m_iconWidth / img.Width, m_iconCurrentHeight);
+                m_iconCurrentHeight = System.Math.Min(img.Height * PreviewLarge.m_iconWidth / img.Width, PreviewLarge.m_iconHeight);
+                img.Dispose();
                 m_myIcon.SetSize(PreviewLarge.m_iconWidth, m_iconCurrentHeight);
                 m_myIcon.IsVisible = true;
             }

@@ -158,14 +158,16 @@ namespace SphereBrowser
             int height = Math.Max(1, (int)(p_img.Height * scale));
             try
             {
-                System.Drawing.Image im = new Bitmap(width, height, p_img.PixelFormat);
-                Graphics g_im = Graphics.FromImage(im);
-                g_im.CompositingQuality = CompositingQuality.HighQuality;
-                g_im.SmoothingMode = SmoothingMode.HighQuality;
-                g_im.InterpolationMode = InterpolationMode.HighQualityBilinear;
-                Rectangle toRect = new Rectangle(0, 0, width, height);
-                g_im.DrawImage(p_img, toRect);
-                im.Save(p_Target, System.Drawing.Imaging.ImageFormat.Png);
+                using (System.Drawing.Image im = new Bitmap(width, height, p_img.PixelFormat))
+                using (Graphics g_im = Graphics.FromImage(im))
+                {
+                    g_im.CompositingQuality = CompositingQuality.HighQuality;
+                    g_im.SmoothingMode = SmoothingMode.HighQuality;
+                    g_im.InterpolationMode = InterpolationMode.HighQualityBilinear;
+                    Rectangle toRect = new Rectangle(0, 0, width, height);
+                    g_im.DrawImage(p_img, toRect);
+                    im.Save(p_Target, System.Drawing.Imaging.ImageFormat.Png);
+                }
 
                 return true;
             }

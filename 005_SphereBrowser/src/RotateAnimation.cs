@@ -193,8 +193,8 @@ namespace SphereBrowser
             if (sender == m_timer)
             {
                 m_timer.Stop();
+                TerminateAnim(); // before LastFrame ends the animation, so that the cursor is reset
                 LastFrame();
-                TerminateAnim();
                 this.m_func();
             }
         }

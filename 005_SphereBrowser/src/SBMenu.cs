@@ -424,8 +424,9 @@ namespace SphereBrowser
                     dirEntityParent.EntityManager.RefreshDirEntity(dirEntityParent, false);
                 }
             }
-            catch
+            catch (Exception e)
             {
+                Main.MessageBoxDialog.Show("File operation failed", "Failed to perform the specified operation:\n\n" + e.Message, Main.MessageBoxDialog.IconType.Exclamation);
             }
         }
 

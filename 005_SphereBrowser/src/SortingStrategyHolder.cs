@@ -202,12 +202,12 @@ namespace SphereBrowser
             int ind = 0;
             for (int i = aux.Count() - 1; i >= 0; i--)
             {
-                if (aux[i] is DirEntity)
+                if (!(aux[i] is DirEntity))
                     aux[i].SortingRank = ind++;
             }
             for (int i = aux.Count() - 1; i >= 0; i--)
             {
-                if (!(aux[i] is DirEntity))
+                if ((aux[i] is DirEntity))
                     aux[i].SortingRank = ind++;
             }
         }

@@ -1497,8 +1497,8 @@ namespace SphereBrowser
 				string url = p_url.TrimEnd(new char[] { Path.DirectorySeparatorChar});
 
 				m_EntityManager.ParseUrl(url);
-				entity = m_EntityManager.UrlToEntity(p_url);
 				System.Threading.Thread.Sleep(500);
+				entity = m_EntityManager.UrlToEntity(p_url);
 			}
 
 			DirEntity entityAsDir = entity as DirEntity;
@@ -1555,7 +1555,7 @@ namespace SphereBrowser
 
 			try
 			{
-				regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(keyName, true);
+				regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(keyName, false); // read only: writing needs rights a user may lack
 				returnVal = (string)regKey.GetValue("CurrentUrl");
 				if (regKey != null)
 					regKey.Close();
@@ -2010,7 +2010,7 @@ namespace SphereBrowser
 
 			m_bIsCursorOnfileNameList = m_fileNameList != null && m_fileNameList.IsCursorOnMe();
 			ShowHaloForEntity(entityToHighlight);
-			ShowHighLightLabelEntity(m_currentPickedEntity);
+			ShowHighLightLabelEntity(entityToHighlight);
 			RefreshPreviewDlg(entityToHighlight, true);
 		}
 

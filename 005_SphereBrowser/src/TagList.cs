@@ -335,7 +335,7 @@ namespace SphereBrowser
             m_listbox.ToggleAllItemPushed(false);  
             m_listbox.Clear();
             foreach (string text in list)
-                if (text.Length > 0)
+                if (!string.IsNullOrEmpty(text)) // MySort leaves the places of empty ones null
                     m_listbox.AddItem(text, obj);
 
             m_bReady = false;

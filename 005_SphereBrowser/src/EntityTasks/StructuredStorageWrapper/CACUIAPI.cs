@@ -82,6 +82,7 @@ namespace SphereBrowser.EntityTasks.StructuredStorageWrapper
         /// If this method succeeds, it returns S_OK. Otherwise, it returns an HRESULT error code. 
         /// Note that HRESULT values that represent read-write conflicts can be caused by STGM_DIRECT_SWMR (for example: STG_E_SHAREVIOLATION, STG_E_LOCKVIOLATION, STG_E_ACCESSDENIED, and HRESULT STG_E_INVALIDFLAG).
         /// </returns>
+        [PreserveSig]
         uint Create([In, MarshalAs(UnmanagedType.Struct)]ref System.Guid rfmtid, [In]IntPtr pclsid, [In]uint grfFlags, [In]uint grfMode, ref IPropertyStorage propertyStorage);
 
         /// <summary>
@@ -244,12 +245,10 @@ namespace SphereBrowser.EntityTasks.StructuredStorageWrapper
     /// see http://msdn.microsoft.com/en-us/library/aa380058(VS.85).aspx for ulKind
     /// </summary>
     /// 
-    [StructLayout(LayoutKind.Explicit, Size = 8, CharSet = CharSet.Unicode)]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)] // the union is pointer-aligned: at 4 in 32-bit, at 8 in 64-bit processes
     public struct PropSpec    
     {
-        [FieldOffset(0)]
         public uint ulKind;      //ulKind value is one of the PRSPEC address Structure
-        [FieldOffset(4)]
         public System.IntPtr Name_Or_ID; //name or ID of property
     }
     

@@ -3,7 +3,8 @@
  * structured-storage COM interfaces. Both methods open the file's property-set storage, open or
  * create the property set named by guidSummary, and exchange values through PropVariant using
  * property ids given by PropSpec. They release the COM objects before returning. Paths containing
- * ".url" are refused with false; every other path returns true, even when an exception is caught.
+ * ".url" are refused with false; a read returns true even when an exception is caught, a write
+ * that failed returns false.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -52,9 +53,9 @@ namespace SphereBrowser.EntityTasks.StructuredStorageWrapper
 
         public static bool GetFileProperties(string p_path, out string p_desc, out string p_tags)
         {
-            // Both outputs start empty, so they stay empty when opening fails. PtrToStringAnsi
-            // returns null for a zero pointer, so a property that was not returned leaves its
-            // output null.
+            // Both outputs start empty, so they stay empty when opening fails. A wide string is
+            // read as UTF-16, any other as ANSI; both return null for a zero pointer, so a property
+            // that was not returned leaves its output null.
             p_desc = "";
             p_tags = "";
 
@@ -86,14 +87,14 @@ namespace SphereBrowser.EntityTasks.StructuredStorageWrapper
                     // keywords id.
                     hr = propStg.ReadMultiple(1, ref rgpspec, out rgvar);
 
-                    p_desc = Marshal.PtrToStringAnsi(rgvar.pointerValue);
+                    p_desc = rgvar.variantType == (short)VarEnum.VT_LPWSTR ? Marshal.PtrToStringUni(rgvar.pointerValue) : Marshal.PtrToStringAnsi(rgvar.pointerValue);
 
                     rgpspec = new PropSpec();
                     rgpspec.ulKind = (uint)(PRSPEC.PRSPEC_PROPID); rgpspec.Name_Or_ID = new IntPtr((uint)(PID_SUMMARY_INFORMATION.PIDSI_KEYWORDS));
 
                     hr = propStg.ReadMultiple(1, ref rgpspec, out rgvar);
 
-                    p_tags = Marshal.PtrToStringAnsi(rgvar.pointerValue);
+                    p_tags = rgvar.variantType == (short)VarEnum.VT_LPWSTR ? Marshal.PtrToStringUni(rgvar.pointerValue) : Marshal.PtrToStringAnsi(rgvar.pointerValue);
 
                     Marshal.ReleaseComObject(propStg);
                     Marshal.ReleaseComObject(propSetStg);
@@ -101,6 +102,8 @@ namespace SphereBrowser.EntityTasks.StructuredStorageWrapper
                     // second time.
                     propStg = null;
                 }
+                else if (propSetStg != null)
+                    Marshal.ReleaseComObject(propSetStg);
 
                 propSetStg = null;
                 return true;
@@ -129,10 +132,10 @@ namespace SphereBrowser.EntityTasks.StructuredStorageWrapper
             try
             {
                 Guid guid = new Guid("0000013A-0000-0000-C000-000000000046"); // IPropertySetStorage
-                uint h = ole32.StgOpenStorageEx(p_path, (uint)(STGM.STGM_READ | STGM.STGM_SHARE_DENY_WRITE | STGM.STGM_FAILIFTHERE), (uint)STGFMT.ANY, 0, IntPtr.Zero, IntPtr.Zero, ref guid, ref propSetStg);
+                uint h = ole32.StgOpenStorageEx(p_path, (uint)(STGM.STGM_READWRITE | STGM.STGM_SHARE_EXCLUSIVE | STGM.STGM_FAILIFTHERE), (uint)STGFMT.ANY, 0, IntPtr.Zero, IntPtr.Zero, ref guid, ref propSetStg);
 
                 Guid guidSummary = new Guid("F29F85E0-4FF9-1068-AB91-08002B27B3D9");
-                // The storage is opened with read flags, while the property set is created with
+                // The storage is opened for writing, and the property set is created with
                 // STGM_CREATE and read-write access, which replaces any existing set with the same
                 // id.
                 h = propSetStg.Create(ref guidSummary, IntPtr.Zero, (uint)PROPSETFLAG.DEFAULT, (uint)(STGM.STGM_CREATE | STGM.STGM_READWRITE | STGM.STGM_SHARE_EXCLUSIVE), ref propStg);
@@ -169,6 +172,12 @@ namespace SphereBrowser.EntityTasks.StructuredStorageWrapper
                     Marshal.ReleaseComObject(propSetStg);
                     propStg = null;
                 }
+                else
+                {
+                    if (propSetStg != null)
+                        Marshal.ReleaseComObject(propSetStg);
+                    return false; // no property set could be made: nothing was written
+                }
 
                 propSetStg = null;
                 return true;
@@ -177,7 +186,7 @@ namespace SphereBrowser.EntityTasks.StructuredStorageWrapper
             {
                 if (propStg != null) Marshal.ReleaseComObject(propStg);
                 if (propSetStg != null) Marshal.ReleaseComObject(propSetStg);
-                return true;
+                return false;
             }
 
         }
