@@ -1,4 +1,4 @@
 namespace CpuUsageManaged
 {
-	public delegate void NewThreadEvent(ThreadInfo TempProcess);
+	public delegate void NewThreadEvent(ThreadInfo TempThread);
 }

@@ -1,4 +1,4 @@
 namespace CpuUsageManaged
 {
-	public delegate void ThreadCloseEvent(ThreadInfo TempProcess);
+	public delegate void ThreadCloseEvent(ThreadInfo TempThread);
 }

@@ -1,4 +1,4 @@
 namespace CpuUsageManaged
 {
-	public delegate void ThreadUpdateEvent(ThreadInfo TempProcess);
+	public delegate void ThreadUpdateEvent(ThreadInfo TempThread);
 }
