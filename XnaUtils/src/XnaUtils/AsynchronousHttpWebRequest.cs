@@ -122,7 +122,7 @@ namespace XnaUtils
 
                 // start the asynchronous request
                 m_allDone.Reset();
-                IAsyncResult _Result = (IAsyncResult) _HttpWebRequest.BeginGetResponse(new AsyncCallback(ResponseCallback), _RequestState);
+                IAsyncResult _Result = _HttpWebRequest.BeginGetResponse(new AsyncCallback(ResponseCallback), _RequestState);
 
                 // The timeout is in milliseconds, with -1 meaning no limit; executeOnlyOnce true
                 // means the callback fires a single time.
