@@ -103,7 +103,7 @@ namespace XnaUtils
         /// <summary>
         /// Appends, in item order, each text's measured width plus 5 pixels of padding.
         /// </summary>
-        private void CalculateTextLenths( XNAExtras.BitmapFont p_font )
+        private void CalculateTextLengths( XNAExtras.BitmapFont p_font )
         {
             for( int k = 0; k < itemList.Count; k++ )
             {
@@ -158,7 +158,7 @@ namespace XnaUtils
                 // is reset to the top.
                 if( m_textLengths.Count < 1 )
                 {
-                    CalculateTextLenths( font );
+                    CalculateTextLengths( font );
                     // if start position goes all the list, set it to begin
                     if( m_textLengths.Count - m_itemsPerPage < track )
                         track = 0;
@@ -168,7 +168,7 @@ namespace XnaUtils
                 int offset = CalcOffset( p_center.Y, p_radius, recY );
 
                 int maxIndent = 0;
-                int maxTextLength = 0;
+                int maxOffset = 0;
 
                 // Per-item offset from the arc; rows off the page get the full radius, the same
                 // value CalcOffset gives outside the circle.
@@ -186,26 +186,26 @@ namespace XnaUtils
                     // offsets at its top and bottom lets the text clear the arc along the whole
                     // row. Example: center Y 100, radius 50 and a row from 120 to 140 give offsets
                     // 4 and 20, so 4 is used.
-                    int osett = offset;
+                    int rowOffset = offset;
                     recY = recY + textH;
                     offset = CalcOffset( p_center.Y, p_radius, recY );
-                    osett = Math.Min( osett, offset );
-                    realOffsets.Add( osett );
+                    rowOffset = Math.Min( rowOffset, offset );
+                    realOffsets.Add( rowOffset );
 
                     // maxIndent tracks how far the widest text reaches past its row's offset, and
-                    // maxTextLength tracks the largest offset among visible rows; together they
+                    // maxOffset tracks the largest offset among visible rows; together they
                     // size the control.
-                    int indx = m_textLengths[k] - osett;
-                    if( maxIndent < indx )
-                        maxIndent = indx;
-                    if( maxTextLength < osett )
-                        maxTextLength = osett;
+                    int indent = m_textLengths[k] - rowOffset;
+                    if( maxIndent < indent )
+                        maxIndent = indent;
+                    if( maxOffset < rowOffset )
+                        maxOffset = rowOffset;
 
                 }
 
                 // Margin on each side of the text area within the bounding box.
-                int towmargins = ( boundingBox.Width - textRect.Width ) / 2;
-                int rectLength = maxIndent + towmargins;
+                int margin = ( boundingBox.Width - textRect.Width ) / 2;
+                int rectLength = maxIndent + margin;
                 // This is negative when the texts plus margin and gap don't fit between the circle
                 // and p_maxDistanceFromCircleCenter. Narrow mode then clamps the length to that
                 // space, drops the gap and records per-item widths for shortening.
@@ -219,16 +219,16 @@ namespace XnaUtils
                 }
 
                 // On the left, the control ends at the circle's leftmost x minus the gap, plus the
-                // maxTextLength the width adds. On the right, it starts maxTextLength and one
+                // maxOffset the width adds. On the right, it starts maxOffset and one
                 // margin inside the circle's rightmost x, so rows can move into the arc's recess.
                 if( m_onLeftSide )
                     SetLocation( p_center.X - p_radius - rectLength - p_gap, boundingBox.Y );
                 else
-                    SetLocation( p_center.X + p_radius - maxTextLength - towmargins + p_gap, boundingBox.Y );
+                    SetLocation( p_center.X + p_radius - maxOffset - margin + p_gap, boundingBox.Y );
                 
                 // The width covers the text reach plus the deepest offset, so every indented row
                 // stays inside the box.
-                SetSize( rectLength + maxTextLength, this.Height );
+                SetSize( rectLength + maxOffset, this.Height );
 
                 // Writes back the saved position, which the reset above may have set to 0.
                 scrollbarControl.TrackPosition = track;
@@ -238,14 +238,14 @@ namespace XnaUtils
                     // Room for this row is the length beyond the circle minus one margin, plus the
                     // row's own offset, so rows where the arc recedes further get more space;
                     // off-page rows get the full radius.
-                    int len =  rectLength - towmargins + realOffsets[k];
+                    int len =  rectLength - margin + realOffsets[k];
                     string normalized = parentDialog.TextNormalize( item.ItemText, len, font );
                     
                     // The left side puts the shortened text's right end against the arc (len minus
                     // its width). The right side indents by how much smaller this row's offset is
-                    // than the largest: maxTextLength 20 with offset 4 gives 16, and offset 20
+                    // than the largest: maxOffset 20 with offset 4 gives 16, and offset 20
                     // gives 0.
-                    int indent = m_onLeftSide ? len - font.MeasureString(normalized) : maxTextLength - realOffsets[k];
+                    int indent = m_onLeftSide ? len - font.MeasureString(normalized) : maxOffset - realOffsets[k];
                     m_indents.Add( indent );
                     if( BNarrowWidth )
                         m_narrowWidths.Add( len );
