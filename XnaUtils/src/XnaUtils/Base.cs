@@ -78,10 +78,10 @@ namespace XnaUtils
         {
             // find application-path
             Assembly a = Assembly.GetExecutingAssembly();
-            string p = Path.GetDirectoryName(a.Location);
+            string appPath = Path.GetDirectoryName(a.Location);
             try
             {
-                string folderName = String.Format(@"{0}\Media\", p);
+                string folderName = String.Format(@"{0}\Media\", appPath);
                 DirectoryInfo dInfo = new DirectoryInfo(folderName);
                 if (dInfo.Exists)
                 {
@@ -89,7 +89,7 @@ namespace XnaUtils
                     return;
                 }
 
-                folderName = String.Format(@"{0}\..\..\..\..\Media\", p);
+                folderName = String.Format(@"{0}\..\..\..\..\Media\", appPath);
                 folderName = Path.GetFullPath(folderName);
                 dInfo = new DirectoryInfo(folderName);
                 if (dInfo.Exists)
