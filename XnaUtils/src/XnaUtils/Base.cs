@@ -182,8 +182,6 @@ namespace XnaUtils
                 try
                 {
                     string path = String.Format(TypicalFolders[i], exeFolder, exeName) + filename;
-                    if(i == 1)
-                        path = path ?? "";
                     FileInfo f = new FileInfo(path);
                     if (f.Exists)
                     {
