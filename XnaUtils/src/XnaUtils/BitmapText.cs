@@ -144,15 +144,14 @@ namespace XnaUtils
                 }
                 else
                 {
-                    newA = (byte)255;
+                    newA = 255;
                     newArgb = (uint)oldA | ((uint)(oldA) << 8) | ((uint)(oldA) << 16);
                 }
             }
 
             uint rgbPart = (0x00FFFFFF & newArgb);
             uint aPart = (uint)newA << 24;
-            uint w = rgbPart | aPart;
-            return w;
+            return rgbPart | aPart;
         }
 
         private uint GetTextureValue(int x, int y)
