@@ -554,11 +554,11 @@ namespace XnaUtils
             else if ((p_element.stringFormat & DrawStringFormat.VAlignBottom) != 0)
                 y = p_rect.Bottom - font.LineHeight;
 
-            Color shadow = new Color(0, 0, 0, (int)color.A);
+            Color shadow = new Color(0, 0, 0, color.A);
             switch (p_style)
             {
                 case DrawTextStyle.ShadowYellow:
-                    shadow = new Color(255, 255, 0, (int)color.A);
+                    shadow = new Color(255, 255, 0, color.A);
                     break;
                 case DrawTextStyle.SemiTransparentShadow:
                     color.A /= 2;
