@@ -40,8 +40,8 @@ namespace XnaUtils
         IconButton[] m_iconFrames = null;
         
         // constructor
-        public DockingDialog(DialogFrameWork sample)
-            : base(sample) { }
+        public DockingDialog(DialogFrameWork p_framework)
+            : base(p_framework) { }
 
         //-------------------------------------------------------------------------------------
         // property
