@@ -85,35 +85,35 @@ namespace XnaUtils
             // G12 formats each eye, look-at and view value in general notation with up to 12
             // significant digits. Projection entries skip this format and use the default float
             // conversion, so they can carry fewer digits.
-            string trailingCharacters = "G12";
+            string numberFormat = "G12";
 
             // Everything is concatenated before one Trace.WriteLine call, so each record lands as
             // a single line. Numbers follow the current culture, which can change the decimal
             // separator between machines.
             System.Diagnostics.Trace.WriteLine((
                 FrameworkTimer.GetAbsoluteTime() +  "\t" +
-                m_eyeLocation.X.ToString(trailingCharacters) + "\t" +
-                m_eyeLocation.Y.ToString(trailingCharacters) + "\t" +
-                m_eyeLocation.Z.ToString(trailingCharacters) + "\t" +
-                m_lookAtPoint.X.ToString(trailingCharacters) + "\t" + 
-                m_lookAtPoint.Y.ToString(trailingCharacters) + "\t" + 
-                m_lookAtPoint.Z.ToString(trailingCharacters) + "\t" +
-	            m_viewMx.M11.ToString(trailingCharacters) + "\t" +
-	            m_viewMx.M12.ToString(trailingCharacters) + "\t" +
-	            m_viewMx.M13.ToString(trailingCharacters) + "\t" +
-	            m_viewMx.M14.ToString(trailingCharacters) + "\t" +
-	            m_viewMx.M21.ToString(trailingCharacters) + "\t" +
-	            m_viewMx.M22.ToString(trailingCharacters) + "\t" +
-	            m_viewMx.M23.ToString(trailingCharacters) + "\t" +
-	            m_viewMx.M24.ToString(trailingCharacters) + "\t" +
-	            m_viewMx.M31.ToString(trailingCharacters) + "\t" +
-	            m_viewMx.M32.ToString(trailingCharacters) + "\t" +
-	            m_viewMx.M33.ToString(trailingCharacters) + "\t" +
-	            m_viewMx.M34.ToString(trailingCharacters) + "\t" +
-	            m_viewMx.M41.ToString(trailingCharacters) + "\t" +
-	            m_viewMx.M42.ToString(trailingCharacters) + "\t" +
-	            m_viewMx.M43.ToString(trailingCharacters) + "\t" +
-	            m_viewMx.M44.ToString(trailingCharacters) + "\t" +
+                m_eyeLocation.X.ToString(numberFormat) + "\t" +
+                m_eyeLocation.Y.ToString(numberFormat) + "\t" +
+                m_eyeLocation.Z.ToString(numberFormat) + "\t" +
+                m_lookAtPoint.X.ToString(numberFormat) + "\t" + 
+                m_lookAtPoint.Y.ToString(numberFormat) + "\t" + 
+                m_lookAtPoint.Z.ToString(numberFormat) + "\t" +
+	            m_viewMx.M11.ToString(numberFormat) + "\t" +
+	            m_viewMx.M12.ToString(numberFormat) + "\t" +
+	            m_viewMx.M13.ToString(numberFormat) + "\t" +
+	            m_viewMx.M14.ToString(numberFormat) + "\t" +
+	            m_viewMx.M21.ToString(numberFormat) + "\t" +
+	            m_viewMx.M22.ToString(numberFormat) + "\t" +
+	            m_viewMx.M23.ToString(numberFormat) + "\t" +
+	            m_viewMx.M24.ToString(numberFormat) + "\t" +
+	            m_viewMx.M31.ToString(numberFormat) + "\t" +
+	            m_viewMx.M32.ToString(numberFormat) + "\t" +
+	            m_viewMx.M33.ToString(numberFormat) + "\t" +
+	            m_viewMx.M34.ToString(numberFormat) + "\t" +
+	            m_viewMx.M41.ToString(numberFormat) + "\t" +
+	            m_viewMx.M42.ToString(numberFormat) + "\t" +
+	            m_viewMx.M43.ToString(numberFormat) + "\t" +
+	            m_viewMx.M44.ToString(numberFormat) + "\t" +
 	            m_projectionMx.M11 + "\t" +
 	            m_projectionMx.M12 + "\t" +
 	            m_projectionMx.M13 + "\t" +                
