@@ -147,7 +147,7 @@ namespace XnaUtils
                 if (SearchParentFolders(filename, appPath, appName, out fullPath))
                     return fullPath;
 
-                // 4 - search recuresively for filename/Media
+                // 4 - search recursively for filename/Media
                 if (SearchParentFolders(filename, CurrentFolder, MediaPath, out fullPath))
                     return fullPath;
 
