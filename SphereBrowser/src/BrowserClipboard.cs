@@ -176,9 +176,9 @@ namespace SphereBrowser
                 {
                     if (e is IOException)
                     {
-                        XnaUtils.Button dummyButton = null;
-                        XnaUtils.Button cancelButton = MessageBoxDialog.Show(destination, "Would you like to replace the existing file?", MessageBoxDialog.IconType.Exclamation, out dummyButton);
-                        cancelButton.Click += new EventHandler(delegate(object param0, EventArgs param1)
+                        XnaUtils.Button noButton = null;
+                        XnaUtils.Button yesButton = MessageBoxDialog.Show(destination, "Would you like to replace the existing file?", MessageBoxDialog.IconType.Exclamation, out noButton);
+                        yesButton.Click += new EventHandler(delegate(object sender, EventArgs args)
                         {
                             try
                             {
