@@ -192,7 +192,7 @@ private void SetAllowDrop(Control control, bool value)
                     m_rightButtonStarted = false;
                     Point p = new Point(e.X, e.Y);
                     p = m_mainControl.PointToClient(p);
-                    Controller.g_controller.CreateSpecialContextMenu(p.X, p.Y, 1);
+                    Controller.g_controller.CreateSpecialContextMenu(p.X, p.Y, (int)ContextMenuType.CMT_DROPONTOCLIPBOARD);
                 }
                 else
                 {
