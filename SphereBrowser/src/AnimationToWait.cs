@@ -2,7 +2,7 @@ namespace SphereBrowser
 {
     class AnimationToWait
     {
-        public Entity m_animEntitiy;
+        public Entity m_animEntity;
         public RotAnimType m_rotAnimType;
         public int m_time;
         public bool m_bDownWard;
@@ -13,7 +13,7 @@ namespace SphereBrowser
             bool p_bDownWard, bool p_bChangePower,AnimWhichPart p_animWhichPart)
         {
             m_time = p_time;
-            m_animEntitiy = p_animEntity;
+            m_animEntity = p_animEntity;
             m_rotAnimType = p_rotAnimType;
             m_bDownWard = p_bDownWard;
             m_bChangePower = p_bChangePower;

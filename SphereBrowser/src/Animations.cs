@@ -70,11 +70,11 @@ namespace SphereBrowser
 
             if (m_lastEntity != null && m_lastAnimation.m_bDownWard && m_lastAnimation.m_bChangePower)
                 m_sphereBrowser.ChangeActiveFolder(m_lastEntity.PhysicsVolume);
-            if (m_lastAnimation.m_animEntitiy != null && !m_lastAnimation.m_animEntitiy.IsVisible())
+            if (m_lastAnimation.m_animEntity != null && !m_lastAnimation.m_animEntity.IsVisible())
             {
                int counter = 0;
                 Controller.g_controller.SetCursor(System.Windows.Forms.Cursors.WaitCursor);
-                while (!m_lastAnimation.m_animEntitiy.IsVisible())
+                while (!m_lastAnimation.m_animEntity.IsVisible())
                 {
                     System.Threading.Thread.Sleep(200);
                     counter++;
@@ -83,15 +83,15 @@ namespace SphereBrowser
                         
                      m_animations.Clear();
                      m_lastEntity = null;
-                     m_lastAnimation.m_animEntitiy = null;
+                     m_lastAnimation.m_animEntity = null;
                      Controller.g_controller.SetCursor(System.Windows.Forms.Cursors.Arrow);
                      return;
                     }
                 }
                     Controller.g_controller.SetCursor(System.Windows.Forms.Cursors.Arrow);
 
-                m_lastEntity = m_lastAnimation.m_animEntitiy;
-                m_lastAnimation.m_animEntitiy = null;
+                m_lastEntity = m_lastAnimation.m_animEntity;
+                m_lastAnimation.m_animEntity = null;
                 if (m_lastAnimation.m_rotAnimType == RotAnimType.RotAnim)
                     DirectRotateAnimationMethod(m_lastEntity, m_lastAnimation.m_time, m_lastAnimation.m_bDownWard,m_lastAnimation.m_bChangePower);
              }
@@ -116,18 +116,18 @@ namespace SphereBrowser
             else
             {
                 int y = 0;
-                m_lastEntity = m_animations[y].m_animEntitiy;
-                RotAnimType p_rotAnimType = m_animations[y].m_rotAnimType;
-                bool p_bDownWard = m_animations[y].m_bDownWard;
-                bool p_bChangePower = m_animations[y].m_bChangePower;
+                m_lastEntity = m_animations[y].m_animEntity;
+                RotAnimType rotAnimType = m_animations[y].m_rotAnimType;
+                bool bDownWard = m_animations[y].m_bDownWard;
+                bool bChangePower = m_animations[y].m_bChangePower;
                 int time = m_animations[y].m_time;
-                AnimWhichPart p_animWhichPart = m_animations[y].m_animWhichPart;
+                AnimWhichPart animWhichPart = m_animations[y].m_animWhichPart;
                 m_animations.RemoveAt(y);
 
-                m_lastAnimation = new AnimationToWait(m_lastEntity, p_rotAnimType, time,p_bDownWard,p_bChangePower,p_animWhichPart);
+                m_lastAnimation = new AnimationToWait(m_lastEntity, rotAnimType, time,bDownWard,bChangePower,animWhichPart);
 
-                if (p_rotAnimType == RotAnimType.RotAnim)
-                    DirectRotateAnimationMethod(m_lastEntity, time, p_bDownWard,p_bChangePower);
+                if (rotAnimType == RotAnimType.RotAnim)
+                    DirectRotateAnimationMethod(m_lastEntity, time, bDownWard,bChangePower);
             }
 
         }
