@@ -484,7 +484,7 @@ namespace SphereBrowser
                      return entity;
                }
             }
-            return (Entity)null;
+            return null;
          }
 
          internal List<Entity> GetSelectedEntities()
@@ -508,13 +508,13 @@ namespace SphereBrowser
          //==================================================================================================
          internal void RemoveChildren(DirEntity p_dirEntity)
          {
-            Entity[] ChiSo;
-            ChiSo = p_dirEntity.ChildrenCopyTS;
+            Entity[] children;
+            children = p_dirEntity.ChildrenCopyTS;
 
             using (this.WriterLock)
             {
                //delete all children recursively 
-               foreach (Entity entity in ChiSo)
+               foreach (Entity entity in children)
                {
                   Remove(entity);
                }
@@ -744,7 +744,7 @@ namespace SphereBrowser
       internal void ParsingFinished(DirEntity p_dirEntity)
       {
         DirEntity activeDirEntity = ActiveFolderContainer.ActiveFolder.EventReceiver as DirEntity;
-        if ((object)activeDirEntity == (object)p_dirEntity)
+        if (activeDirEntity == p_dirEntity)
           SphereBrowser.g_sphereBrowserWidget.CreateFileNameListBox();
       }
    }
