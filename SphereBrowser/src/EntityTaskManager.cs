@@ -59,7 +59,7 @@ namespace SphereBrowser
             using (WriterLock)
             {
                 iscurrent = (m_currentTask != null) &&
-                            ((object)m_currentTask.Entity == p_entityTask.Entity && 
+                            (m_currentTask.Entity == p_entityTask.Entity && 
                             m_currentTask.Description == p_entityTask.Description);
                 inthelist = m_tasklist.ContainsKey(taskid);
 
@@ -92,7 +92,7 @@ namespace SphereBrowser
             while (bStarted && p_bWaitForFinish)
             {
                 if ( bStarted &&
-                     (m_currentTask == null || ((object)m_currentTask != end)) )
+                     (m_currentTask == null || (m_currentTask != end)) )
                 {
                     return;
                 }
@@ -192,7 +192,7 @@ namespace SphereBrowser
                         {
                             if (mintask.Value.RunSeparately)
                             {
-                                ExecuteSeparetely(mintask.Value);
+                                ExecuteSeparately(mintask.Value);
                             }
                             else
                             {
@@ -251,7 +251,7 @@ namespace SphereBrowser
             return prior;
         }
 
-        public void ExecuteSeparetely(EntityTask p_SeparateTask)
+        public void ExecuteSeparately(EntityTask p_SeparateTask)
         {
             if (m_taskExecuter == null)
                 m_taskExecuter = new EntityTaskExecuter();
@@ -260,7 +260,7 @@ namespace SphereBrowser
             EntityTask current = m_taskExecuter.CurrentTask;
             if (current != null)
             {
-                if ((object)current.Entity != p_SeparateTask.Entity || current.Description != p_SeparateTask.Description)
+                if (current.Entity != p_SeparateTask.Entity || current.Description != p_SeparateTask.Description)
                 {
                     Trace.WriteLine( "Stuck: " + current.Entity.URL );
                     m_taskExecuter.NotifyToStop();
