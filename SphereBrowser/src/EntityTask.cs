@@ -449,7 +449,7 @@ namespace SphereBrowser
 			dirEntity.SortingStrategy.SetChildrenSortingRanks( dirEntity );
 			CameraForceFieldData camdata = m_entity.EntityManager.CameraForceFieldData;
 			ActiveFolderContainer acf = m_entity.EntityManager.ActiveFolderContainer;
-			Entity m_mainEntity = m_entity.EntityManager.MainEntity;
+			Entity mainEntity = m_entity.EntityManager.MainEntity;
 			Entity [] newChildren = dirEntity.ChildrenCopyTS;
 			foreach( Entity childOfParent in newChildren )
 			{
@@ -462,7 +462,7 @@ namespace SphereBrowser
 					Debug.Assert( fsubentity != null );
 					childTransformation = new LayoutLink(childTransformation, fsubentity, m_layoutStrategy );
 					childTransformation = new HyperbolicShiftedLink( childTransformation, camdata, 
-						m_entity.PhysicsVolume, m_mainEntity.PhysicsVolume, 1.0f, m_entity.PhysicsVolume.HypParam, acf, 60.0f );
+						m_entity.PhysicsVolume, mainEntity.PhysicsVolume, 1.0f, m_entity.PhysicsVolume.HypParam, acf, 60.0f );
 					childTransformation = new CameraForceFieldLink( childTransformation, camdata, m_entity.PhysicsVolume, maxchildsize, true );
 					fsubentity.CreatePhysicsVolumeAndSetTransform(0.75f, 1.0f, childTransformation);
 				}
