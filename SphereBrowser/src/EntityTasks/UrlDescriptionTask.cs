@@ -41,9 +41,7 @@ namespace SphereBrowser.EntityTasks
                 string desc = "";
                 string keyW = "";
 
-                string uri2 = uri;
-
-                m_entity.EntityManager.GetDescriptionAndTags(uri2, out desc, out keyW);
+                m_entity.EntityManager.GetDescriptionAndTags(uri, out desc, out keyW);
                 // UrlReady is set before the values, so a later task skips the lookup even if both
                 // came back null; a null result keeps the previous text.
                 entity.UrlReady = true;
