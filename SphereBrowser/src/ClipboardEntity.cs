@@ -17,7 +17,6 @@ namespace SphereBrowser
 
 		public override void LodChanged(LOD p_lod, XnaSM.ISceneManager p_sceneManager)
 		{
-			bool bDisplayedBefore = m_bWasDisplayed;
 			StandardLODChange(p_lod,p_sceneManager);
 		}
 

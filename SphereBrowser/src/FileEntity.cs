@@ -30,7 +30,6 @@ namespace SphereBrowser
         {
             m_bHasPreview = DefaultIcons.HasPreview(p_url.ToLower());
             EvWorldMxChanged += new EventHandler(SphereBrowser.g_sphereBrowserWidget.AdoptHaloMeshTransform);
-            string cleanurl = m_url.TrimStart(g_dollar);
             m_fileInfo = new FileInfo(m_url.TrimStart(g_dollar));
         }
 
