@@ -932,7 +932,7 @@ namespace SphereBrowser
                 B = (byte)(p_color2.B * factor + p_color1.B * (1 - factor));
             }
 
-            Color mixedDiffuseColor = new Color((int)R, (int)G, (int)B, (int)A);
+            Color mixedDiffuseColor = new Color(R, G, B, A);
 
             return mixedDiffuseColor;
         }
@@ -1010,8 +1010,8 @@ namespace SphereBrowser
 			if (DirParent == null) DirParent = m_parent as DirEntity;
 			if (DirParent != null) 
 			{
-				bool p_isDynLayout = (DirParent.LayoutStrategy is DynamicSpiralLayout);
-				EntityTask rot = new RearrangeTask(DirParent, p_x, p_y, p_startRot, p_sumx, p_sumy, p_isDynLayout);
+				bool isDynLayout = (DirParent.LayoutStrategy is DynamicSpiralLayout);
+				EntityTask rot = new RearrangeTask(DirParent, p_x, p_y, p_startRot, p_sumx, p_sumy, isDynLayout);
 				this.EntityManager.TaskManagerPool.AddTask(rot, true);
 			}
         }
