@@ -20,7 +20,7 @@ namespace SphereBrowser
 			StandardLODChange(p_lod,p_sceneManager);
 		}
 
-		internal override XnaSM.WWEffectParam GetPreferedEffectParam(double p_factor)
+		internal override XnaSM.WWEffectParam GetPreferredEffectParam(double p_factor)
 		{
 			float opacity = 1.0f;
 			Color meshDiffuse;

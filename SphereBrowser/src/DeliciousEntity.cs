@@ -68,7 +68,7 @@ namespace SphereBrowser
 			return diffuse;
 		}
 
-		internal override XnaSM.WWEffectParam GetPreferedEffectParam(double p_factor)
+		internal override XnaSM.WWEffectParam GetPreferredEffectParam(double p_factor)
 		{
 			Color meshDiffuse = GetCurrentDiffuseColor( GetDiffuseColor(true), GetDiffuseColor(false), m_isSelected, p_factor);
 			XnaSM.NormalMapEffect effect = m_EntityManager.SceneManager.GetWWEffect( typeof(XnaSM.NormalMapEffect) ) as XnaSM.NormalMapEffect;

@@ -831,7 +831,7 @@ namespace SphereBrowser
         {
         }
 
-        internal virtual XnaSM.WWEffectParam GetPreferedEffectParam(double p_factor)
+        internal virtual XnaSM.WWEffectParam GetPreferredEffectParam(double p_factor)
         {
             return null;
         }
@@ -845,7 +845,7 @@ namespace SphereBrowser
             {
                 if (!m_bTimer)
                     StartThreadingTimer();
-                XnaSM.WWEffectParam prefered = GetPreferedEffectParam( m_tag * 0.2);
+                XnaSM.WWEffectParam preferred = GetPreferredEffectParam( m_tag * 0.2);
 
                 for (int i = 0; i < m_effectMeshes.Length; i++)
                 {
@@ -855,11 +855,11 @@ namespace SphereBrowser
 
                     if ((int)m_lod == i)
                     {
-                        bool ok = m_EntityManager.SceneManager.ChangeEffectParam(currentMesh, prefered);
+                        bool ok = m_EntityManager.SceneManager.ChangeEffectParam(currentMesh, preferred);
                         System.Diagnostics.Debug.Assert(ok);
                     }
 
-                    XnaSM.EffectMesh newMesh = new XnaSM.EffectMesh(currentMesh.Mesh, currentMesh.WorldMx, currentMesh.Guid, prefered);
+                    XnaSM.EffectMesh newMesh = new XnaSM.EffectMesh(currentMesh.Mesh, currentMesh.WorldMx, currentMesh.Guid, preferred);
                     m_effectMeshes[i] = newMesh;
                 }
             }

@@ -54,7 +54,7 @@ namespace SphereBrowser
       {
         if (LODHelper.IsInVisible(p_lod)) return;
         GeometryMesh mesh = GetSphere(1, p_lod==LOD.Fine?30:6);
-        XnaSM.WWEffectParam pref = p_entity.GetPreferedEffectParam(1.0);
+        XnaSM.WWEffectParam pref = p_entity.GetPreferredEffectParam(1.0);
 
           XnaSM.EffectMesh meshEffect = new XnaSM.EffectMesh(mesh, p_entity.Tr,
             p_entity.URL, pref);
@@ -69,7 +69,7 @@ namespace SphereBrowser
         if (LODHelper.IsInVisible(p_lod)) return;
         GeometryMesh mesh = GetRect(m_width, m_height);
 
-        XnaSM.WWEffectParam pref = p_entity.GetPreferedEffectParam(1.0);
+        XnaSM.WWEffectParam pref = p_entity.GetPreferredEffectParam(1.0);
 
           XnaSM.EffectMesh meshEffect = new XnaSM.EffectMesh(mesh, p_entity.Tr,
             p_entity.URL, pref);

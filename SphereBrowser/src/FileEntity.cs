@@ -131,7 +131,7 @@ namespace SphereBrowser
                 XnaSM.SpecularEffect specEffect = Main.Controller.g_sceneManager.GetWWEffect(typeof(XnaSM.SpecularEffect)) as XnaSM.SpecularEffect;
 
                 m_iResolution = p_iRes;
-                XnaSM.WWEffectParam prefParam = GetPreferedEffectParam(1.0);
+                XnaSM.WWEffectParam prefParam = GetPreferredEffectParam(1.0);
                 for (int i = 0; i < m_effectMeshes.Length; i++)
                 {
                     XnaSM.EffectMesh effectMesh = m_effectMeshes[i];
@@ -156,7 +156,7 @@ namespace SphereBrowser
         #region Protected-Private methods
 
 
-        internal override XnaSM.WWEffectParam GetPreferedEffectParam(double p_factor)
+        internal override XnaSM.WWEffectParam GetPreferredEffectParam(double p_factor)
         {
             XnaSM.SpecularEffect specEffect = m_EntityManager.SceneManager.GetWWEffect(typeof(XnaSM.SpecularEffect)) as XnaSM.SpecularEffect;
 

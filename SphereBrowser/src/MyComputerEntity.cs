@@ -41,7 +41,7 @@ namespace SphereBrowser
             }
             return color;
         }
-        internal override WWEffectParam GetPreferedEffectParam(double p_factor)
+        internal override WWEffectParam GetPreferredEffectParam(double p_factor)
         {
             Color diffuse = GetCurrentDiffuseColor(GetDiffuseColor(true), GetDiffuseColor(false), m_isSelected, p_factor);
 
