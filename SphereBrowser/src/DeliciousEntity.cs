@@ -87,11 +87,11 @@ namespace SphereBrowser
 			get 
 			{
 				string username = base.Name;
-				int slash = username.IndexOf('_');
-				if( slash < 0 )
+				int underscore = username.IndexOf('_');
+				if( underscore < 0 )
 					return username;
 
-				username = username.Substring(slash+1);
+				username = username.Substring(underscore+1);
 				if( string.IsNullOrEmpty(username.Trim()) )
 					return "No del.icio.us user defined.";
 				else
