@@ -64,8 +64,8 @@ namespace SphereBrowser
             }
             DataObject dataObject = new DataObject(DataFormats.FileDrop, files);
             MemoryStream dropEffect = new MemoryStream(4);
-            byte[] moveEffect = new byte[] { (byte)(p_cut ? DragDropEffects.Move : DragDropEffects.Copy | DragDropEffects.Link), 0, 0, 0 };
-            dropEffect.Write(moveEffect, 0, moveEffect.Length);
+            byte[] effectBytes = new byte[] { (byte)(p_cut ? DragDropEffects.Move : DragDropEffects.Copy | DragDropEffects.Link), 0, 0, 0 };
+            dropEffect.Write(effectBytes, 0, effectBytes.Length);
             dataObject.SetData("Preferred DropEffect", dropEffect);
             Clipboard.SetDataObject(dataObject);
         }
@@ -117,8 +117,8 @@ namespace SphereBrowser
             string fileName = Path.GetFileName(p_source);
             if (p_level > 0 && m_mainPasteFolder.Length > 0)
             {
-                int count = m_mainPasteFolder.Length - Path.GetFileName(m_mainPasteFolder).Length; // where the pasted folder's name begins
-                fileName = p_source.Substring(count);
+                int nameStart = m_mainPasteFolder.Length - Path.GetFileName(m_mainPasteFolder).Length; // where the pasted folder's name begins
+                fileName = p_source.Substring(nameStart);
             }
             string destination = Path.Combine(m_dirEntity.URL, fileName);
             if (p_source.ToUpper().Equals(destination.ToUpper()))
