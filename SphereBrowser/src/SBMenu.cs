@@ -497,13 +497,13 @@ namespace SphereBrowser
                 bottom = "Are you sure to delete all?";
             }
 
-            XnaUtils.Button button = null;
+            XnaUtils.Button cancelButton = null;
 
-            XnaUtils.Button dialogWidget = Main.MessageBoxDialog.Show(
+            XnaUtils.Button okButton = Main.MessageBoxDialog.Show(
                 top,
-                bottom, Main.MessageBoxDialog.IconType.Question, out button);
+                bottom, Main.MessageBoxDialog.IconType.Question, out cancelButton);
 
-            dialogWidget.Click += delegate(object param0, EventArgs param1)
+            okButton.Click += delegate(object sender, EventArgs e)
                 {
                     if (list[0].Parent is ClipboardEntity)
                     {
