@@ -347,8 +347,8 @@ namespace SphereBrowser
             if (dropEffect == null)
                 return;
 
-            int DragDropEffect = dropEffect.ToArray()[0];
-            if (DragDropEffect != 2 && DragDropEffect != 5)
+            int dragDropEffect = dropEffect.ToArray()[0];
+            if (dragDropEffect != (int)DragDropEffects.Move && dragDropEffect != (int)(DragDropEffects.Copy | DragDropEffects.Link))
                 return;
             
             int n = oldFileList.Length - p_list.Count;
@@ -389,7 +389,7 @@ namespace SphereBrowser
             DataObject f_data = new DataObject(DataFormats.FileDrop, newFileList);
 
             MemoryStream dropEffectStream = new MemoryStream(4);
-            byte[] dataEffect = new byte[] { (byte)DragDropEffect, 0, 0, 0 };
+            byte[] dataEffect = new byte[] { (byte)dragDropEffect, 0, 0, 0 };
             dropEffectStream.Write(dataEffect, 0, dataEffect.Length);
             f_data.SetData("Preferred DropEffect", dropEffectStream);
 
