@@ -105,9 +105,9 @@ namespace SphereBrowser {
 					entity = selFileEntity; // also the selfFileEntity.IsReferenceEntity should be true when called from hide
 				} else {						// ... and that is because of the below if (passing to preview) which needs to know about reference entity)
 					int availHeight = m_previewLargeDialog.DialogSize.Height-15; 
-					bool tooLittle;
-					bool tooLarge = SphereBrowser.g_sphereBrowserWidget.IsEntityTooLarge(entity, availHeight, out tooLittle);
-					if(tooLarge && false==tooLittle)
+					bool isVisible;
+					bool tooLarge = SphereBrowser.g_sphereBrowserWidget.IsEntityTooLarge(entity, availHeight, out isVisible);
+					if(tooLarge && false==isVisible)
 						tooLarge = false;
 					ChangeDialog(!tooLarge);
 				}

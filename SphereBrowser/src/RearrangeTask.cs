@@ -351,8 +351,8 @@ namespace SphereBrowser
                         int minDim = Math.Min(Main.Controller.g_controller.MainControl.ClientRectangle.Width,
                             Main.Controller.g_controller.MainControl.ClientRectangle.Height);
                         minDim = (int)((float)minDim * .5f);
-                        bool isFile;
-                        if (SphereBrowser.g_sphereBrowserWidget.IsEntityTooLarge(pickedEntity, minDim, out isFile))
+                        bool isVisible;
+                        if (SphereBrowser.g_sphereBrowserWidget.IsEntityTooLarge(pickedEntity, minDim, out isVisible))
                         {
                             SphereBrowser.g_sphereBrowserWidget.ChangeFolderFromMainThread(pickedEntity.URL);
                         }

@@ -69,10 +69,10 @@ namespace SphereBrowser
                 m_startHypParam = m_parentEntity.PhysicsVolume.HypParam.Power;
                 if (m_bDownward)
                 {
-                    bool canBeFitted;
+                    bool isVisible;
                     // if the distance to shift is zero, and the entity still does not fit (it is too large),
                     // it makes no sense to change power by 100s of hyperbolic space - abort
-                    bool cannotFit = SphereBrowser.g_sphereBrowserWidget.IsEntityTooLarge(m_childEntity, m_winSize, out canBeFitted);
+                    bool cannotFit = SphereBrowser.g_sphereBrowserWidget.IsEntityTooLarge(m_childEntity, m_winSize, out isVisible);
                     if (-0.01f < m_angle && m_angle < 0.01f && cannotFit) return false;
                     m_targetPower = !cannotFit && p_bChangePower ? CalculateMaxPower() : m_startHypParam;
                 }
@@ -216,8 +216,8 @@ namespace SphereBrowser
             m_parentEntity.PhysicsVolume.HypParam.Power = p_power;
             m_parentEntity.SetCamFOV();
             RefreshChildren(m_parentEntity, 0, 1, true, false);
-            bool canBeFitted;
-            return !SphereBrowser.g_sphereBrowserWidget.IsEntityTooLarge(m_childEntity, m_winSize, out canBeFitted);
+            bool isVisible;
+            return !SphereBrowser.g_sphereBrowserWidget.IsEntityTooLarge(m_childEntity, m_winSize, out isVisible);
         }
 
         private float CalculateMaxPower()
@@ -276,7 +276,7 @@ namespace SphereBrowser
         private void NextFrameDownward(float p_factor, bool p_needPower)
         {
             bool repeat = true;
-            bool canBeFitted = true;
+            bool isVisible = true;
             bool premium = false;
             float backupPower = m_parentEntity.PhysicsVolume.HypParam.Power;
             int count = 0;
@@ -290,7 +290,7 @@ namespace SphereBrowser
                 }
                 CalculateTrafo(p_factor);
                 RefreshChildren(m_parentEntity, 0, 2, true, false);
-                repeat = SphereBrowser.g_sphereBrowserWidget.IsEntityTooLarge(m_childEntity, m_winSize, out canBeFitted);
+                repeat = SphereBrowser.g_sphereBrowserWidget.IsEntityTooLarge(m_childEntity, m_winSize, out isVisible);
                 if (repeat)
                 {
                     if (p_needPower)
@@ -310,8 +310,8 @@ namespace SphereBrowser
         }
         private void NextFrameUpward(float p_factor)
         {
-            bool canBeFitted = true;
-            if (SphereBrowser.g_sphereBrowserWidget.IsEntityTooLarge(m_parentEntity, m_winSize, out canBeFitted))
+            bool isVisible = true;
+            if (SphereBrowser.g_sphereBrowserWidget.IsEntityTooLarge(m_parentEntity, m_winSize, out isVisible))
             {
                 m_parentEntity.PhysicsVolume.HypParam.Power = p_factor * 5f + (1 - p_factor) * m_startHypParam;
                 m_parentEntity.SetCamFOV();
