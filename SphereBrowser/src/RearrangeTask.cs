@@ -99,7 +99,7 @@ namespace SphereBrowser
                 // keeps only the sign of its Y part, and both vectors lose their Y component, so
                 // only the horizontal angle is measured.
                 if (p_axis.Y > 0) p_axis = new Vector3(0, 1, 0); else p_axis = new Vector3(0, -1, 0);
-                float yval = rotf.Y = toTarget.Y = 0;
+                rotf.Y = toTarget.Y = 0;
             }
             toTarget.Normalize();
             rotf.Normalize();
@@ -112,7 +112,7 @@ namespace SphereBrowser
            
             // Zeroing the translation row leaves only rotation and scale, so the inverse maps a
             // world direction into the parent's frame without any offset.
-            float zero = tr.M43 = tr.M42 = tr.M41 = 0;
+            tr.M43 = tr.M42 = tr.M41 = 0;
             tr = Matrix.Invert(tr);
 
             p_axis = Vector3.Transform(p_axis, tr);
@@ -155,7 +155,7 @@ namespace SphereBrowser
         private void CalculateAxes(Vector3 p_targetdir)
         {
             Matrix tr = m_entity.Tr;
-            float zero = tr.M43 = tr.M42 = tr.M41 = 0;
+            tr.M43 = tr.M42 = tr.M41 = 0;
             tr = Matrix.Invert(tr);
 
             Vector3 tangentdir = new Vector3(0, 1, 0);
