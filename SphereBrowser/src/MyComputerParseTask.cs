@@ -58,7 +58,7 @@ namespace SphereBrowser
             return Matrix.CreateScale(m_scale) *
                 Matrix.CreateRotationZ(-(float)p_i / p_iMax * (float)Math.PI * 2) *
                 Matrix.CreateRotationY(-(float)Math.PI / 2.5f) *
-                Matrix.CreateTranslation(new Vector3((float)(1.0f + m_scale), 0, 0)) *
+                Matrix.CreateTranslation(new Vector3(1.0f + m_scale, 0, 0)) *
                 Matrix.CreateRotationY((float)Math.PI / 2.5f) *
                 Matrix.CreateRotationZ((float)p_i / (float)p_iMax * (float)Math.PI * 2);
         }
