@@ -94,8 +94,8 @@ namespace SphereBrowser {
 		}
 
 		private void CreateStaticTexts() {
-			int votiveWidth=m_width-2*m_frameThick;
-			int surCharHeight =86;
+			int innerWidth=m_width-2*m_frameThick;
+			int buttonWidth =86;
 			string specialCharDescription = new string((char)0x01fe, 1);
 			Element elem1, elem2;
 			Color col1, col2;
@@ -105,12 +105,12 @@ namespace SphereBrowser {
 			elem3.TextureColor.States[(int)ControlState.Normal] = new Color(135,135,135, 222);
 			m_previewDlg.SetDefaultElement(ControlType.StaticText, (uint)0, elem3);
 			string buttonDescr = m_useTagsDialog ? "Edit tags" : "Common " + specialCharDescription;
-			m_listButton = m_previewDlg.AddButton(26, buttonDescr, votiveWidth-surCharHeight-1*2, commonY+32, surCharHeight, 20);
+			m_listButton = m_previewDlg.AddButton(26, buttonDescr, innerWidth-buttonWidth-1*2, commonY+32, buttonWidth, 20);
 			m_listButton.IsVisible = false;
 			m_listButton.IsEnabled = true;
 			m_listButton.Click += new EventHandler(OnDownListButtonClick);
 			m_tagsListbox = m_previewDlg.AddListBox(27, 
-				votiveWidth-m_textIndent/2-m_tagsListboxWidth,
+				innerWidth-m_textIndent/2-m_tagsListboxWidth,
 				m_previewDlg.Height-m_captionHeight,
 				m_tagsListboxWidth, m_tagsListboxHeight);
 			m_tagsListbox.IsVisible = false;
@@ -125,9 +125,9 @@ namespace SphereBrowser {
 			elem2.stringFormat = DrawStringFormat.AlignCenterTop;
 			elem2.FontColor.Initialize(col1);
 			
-			m_stTitle1 = m_previewDlg.AddStatic(11, "Description", m_titleIndent, commonY, votiveWidth-m_titleIndent, 10);
-			m_stTitle2 = m_previewDlg.AddStatic(12, "Tags", m_titleIndent, commonY+35, votiveWidth - m_titleIndent, 10);
-			m_stTitle3 = m_previewDlg.AddStatic(13, "Folder Information", m_titleIndent, commonY3, votiveWidth-m_titleIndent, 10);
+			m_stTitle1 = m_previewDlg.AddStatic(11, "Description", m_titleIndent, commonY, innerWidth-m_titleIndent, 10);
+			m_stTitle2 = m_previewDlg.AddStatic(12, "Tags", m_titleIndent, commonY+35, innerWidth - m_titleIndent, 10);
+			m_stTitle3 = m_previewDlg.AddStatic(13, "Folder Information", m_titleIndent, commonY3, innerWidth-m_titleIndent, 10);
 			m_stTitle3.IsVisible = false;
 			m_stTitle1.SetElem(elem2);
 			m_stTitle2.SetElem(elem2);
@@ -138,14 +138,14 @@ namespace SphereBrowser {
 			elem1.FontColor.Initialize(col2);
 			elem1.SetFont(1, col2, DrawStringFormat.AlignLeftTop);
 
-			m_stText1 = m_previewDlg.AddStatic(21, "", m_textIndent, commonY+15, votiveWidth-m_textIndent, 8);
+			m_stText1 = m_previewDlg.AddStatic(21, "", m_textIndent, commonY+15, innerWidth-m_textIndent, 8);
 			m_stText1.SetElem(elem1);
-			m_tagsEditbox = m_previewDlg.AddEditBox(25, "", m_textIndent/2, commonY+53, votiveWidth-m_textIndent, 30);
-			m_stText2 = m_previewDlg.AddStatic(22, "", m_textIndent, commonY3+15, votiveWidth-m_textIndent, 8);
+			m_tagsEditbox = m_previewDlg.AddEditBox(25, "", m_textIndent/2, commonY+53, innerWidth-m_textIndent, 30);
+			m_stText2 = m_previewDlg.AddStatic(22, "", m_textIndent, commonY3+15, innerWidth-m_textIndent, 8);
 			m_stText2.SetElem(elem1);
-			m_stText3 = m_previewDlg.AddStatic(23, "", m_textIndent, commonY3+15+12, votiveWidth-m_textIndent, 8);
+			m_stText3 = m_previewDlg.AddStatic(23, "", m_textIndent, commonY3+15+12, innerWidth-m_textIndent, 8);
 			m_stText3.SetElem(elem1);
-			m_stText4 = m_previewDlg.AddStatic(24, "", m_textIndent, commonY3+15+12+12, votiveWidth-m_textIndent, 8);
+			m_stText4 = m_previewDlg.AddStatic(24, "", m_textIndent, commonY3+15+12+12, innerWidth-m_textIndent, 8);
 			m_stText4.SetElem(elem1);
 			m_tagsEditbox.Enter +=new EventHandler(TagsEditboxEnter);
 			m_tagsEditbox.MouseLeftClick +=new EventHandler(TagsEditboxMouseLeftClick);
@@ -218,7 +218,7 @@ namespace SphereBrowser {
 		}
 
 		internal void RefreshTexts() {
-			int votiveHeight = m_iconCurrentHeight + 10;
+			int commonY = m_iconCurrentHeight + 10;
 			if(null==m_lastEntity) {
 				m_stText1.IsVisible = false;
 				m_tagsEditbox.IsVisible = false;
