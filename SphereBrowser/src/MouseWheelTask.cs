@@ -9,8 +9,8 @@ namespace SphereBrowser
         float m_newValue;
         Entity m_folder;
 
-        public MouseWheelTask(Entity m_myComp, Entity p_folder,PhysicsManagement.HyperbolicParam p_hypparam,float p_newValue)
-            : base(m_myComp)
+        public MouseWheelTask(Entity p_entity, Entity p_folder,PhysicsManagement.HyperbolicParam p_hypparam,float p_newValue)
+            : base(p_entity)
         {
             m_hypParam = p_hypparam;
             m_newValue = p_newValue;
