@@ -51,14 +51,14 @@ namespace SphereBrowser
         char[] m_dollars = {'$'};
         public PreviewManager(string p_SubPath)
         {
-            string myDocPath = System.IO.Path.GetTempPath();
+            string tempRootPath = System.IO.Path.GetTempPath();
 
-            m_tempPath = System.IO.Path.Combine(myDocPath, p_SubPath);
+            m_tempPath = System.IO.Path.Combine(tempRootPath, p_SubPath);
             if (!Directory.Exists(m_tempPath))
             {
                 DirectoryInfo dir = Directory.CreateDirectory(m_tempPath);
                 Debug.Assert(dir != null);
-                if (dir == null) m_tempPath = myDocPath;
+                if (dir == null) m_tempPath = tempRootPath;
             }
 
             m_searchPath = Path.Combine(m_tempPath, "SearchResults");
@@ -66,7 +66,7 @@ namespace SphereBrowser
             {
                 DirectoryInfo dir = Directory.CreateDirectory(m_searchPath);
                 Debug.Assert(dir != null);
-                if (dir == null) m_searchPath = myDocPath;
+                if (dir == null) m_searchPath = tempRootPath;
 
             }
 
