@@ -476,7 +476,7 @@ namespace SphereBrowser
         {
             if (m_resetWas) return;
 
-            Dictionary<string, string> myFileTags = new Dictionary<string, string>();
+            Dictionary<string, string> missingFileTags = new Dictionary<string, string>();
 
             using (ReaderLock)
             {
@@ -486,13 +486,13 @@ namespace SphereBrowser
                 {
                     KeyValuePair<string, string> kv = enumerator.Current;
                     //We delete the keys from the list that do not point to an existing file
-                    if (!FileExists(kv.Key)) myFileTags.Add(kv.Key.ToUpper(), kv.Value);
+                    if (!FileExists(kv.Key)) missingFileTags.Add(kv.Key.ToUpper(), kv.Value);
                 }
             }
 
             using (WriterLock)
             {
-                Dictionary<string, string>.Enumerator enumerator = myFileTags.GetEnumerator();
+                Dictionary<string, string>.Enumerator enumerator = missingFileTags.GetEnumerator();
 
                 while (enumerator.MoveNext())
                 {
