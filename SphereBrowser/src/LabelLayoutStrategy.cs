@@ -52,7 +52,7 @@ namespace SphereBrowser
                 // old visibility status 
                 bool[] labelOldVisibilities = new bool[p_entities.Length];
 
-                float sumOfLableDistances = 0; // to calc average dist of labels being displayed
+                float sumOfLabelDistances = 0; // to calc average dist of labels being displayed
                 int numOfLabels = 0;           // to figure average
               
 
@@ -112,10 +112,10 @@ namespace SphereBrowser
                         // avoid distant ghost items
                         if (b_isOnlyActiveChild)
                         {
-                            float i_distFromCameraToActiveFolder;
+                            float i_sqrDistFromCameraToEntity;
 
-                            i_distFromCameraToActiveFolder = (m_cameraPos - i_entity.Pos).LengthSquared();
-                            if (i_distFromCameraToActiveFolder > minSqrDistFromCameraToActiveFolder)
+                            i_sqrDistFromCameraToEntity = (m_cameraPos - i_entity.Pos).LengthSquared();
+                            if (i_sqrDistFromCameraToEntity > minSqrDistFromCameraToActiveFolder)
                                 continue;
                         }
 
@@ -187,7 +187,7 @@ namespace SphereBrowser
 
                         i_entity.LabelColor = System.Drawing.Color.FromArgb(255, 255, 255);
 
-                        sumOfLableDistances += (i_entity.LabelPosition - m_cameraPos).Length();
+                        sumOfLabelDistances += (i_entity.LabelPosition - m_cameraPos).Length();
                     }
                 }
                 
