@@ -46,11 +46,11 @@ namespace SphereBrowser
         {
             p_layout.AddItem(p_relTr);
 
-            string desktopPath = Environment.GetFolderPath(p_specFolder);
-            SpecialFolderEntity desktopEntity = new SpecialFolderEntity(m_entity, desktopPath);
-            desktopEntity.SortingRank = p_index;
-            desktopEntity.CreatePhysicsVolumeAndSetTransform(1.0f, LinkChain(p_parentEntity, p_layout, desktopEntity, p_maxelem));
-            m_entity.EntityManager.AddEntityTS(desktopEntity);
+            string folderPath = Environment.GetFolderPath(p_specFolder);
+            SpecialFolderEntity folderEntity = new SpecialFolderEntity(m_entity, folderPath);
+            folderEntity.SortingRank = p_index;
+            folderEntity.CreatePhysicsVolumeAndSetTransform(1.0f, LinkChain(p_parentEntity, p_layout, folderEntity, p_maxelem));
+            m_entity.EntityManager.AddEntityTS(folderEntity);
         }
 
         private Matrix CalcPosMatrix(int p_i, int p_iMax)
@@ -91,8 +91,8 @@ namespace SphereBrowser
 
 
             int sortrank = 0;
-            SpecialFolderEntity desktopEntity;
-            string desktopPath;
+            SpecialFolderEntity folderEntity;
+            string folderPath;
 
             layout.SetEntityCount(numEntities);
             layout.SpiralShift = layout.NumSpiral / 2.0f;
@@ -100,18 +100,18 @@ namespace SphereBrowser
             meEntity.SortingStrategy = SortingStrategyHolder.AlpabeticalSortingStrategy;
             meEntity.SortingStrategy.SetChildrenSortingRanks(meEntity);
 
-            desktopPath = Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Favorites");
-            desktopEntity = new SpecialFolderEntity(m_entity, desktopPath);
-            desktopEntity.SortingRank = sortrank++;
+            folderPath = Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Favorites");
+            folderEntity = new SpecialFolderEntity(m_entity, folderPath);
+            folderEntity.SortingRank = sortrank++;
 
-            DirParseTask.AppendEntity(desktopEntity, meEntity, numEntities, m_camdata);
-            m_entity.EntityManager.AddEntityTS(desktopEntity);
+            DirParseTask.AppendEntity(folderEntity, meEntity, numEntities, m_camdata);
+            m_entity.EntityManager.AddEntityTS(folderEntity);
 
-            desktopPath = Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
-            desktopEntity = new SpecialFolderEntity(m_entity, desktopPath);
-            desktopEntity.SortingRank = sortrank++;
-            DirParseTask.AppendEntity(desktopEntity, meEntity, numEntities, m_camdata);
-            m_entity.EntityManager.AddEntityTS(desktopEntity);
+            folderPath = Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
+            folderEntity = new SpecialFolderEntity(m_entity, folderPath);
+            folderEntity.SortingRank = sortrank++;
+            DirParseTask.AppendEntity(folderEntity, meEntity, numEntities, m_camdata);
+            m_entity.EntityManager.AddEntityTS(folderEntity);
 
 
             string username = XnaSphereBrowser.Properties.Settings.Default.DeliciousLogin;
