@@ -556,7 +556,7 @@ namespace SphereBrowser
             System.Diagnostics.Debug.Assert(m_PhysicsVolume.EventReceiver != null);           
 
             //true, if entity becomes invisible - will be removed from scene
-            bool becomesUnVisible = LODHelper.IsInVisible(p_lod);
+            bool becomesUnVisible = LODHelper.IsInvisible(p_lod);
 
             //true, if entity becomes visible - will be added to scene
             bool becomesVisible = LODHelper.IsVisible(p_lod)
@@ -642,7 +642,7 @@ namespace SphereBrowser
         {
             using (WriterLock)
             {
-                if (LODHelper.IsInVisible(m_lod))
+                if (LODHelper.IsInvisible(m_lod))
                     return; // nothing to do
 
                 Main.Controller.g_PhysicsManager.RemovePhysicsVolumeTS(m_PhysicsVolume);

@@ -52,7 +52,7 @@ namespace SphereBrowser
 
       public void AddDirMeshTS(DirEntity p_entity, LOD p_lod)
       {
-        if (LODHelper.IsInVisible(p_lod)) return;
+        if (LODHelper.IsInvisible(p_lod)) return;
         GeometryMesh mesh = GetSphere(1, p_lod==LOD.Fine?30:6);
         XnaSM.WWEffectParam pref = p_entity.GetPreferredEffectParam(1.0);
 
@@ -66,7 +66,7 @@ namespace SphereBrowser
 
       public void AddFileMeshTS(FileEntity p_entity, LOD p_lod, bool p_bBillBoard)
       {
-        if (LODHelper.IsInVisible(p_lod)) return;
+        if (LODHelper.IsInvisible(p_lod)) return;
         GeometryMesh mesh = GetRect(m_width, m_height);
 
         XnaSM.WWEffectParam pref = p_entity.GetPreferredEffectParam(1.0);

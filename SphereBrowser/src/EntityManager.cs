@@ -156,7 +156,7 @@ namespace SphereBrowser
         {
           p_targetLODs[i]=LODToDisplay(p_entities[i]
                     , m_cameraData.EyeLocation, m_cameraData.CameraDirNormalized );
-          if (LODHelper.IsInVisible(p_targetLODs[i])) continue;
+          if (LODHelper.IsInvisible(p_targetLODs[i])) continue;
           ++iDisplayable;
         }
         return iDisplayable;

@@ -4,7 +4,7 @@ namespace SphereBrowser
 {
     static class LODHelper
     {
-        public static bool IsInVisible(LOD p_lod)
+        public static bool IsInvisible(LOD p_lod)
         {
             return p_lod == LOD.InvisiblySmall  || p_lod == LOD.InvisiblyLarge;
         }

@@ -78,7 +78,7 @@ namespace SphereBrowser
                         continue;
 
                     // is it invisible at its current level of detail?
-                    bool b_isInvisible = LODHelper.IsInVisible(i_entity.CurrentLOD);
+                    bool b_isInvisible = LODHelper.IsInvisible(i_entity.CurrentLOD);
                     if (b_isInvisible) continue;
 
                     // is it currently displayed?
