@@ -66,11 +66,11 @@ namespace SphereBrowser
                 m_layoutStrategy.SetEntityCount(m_MaxElement);
             }
 
-            Entity E = new FileEntity(m_entity, "$$$" + p_Path);
-            E.IsReferenceEntity = true;
+            Entity fileEntity = new FileEntity(m_entity, "$$$" + p_Path);
+            fileEntity.IsReferenceEntity = true;
             DirEntity pDirEntity = m_entity as DirEntity;
-            DirParseTask.AppendEntity(E, pDirEntity, m_MaxElement, m_camdata);
-            m_entity.EntityManager.AddEntityTS(E);
+            DirParseTask.AppendEntity(fileEntity, pDirEntity, m_MaxElement, m_camdata);
+            m_entity.EntityManager.AddEntityTS(fileEntity);
         }
 
         public bool ContainsAnyTag(List<string> p_list, string p_taglist)
