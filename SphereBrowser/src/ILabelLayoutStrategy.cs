@@ -9,8 +9,8 @@ namespace SphereBrowser
             CameraData p_cameraData, Entity p_highLightEntity);
 
         /// <summary>
-        /// Remove the refernece to p_entity from the layout manager's data structure.
-        /// Used in DirEntity.RefreshChildern()
+        /// Remove the reference to p_entity from the layout manager's data structure.
+        /// Used in EntityManager.Remove() and EntityManager.DeleteTS()
         /// </summary>
         /// <param name="p_entity"></param>
         void RemoveLabel(Entity p_entity);
