@@ -41,10 +41,10 @@ namespace XnaUtils
 
 
     // for sphere with ray
-    public static bool CalculateSphereRayIntersect(Vector3 p_center, float m_radius, Vector3 p_rayStart, Vector3 p_rayDir, out Vector3 p_point)
+    public static bool CalculateSphereRayIntersect(Vector3 p_center, float p_radius, Vector3 p_rayStart, Vector3 p_rayDir, out Vector3 p_point)
     {
       Vector3 center = new Vector3(p_center.X, p_center.Y, p_center.Z);
-      BoundingSphere boundingSphere = new BoundingSphere(center, m_radius);
+      BoundingSphere boundingSphere = new BoundingSphere(center, p_radius);
 
       Vector3 rayStart = new Vector3(p_rayStart.X, p_rayStart.Y, p_rayStart.Z);
       Vector3 rayDir = p_rayDir;
@@ -66,10 +66,10 @@ namespace XnaUtils
     #endregion
     #region Picking, 3D -> 2D services
 
-    public static void ViewToSpace(int p_x, int p_y, System.Drawing.Size p_lientSize, Camera p_camera, out Vector3 p_near, out Vector3 p_far)
+    public static void ViewToSpace(int p_x, int p_y, System.Drawing.Size p_clientSize, Camera p_camera, out Vector3 p_near, out Vector3 p_far)
     {
-      int width = p_lientSize.Width;
-      int height = p_lientSize.Height;
+      int width = p_clientSize.Width;
+      int height = p_clientSize.Height;
 
       if (p_x < 0) p_x = 0;
       if (p_y < 0) p_y = 0;
