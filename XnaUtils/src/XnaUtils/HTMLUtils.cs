@@ -1040,14 +1040,14 @@ namespace XnaUtils
             return ExtractPopularTags(jsonString, p_tags, p_numbers);
         }
 
-        public static bool ExtractPopularTags(string p_joins, List<string> p_tags, List<int> p_numbers)
+        public static bool ExtractPopularTags(string p_json, List<string> p_tags, List<int> p_numbers)
         {
             const string popularHeader = "\"top_tags\":";
-            int gettagsIndex = p_joins.IndexOf(popularHeader);
+            int gettagsIndex = p_json.IndexOf(popularHeader);
             if (gettagsIndex < 0)
                 return false;
 
-            string tagsOnly = p_joins.Substring(gettagsIndex + popularHeader.Length);
+            string tagsOnly = p_json.Substring(gettagsIndex + popularHeader.Length);
             char[] removeFront = { '{', '"' };
             char[] removeTag = { '"', ':' };
             char[] removeMany = { '"', ',' };
@@ -1058,12 +1058,12 @@ namespace XnaUtils
                 string tag = tagsOnly.Substring(0, nEndTokenIndex);
                 tagsOnly = tagsOnly.Substring(nEndTokenIndex);
                 tagsOnly = tagsOnly.TrimStart(removeTag);
-                int cOmegaIndex = tagsOnly.IndexOf(',');
-                cOmegaIndex = cOmegaIndex < 0 ? tagsOnly.Length + 1 : cOmegaIndex;
-                int dOnTIndex = tagsOnly.IndexOf('}');
-                dOnTIndex = dOnTIndex < 0 ? tagsOnly.Length + 1 : dOnTIndex;
-                string numberOnly = tagsOnly.Substring(0, Math.Min(cOmegaIndex, dOnTIndex));
-                tagsOnly = tagsOnly.Substring(Math.Min(cOmegaIndex, dOnTIndex));
+                int commaIndex = tagsOnly.IndexOf(',');
+                commaIndex = commaIndex < 0 ? tagsOnly.Length + 1 : commaIndex;
+                int braceIndex = tagsOnly.IndexOf('}');
+                braceIndex = braceIndex < 0 ? tagsOnly.Length + 1 : braceIndex;
+                string numberOnly = tagsOnly.Substring(0, Math.Min(commaIndex, braceIndex));
+                tagsOnly = tagsOnly.Substring(Math.Min(commaIndex, braceIndex));
                 tagsOnly = tagsOnly.TrimStart(removeMany);
 
                 int num;
