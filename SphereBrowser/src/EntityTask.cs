@@ -336,7 +336,7 @@ namespace SphereBrowser
 			HTMLUtils.DeliciousLinkLoader(login, links, tags); // none loaded: the sphere is emptied
 			string path = System.IO.Path.Combine( System.IO.Path.GetTempPath(), "delicious_"+login );
 			Directory.CreateDirectory(path);
-			HTMLUtils.SaveDeliciosLinks(path, links);
+			HTMLUtils.SaveDeliciousLinks(path, links);
 
 			DeliciousEntity delEntity = m_entity as DeliciousEntity;
 			delEntity.Tags = tags;

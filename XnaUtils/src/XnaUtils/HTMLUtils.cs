@@ -972,7 +972,7 @@ namespace XnaUtils
             return bGoodPath;
         }
 
-        public static void SaveDeliciosLinks(string p_path, List<DeliciousLink> p_links)
+        public static void SaveDeliciousLinks(string p_path, List<DeliciousLink> p_links)
         {
             List<string> filenames = new List<string>();
             foreach (DeliciousLink link in p_links)
