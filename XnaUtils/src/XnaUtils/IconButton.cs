@@ -117,17 +117,17 @@ namespace XnaUtils
             switch (msg)
             {
                 case NativeMethods.WindowMessage.KeyDown:
-                        // 32 is the space bar's virtual-key code. Key down marks the button
+                        // For the space bar, key down marks the button
                         // pressed, key up clears it and raises Click, and both consume the
                         // message; other keys are left unhandled.
-                        if (wParam.ToInt32() == 32)
+                        if (wParam.ToInt32() == (int)Keys.Space)
                         {
                             isPressed = true;
                             return true;
                         }
                     break;
                 case NativeMethods.WindowMessage.KeyUp:
-                        if (wParam.ToInt32() == 32)
+                        if (wParam.ToInt32() == (int)Keys.Space)
                         {
                             isPressed = false;
                             RaiseClickEvent(this, true); // let ui parent handle
