@@ -172,7 +172,7 @@ namespace XnaUtils
                         // Only alpha decides the hit, and any nonzero alpha counts. Scaled points past
                         // the image edge skip this test and count as hits.
                         System.Drawing.Color color = map.GetPixel(px, py);
-                        return color.A > 0 ? true : false;
+                        return color.A > 0;
                     }
                 }
             }
