@@ -41,16 +41,14 @@ namespace XnaUtils
             byte b = (byte)To255(p_b);
             byte a = (byte)To255(p_a);
 
-            XnaColor cv = new XnaColor(r, g, b, a);
-            return cv;
+            return new XnaColor(r, g, b, a);
         }
 
         public static XnaColor ConvertToXnaColor(int p_color)
         {
             // p_color is read as 0xAARRGGBB.
             Color converted = Color.FromArgb(p_color);
-            XnaColor xnaColor = new XnaColor( converted.R, converted.G, converted.B,converted.A);
-            return xnaColor;
+            return new XnaColor( converted.R, converted.G, converted.B,converted.A);
         }
 
         public static int ColorValueToArgb(XnaColor p_color)
