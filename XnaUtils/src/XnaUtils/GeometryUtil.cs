@@ -43,14 +43,11 @@ namespace XnaUtils
     // for sphere with ray
     public static bool CalculateSphereRayIntersect(Vector3 p_center, float p_radius, Vector3 p_rayStart, Vector3 p_rayDir, out Vector3 p_point)
     {
-      Vector3 center = new Vector3(p_center.X, p_center.Y, p_center.Z);
-      BoundingSphere boundingSphere = new BoundingSphere(center, p_radius);
+      BoundingSphere boundingSphere = new BoundingSphere(p_center, p_radius);
 
-      Vector3 rayStart = new Vector3(p_rayStart.X, p_rayStart.Y, p_rayStart.Z);
       Vector3 rayDir = p_rayDir;
       rayDir.Normalize();
-      Vector3 rayTgt = new Vector3(rayDir.X, rayDir.Y, rayDir.Z);
-      Ray ray = new Ray(rayStart, rayTgt);
+      Ray ray = new Ray(p_rayStart, rayDir);
 
       float? ret = ray.Intersects(boundingSphere);
       if (ret != null && ret.Value > 0)
