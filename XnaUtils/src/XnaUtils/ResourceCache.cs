@@ -289,8 +289,7 @@ namespace XnaUtils
                 extOrEmpty = ext;
 
             Texture2D fromCache;
-            bool fextIconInDict = m_fileIcons.TryGetValue(extOrEmpty, out fromCache);
-            if (fextIconInDict)
+            if (m_fileIcons.TryGetValue(extOrEmpty, out fromCache))
                 return fromCache;
 
             System.Drawing.Icon sysIco = null;
