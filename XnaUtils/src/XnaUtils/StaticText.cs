@@ -78,8 +78,7 @@ namespace XnaUtils
         }
         public BitmapFont GetFont(uint p_index)
         {
-            FontNode e = parentDialog.GetFont(p_index);
-            return e.Font;
+            return parentDialog.GetFont(p_index).Font;
         }
         /// <summary>
         /// Returns the font's MeasureString of the full, unnormalized text, which can differ from
