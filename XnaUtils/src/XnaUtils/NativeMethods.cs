@@ -178,7 +178,7 @@ namespace XnaUtils
             // minimize & restore
             SC_MINIMIZE = 0xF020,
             /// <summary>
-            /// SC_RESTORE, SC_MAXIMIZE and SC_MINIMIZE above are system command codes read from the
+            /// SC_MINIMIZE, SC_RESTORE and SC_MAXIMIZE are system command codes read from the
             /// wParam of a SystemCommand message, not message ids.
             /// </summary>
             SC_RESTORE = 0xF120,
