@@ -78,13 +78,13 @@ namespace XnaUtils
             catch (Exception) { return; }
             StreamReader sr = new StreamReader(s);
             List<string> frameList = new List<string>();
-            string blank = LinkCleaner(p_url);
+            string baseUrl = LinkCleaner(p_url);
             do
             {
-                string test = sr.ReadLine();
-                if (test == null) break;
+                string line = sr.ReadLine();
+                if (line == null) break;
 
-                string[] LinkIndex = regexHref.Split(test);
+                string[] LinkIndex = regexHref.Split(line);
                 if (LinkIndex != null)
                 {
                     for (int i = 1; i < LinkIndex.Length; i += 2)
@@ -93,14 +93,14 @@ namespace XnaUtils
                         if (link.StartsWith("http:") || link.StartsWith("https:"))
                             p_linkList.Add(link);
                         else
-                            p_linkList.Add(blank + "/" + link);
+                            p_linkList.Add(baseUrl + "/" + link);
                     }
                 }
 
                 if (!p_bCheckFrame)
                     continue;
 
-                string[] FrameIndex = regexFrame.Split(test);
+                string[] FrameIndex = regexFrame.Split(line);
 
                 if ((FrameIndex != null) && (FrameIndex.Length > 2))
                 {
@@ -108,7 +108,7 @@ namespace XnaUtils
                     if (flink.StartsWith("http:") || flink.StartsWith("https:"))
                         frameList.Add(flink);
                     else
-                        frameList.Add(blank + "/" + flink);
+                        frameList.Add(baseUrl + "/" + flink);
                 }
             } while (true);
             s.Close();
