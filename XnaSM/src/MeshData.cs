@@ -1,5 +1,5 @@
 /*
- * Groups a GeometryMesh with the WordMatrix and InverseTransposedWordMatrix values stored beside
+ * Groups a GeometryMesh with the WorldMatrix and InverseTransposedWorldMatrix values stored beside
  * it.
  */
 using Microsoft.Xna.Framework;
@@ -9,7 +9,7 @@ using XnaUtils;
 namespace XnaSM {
 	class MeshData {
 		internal GeometryMesh   GeometryMesh;
-		internal Matrix         WordMatrix;
-		internal Matrix         InverseTransposedWordMatrix;
+		internal Matrix         WorldMatrix;
+		internal Matrix         InverseTransposedWorldMatrix;
 	}
 }

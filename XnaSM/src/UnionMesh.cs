@@ -61,7 +61,7 @@ namespace XnaSM
                 foreach (KeyValuePair<string, MeshData> pair in m_meshDatas)
                 {
                     MeshData meshData = pair.Value;
-                    m_effectParam.WWEffect.PreRenderSeparateMesh(meshData.WordMatrix, meshData.InverseTransposedWordMatrix);
+                    m_effectParam.WWEffect.PreRenderSeparateMesh(meshData.WorldMatrix, meshData.InverseTransposedWorldMatrix);
 
                     GeometryMesh mesh = meshData.GeometryMesh;
 
@@ -87,8 +87,8 @@ namespace XnaSM
             {
                 MeshData meshData = new MeshData();
                 meshData.GeometryMesh = p_effectMesh.Mesh;
-                meshData.WordMatrix = p_effectMesh.WorldMx;
-                meshData.InverseTransposedWordMatrix = Matrix.Invert(Matrix.Transpose(p_effectMesh.WorldMx));
+                meshData.WorldMatrix = p_effectMesh.WorldMx;
+                meshData.InverseTransposedWorldMatrix = Matrix.Invert(Matrix.Transpose(p_effectMesh.WorldMx));
                 
                 m_meshDatas[p_effectMesh.Guid] = meshData;
             }
@@ -114,15 +114,15 @@ namespace XnaSM
             
         }
 
-        internal void MultiplyWordMatrices(Matrix p_matrix)
+        internal void MultiplyWorldMatrices(Matrix p_matrix)
         {
             this.m_meshesRwLock.AcquireWriterLock(-1);
             try
             {
                 foreach (KeyValuePair<string, MeshData> pair in m_meshDatas)
                 {
-                    pair.Value.WordMatrix = pair.Value.WordMatrix * p_matrix;
-                    pair.Value.InverseTransposedWordMatrix = Matrix.Invert(Matrix.Transpose(pair.Value.WordMatrix));
+                    pair.Value.WorldMatrix = pair.Value.WorldMatrix * p_matrix;
+                    pair.Value.InverseTransposedWorldMatrix = Matrix.Invert(Matrix.Transpose(pair.Value.WorldMatrix));
                 }
             }
             finally
@@ -144,8 +144,8 @@ namespace XnaSM
                 }
 
                 System.Diagnostics.Debug.Assert((object)meshData.GeometryMesh == (object)p_effectMesh.Mesh);
-                meshData.WordMatrix = p_matrix;
-                meshData.InverseTransposedWordMatrix = Matrix.Invert(Matrix.Transpose(p_matrix));
+                meshData.WorldMatrix = p_matrix;
+                meshData.InverseTransposedWorldMatrix = Matrix.Invert(Matrix.Transpose(p_matrix));
             }
             finally
             {

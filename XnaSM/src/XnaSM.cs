@@ -198,7 +198,7 @@ namespace XnaSM
 			{
 				foreach (WWEffectParam param in m_effectParams)
 				{
-					param.UnionMesh.MultiplyWordMatrices(p_matrix);
+					param.UnionMesh.MultiplyWorldMatrices(p_matrix);
 				}
 			}
 			finally
