@@ -12,7 +12,7 @@ namespace XnaSM {
 		public void Finish() {
 		}
 
-		public void Start(string p_str, Point p_point, bool p_b) {
+		public void Start(string p_text, Point p_point, bool p_isDirectory) {
 		}
 	}
 }
