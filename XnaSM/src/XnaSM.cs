@@ -377,7 +377,6 @@ namespace XnaSM
 		{
 			p_effect.Parameters["Opacity"].SetValue(m_opacity);
 
-			EffectParameter ep = p_effect.Parameters["DiffuseColor"];
 			p_effect.Parameters["DiffuseColor"].SetValue(m_diffuseColor.ToVector4());
 		}
 	}
