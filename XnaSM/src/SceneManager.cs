@@ -191,8 +191,8 @@ namespace XnaSM {
 			// null.
 			Debug.Assert(p_effectMesh.EffectParam.WWEffect == p_effectParam.WWEffect);
 			foreach (WWEffect t_wwEffect in m_wwEffects) {
-				EffectMesh t_ms = t_wwEffect.ChangeEffectParam(p_effectMesh, p_effectParam);
-				if (t_ms != null) {
+				EffectMesh t_newEffectMesh = t_wwEffect.ChangeEffectParam(p_effectMesh, p_effectParam);
+				if (t_newEffectMesh != null) {
 					return true;
 				}
 			}
@@ -330,8 +330,7 @@ namespace XnaSM {
 		}
 	
 		public BoundingSphere CalculateUnionBoundingSphere() {
-			var t_retval = new BoundingSphere();
-			return t_retval;
+			return new BoundingSphere();
 		}
 
 		public void OnCreateDevice (object sender, EventArgs e) {
