@@ -40,8 +40,8 @@ namespace XnaRM
         abstract public void InformFullScreenToggled();
         
         // Dialogs
-        abstract public void AddDialog(Dialog m_dialog);
-        abstract public void RemoveDialog(Dialog m_dialog);
+        abstract public void AddDialog(Dialog p_dialog);
+        abstract public void RemoveDialog(Dialog p_dialog);
         abstract public List<Dialog> DialogsCopyTS {get;}
 
         public DialogFrameWork DialogFramework

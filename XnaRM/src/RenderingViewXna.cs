@@ -211,27 +211,27 @@ namespace XnaRM
          p_camera.SetWindow(m_clientSize.Width, m_clientSize.Height);
       }
 
-      public override void AddDialog(Dialog m_dialog)
+      public override void AddDialog(Dialog p_dialog)
       {
          dialogsRwLock.AcquireWriterLock(Timeout.Infinite);
          try
          {
-            m_dialogs.Add(m_dialog);
+            m_dialogs.Add(p_dialog);
 
             // To easily traverse the dialogs from the smallest zIndex to the largest zIndex during a rendering:
-            int ms = m_dialog.ScreenDepth;
-            if (ms < m_minDlgScreenDepth) m_minDlgScreenDepth = ms;
-            if (m_maxDlgScreenDepth < ms) m_maxDlgScreenDepth = ms;
+            int screenDepth = p_dialog.ScreenDepth;
+            if (screenDepth < m_minDlgScreenDepth) m_minDlgScreenDepth = screenDepth;
+            if (m_maxDlgScreenDepth < screenDepth) m_maxDlgScreenDepth = screenDepth;
          }
          finally { dialogsRwLock.ReleaseWriterLock(); }
       }
 
-      public override void RemoveDialog(Dialog m_dialog)
+      public override void RemoveDialog(Dialog p_dialog)
       {
          dialogsRwLock.AcquireWriterLock(Timeout.Infinite);
          try
          {
-            m_dialogs.Remove(m_dialog);
+            m_dialogs.Remove(p_dialog);
          }
          finally { dialogsRwLock.ReleaseWriterLock(); }
       }
@@ -251,10 +251,10 @@ namespace XnaRM
 
       private void RenderDialogs()
       {
-         List<Dialog> m_dialogsCopy=DialogsCopyTS;
+         List<Dialog> dialogsCopy=DialogsCopyTS;
          for (int depth = m_maxDlgScreenDepth; depth >= m_minDlgScreenDepth; depth--)
          {
-            foreach (Dialog d in m_dialogsCopy)
+            foreach (Dialog d in dialogsCopy)
             {
                if (d == null || d.ScreenDepth != depth) continue;
                d.OnRender(1.0f);
