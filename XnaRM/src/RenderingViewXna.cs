@@ -363,15 +363,15 @@ namespace XnaRM
          // Show Fps data:
          if (m_isShowFps)
          {
-            int d = m_renderingManager.DefaultFont.LineHeight;
+            int lineHeight = m_renderingManager.DefaultFont.LineHeight;
             string cameraLoc = "CamPos: " + m_camera.EyeLocation.X + ";" + m_camera.EyeLocation.Y + ";" + m_camera.EyeLocation.Z;
             string cameraDir = m_camera.LookAtPoint.X + ";" + m_camera.LookAtPoint.Y + ";" + m_camera.LookAtPoint.Z;
-            string a = m_statsData.currentFrameRate + m_statsData.usedVgaMemory +
+            string stats = m_statsData.currentFrameRate + m_statsData.usedVgaMemory +
                ", MeshCount: " + this.m_sceneManager.MeshCount +
                ", FaceCount: " + this.m_sceneManager.FaceCount +
                ", LabelCount: " + this.m_sceneManager.LabelCount;
-            string b = a + " " + cameraLoc;
-            m_renderingManager.DefaultFont.DrawString(0, d + 2, Color.Black, b);
+            string fpsText = stats + " " + cameraLoc;
+            m_renderingManager.DefaultFont.DrawString(0, lineHeight + 2, Color.Black, fpsText);
          }
 
          int posY = 60; // In Renderer.Init() first descent of 60 pixels has to be compensated.
@@ -413,9 +413,9 @@ namespace XnaRM
             m_statsData.lastStatsUpdateTime = fTime;
             m_statsData.currentFrameRate = (string.Format("fps = {0:f3} ({1:f3} msec) minfps = {2:f3} ({3:f3} msec)", fFPS, msecPerFrame * 1000, m_statsData.minFPS, m_statsData.maxWait));
             m_statsData.minFPS = Double.MaxValue;
-            int ures = this.m_device.Viewport.Width * this.m_device.Viewport.Height * 4 * 4;
-            ures += ResourceCache.GetGlobalInstance().UsedBytes;
-            m_statsData.usedVgaMemory = string.Format(", Used VgaMem = {0} KB", ures / 1024);
+            int usedBytes = this.m_device.Viewport.Width * this.m_device.Viewport.Height * 4 * 4;
+            usedBytes += ResourceCache.GetGlobalInstance().UsedBytes;
+            m_statsData.usedVgaMemory = string.Format(", Used VgaMem = {0} KB", usedBytes / 1024);
          }
       }
    }
