@@ -114,7 +114,7 @@ namespace XnaRM
 
             rView.IsRenderAllowed = false;
             while (rView.IsRenderScreenInProgress)
-                Thread.Sleep((1));
+                Thread.Sleep(1);
         
             rView.Dispose();
             lock (m_renderingViews)
@@ -456,7 +456,7 @@ namespace XnaRM
             {
                 rView.IsRenderAllowed = false;
                 while (rView.IsRenderScreenInProgress)
-                    Thread.Sleep((1));
+                    Thread.Sleep(1);
             }
         }
 
