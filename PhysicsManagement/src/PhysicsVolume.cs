@@ -18,7 +18,7 @@ namespace PhysicsManagement
 		public abstract bool IsIntersecting(Vector3 p_rayStart, Vector3 p_rayDir, out Vector3 p_pos);
 
 		//Called by the PhysicsManager if the camera has been moved
-		public virtual void OnCameraMoved(ref Matrix m_CamWorld, ref Vector3 p_EyePos, ref Matrix p_CameraViewNoShiftInverse)
+		public virtual void OnCameraMoved(ref Matrix p_CamWorld, ref Vector3 p_EyePos, ref Matrix p_CameraViewNoShiftInverse)
 		{
 		}
 

@@ -21,7 +21,7 @@ namespace PhysicsManagement
         }
 
 
-        public override void OnCameraMoved(ref Matrix m_CamWorld, ref Vector3 p_EyePos,
+        public override void OnCameraMoved(ref Matrix p_CamWorld, ref Vector3 p_EyePos,
                 ref Matrix p_CameraViewNoShiftInverse)
         {
             // no implementation
