@@ -27,7 +27,6 @@ namespace PhysicsManagement
             m_data = p_pickData;
             m_radius = p_radius;
             m_zoomOnly = p_bZoomOnly;
-            m_radius = p_radius;
         }
 
         public override Matrix getTr(TransformationRequestType p_request)
