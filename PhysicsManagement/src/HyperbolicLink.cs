@@ -40,8 +40,8 @@ namespace PhysicsManagement
 			if(p_dist > 2 * p_radius) 
 				return 0;
 			if(p_dist > p_radius) 
-				return (float)(2 * p_radius - p_dist);
-			return (float)p_dist;
+				return 2 * p_radius - p_dist;
+			return p_dist;
 		}
 
 		public override Matrix getTr(TransformationRequestType p_request)
@@ -73,7 +73,7 @@ namespace PhysicsManagement
 
 			float invdist = (fun + 1) * 0.5f;
 			if(invdist < 0.001) invdist = 0.001f;
-			return (float)Math.Pow(invdist, (double)m_hypParam.Power);
+			return (float)Math.Pow(invdist, m_hypParam.Power);
 		}
 
 		private float CalcZoom(ref Matrix p_shift)
@@ -177,8 +177,8 @@ namespace PhysicsManagement
 			if(p_dist > 2 * p_radius) 
 				return 0;
 			if(p_dist > p_radius) 
-				return (float)(2 * p_radius - p_dist);
-			return (float)p_dist;
+				return 2 * p_radius - p_dist;
+			return p_dist;
 		}
 
 		public override Matrix getTr(TransformationRequestType p_request)
