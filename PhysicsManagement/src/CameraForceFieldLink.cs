@@ -73,7 +73,7 @@ namespace PhysicsManagement
             // Extract the translation part of the storedTr.
             Vector3 objectLocalPos = Vector3.Transform(new Vector3(0, 0, 0), m_storedTr);
             
-            float objHandle = (float)Math.Pow(m_storedTr.Determinant(),1.0/3.0);
+            float objRadius = (float)Math.Pow(m_storedTr.Determinant(),1.0/3.0);
 
             Vector3 parentPos = Vector3.Transform(new Vector3(0, 0, 0), m_parentVolume.getTr(TransformationRequestType.DontInvoke));
             Vector3 dirToCam = parentPos - m_camData.m_EyePos;
@@ -86,10 +86,10 @@ namespace PhysicsManagement
 
             float realScale = (costheta + 0.5f) * 1.5f;
             if (realScale < 0.001f) realScale = 0.001f;
-            realScale = objHandle * realScale * realScale;
+            realScale = objRadius * realScale * realScale;
             // calcvolumelike accumulation. i dont know why but it looked better back then
-            float s1 = 4 * objHandle * objHandle * 3.1415927f;
-            float s2 = 0.75f * objHandle * objHandle * m_iNumAll;
+            float s1 = 4 * objRadius * objRadius * 3.1415927f;
+            float s2 = 0.75f * objRadius * objRadius * m_iNumAll;
             realScale *= (float)(Math.Sqrt(s1 / s2)) * 1.2f * (TransformationLink.PreviewPlacementSize - 6) / 50;
 
             if (m_bFacing)

@@ -50,7 +50,7 @@ namespace PhysicsManagement
             // I have eliminated all optics theory here, since it was too slow and the outcome is a similar (and even nicer) effect.
             Vector3 vDir = m_data.vDir;
             vDir.Normalize();
-            Vector3 up = new Vector3(0, 0, 0);
+            Vector3 origin = new Vector3(0, 0, 0);
             float maxAngle = 45;
             float maxAngleCos = (float)Math.Cos((maxAngle / 180.0) * Math.PI);
 
@@ -58,7 +58,7 @@ namespace PhysicsManagement
 
             Vector3 objectCenter = Vector3.Transform(new Vector3(0, 0, 0), m_storedTr);
            
-            Vector3 otherTarget = Vector3.Transform(up, m_storedTr);
+            Vector3 otherTarget = Vector3.Transform(origin, m_storedTr);
 
             // Vector from object center to prior center
             Vector3 dirOb2Old = otherTarget - m_data.pStart;
