@@ -85,7 +85,7 @@ namespace XnaRM
             Dispose(false);
         }
 
-        protected Color m_backgroundColor = new Color((byte)(117), (byte)(117), (byte)(255), (byte)(0));
+        protected Color m_backgroundColor = new Color(117, 117, 255, 0);
 
         // Avoid collisions between render thread and other threads  (like main window thread
         // (possibly for full screen mode change)
