@@ -68,10 +68,10 @@ namespace PhysicsManagement
 			camtoobj.Normalize();
 			objtocam.Normalize();
 
-			float fun = Vector3.Dot(camtoobj, camtoparent);
-			float angleleft = (float)Math.Acos(Math.Min(Math.Max(fun, -1), 1));
+			float cosAngle = Vector3.Dot(camtoobj, camtoparent);
+			float angleleft = (float)Math.Acos(Math.Min(Math.Max(cosAngle, -1), 1));
 
-			float invdist = (fun + 1) * 0.5f;
+			float invdist = (cosAngle + 1) * 0.5f;
 			if(invdist < 0.001) invdist = 0.001f;
 			return (float)Math.Pow(invdist, m_hypParam.Power);
 		}
@@ -213,10 +213,10 @@ namespace PhysicsManagement
 
 		private float RelativeSphereSize()
 		{
-			float fun = Vector3.Dot(m_meshToCenter, m_camtoCenter);
-			float angleleft = (float)Math.Acos(Math.Min(Math.Max(fun, -1), 1));
+			float cosAngle = Vector3.Dot(m_meshToCenter, m_camtoCenter);
+			float angleleft = (float)Math.Acos(Math.Min(Math.Max(cosAngle, -1), 1));
 
-			float invdist = (fun + 1) * 0.5f;
+			float invdist = (cosAngle + 1) * 0.5f;
 			if(invdist < 0.001) invdist = 0.001f;
 			return (float)Math.Pow(invdist, (double)m_hypParam.Power/4);
 		}
