@@ -408,15 +408,15 @@ namespace XnaRM
                 m_isUnderGoingToFullScreen = true;
                 StopRenderingAndWaitForStop();
                 
-                DisplayMode d = GraphicsAdapter.Adapters[0].CurrentDisplayMode;
+                DisplayMode displayMode = GraphicsAdapter.Adapters[0].CurrentDisplayMode;
                 
                 // Set the new params
                 m_deviceSettings.presentParams.IsFullScreen = true;
-                m_deviceSettings.presentParams.BackBufferWidth = d.Width;
-                m_deviceSettings.presentParams.BackBufferHeight = d.Height;
+                m_deviceSettings.presentParams.BackBufferWidth = displayMode.Width;
+                m_deviceSettings.presentParams.BackBufferHeight = displayMode.Height;
                 m_deviceSettings.presentParams.DeviceWindowHandle = m_renderingViews[0].Form.Handle;
-                p_width = d.Width;
-                p_height = d.Height;
+                p_width = displayMode.Width;
+                p_height = displayMode.Height;
                 
                 // Do a complete device reset to reinitialize all device resources
                 DoResetDevice(this, null, true);
