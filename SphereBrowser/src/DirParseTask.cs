@@ -115,7 +115,7 @@ namespace SphereBrowser
 
                 try
                 {
-                    parent.SortingStrategy = SortingStrategyHolder.AlpabeticalSortingStrategy;
+                    parent.SortingStrategy = SortingStrategyHolder.AlphabeticalSortingStrategy;
                     parent.SortingStrategy.SetChildrenSortingRanks(parent);
 
 

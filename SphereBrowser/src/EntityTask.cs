@@ -445,7 +445,7 @@ namespace SphereBrowser
 			m_layoutStrategy.SetEntityCount(cnt);
 			
 			int maxchildsize = 75;
-			dirEntity.SortingStrategy = SortingStrategyHolder.AlpabeticalSortingStrategy;
+			dirEntity.SortingStrategy = SortingStrategyHolder.AlphabeticalSortingStrategy;
 			dirEntity.SortingStrategy.SetChildrenSortingRanks( dirEntity );
 			CameraForceFieldData camdata = m_entity.EntityManager.CameraForceFieldData;
 			ActiveFolderContainer acf = m_entity.EntityManager.ActiveFolderContainer;

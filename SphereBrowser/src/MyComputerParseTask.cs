@@ -97,7 +97,7 @@ namespace SphereBrowser
             layout.SetEntityCount(numEntities);
             layout.SpiralShift = layout.NumSpiral / 2.0f;
             meEntity.LayoutStrategy = layout;
-            meEntity.SortingStrategy = SortingStrategyHolder.AlpabeticalSortingStrategy;
+            meEntity.SortingStrategy = SortingStrategyHolder.AlphabeticalSortingStrategy;
             meEntity.SortingStrategy.SetChildrenSortingRanks(meEntity);
 
             folderPath = Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Favorites");

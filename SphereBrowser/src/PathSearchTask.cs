@@ -224,14 +224,14 @@ namespace SphereBrowser
                     m_oldSortingStrategy = pDirEntity.SortingStrategy;
                 }
                 pDirEntity.LayoutStrategy = m_layoutStrategy;
-                pDirEntity.SortingStrategy = SortingStrategyHolder.AlpabeticalSortingStrategy;
+                pDirEntity.SortingStrategy = SortingStrategyHolder.AlphabeticalSortingStrategy;
                 pDirEntity.SortingStrategy.SetChildrenSortingRanks(pDirEntity);
 
                 // parse entities
                 int counter = 0;
                 AllDirectories(m_path, ref m_finish, ref counter);
 
-                pDirEntity.SortingStrategy = SortingStrategyHolder.AlpabeticalSortingStrategy;
+                pDirEntity.SortingStrategy = SortingStrategyHolder.AlphabeticalSortingStrategy;
                 pDirEntity.SortingStrategy.SetChildrenSortingRanks(pDirEntity);
             }
             catch (Exception)

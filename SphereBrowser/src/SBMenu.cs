@@ -540,7 +540,7 @@ namespace SphereBrowser
             if (folder == null)
                 return;
             // do the sorting
-            EntityTask task = new SortingTask(folder, SortingStrategyHolder.AlpabeticalSortingStrategy, false);
+            EntityTask task = new SortingTask(folder, SortingStrategyHolder.AlphabeticalSortingStrategy, false);
             m_entityManager.TaskManagerPool.AddTask(task, true);
         }
 
@@ -550,7 +550,7 @@ namespace SphereBrowser
             if (folder == null)
                 return;
             // do the sorting
-            EntityTask task = new SortingTask(folder, SortingStrategyHolder.AlpabeticalBackwardSortingStrategy, true );
+            EntityTask task = new SortingTask(folder, SortingStrategyHolder.AlphabeticalBackwardSortingStrategy, true );
             m_entityManager.TaskManagerPool.AddTask(task, true);
         }  
 
@@ -619,8 +619,8 @@ namespace SphereBrowser
             DirEntity folder = m_entityManager.ActiveFolderContainer.ActiveFolder.EventReceiver as DirEntity;
             if (folder == null)
                 return false;
-            // is current sorting strategy AlpabeticalSortingStrategy ???
-            if (folder.SortingStrategy is AlpabeticalSortingStrategy )
+            // is current sorting strategy AlphabeticalSortingStrategy ???
+            if (folder.SortingStrategy is AlphabeticalSortingStrategy )
                 return true;
             return false;
         }
@@ -630,8 +630,8 @@ namespace SphereBrowser
             DirEntity folder = m_entityManager.ActiveFolderContainer.ActiveFolder.EventReceiver as DirEntity;
             if (folder == null)
                 return false;
-            // is current sorting strategy AlpabeticalBackwardSortingStrategy ???
-            if (folder.SortingStrategy is AlpabeticalBackwardSortingStrategy)
+            // is current sorting strategy AlphabeticalBackwardSortingStrategy ???
+            if (folder.SortingStrategy is AlphabeticalBackwardSortingStrategy)
                 return true;
             return false;
         }

@@ -4,8 +4,8 @@ namespace SphereBrowser
 {
     class SortingStrategyHolder
     {
-        internal static AlpabeticalSortingStrategy AlpabeticalSortingStrategy = new AlpabeticalSortingStrategy();
-        internal static AlpabeticalBackwardSortingStrategy AlpabeticalBackwardSortingStrategy = new AlpabeticalBackwardSortingStrategy();
+        internal static AlphabeticalSortingStrategy AlphabeticalSortingStrategy = new AlphabeticalSortingStrategy();
+        internal static AlphabeticalBackwardSortingStrategy AlphabeticalBackwardSortingStrategy = new AlphabeticalBackwardSortingStrategy();
 
         internal static FileSizeSortingStrategy FileSizeSortingStrategy = new FileSizeSortingStrategy();
         internal static FileSizeBackwardSortingStrategy FileSizeBackwardSortingStrategy = new FileSizeBackwardSortingStrategy();
@@ -59,7 +59,7 @@ namespace SphereBrowser
         }
     }
     
-    class AlpabeticalSortingStrategy : ISortingStrategy
+    class AlphabeticalSortingStrategy : ISortingStrategy
     {
         public void SetChildrenSortingRanks(DirEntity p_dirEntity)
         {
@@ -79,7 +79,7 @@ namespace SphereBrowser
             }
         }
     }
-    class AlpabeticalBackwardSortingStrategy : ISortingStrategy
+    class AlphabeticalBackwardSortingStrategy : ISortingStrategy
     {
         public void SetChildrenSortingRanks(DirEntity p_dirEntity)
         {
