@@ -49,11 +49,11 @@ namespace SphereBrowser
                 {
                     RefreshChildren(child, p_depth + 1);
 
-                    DirEntity p_dirEntity = child as DirEntity;
-                    if (p_dirEntity != null)
+                    DirEntity dirEntity = child as DirEntity;
+                    if (dirEntity != null)
                     {
-                        p_dirEntity.Opacity = m_bVisible ? 1.0f : 0.4f;
-                        p_dirEntity.UpdateEffectParamsTS();
+                        dirEntity.Opacity = m_bVisible ? 1.0f : 0.4f;
+                        dirEntity.UpdateEffectParamsTS();
                     }
                 }
             }
@@ -61,11 +61,11 @@ namespace SphereBrowser
 
         public override void Execute()
         {
-            DirEntity p_dirEntity = m_entity as DirEntity;
-            if (p_dirEntity != null && m_bUpdateTarget)
+            DirEntity dirEntity = m_entity as DirEntity;
+            if (dirEntity != null && m_bUpdateTarget)
             {
-                p_dirEntity.Opacity = m_bVisible ? 1.0f : 0.4f;
-                p_dirEntity.UpdateEffectParamsTS();
+                dirEntity.Opacity = m_bVisible ? 1.0f : 0.4f;
+                dirEntity.UpdateEffectParamsTS();
             }
 
             RefreshChildren(m_entity, 0);

@@ -29,17 +29,17 @@ namespace SphereBrowser
 
         public override void Execute()
         {
-            DirEntity p_dirEntity = m_entity as DirEntity;
-            if (p_dirEntity == null)
+            DirEntity dirEntity = m_entity as DirEntity;
+            if (dirEntity == null)
                 return;
 
-            if(p_dirEntity.SortingStrategy == m_sortingStrategy)
+            if(dirEntity.SortingStrategy == m_sortingStrategy)
                 return;
             
-            p_dirEntity.SortingStrategy = m_sortingStrategy;
-            p_dirEntity.SortingStrategy.SetChildrenSortingRanks(p_dirEntity);
+            dirEntity.SortingStrategy = m_sortingStrategy;
+            dirEntity.SortingStrategy.SetChildrenSortingRanks(dirEntity);
 
-            Entity[] childrenCopy = p_dirEntity.ChildrenCopyTS;
+            Entity[] childrenCopy = dirEntity.ChildrenCopyTS;
             foreach (Entity child in childrenCopy)
             {
                 if (child.IsInEntityManager)
