@@ -102,7 +102,7 @@ namespace SphereBrowser
                 m_tagsDlg.IsModal = false;
 				m_tagsDlg.Priority = false;
                 Button l_button = Main.MessageBoxDialog.Show("SphereBrowser", "Unsuccessful del.icio.us update", Main.MessageBoxDialog.IconType.Exclamation);
-                l_button.Click += delegate(object param0, EventArgs param1) { m_tagsDlg.IsModal = true;
+                l_button.Click += delegate(object sender, EventArgs e) { m_tagsDlg.IsModal = true;
 				m_tagsDlg.Priority = true;
 				};
             }
@@ -229,7 +229,7 @@ namespace SphereBrowser
             if (!m_commonListbox.IsEnabled && p_common)
             {
                 m_commonListbox.IsVisible = false;      // faster changing with no geometry computation
-                System.Drawing.Point l_pos = (m_commonListbox).GetLocation();
+                System.Drawing.Point l_pos = m_commonListbox.GetLocation();
                 m_commonListbox = m_tagsDlg.AddListBox(m_idControl++, l_pos.X, l_pos.Y, m_commonListbox.Width, m_commonListbox.Height);  // Workaround, to change editbox condition
                 m_commonListbox.BPushable = true;
                 m_commonListbox.Selection += new EventHandler(ListboxSelection);
@@ -250,16 +250,14 @@ namespace SphereBrowser
             object objClicked = new object();
             ListboxRecreation(p_mytags.Count>0, p_common.Count>0);
             m_mytagsListbox.Clear();
-            foreach (string url in p_mytags)
+            foreach (string tag in p_mytags)
             {
-                string str = url;
-                m_mytagsListbox.AddItem(str, objClicked);
+                m_mytagsListbox.AddItem(tag, objClicked);
             }
             m_commonListbox.Clear();
-            foreach (string url in p_common)
+            foreach (string tag in p_common)
             {
-                string str = url;
-                m_commonListbox.AddItem(str, objClicked);
+                m_commonListbox.AddItem(tag, objClicked);
             }
         }
         public void SetEntity(FileEntity p_fileEntity, PreviewDialog p_previewDialog)
