@@ -70,8 +70,8 @@ namespace SphereBrowser
             int yMarge = 6;
 
             m_sphereBrowser = p_browser;
-            DialogFrameWork DialogFramework = p_renderingView.DialogFramework;
-            m_pathDialog = new Dialog(DialogFramework);
+            DialogFrameWork dialogFramework = p_renderingView.DialogFramework;
+            m_pathDialog = new Dialog(dialogFramework);
             m_pathDialog.SetSize(widthEditor + sizeEditor + yMarge, sizeEditor);
             m_pathDialog.SetLocation(p_x, p_y);
             m_pathDialog.IsMinimized = false;
@@ -177,7 +177,7 @@ namespace SphereBrowser
             m_editbox.Text = p_path;
             m_editbox.SetTextColor(IsGoodPath() ? m_textColorMatch : m_textColorBad);
         }
-        internal void ShowSliders(bool m_bShowSliders)
+        internal void ShowSliders(bool p_bShowSliders)
         {
             if (m_orbitOffsetFolderSlider == null)
             {
@@ -209,9 +209,9 @@ namespace SphereBrowser
             }
 
             // changing the stringformat
-            Element dialogElement = m_pathDialog.GetDefaultElement(ControlType.StaticText, (uint)0);
+            Element dialogElement = m_pathDialog.GetDefaultElement(ControlType.StaticText, 0);
             dialogElement.stringFormat = DrawStringFormat.LeftJustified;
-            m_pathDialog.SetDefaultElement(ControlType.StaticText, (uint)0, dialogElement);
+            m_pathDialog.SetDefaultElement(ControlType.StaticText, 0, dialogElement);
             if (m_orbitFolderSliderTextTitle == null)
             {
                 m_orbitFolderSliderTextTitle = m_pathDialog.AddStatic((int)MyControls.Static_Text, "Folder Offset:", 180, 300, 108, 25);
@@ -230,9 +230,9 @@ namespace SphereBrowser
             }
 
             // changing the stringformat
-            dialogElement = m_pathDialog.GetDefaultElement(ControlType.StaticText, (uint)0);
+            dialogElement = m_pathDialog.GetDefaultElement(ControlType.StaticText, 0);
             dialogElement.stringFormat = DrawStringFormat.Centered;
-            m_pathDialog.SetDefaultElement(ControlType.StaticText, (uint)0, dialogElement);
+            m_pathDialog.SetDefaultElement(ControlType.StaticText, 0, dialogElement);
             if (m_orbitFolderSliderTextValue == null)
             {
                 m_orbitFolderSliderTextValue = m_pathDialog.AddStatic((int)MyControls.Static_Text + 4, "50", 300, 285, 200, 25);
@@ -250,18 +250,18 @@ namespace SphereBrowser
                 m_sizeSliderTextValue = m_pathDialog.AddStatic((int)MyControls.Static_Text + 7, "50", 300, 405, 200, 25);
             }
 
-            m_magnificationPower.IsVisible = m_bShowSliders;
-            m_sizeSlider.IsVisible = m_bShowSliders;
-            m_orbitOffsetFolderSlider.IsVisible = m_bShowSliders;
-            m_orbitOffsetFileSlider.IsVisible = m_bShowSliders;
-            m_magnificationPowerTextValue.IsVisible = m_bShowSliders;
-            m_magnificationPowerTextTitle.IsVisible = m_bShowSliders;
-            m_sizeSliderTextValue.IsVisible = m_bShowSliders;
-            m_sizeSliderTextTitle.IsVisible = m_bShowSliders;
-            m_orbitFolderSliderTextValue.IsVisible = m_bShowSliders;
-            m_orbitFolderSliderTextTitle.IsVisible = m_bShowSliders;
-            m_orbitFileSliderTextValue.IsVisible = m_bShowSliders;
-            m_orbitFileSliderTextTitle.IsVisible = m_bShowSliders;
+            m_magnificationPower.IsVisible = p_bShowSliders;
+            m_sizeSlider.IsVisible = p_bShowSliders;
+            m_orbitOffsetFolderSlider.IsVisible = p_bShowSliders;
+            m_orbitOffsetFileSlider.IsVisible = p_bShowSliders;
+            m_magnificationPowerTextValue.IsVisible = p_bShowSliders;
+            m_magnificationPowerTextTitle.IsVisible = p_bShowSliders;
+            m_sizeSliderTextValue.IsVisible = p_bShowSliders;
+            m_sizeSliderTextTitle.IsVisible = p_bShowSliders;
+            m_orbitFolderSliderTextValue.IsVisible = p_bShowSliders;
+            m_orbitFolderSliderTextTitle.IsVisible = p_bShowSliders;
+            m_orbitFileSliderTextValue.IsVisible = p_bShowSliders;
+            m_orbitFileSliderTextTitle.IsVisible = p_bShowSliders;
 
         }
 
