@@ -35,7 +35,7 @@ namespace SphereBrowser
         List<string> m_tagList = new List<string>();
         int m_lineHeight = 15;
         int m_width = 100;
-        int m_tag = 2;
+        int m_gap = 2;
         int m_buttonHeight = 26;
         int m_buttonWidth = 26;
         int m_titleWidth = 100;
@@ -64,9 +64,9 @@ namespace SphereBrowser
             m_bCambered = p_bCambered;
             m_bRightSide = p_bRightSide;
             m_bPushable = p_bPushable;
-            XnaUtils.DialogFrameWork rf = p_renderingView.DialogFramework;
+            XnaUtils.DialogFrameWork dialogFramework = p_renderingView.DialogFramework;
 
-            m_tagListDialog = new XnaUtils.DockingDialog(rf);
+            m_tagListDialog = new XnaUtils.DockingDialog(dialogFramework);
             m_tagListDialog.SetSize(1, 1);
             m_tagListDialog.SetLocation(0, 100);
             m_tagListDialog.IsMinimized = true;
@@ -88,12 +88,12 @@ namespace SphereBrowser
 
             if (m_bCambered)
             {
-                m_listbox = m_tagListDialog.AddCamberedListbox(1, 0, 1 + m_buttonHeight + m_tag, 150, 200);
+                m_listbox = m_tagListDialog.AddCamberedListbox(1, 0, 1 + m_buttonHeight + m_gap, 150, 200);
                 m_camberedListbox = m_listbox as XnaUtils.CamberedListbox;
                 m_camberedListbox.LeftSide = !m_bRightSide;
             }
             else
-                m_listbox = m_tagListDialog.AddListBox(1, 0, 1 + m_buttonHeight + m_tag, 150, 200);
+                m_listbox = m_tagListDialog.AddListBox(1, 0, 1 + m_buttonHeight + m_gap, 150, 200);
             if (m_bPushable)
             {
                 m_listbox.Selection += new EventHandler(ListboxSelection);
@@ -408,18 +408,18 @@ namespace SphereBrowser
                 camData.LookAtPoint = m_renderingView.ThreadUnsafeCamera.LookAtPoint;
             }
 
-            Vector3 center = new Vector3();
+            Vector3 circleA = new Vector3();
             Vector3 circleB = new Vector3();
             Vector3 centerDir = mainDirEntity.Pos - camData.EyeLocation;
-            float pd = (float)((float)mainDirEntity.EstimatedSize * (float)mainDirEntity.EstimatedSize / centerDir.Length());
+            float pd = mainDirEntity.EstimatedSize * mainDirEntity.EstimatedSize / centerDir.Length();
             float pk = (float)Math.Sqrt(mainDirEntity.EstimatedSize * mainDirEntity.EstimatedSize - pd * pd);
             Vector3 p1 = new Vector3(pk, 0, -pd);
             Vector3 p2 = new Vector3(-pk, 0, -pd);
 
-            XnaUtils.GeometryUtil.SpaceToScreen(p1, camData, m_sphereBrowser.Device, out center);
+            XnaUtils.GeometryUtil.SpaceToScreen(p1, camData, m_sphereBrowser.Device, out circleA);
             XnaUtils.GeometryUtil.SpaceToScreen(p2, camData, m_sphereBrowser.Device, out circleB);
-            p_center = new Point(Average(center.X, circleB.X), Average(center.Y, circleB.Y));
-            Vector3 r = circleB - center;
+            p_center = new Point(Average(circleA.X, circleB.X), Average(circleA.Y, circleB.Y));
+            Vector3 r = circleB - circleA;
             r.Z = 0;
             p_radius = Average(r.Length(), 0);
         }
@@ -445,8 +445,7 @@ namespace SphereBrowser
                 numberOfLines = i + 1;
             }
 
-            int numberOfActualLines = numberOfLines;
-            int innerBox1Height = numberOfActualLines * m_lineHeight + 12 /*scrollbar top and bottom*/;
+            int innerBox1Height = numberOfLines * m_lineHeight + 12 /*scrollbar top and bottom*/;
             m_listbox.ItemsPerPage = numberOfLines;
             m_listbox.SetSize(m_width, innerBox1Height);
             CalculateCamberedListboxLocation(p_center, p_radius);
@@ -477,7 +476,7 @@ namespace SphereBrowser
             else
             {
                 int top = m_tagListDialog.Location.Y;
-                int bottom = p_size.Height - m_tag;
+                int bottom = p_size.Height - m_gap;
                 if (m_bRightSide)
                     m_tagListDialog.SetLocation(center.X + radius, m_tagListDialog.Location.Y);
                 // height
@@ -495,8 +494,7 @@ namespace SphereBrowser
                     numberOfLines = i + 1;
                 }
 
-                int numberOfActualLines = numberOfLines;
-                int innerBox1Height = numberOfActualLines * m_lineHeight + 12 /*scrollbar top and bottom*/;
+                int innerBox1Height = numberOfLines * m_lineHeight + 12 /*scrollbar top and bottom*/;
                 m_listbox.ItemsPerPage = numberOfLines;
                 // width
                 Point listboxLocation = m_listbox.GetLocation();
@@ -576,7 +574,7 @@ namespace SphereBrowser
             foreach (string t in p_texts)
             {
                 int len = GetLength(t);
-                if ((len) > max)
+                if (len > max)
                     max = len;
             }
 
