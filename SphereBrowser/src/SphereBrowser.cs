@@ -546,7 +546,7 @@ namespace SphereBrowser
 			bool normalMode = !m_bRotateInPlaceStarted;
 			bool ctrlDown = NativeMethods.IsKeyDown(Keys.ControlKey);
 			bool shiftDown = NativeMethods.IsKeyDown(Keys.ShiftKey);
-			bool rmbDown = !(NativeMethods.GetAsyncKeyState(2) == 0);
+			bool rmbDown = !(NativeMethods.GetAsyncKeyState((uint)Keys.RButton) == 0);
 
 
 			Main.Controller.g_controller.SetCursor(Cursors.Arrow);
@@ -657,7 +657,7 @@ namespace SphereBrowser
 
 			if (p_message.Msg == WM_MOUSEMOVE)
 			{
-				if (m_bRotateInPlaceStarted && NativeMethods.GetAsyncKeyState(1) == 0)
+				if (m_bRotateInPlaceStarted && NativeMethods.GetAsyncKeyState((uint)Keys.LButton) == 0)
 				{ // LMB released in a not expected way
 					m_bRotateInPlaceStarted = false;
 					m_RotateInPlaceVolume = null;
@@ -823,24 +823,24 @@ namespace SphereBrowser
 
 			if (returnValue == false && p_message.Msg == WM_KEYDOWN)
 			{
-				if (p_message.WParam.ToInt32() == 40) // down arrow
+				if (p_message.WParam.ToInt32() == (int)Keys.Down)
 				{
 					MyZoomFunction(-120);
 					returnValue = true;
 				}
-				else if (p_message.WParam.ToInt32() == 38) // up arrow
+				else if (p_message.WParam.ToInt32() == (int)Keys.Up)
 				{
 					MyZoomFunction(120);
 					returnValue = true;
 				}
-				if (p_message.WParam.ToInt32() == 72) // H
+				if (p_message.WParam.ToInt32() == (int)Keys.H)
 				{
 					if (NativeMethods.IsKeyDown(Keys.ControlKey))
 					{
 						m_EntityManager.ToggleHires();
 					}
 				}
-				if (p_message.WParam.ToInt32() == 112) // F1
+				if (p_message.WParam.ToInt32() == (int)Keys.F1)
 				{
 					if (m_sbMenu != null)
 						m_sbMenu.StartHelp();
