@@ -682,7 +682,7 @@ namespace SphereBrowser
 
 				if (ctrlDown && !shiftDown)
 				{
-					m_dragAndDrop.OnMouseDown((int)(x), (int)(y));
+					m_dragAndDrop.OnMouseDown(x, y);
 					returnValue = true;
 					return returnValue;
 				}
@@ -758,9 +758,7 @@ namespace SphereBrowser
 
 					Entity pickedEntity = GetPickedEntity(x, y);
 
-					bool b_shiftWasDown = shiftDown;
-
-					if (b_shiftWasDown)
+					if (shiftDown)
 					{
 						if (pickedEntity != null)
 						{
@@ -779,7 +777,7 @@ namespace SphereBrowser
 								if (pickedEntity is FileEntity)
 									StartDoubleClickTimer();
 								else
-									ChangeFolder((int)x, (int)y, true);
+									ChangeFolder(x, y, true);
 							}
 							else
 								SelectClickedEntity(x, y, true);
@@ -797,15 +795,15 @@ namespace SphereBrowser
 				m_doubleClick = true;
 				StopDoubleClickTimer();
 
-				if (!LaunchPickedEntityApplication((int)(x), (int)(y)))
-					ChangeFolder((int)x, (int)y, true);
+				if (!LaunchPickedEntityApplication(x, y))
+					ChangeFolder(x, y, true);
 
 				returnValue = true;
 			}
 
 			if (p_message.Msg == WM_RBUTTONDOWN)
 			{
-				m_dragAndDrop.OnMouseDown((int)(x), (int)(y));
+				m_dragAndDrop.OnMouseDown(x, y);
 			}
 
 			if (p_message.Msg == WM_RBUTTONUP)
@@ -968,7 +966,7 @@ namespace SphereBrowser
 				// the timer has not been stoped => a doubleclick was not executed
 				// in the given time frame
 				StopDoubleClickTimer();
-				ChangeFolder((int)m_mouseLeftDownX, (int)m_mouseLeftDownY, true);
+				ChangeFolder(m_mouseLeftDownX, m_mouseLeftDownY, true);
 			}
 		}
 
@@ -1076,9 +1074,7 @@ namespace SphereBrowser
 			if (pVol == null)
 				return null;
 
-			Entity picked = pVol.EventReceiver as Entity;
-
-			return picked;
+			return pVol.EventReceiver as Entity;
 		}
 
 		PhysicsVolume m_pickedWithFF = null;
@@ -1330,7 +1326,7 @@ namespace SphereBrowser
 
 			if (p_message == Main.Controller.WM_WWUSER_WINDOWSIZECHANGED)
 			{
-				m_clientSize = new System.Drawing.Size((int)p_wparam, (int)p_lparam);
+				m_clientSize = new System.Drawing.Size((int)p_wparam, p_lparam);
 
 				if (m_previewDialogsManager != null)
 					m_previewDialogsManager.OnSize(m_clientSize);
@@ -1514,7 +1510,7 @@ namespace SphereBrowser
 				if (p_animate)
 					Animations.StartAnimationMethod(entityAsDir, activeDirEntity, m_clipboardEntity, true);
 
-				if (entityAsDir.Parent == activeDirEntity || activeDirEntity.Parent == (Entity)entityAsDir)
+				if (entityAsDir.Parent == activeDirEntity || activeDirEntity.Parent == entityAsDir)
 					ChangeActiveFolder(entityAsDir.PhysicsVolume);
 
 				m_EntityManager.DeselectEntities();
@@ -1887,8 +1883,7 @@ namespace SphereBrowser
 					m_tagListMyFiles.Clear();
 					foreach (string item in list)
 					{
-						string item1 = item;
-						m_tagListMyFiles.Append(item1);
+						m_tagListMyFiles.Append(item);
 					}
 					m_tagListMyFiles.SetLocation(0, 80);
 					if (m_tagListMyFiles.Ready())
@@ -1902,8 +1897,7 @@ namespace SphereBrowser
 					m_tagListMyDelicious.Clear();
 					foreach (string item in list)
 					{
-						string item1 = item;
-						m_tagListMyDelicious.Append(item1);
+						m_tagListMyDelicious.Append(item);
 					}
 					m_tagListMyDelicious.SetLocation(0, 80);
 					if (m_tagListMyDelicious.Ready())
@@ -1925,8 +1919,7 @@ namespace SphereBrowser
 						m_tagListCommonDelicious.SetLocation(0, 80);
 						foreach (string item in newlist)
 						{
-							string item1 = item;
-							m_tagListCommonDelicious.Append(item1);
+							m_tagListCommonDelicious.Append(item);
 						}
 
 						if (m_tagListCommonDelicious.Ready())
