@@ -417,16 +417,16 @@ namespace SphereBrowser
 			Vector3 eyeLocation = camera.EyeLocation;
 
 			// vector pointing at the eyeLocation from the entity
-			Vector3 accross = p_entity.Pos - eyeLocation;
+			Vector3 across = p_entity.Pos - eyeLocation;
 
 			// this vector of 0.005 * length will point from entity towards the camera
-			Vector3 translateVector = accross * 0.005f;
+			Vector3 translateVector = across * 0.005f;
 
 
 			// length of this vector is the distance of the sphere and camera
 			//			
 			// helper values to calculate the scaling factor
-			float sphereCamDist = accross.Length();
+			float sphereCamDist = across.Length();
 
 			double evalangle = 0.006981317112007048;
 
@@ -482,12 +482,12 @@ namespace SphereBrowser
 
 			// derive a rotation	
 			// world to camera mertix			
-			Matrix worldCameraMateix = cameraData.ViewMx;
+			Matrix worldCameraMatrix = cameraData.ViewMx;
 
-			worldCameraMateix.M43 = worldCameraMateix.M42 = worldCameraMateix.M41 = 0;
+			worldCameraMatrix.M43 = worldCameraMatrix.M42 = worldCameraMatrix.M41 = 0;
 
 			// world to camera transformation
-			Matrix wctMx = Matrix.Invert(worldCameraMateix);
+			Matrix wctMx = Matrix.Invert(worldCameraMatrix);
 
 
 
@@ -814,9 +814,9 @@ namespace SphereBrowser
 
 			if (p_message.Msg == WM_MOUSEWHEEL)
 			{
-				int lightReadyY = NativeMethods.HiWord((uint)p_message.WParam.ToInt32()) / 120;
+				int wheelDelta = NativeMethods.HiWord((uint)p_message.WParam.ToInt32()) / 120;
 
-				MyZoomFunction(lightReadyY);
+				MyZoomFunction(wheelDelta);
 			}
 
 			if (returnValue == false && p_message.Msg == WM_KEYDOWN)
@@ -905,8 +905,8 @@ namespace SphereBrowser
 					{
 						if (activeDirEntity != null)
 						{
-							Entity clo = activeEntity.ChildrenCopyTS[0];
-							Animations.StartAnimationMethod(clo, activeDirEntity, m_clipboardEntity, false);
+							Entity firstChild = activeEntity.ChildrenCopyTS[0];
+							Animations.StartAnimationMethod(firstChild, activeDirEntity, m_clipboardEntity, false);
 						}
 						else
 							ResetViewFunc();
@@ -1749,18 +1749,18 @@ namespace SphereBrowser
 			Vector3 w = p_entity.Pos - coordConvCamData.EyeLocation;
 
 			// pitagoras
-			float idaz = p_entity.EstimatedSize * p_entity.EstimatedSize / w.Length();
+			float tangentOffset = p_entity.EstimatedSize * p_entity.EstimatedSize / w.Length();
 
-			float ids = (float)Math.Sqrt(p_entity.EstimatedSize * p_entity.EstimatedSize - idaz * idaz);
+			float tangentRadius = (float)Math.Sqrt(p_entity.EstimatedSize * p_entity.EstimatedSize - tangentOffset * tangentOffset);
 
-			Vector3 adatTav11 = new Vector3(ids, 0, -idaz);
-			Vector3 adatTav21 = new Vector3(-ids, 0, -idaz);
+			Vector3 tangentPoint1 = new Vector3(tangentRadius, 0, -tangentOffset);
+			Vector3 tangentPoint2 = new Vector3(-tangentRadius, 0, -tangentOffset);
 
-			adatTav11 += p_entity.Pos;
-			adatTav21 += p_entity.Pos;
+			tangentPoint1 += p_entity.Pos;
+			tangentPoint2 += p_entity.Pos;
 
-			GeometryUtil.SpaceToScreen(adatTav11, coordConvCamData, Device, out ps1D);
-			GeometryUtil.SpaceToScreen(adatTav21, coordConvCamData, Device, out ps2D);
+			GeometryUtil.SpaceToScreen(tangentPoint1, coordConvCamData, Device, out ps1D);
+			GeometryUtil.SpaceToScreen(tangentPoint2, coordConvCamData, Device, out ps2D);
 
 			Vector3 diffDist = ps2D - ps1D;
 			diffDist.Y = 0;
