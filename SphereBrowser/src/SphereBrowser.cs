@@ -535,7 +535,7 @@ namespace SphereBrowser
 		private const int WM_LBUTTONDBLCLK = 0x0203;
 		private const int WM_RBUTTONDOWN = 0x0204;
 		private const int WM_RBUTTONUP = 0x0205;
-		private const int WM_MBUTTONDBLCLK = 0x0207;
+		private const int WM_MBUTTONDOWN = 0x0207;
 		private const int WM_MOUSEWHEEL = 0x020A;
 		private const int WM_MOUSELAST = 0x020D;
 
@@ -650,7 +650,7 @@ namespace SphereBrowser
 			}
 
 
-			if (p_message.Msg == WM_MBUTTONDBLCLK)
+			if (p_message.Msg == WM_MBUTTONDOWN)
 			{
 				return true; // we do not want to process this event any further
 			}
