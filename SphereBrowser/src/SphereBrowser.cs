@@ -1585,7 +1585,7 @@ namespace SphereBrowser
 
 			EntityTask resetTask = new RecursiveTransformationUpdateTask(this.MyComputerEntity, true);
 			m_EntityManager.TaskManagerPool.AddTask(resetTask, true);
-			m_renderingView.ThreadUnsafeCamera.SetFieldOfView((float)(Math.PI / 4.0f));
+			m_renderingView.ThreadUnsafeCamera.SetFieldOfView(MathHelper.PiOver4);
 			m_clipboardEntity.Reposition(m_clipboardRect, m_clientSize);
 		}
 
