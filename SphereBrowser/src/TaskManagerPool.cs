@@ -5,9 +5,9 @@ namespace SphereBrowser
 {
     class TaskManagerPool
     {
-        public TaskManagerPool(int p_NumTask)
+        public TaskManagerPool(int p_NumTaskManagers)
         {
-            m_EntityTaskManagers = new EntityTaskManager[p_NumTask];
+            m_EntityTaskManagers = new EntityTaskManager[p_NumTaskManagers];
         }
         public void SetEntityTaskManager(int p_SpeedCategory, EntityTaskManager p_EntityTaskManager)
         {
@@ -48,7 +48,7 @@ namespace SphereBrowser
         // return true if a task with a given name is waiting or running
         // This operation is thread-safe
         // Input
-        //  p_name : task name
+        //  p_taskName : task name
         // Return
         //  status (foundor not)
         /**************************************************************/
