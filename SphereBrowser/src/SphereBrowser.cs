@@ -596,7 +596,7 @@ namespace SphereBrowser
 			m_bRotateInPlaceStarted = (m_RotateInPlaceVolume != null);
 			if (m_bRotateInPlaceStarted)
 			{
-				// it has been initiated by a click on an l_entity, and this.m_RotateInPlaceVolume is that entity
+				// it has been initiated by a click on an entity, and this.m_RotateInPlaceVolume is that entity
 				short deltaX = (short)(p_x - m_RotateInPlaceX);
 				short deltaY = (short)(p_y - m_RotateInPlaceY);
 				m_RotateInPlaceX = (short)p_x;
