@@ -141,10 +141,10 @@ namespace Main
     }
 
     Button ShowDlg(string p_title, string p_text, 
-                   bool p_oneButton, IconType p_icon, out Button p_cancelButton)
+                   bool p_oneButton, IconType p_icon, out Button p_noButton)
     {
       if (m_showed) {
-        p_cancelButton = g_messageBox.m_cancelButton;
+        p_noButton = g_messageBox.m_noButton;
         return m_okButton;
       }
       m_showed = true;
@@ -194,8 +194,8 @@ namespace Main
       width -= 2*m_frameThick;
       height -= 2*m_frameThick;
       m_messBoxDlg.SetSize(width, height);
-      m_cancelButton = m_messBoxDlg.AddButton(12, "No", 0, 0, m_buttonWidth, m_buttonHeight);
-      m_cancelButton.Click += new EventHandler(OnCancelClicked);
+      m_noButton = m_messBoxDlg.AddButton(12, "No", 0, 0, m_buttonWidth, m_buttonHeight);
+      m_noButton.Click += new EventHandler(OnNoClicked);
       m_okButton = m_messBoxDlg.AddButton(13, "OK", 0, 0, m_buttonWidth, m_buttonHeight);
       m_okButton.Click += new EventHandler(OnOkClicked);
       int okY = iconHeight + m_gap + textHeight + m_gap;
@@ -203,20 +203,20 @@ namespace Main
         int okX = (width - m_buttonWidth)/2;
         m_okButton.SetLocation(okX, okY);
         m_okButton.SetText("OK");
-        m_cancelButton.IsVisible = false;
+        m_noButton.IsVisible = false;
       }
       else {
-        int cancelX = (width-m_gap)/2  - m_buttonWidth;
-        m_okButton.SetLocation(cancelX, okY);
+        int yesX = (width-m_gap)/2  - m_buttonWidth;
+        m_okButton.SetLocation(yesX, okY);
         m_okButton.SetText("Yes");
-        m_cancelButton.IsVisible = true;
-        m_cancelButton.SetLocation(cancelX + m_buttonWidth + m_gap, okY);
+        m_noButton.IsVisible = true;
+        m_noButton.SetLocation(yesX + m_buttonWidth + m_gap, okY);
       }
       SetLocation();
 
       m_messBoxDlg.IsMinimized = false;
       m_frameDlg.IsMinimized = false;
-      p_cancelButton = m_cancelButton;
+      p_noButton = m_noButton;
 
       m_frameDlg.BuildFrame();
 
@@ -235,7 +235,7 @@ namespace Main
     
     bool IsVisibleDlg() { return !m_messBoxDlg.IsMinimized; }
 
-    void OnCancelClicked(object sender, EventArgs e)
+    void OnNoClicked(object sender, EventArgs e)
     {
       m_okButton.ResetClickEventHandler();
       Hide();

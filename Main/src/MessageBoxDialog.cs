@@ -10,7 +10,7 @@ namespace Main
   {
     public static MessageBoxDialog g_messageBox;
     Button m_okButton;
-    Button m_cancelButton;
+    Button m_noButton;
 
     public static void Initialize(RenderingView p_renderingView)
     {
@@ -24,8 +24,8 @@ namespace Main
         return null;
       }
 
-      Button cancelButton;
-      return g_messageBox.ShowDlg(p_title, p_text, true, p_icon, out cancelButton);
+      Button noButton;
+      return g_messageBox.ShowDlg(p_title, p_text, true, p_icon, out noButton);
     }
 
     public static Button Show(string p_title, string p_text, 
