@@ -65,7 +65,7 @@ namespace Main
 						Controller.g_mainForm.TopMost = (p_param == 1);
 					break;
 				case UserCommand.Command_Music:
-					Controller.g_controller.ToggleBackgroudMusic();
+					Controller.g_controller.ToggleBackgroundMusic();
 					break;
 				case UserCommand.Command_AutoUpdate:
 					Main.Properties.Settings.Default.IsAutoUpdate = (p_param == 1);

@@ -165,7 +165,7 @@ namespace Main
       if (Main.Properties.Settings.Default.IsBackgroundMusicOn)
       {
         Main.Properties.Settings.Default.IsBackgroundMusicOn = false;
-        ToggleBackgroudMusic();
+        ToggleBackgroundMusic();
         // Take to Prefs
         if (m_prefsDlg != null) m_prefsDlg.SetCheckedCheckBox(7, true);
       }
@@ -421,7 +421,7 @@ namespace Main
           if (e.Control) SetNextBackground();
           break;
         case System.Windows.Forms.Keys.M:
-          if (e.Control) ToggleBackgroudMusic();
+          if (e.Control) ToggleBackgroundMusic();
           break;
         case System.Windows.Forms.Keys.F:
           if (e.Control && e.Shift) ToggleShowFps();
@@ -543,7 +543,7 @@ namespace Main
       m_renderingView.IsShowFps = !m_renderingView.IsShowFps;
     }
 
-    public void ToggleBackgroudMusic()
+    public void ToggleBackgroundMusic()
     {
       Properties.Settings.Default.IsBackgroundMusicOn = ! Properties.Settings.Default.IsBackgroundMusicOn;
 
@@ -604,7 +604,7 @@ namespace Main
       }
     }
 
-    private int GetCurrentBackgroudImageIndex()
+    private int GetCurrentBackgroundImageIndex()
     {
       for (int i = 0; i < m_backgroundFullPaths.Count; i++)
       {
@@ -616,7 +616,7 @@ namespace Main
     private void SetPreviousBackground() 
     {
       if (m_backgroundFullPaths.Count == 0) return;
-      int index = GetCurrentBackgroudImageIndex();
+      int index = GetCurrentBackgroundImageIndex();
       index--;
       if (index < 0) index = m_backgroundFullPaths.Count - 1;
       m_renderingView.BackgroundImageUrl = m_backgroundFullPaths[index];
@@ -624,7 +624,7 @@ namespace Main
     private void SetNextBackground()
     {
       if (m_backgroundFullPaths.Count == 0) return;
-      int index = GetCurrentBackgroudImageIndex();
+      int index = GetCurrentBackgroundImageIndex();
       index++;
       if (index >= m_backgroundFullPaths.Count) index = 0;
       m_renderingView.BackgroundImageUrl = m_backgroundFullPaths[index];
