@@ -698,31 +698,31 @@ namespace Main
 
     public void GraphicsQualityAutoDetect()
     {
-      int preferedQuailty = 2;
+      int preferredQuality = 2;
       ////////////////////////////////////////////////////////////////
       // VGA
       int vgaRating = g_renderingManager.GetVgaCardSpeedRating();
-      if (vgaRating < 6) preferedQuailty = Math.Min(preferedQuailty, 1);
-      if (vgaRating < 2) preferedQuailty = Math.Min(preferedQuailty, 0);
+      if (vgaRating < 6) preferredQuality = Math.Min(preferredQuality, 1);
+      if (vgaRating < 2) preferredQuality = Math.Min(preferredQuality, 0);
 
       ////////////////////////////////////////////////////////////////
       // CPU
-      if (Environment.ProcessorCount < 2) preferedQuailty = Math.Min(preferedQuailty, 1);
+      if (Environment.ProcessorCount < 2) preferredQuality = Math.Min(preferredQuality, 1);
       int cpuSpeed = 2500; // default speed ------------------
-      if (cpuSpeed < 2000) preferedQuailty = Math.Min(preferedQuailty, 1);
-      if (cpuSpeed < 1500) preferedQuailty = Math.Min(preferedQuailty, 0);
+      if (cpuSpeed < 2000) preferredQuality = Math.Min(preferredQuality, 1);
+      if (cpuSpeed < 1500) preferredQuality = Math.Min(preferredQuality, 0);
 
       ////////////////////////////////////////////////////////////////
       // Memory
       ulong totalMem = NativeMethods.GetTotalMemory();
-      if (totalMem < 300 * 1024 * 1024) preferedQuailty = Math.Min(preferedQuailty, 1);
-      if (totalMem < 130 * 1024 * 1024) preferedQuailty = Math.Min(preferedQuailty, 0);
+      if (totalMem < 300 * 1024 * 1024) preferredQuality = Math.Min(preferredQuality, 1);
+      if (totalMem < 130 * 1024 * 1024) preferredQuality = Math.Min(preferredQuality, 0);
 
       string[]    labels  = { "Low", "Medium", "High" };
       uint[]      itemIds = { 11, 12, 13 };
-      Main.Properties.Settings.Default.GraphicsQuality = labels[preferedQuailty];
+      Main.Properties.Settings.Default.GraphicsQuality = labels[preferredQuality];
       Main.Properties.Settings.Default.Save();
-      if (m_prefsDlg != null) m_prefsDlg.SetCheckedRadioButton(itemIds[preferedQuailty], true);
+      if (m_prefsDlg != null) m_prefsDlg.SetCheckedRadioButton(itemIds[preferredQuality], true);
     }
 
 
