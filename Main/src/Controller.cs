@@ -167,13 +167,13 @@ namespace Main
         Main.Properties.Settings.Default.IsBackgroundMusicOn = false;
         ToggleBackgroundMusic();
         // Take to Prefs
-        if (m_prefsDlg != null) m_prefsDlg.SetCheckedCheckBox(7, true);
+        if (m_prefsDlg != null) m_prefsDlg.SetCheckedCheckBox((uint)CommandManager.UserCommand.Command_Music, true);
       }
 
       // Take to Prefs
       if (Main.Properties.Settings.Default.IsAutoUpdate)
       {
-        if (m_prefsDlg != null) m_prefsDlg.SetCheckedCheckBox(8, true);
+        if (m_prefsDlg != null) m_prefsDlg.SetCheckedCheckBox((uint)CommandManager.UserCommand.Command_AutoUpdate, true);
       }
 
       m_stopRenderingThread = false;
@@ -408,7 +408,7 @@ namespace Main
           {
             g_mainForm.TopMost = !g_mainForm.TopMost;
             // Take to Prefs
-            if (m_prefsDlg != null) m_prefsDlg.SetCheckedCheckBox(6, g_mainForm.TopMost);
+            if (m_prefsDlg != null) m_prefsDlg.SetCheckedCheckBox((uint)CommandManager.UserCommand.Command_AlwaysOnTop, g_mainForm.TopMost);
           }
           break;
         case System.Windows.Forms.Keys.F9:
@@ -516,8 +516,8 @@ namespace Main
       // Take to Prefs
       if (m_prefsDlg != null)
       {
-        m_prefsDlg.SetCheckedCheckBox(6, g_mainForm.TopMost);
-        m_prefsDlg.SetControlEnable(6, !g_renderingManager.IsFullScreen);
+        m_prefsDlg.SetCheckedCheckBox((uint)CommandManager.UserCommand.Command_AlwaysOnTop, g_mainForm.TopMost);
+        m_prefsDlg.SetControlEnable((uint)CommandManager.UserCommand.Command_AlwaysOnTop, !g_renderingManager.IsFullScreen);
         m_prefsDlg.ChangeSize(newWidth, newHeight);
       }
 
@@ -567,7 +567,7 @@ namespace Main
         MainFormToggleFullscreen();
         g_mainForm.TopMost = !g_mainForm.TopMost;
         // Take to Prefs
-        if (m_prefsDlg != null) m_prefsDlg.SetCheckedCheckBox(6, g_mainForm.TopMost);
+        if (m_prefsDlg != null) m_prefsDlg.SetCheckedCheckBox((uint)CommandManager.UserCommand.Command_AlwaysOnTop, g_mainForm.TopMost);
       }
       try
       {
@@ -719,7 +719,9 @@ namespace Main
       if (totalMem < 130 * 1024 * 1024) preferredQuality = Math.Min(preferredQuality, 0);
 
       string[]    labels  = { "Low", "Medium", "High" };
-      uint[]      itemIds = { 11, 12, 13 };
+      uint[]      itemIds = { (uint)CommandManager.UserCommand.Command_LowGraphicsQuality,
+                              (uint)CommandManager.UserCommand.Command_MediumGraphicsQuality,
+                              (uint)CommandManager.UserCommand.Command_HighGraphicsQuality };
       Main.Properties.Settings.Default.GraphicsQuality = labels[preferredQuality];
       Main.Properties.Settings.Default.Save();
       if (m_prefsDlg != null) m_prefsDlg.SetCheckedRadioButton(itemIds[preferredQuality], true);

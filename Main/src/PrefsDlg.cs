@@ -78,25 +78,25 @@ namespace Main
             AddGap(false, 17);
             // the browser's window is not ours to keep on top
             if (!p_runFromBrowser)
-                AddCheckBox(false, "Always on top (F4)", 6, 0);
-            AddCheckBox(false, "Background music (Ctrl+M)", 7, 0);
-            AddCheckBox(false, "Check for updates automatically", 8, 0);
+                AddCheckBox(false, "Always on top (F4)", (uint)CommandManager.UserCommand.Command_AlwaysOnTop, 0);
+            AddCheckBox(false, "Background music (Ctrl+M)", (uint)CommandManager.UserCommand.Command_Music, 0);
+            AddCheckBox(false, "Check for updates automatically", (uint)CommandManager.UserCommand.Command_AutoUpdate, 0);
             AddGap(false, 12);
             AddText(false, "Graphics quality", 0);
             uint group = GetNextRadioGroup();
-            AddRadioButton(false, "Low", 11, group, 15);
-            AddRadioButton(false, "Medium", 12, group, 15);
-            AddRadioButton(false, "High", 13, group, 15);
-            AddRadioButton(false, "Detect automatically", 14, group, 15);
+            AddRadioButton(false, "Low", (uint)CommandManager.UserCommand.Command_LowGraphicsQuality, group, 15);
+            AddRadioButton(false, "Medium", (uint)CommandManager.UserCommand.Command_MediumGraphicsQuality, group, 15);
+            AddRadioButton(false, "High", (uint)CommandManager.UserCommand.Command_HighGraphicsQuality, group, 15);
+            AddRadioButton(false, "Detect automatically", (uint)CommandManager.UserCommand.Command_AutoGraphicsQuality, group, 15);
             switch (Main.Properties.Settings.Default.GraphicsQuality)
             {
-                case "Low": SetCheckedRadioButton(11, true); break;
-                case "Medium": SetCheckedRadioButton(12, true); break;
-                case "High": SetCheckedRadioButton(13, true); break;
+                case "Low": SetCheckedRadioButton((uint)CommandManager.UserCommand.Command_LowGraphicsQuality, true); break;
+                case "Medium": SetCheckedRadioButton((uint)CommandManager.UserCommand.Command_MediumGraphicsQuality, true); break;
+                case "High": SetCheckedRadioButton((uint)CommandManager.UserCommand.Command_HighGraphicsQuality, true); break;
             }
             AddGap(false, 12);
-            AddButton(false, "Check for updates now", 9, 30);
-            AddButton(false, "About", 10, 30);
+            AddButton(false, "Check for updates now", (uint)CommandManager.UserCommand.Command_Update, 30);
+            AddButton(false, "About", (uint)CommandManager.UserCommand.Command_About, 30);
         }
 
         /// <summary>
