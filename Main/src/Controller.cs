@@ -268,7 +268,6 @@ namespace Main
 
       bool wasHandled = false;
 
-      bool isLButtonUpMessage = (p_message.Msg == (int)NativeMethods.WindowMessage.LeftButtonUp ? true : false);
       if (p_message.Msg == (int)NativeMethods.WindowMessage.LeftButtonDoubleClick) wasHandled = false;
 
       bool canHaveContextMenu = false;
