@@ -239,12 +239,12 @@ namespace Main
             // Constructor.
             //--------------------------------------------
             public MenuCommand(string p_menuText,
-                EmptyDelegate p_commandFunc, BoolDelegate p_isDisabledFunc,
+                EmptyDelegate p_commandFunc, BoolDelegate p_isEnabledFunc,
                 BoolDelegate p_isMarkedFunc)
             {
                 m_menuText = p_menuText;
                 m_commandFunc = p_commandFunc;
-                m_isEnabledFunc = p_isDisabledFunc;
+                m_isEnabledFunc = p_isEnabledFunc;
                 m_isMarkedFunc = p_isMarkedFunc;
             }
         }
