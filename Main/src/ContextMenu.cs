@@ -204,9 +204,9 @@ namespace Main
 		{
 			int maxLen = 0;
 			p_height = 0;
-			foreach(string st0 in p_texts)
+			foreach(string text in p_texts)
 			{
-				int length = GetLength(st0, out p_height);
+				int length = GetLength(text, out p_height);
 				if (length > maxLen)
 					maxLen = length;
 			}
@@ -218,11 +218,9 @@ namespace Main
 		int GetLength(string p_text, out int p_height)
 		{
 			Element elem = m_menuDlg.GetDefaultElement(ControlType.ListBox, 1);
-			uint fontIndex = elem.FontIndex;
-			XNAExtras.BitmapFont font = m_menuDlg.GetFont(fontIndex).Font;
+			XNAExtras.BitmapFont font = m_menuDlg.GetFont(elem.FontIndex).Font;
 			p_height = font.LineHeight;
-			int length = font.MeasureString(p_text);
-			return length;
+			return font.MeasureString(p_text);
 		}
 
         //--------------------------------------------
