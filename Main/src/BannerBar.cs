@@ -196,22 +196,22 @@ namespace Main
                 m_lastFrameTime = FrameworkTimer.GetMyAbsoluteTime();
                 return;
             }
-            double time2 = FrameworkTimer.GetMyAbsoluteTime();
-            if (time2-m_lastFrameTime < m_deltaFrameTime)
+            double now = FrameworkTimer.GetMyAbsoluteTime();
+            if (now-m_lastFrameTime < m_deltaFrameTime)
                 return;
 
-            m_lastFrameTime = time2;
+            m_lastFrameTime = now;
             m_currentFrame++;
             if (m_currentFrame >= m_frameNumber)
                 m_currentFrame = 0;
 
-            int ii0 = m_iconName.LastIndexOf('_') + 1;
-            int ii1 = ii0 + 3;
-            int iiLength = m_iconName.Length;
-            string st0 = m_iconName.Substring(0, ii0);
-            string st1 = m_iconName.Substring(ii1, iiLength-ii1);
-            string st3 = string.Format("{0:000}", m_currentFrame);
-            m_dockingDlg.SetTexture(1, st0 + st3 + st1);
+            int prefixLength = m_iconName.LastIndexOf('_') + 1;
+            int suffixStart = prefixLength + 3;
+            int nameLength = m_iconName.Length;
+            string prefix = m_iconName.Substring(0, prefixLength);
+            string suffix = m_iconName.Substring(suffixStart, nameLength-suffixStart);
+            string frameDigits = string.Format("{0:000}", m_currentFrame);
+            m_dockingDlg.SetTexture(1, prefix + frameDigits + suffix);
         }
         //--------------------------------------------
         // IsCursorOnMe()
