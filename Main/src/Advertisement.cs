@@ -588,15 +588,15 @@ namespace Main
 			FileUtils.FileDownloadAsync(m_adXmlUrl,
 										m_adXmlLocalCopy, 
 										true,
-										new AsyncCompletedEventHandler(DownloadFileCallback2));
+										new AsyncCompletedEventHandler(DownloadAdXmlFileCallback));
 
 			m_adXmlLocalCopy = Path.Combine(m_adXmlLocalCopy, "advertisers.xml");
 		}
 		
 		//////////////////////////////////////////////////////////////////
-		// void DownloadFileCallback2(Object sender, AsyncCompletedEventArg e) //
+		// void DownloadAdXmlFileCallback(Object sender, AsyncCompletedEventArg e) //
 		//////////////////////////////////////////////////////////////////
-		void DownloadFileCallback2(Object sender, AsyncCompletedEventArgs e)
+		void DownloadAdXmlFileCallback(Object sender, AsyncCompletedEventArgs e)
 		{
 			if (e.Cancelled || e.Error != null)
 			{
