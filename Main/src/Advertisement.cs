@@ -502,14 +502,14 @@ namespace Main
 		}
 
 		//////////////////////////////////////////////////////////////////
-		// void DownloadFileCallback(Object sender, AsyncCompletedEventArg e) //
+		// void DownloadFileCallback(Object p_bannerData, AsyncCompletedEventArg e) //
 		//////////////////////////////////////////////////////////////////
-		void DownloadFileCallback(Object sender, AsyncCompletedEventArgs e)
+		void DownloadFileCallback(Object p_bannerData, AsyncCompletedEventArgs e)
 		{
 			if (e.Cancelled || e.Error != null)
 			{
 				// the banner is not shown, and the others rotate without it
-				((BannersData)sender).m_priority = 0;
+				((BannersData)p_bannerData).m_priority = 0;
 				m_needToDownload--;
 			}
 			else
