@@ -239,7 +239,7 @@ namespace Main
 		{
 			try
 			{
-				Stream stream = File.Open(@p_xmlFile, FileMode.Open);
+				Stream stream = File.Open(p_xmlFile, FileMode.Open);
 				ReadOpenedXmlStream(stream);
 			}
 			catch
@@ -457,7 +457,7 @@ namespace Main
 			m_needToDownload = 0;
 			m_downloaded = 0;
 
-			string downloadAdress;
+			string downloadAddress;
 			
 			foreach (BannersData data in m_bannersList)
 			{
@@ -465,7 +465,7 @@ namespace Main
 				{}
 				else
 				{
-					downloadAdress = m_bannersUrl + "/" + data.m_banner;
+					downloadAddress = m_bannersUrl + "/" + data.m_banner;
 
 					if(data.m_count > 1)
 					{
@@ -477,9 +477,9 @@ namespace Main
 						for (int i = 0; i < data.m_count; ++i) 
 						{
 							string num_string = String.Format("{0:000}", i);
-							downloadAdress = m_bannersUrl + "/" + base_filename + num_string + base_ext;
+							downloadAddress = m_bannersUrl + "/" + base_filename + num_string + base_ext;
 
-							if(FileUtils.FileDownloadAsync(downloadAdress,
+							if(FileUtils.FileDownloadAsync(downloadAddress,
 										m_bannerRoot, 
 										false,
 										new AsyncCompletedEventHandler(delegate(Object sender, AsyncCompletedEventArgs e) { DownloadFileCallback(data, e); })) == false)
@@ -488,8 +488,8 @@ namespace Main
 					}
 					else
 					{
-						downloadAdress = m_bannersUrl + "/" + data.m_banner;
-						if(FileUtils.FileDownloadAsync(downloadAdress,
+						downloadAddress = m_bannersUrl + "/" + data.m_banner;
+						if(FileUtils.FileDownloadAsync(downloadAddress,
 										m_bannerRoot, 
 										false,
 										new AsyncCompletedEventHandler(delegate(Object sender, AsyncCompletedEventArgs e) { DownloadFileCallback(data, e); })) == false)
