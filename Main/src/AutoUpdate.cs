@@ -210,10 +210,10 @@ namespace Main
             Assembly asm = Assembly.GetExecutingAssembly();
             String ExePath = Path.GetDirectoryName(asm.Location);
 
-            String UpdaterNameOnly = "Uninstall.bat";
+            String UninstallNameOnly = "Uninstall.bat";
             String UpdaterPath = CopyUpdater(ExePath);
 
-            String UninstallPath = Path.Combine(ExePath, UpdaterNameOnly);
+            String UninstallPath = Path.Combine(ExePath, UninstallNameOnly);
             Quoting(ref UninstallPath);
 
             if (LocalCopy())
