@@ -403,16 +403,16 @@ namespace Main
 		{
 			try
 			{
-				int num1, num2;
+				int part1, part2;
 				for(int i = 1; i < 5; i++)
 				{
-					num1 = SpecStringToNumber(p_str1, i);
-					num2 = SpecStringToNumber(p_str2, i);
+					part1 = SpecStringToNumber(p_str1, i);
+					part2 = SpecStringToNumber(p_str2, i);
 
-					if(num1 > num2)
+					if(part1 > part2)
 						return false;
 
-					if(num1 < num2)
+					if(part1 < part2)
 						return true;
 				}
 			}
