@@ -464,7 +464,7 @@ namespace Main
 					string record;
 					string[] tmpDataArray = new string[5];
 					int pos_end, pos_beg;
-					char pos_separator = (char)((byte)34); // 34 == '"'
+					char pos_separator = '"';
 
 					do
 					{
