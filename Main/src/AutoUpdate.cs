@@ -62,7 +62,7 @@ namespace Main
 		static Boolean m_isThreadRunning = true;
 
 		//////////////////////////////////////////////////////////////////
-		// public static void Start(Boolean p_auto)                     //
+		// public static void Start(Boolean p_auto, string p_name)      //
 		//////////////////////////////////////////////////////////////////
 		public static void Start(Boolean p_auto, string p_name)
 		{
@@ -140,7 +140,7 @@ namespace Main
 		}
 		
 		//////////////////////////////////////////////////////////////////
-		// void void StartThread()                                      //
+		// public static void StartThread()                             //
 		//////////////////////////////////////////////////////////////////
 		public static void StartThread()
 		{
@@ -174,7 +174,7 @@ namespace Main
 		}
 		
 		//////////////////////////////////////////////////////////////////
-		// private static void void StopThread()                        //
+		// private static void StopThread()                             //
 		//////////////////////////////////////////////////////////////////
 		private static void StopThread()
 		{
@@ -203,7 +203,7 @@ namespace Main
 		}
 
 		//////////////////////////////////////////////////////////////////
-		// public static void void StartProcess()                       //
+		// public static void StartProcess()                            //
 		//////////////////////////////////////////////////////////////////
 		public static void StartProcess()
 		{
@@ -283,7 +283,7 @@ namespace Main
 		}
 
 		//////////////////////////////////////////////////////////////////
-		// void DownloadProgressCallback(Object sender, DownloadProgressChandedArgs e)
+		// void DownloadProgressCallback(Object sender, DownloadProgressChangedEventArgs e)
 		//////////////////////////////////////////////////////////////////
 		private static void DownloadProgressCallback(Object sender, DownloadProgressChangedEventArgs e)
 		{
@@ -291,7 +291,7 @@ namespace Main
 		}
 
 		//////////////////////////////////////////////////////////////////
-		// private static void  UserCancel()                            //
+		// public static void UserCancel()                              //
 		//////////////////////////////////////////////////////////////////
 		public static void UserCancel()
 		{
@@ -299,7 +299,7 @@ namespace Main
 		}
 
 		//////////////////////////////////////////////////////////////////
-		// private static void  ShowChangelog()                         //
+		// public static void ShowChangelog()                           //
 		//////////////////////////////////////////////////////////////////
 		public static void ShowChangelog()
 		{
