@@ -63,19 +63,19 @@ namespace Main
         public void Init()
         {
             FileInfo thisExe = new System.IO.FileInfo(System.Reflection.Assembly.GetExecutingAssembly().Location);
-            string sUserDir  = System.IO.Path.Combine(thisExe.Directory.FullName, "Widgets");
-            DirectoryInfo sUserDirInfo = new DirectoryInfo(sUserDir);
+            string widgetsDir  = System.IO.Path.Combine(thisExe.Directory.FullName, "Widgets");
+            DirectoryInfo widgetsDirInfo = new DirectoryInfo(widgetsDir);
 
-            if (!sUserDirInfo.Exists)
+            if (!widgetsDirInfo.Exists)
             {
-                MessageBoxDialog.Show("SphereBrowser", "The Widget directory does not exists: " + sUserDirInfo, MessageBoxDialog.IconType.Exclamation);
+                MessageBoxDialog.Show("SphereBrowser", "The Widget directory does not exists: " + widgetsDirInfo, MessageBoxDialog.IconType.Exclamation);
             }
             else {
 
                 //
                 // Dynamically loads the dlls found in the Widgets subdir
                 //
-                foreach (FileInfo file in sUserDirInfo.GetFiles("*.dll"))
+                foreach (FileInfo file in widgetsDirInfo.GetFiles("*.dll"))
                 {
                     try
                     {
