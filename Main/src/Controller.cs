@@ -801,14 +801,14 @@ namespace Main
           userAllowPasteFromClipboard = true;
 
         }
-        else // Widget cantext menu
+        else // Widget context menu
         {
           if (m_widgetManager != null)
           {
             if (!m_widgetManager.AppendContextMenu(p_x, p_y,0, m_contextMenu)) return;
           }
 
-          // Editor Cantext menu
+          // Editor context menu
           m_contextMenu.Append("Preferences", 0, new EmptyDelegate(CommandManager.TogglePreferences), null, null);
         } 
 
