@@ -48,7 +48,7 @@ namespace Main
             m_listbox.Selection += new EventHandler(listbox_Selection);
             m_listbox.HideScrollbar = true;
             m_listbox.SetScrollbarWidth(0);
-            m_menuDlg.ScreenDepth = 0;
+            m_menuDlg.ScreenDepth = (int)DialogScreenDepths.DSD_CONTEXTMENU;
 
             m_renderView.AddDialog(m_menuDlg);
             m_menuDlg.DebugName = "ContextMenu";

@@ -35,8 +35,8 @@ namespace Main
       m_messBoxDlg.IsModal = true;
       m_messBoxDlg.Priority = true;
       m_frameDlg.NeglectMouseEvent = true;
-      m_frameDlg.ScreenDepth = 2;
-      m_messBoxDlg.ScreenDepth = 1;
+      m_frameDlg.ScreenDepth = (int)DialogScreenDepths.DSD_MESSAGEBOXFRAME;
+      m_messBoxDlg.ScreenDepth = (int)DialogScreenDepths.DSD_MESSAGEBOX;
       p_renderingView.AddDialog(m_frameDlg);
       p_renderingView.AddDialog(m_messBoxDlg);
       m_messBoxDlg.DebugName = "MessageBox";
