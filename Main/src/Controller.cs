@@ -445,9 +445,9 @@ namespace Main
     public void InitCamera()
     {
       FirstPersonCamera camera = new FirstPersonCamera();
-      Vector3 eyePt = new Microsoft.Xna.Framework.Vector3(-200.0f, 0.0f, 0.0f);
-      Vector3 target = new Microsoft.Xna.Framework.Vector3(0.0f, 0.0f, -3000.0f);
-      camera.SetViewParameters(target, eyePt);
+      Vector3 lookAt = new Microsoft.Xna.Framework.Vector3(-200.0f, 0.0f, 0.0f);
+      Vector3 eyePt = new Microsoft.Xna.Framework.Vector3(0.0f, 0.0f, -3000.0f);
+      camera.SetViewParameters(eyePt, lookAt);
       m_renderingView.SetCamera(camera);
     }
 
