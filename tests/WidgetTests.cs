@@ -333,11 +333,15 @@ namespace Tests
         }
 
         // A click, unless it is selected already (a second click would fly to it).
+        // A click that lands while the spheres still settle may miss: it is given again until it selects.
         public static void Select(Entity p_entity)
         {
-            if (!p_entity.IsSelected)
-                Click(p_entity);
-            Assert.True(p_entity.IsSelected);
+            Wait(delegate
+            {
+                if (!p_entity.IsSelected)
+                    Click(p_entity);
+                return p_entity.IsSelected;
+            }, 10, "selection");
         }
 
         // A button of an in-scene dialog clicked (its Click raised as a click of the user raises it).
