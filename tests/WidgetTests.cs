@@ -332,8 +332,8 @@ namespace Tests
             finally { Display.Xdotool("keyup " + p_key); }
         }
 
-        // A click, unless it is selected already (a second click would fly to it).
-        // A click that lands while the spheres still settle may miss: it is given again until it selects.
+        // A click, unless it is selected already (a second click would fly to it); one that lands
+        // while the spheres still settle may miss, and is given again until it selects.
         public static void Select(Entity p_entity)
         {
             Wait(delegate
