@@ -678,8 +678,16 @@ namespace Tests
                 SB.Ui(delegate { search.Text = ""; Dialog.RequestFocus(search); });
                 SB.Type("needle");
                 SB.Wait(() => SB.ChildNames(folder).SequenceEqual(new[] { "needle1.txt", "needle2.txt" }), 10, "search");
-                SB.Type("\b\b\b\b\b\b");
+                // Backspace pressed as the keyboard gives it, its key and then its character, edits the box only
+                for (int i = 0; i < 6; i++)
+                {
+                    SB.Send(SB.WM_KEYDOWN, (int)Keys.Back, 0, 0);
+                    SB.Type("\b");
+                }
                 SB.Wait(() => SB.ChildNames(folder).SequenceEqual(new[] { "needle1.txt", "other.txt", "sub" }), 10, "search ended");
+                SB.Wait(() => !SB.Ui(() => Animations.IsActive()), 20, "still");
+                Assert.Equal(folder, SB.Active);
+                Assert.Equal("", SB.Ui(() => search.Text));
 
                 SB.ClickButton((XnaUtils.Button)SB.Field(urlEditor, "m_upButton"));
                 SB.Wait(() => SB.Active == SB.Base && !SB.Ui(() => Animations.IsActive()), 20, "up");

@@ -55,6 +55,7 @@ namespace Main
     private List<string>             m_backgroundFullPaths = new List<string>();
     private bool                     m_runFromBrowser = false;
     private bool                     m_isInitialized = false;
+    private bool                     m_isKeyTakenByDialog = false;
     private EditBox                  m_clipboardEditbox = null;
     private IntPtr                   m_clipboardViewerNext;
 
@@ -316,6 +317,9 @@ namespace Main
           }
         }
 
+        // a key that a dialog's control took runs none of the window's key commands (MainFormKeyDown)
+        m_isKeyTakenByDialog = wasHandled;
+
         // lock the Camera View if PreferencesDlg is visible
         if (!wasHandled && m_renderingView.IsVisiblePreferencesDlg)
         {
@@ -388,6 +392,7 @@ namespace Main
 
     internal void MainFormKeyDown(object sender, System.Windows.Forms.KeyEventArgs e)
     {
+      if (m_isKeyTakenByDialog) return;
       if (m_widgetManager != null) m_widgetManager.MainFormKeyDown(sender, e);
 
       switch (e.KeyCode)

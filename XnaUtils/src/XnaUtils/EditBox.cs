@@ -277,7 +277,8 @@ namespace XnaUtils
 
             if (msg != NativeMethods.WindowMessage.KeyDown)
                 return false;
-            switch ((Keys)wParam.ToInt32())
+            Keys key = (Keys)wParam.ToInt32();
+            switch (key)
             {
                 case Keys.Left:
                     if (m_caret > 0)
@@ -304,7 +305,15 @@ namespace XnaUtils
                     ResetCaretBlink();
                     return true;
                 default:
-                    return false;
+                    // Backspace, Return, Ctrl+A/C/V/X and the keys that type are edited on their character
+                    // message: their key-down is the box's too, so that no window command acts on it.
+                    Keys modifiers = System.Windows.Forms.Control.ModifierKeys;
+                    if ((modifiers & Keys.Alt) != 0)
+                        return false;
+                    if ((modifiers & Keys.Control) != 0)
+                        return key == Keys.A || key == Keys.C || key == Keys.V || key == Keys.X;
+                    return key == Keys.Back || key == Keys.Return || key == Keys.Space || (Keys.D0 <= key && key <= Keys.Z)
+                        || (Keys.NumPad0 <= key && key <= Keys.Divide) || (Keys.OemSemicolon <= key && key <= Keys.OemBackslash);
             }
             if ((System.Windows.Forms.Control.ModifierKeys & Keys.Shift) == 0)
                 m_selectStart = m_caret;
