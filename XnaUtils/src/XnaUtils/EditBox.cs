@@ -307,10 +307,7 @@ namespace XnaUtils
                 default:
                     // Backspace, Return, Ctrl+A/C/V/X and the keys that type are edited on their character
                     // message: their key-down is the box's too, so that no window command acts on it.
-                    Keys modifiers = System.Windows.Forms.Control.ModifierKeys;
-                    if ((modifiers & Keys.Alt) != 0)
-                        return false;
-                    if ((modifiers & Keys.Control) != 0)
+                    if ((System.Windows.Forms.Control.ModifierKeys & Keys.Control) != 0)
                         return key == Keys.A || key == Keys.C || key == Keys.V || key == Keys.X;
                     return key == Keys.Back || key == Keys.Return || key == Keys.Space || (Keys.D0 <= key && key <= Keys.Z)
                         || (Keys.NumPad0 <= key && key <= Keys.Divide) || (Keys.OemSemicolon <= key && key <= Keys.OemBackslash);
